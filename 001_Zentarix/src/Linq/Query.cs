@@ -1,0 +1,150 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using Zentarix.Common.LogicalTable;
+
+namespace Zentarix.Linq
+{
+    /// <summary>
+    /// Collects filter, ordering and paging calls and turns them into query text only when
+    /// enumerated.
+    /// </summary>
+    public class Query<T> : IZentarixQuery<T>, IOrderedEnumerable<T>
+    {
+
+
+        internal QueryProvider provider;
+
+        internal Expression expression;
+
+        internal Expression WhereExpression;
+        internal Stack<Expression> OrderByExpression;
+        internal Expression JoinExpression;
+        internal Delegate SelectExpression;
+        /// <summary>
+        /// -1 means not set. Take and Skip only store positive counts.
+        /// </summary>
+        internal int SelectTop = -1;
+        internal int Skip = -1;
+        internal bool IsOrderDescending;
+        internal Type SourceType;
+        internal string typeName;
+
+        public Query(QueryProvider provider)
+        {
+            if (provider == null)
+            {
+                throw new ArgumentNullException("provider");
+            }
+            this.provider = provider;
+            this.expression = Expression.Constant(this);
+            this.OrderByExpression = new Stack<Expression>();
+        }
+
+        public Query(QueryProvider provider, Expression expression)
+        {
+            if (provider == null)
+            {
+                throw new ArgumentNullException("provider");
+            }
+
+            if (expression == null)
+            {
+                throw new ArgumentNullException("expression");
+            }
+
+            if (!typeof(IQueryable<T>).IsAssignableFrom(expression.Type))
+            {
+                throw new ArgumentOutOfRangeException("expression");
+            }
+            this.provider = provider;
+            this.expression = expression;
+        }
+
+        public IEnumerator<T> GetEnumerator()
+        {
+            // The text is rebuilt and executed on every enumeration.
+            string s = CreateQueryText();
+
+            IEnumerable enumerable = (IEnumerable)this.provider.Execute(Expression.Constant(s));
+
+            if (SelectExpression == null)
+            {
+                return enumerable.Cast<T>().GetEnumerator();
+            }
+            else
+            {
+                return Cast(enumerable, SelectExpression).Cast<T>().GetEnumerator();
+            }
+        }
+
+        private static IEnumerable Cast(IEnumerable source, Delegate selector)
+        {
+            foreach (Object o in source)
+            {
+                // The selector's method is invoked as a static method, with no target instance.
+                yield return selector.Method.Invoke(null, new Object[] { o });
+            }
+        }
+
+        private string CreateQueryText()
+        {
+            string queryText = "SELECT ";
+            if (Skip > 0)
+            {
+                queryText += "SKIP " + Skip + " ";
+            }
+            if (SelectTop > 0)
+            {
+                queryText += "TOP " + SelectTop + " ";
+            }
+            // A generic T is named by itself. Otherwise typeName, set by SelectX to the source
+            // type, takes priority.
+            if(typeof(T).IsGenericType)
+            {
+                queryText += ObjectAccessor.GetFullName(typeof(T));
+            }
+            else
+            {
+                queryText += typeName != null ? typeName : ObjectAccessor.GetFullName(typeof(T));
+            }
+
+            if (WhereExpression != null)
+            {
+                queryText += " WHERE " + provider.GetQueryText(WhereExpression);
+            }
+            if (OrderByExpression != null && OrderByExpression.Count > 0)
+            {
+                queryText += " ORDER BY ";
+                string separator = String.Empty;
+
+                // A stack enumerates the newest entry first, so Reverse restores call order. After
+                // any descending call, DESC applies to every key: OrderBy(a).ThenByDescending(b)
+                // gives "a DESC, b DESC".
+                foreach (Expression e in OrderByExpression.Reverse())
+                {
+                    queryText += separator;
+                    queryText += provider.GetQueryText(e) + (IsOrderDescending ? " DESC" : String.Empty);
+                    separator = ", ";
+                }
+            }
+            return queryText;
+        }
+
+        System.Collections.IEnumerator IEnumerable.GetEnumerator()
+        {
+            string s = CreateQueryText();
+
+            IEnumerable enumerable = (IEnumerable)this.provider.Execute(Expression.Constant(s));            
+            return enumerable.GetEnumerator();
+        }
+
+        public IOrderedEnumerable<T> CreateOrderedEnumerable<TKey>(Func<T, TKey> selector, IComparer<TKey> comparer, bool descending)
+        {
+            return this;
+        }
+    }
+}

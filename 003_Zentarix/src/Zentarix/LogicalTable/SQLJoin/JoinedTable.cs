@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using LogicalTableSearch;
+using Zentarix.Common;
+using Zentarix.LogicalTable.LogicalTableSearch;
+using Zentarix.Client;
+namespace Zentarix.LogicalTable.SQLJoin
+{
+#if PORTABLE
+    public
+#else
+    internal
+#endif
+        sealed class JoinedTable : JoinItem
+    {
+        public RpnOperationType opType = RpnOperationType.RpnNONE;
+        public JoinItem leftItem;
+        public JoinItem rightItem;
+        public bool fullyOptimized = false;
+        public JoinType joinType;
+        public String cond;
+        public List<Condition> conditions;
+        public List<Dictionary<SingleTable,long[]>> recordsCache;
+        public bool FullyCahced = false;
+        public List<RpnItem> rpnCond;
+        public JoinedTable()
+        {
+            itemType = JoinItemType.Joined;
+        }
+        public JoinedTable(JoinItem leftItem, JoinItem rightItem,JoinType joinType, String cond,String alias)
+            : this()
+        {
+            this.alias = alias;
+            this.leftItem = leftItem;
+            this.rightItem = rightItem;
+            this.cond = cond;
+            this.joinType = joinType;
+            recordsCache = new List<Dictionary<SingleTable, long[]>>();
+            FullyCahced = false;
+            conditions = new List<Condition>();
+        }
+
+        internal void ClearCache()
+        {
+            recordsCache = null;
+        }
+
+        public bool SetFieldTable(RpnParameter parameter, SyncLockDictionary<long, LogicalTable> ltByMask)
+        {
+            if (leftItem.itemType == JoinItemType.Single)
+            {
+                if (((SingleTable)leftItem).GetField(parameter, false, ltByMask))
+                    return true;
+            }
+            else if (((JoinedTable)leftItem).SetFieldTable(parameter, ltByMask))
+                return true;
+            if (rightItem.itemType == JoinItemType.Single)
+            {
+                return ((SingleTable)rightItem).GetField(parameter, false, ltByMask);
+            }
+            else 
+                return ((JoinedTable)rightItem).SetFieldTable(parameter, ltByMask);
+       }
+
+        public override int AddCondition(Condition cond, SyncLockDictionary<long, LogicalTable> ltByMask)
+        {
+            if (cond.parametersCount == 0)//No field found so cond does not apply to this
+            {
+                conditions.Add(cond);
+                return 0;
+            }
+            int tmp = leftItem.AddCondition(cond, ltByMask);
+            int tmp2 = rightItem.AddCondition(cond, ltByMask);
+            if (tmp + tmp2 > cond.parametersCount)
+                throw new ZentarixException(Text.AliasMatchForMoreThan1Table);
+            if (tmp == cond.parametersCount)
+                return tmp;
+            if (tmp2 == cond.parametersCount)
+                return tmp2;
+            if (tmp + tmp2 == cond.parametersCount)
+                conditions.Add(cond);
+            return tmp + tmp2;
+        }
+    }
+}
