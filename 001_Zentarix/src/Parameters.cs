@@ -89,7 +89,7 @@ namespace Client
             param.SetValue(array);
             // String arrays are tagged as string lists and all other element types as simple
             // lists, which decides how ToParamList packs them.
-            param.Type = type==typeof(string)?Common.LooseTypes.T_STRING_LIST:Common.LooseTypes.T_SIMPLE_LIST;
+            param.Type = type==typeof(string)?Common.LooseTypes.StringArray:Common.LooseTypes.SimpleArray;
 
             // Unlike AddList, an existing parameter with this name is replaced instead of raising
             // an error.
@@ -144,7 +144,7 @@ namespace Client
             Parameter param = new Parameter(currentDb, name);
 
             param.SetValue(array);
-            param.Type = type == typeof(string) ? Common.LooseTypes.T_STRING_LIST : Common.LooseTypes.T_SIMPLE_LIST;
+            param.Type = type == typeof(string) ? Common.LooseTypes.StringArray : Common.LooseTypes.SimpleArray;
             paramList.Add(name, param);
 
             return param;
@@ -187,7 +187,7 @@ namespace Client
         {
             // Returns zero when the parameter is not an identifier; an unknown name throws from
             // the dictionary lookup.
-            if (paramList[name].Type == Common.LooseTypes.T_UID)
+            if (paramList[name].Type == Common.LooseTypes.Object)
             {
                 return paramList[name].Uid;
             }
@@ -254,36 +254,38 @@ namespace Client
                 }
 
                 byte[] data = null;
+                // The value is written under its DBTypes code, the one CastToBytes switches on.
+                Type valueType = param.Value is Enum ? Enum.GetUnderlyingType(param.Value.GetType()) : param.Value.GetType();
                 switch (param.Type)
                 {
-                    case LooseTypes.T_SIMPLE_LIST:
+                    case LooseTypes.SimpleArray:
                         // Each entry is written as three slots in order: name bytes, the type as
                         // an int, then the value bytes, or null when the value is null.
                         data = ArrayParser.ParseSimpleArray((Array)param.Value);
                         break;
 
-                    case LooseTypes.T_STRING_LIST:
+                    case LooseTypes.StringArray:
                         data = SerializationUtils.PackStrings((string[])param.Value);
                         break;
 
-                    case LooseTypes.T_UID:
+                    case LooseTypes.Object:
                         data = new byte[sizeof(long)];
                         Common.Utils.CastToBytes(param.Uid, data, 0);
                         break;
 
-                    case LooseTypes.T_STRING:
+                    case LooseTypes.VariableType:
                         {
                             // The buffer holds two bytes per character, so "abc" takes six bytes.
                             int len = ((string)param.Value).Length * sizeof(char);
                             data = new byte[len];
-                            Common.Utils.CastToBytes(param.Value, (int)param.Type, data, 0);
+                            Common.Utils.CastToBytes(param.Value, (int)Common.Utils.ToDBTypes(valueType), data, 0);
                         }
                         break;
 
                     default:
                         // DateTime and Guid values get a sixteen-byte buffer; every other scalar
                         // gets eight bytes, the size of a long.
-                        if (param.Type == LooseTypes.T_DATETIME || param.Type == LooseTypes.T_GUID)
+                        if (param.Type == LooseTypes.DateTimeType || param.Type == LooseTypes.GuidType)
                         {
                             data = new byte[16];
                         }
@@ -291,7 +293,7 @@ namespace Client
                         {
                             data = new byte[sizeof(long)];
                         }
-                        Common.Utils.CastToBytes(param.Value, (int)param.Type, data, 0);
+                        Common.Utils.CastToBytes(param.Value, (int)Common.Utils.ToDBTypes(valueType), data, 0);
                         break;
                 }
 
@@ -354,17 +356,17 @@ namespace Client
 
                 switch (type)
                 {
-                    case LooseTypes.T_SIMPLE_LIST:
+                    case LooseTypes.SimpleArray:
                         param.SetValue(ArrayParser.RestoreSimpleArray(serializedData[i + 2]));
-                        param.Type = LooseTypes.T_SIMPLE_LIST;
+                        param.Type = LooseTypes.SimpleArray;
                         break;
 
-                    case LooseTypes.T_STRING_LIST:
+                    case LooseTypes.StringArray:
                         param.SetValue((Array)SerializationUtils.UnpackStrings(serializedData[i + 2]));
-                        param.Type = LooseTypes.T_STRING_LIST;
+                        param.Type = LooseTypes.StringArray;
                         break;
 
-                    case LooseTypes.T_UID:
+                    case LooseTypes.Object:
                         // Identifier values are read back as a long from offset zero, matching the
                         // eight bytes written for T_UID.
                         param.Uid = Common.Utils.CastToLong(serializedData[i + 2], 0);

@@ -969,7 +969,7 @@ namespace Zentarix.Client
                 // Delegates, Type objects and pointers are sent as function definitions.
                 if (Utils.IsTypeType(tyyp) || Utils.IsDelegateType(tyyp) || typeArray[i].IsPointer)
                 {
-                    retypeArray[i] = (int)DataType.FunctionDef;
+                    retypeArray[i] = (int)DataType.IgnoredType;
                     jindex = (int)i;
                 }
                 else if (tyyp.IsArray)

@@ -396,11 +396,12 @@ namespace Zentarix.Linq
                     break;
                 case ExpressionType.Negate:
                     sb.Append(" -");
-                    this.Visit(u.Operand);
+                    this.VisitOperand(u.Operand, Rank(u.Operand) < Rank(u));
                     break;
                 case ExpressionType.ArrayLength:
+                    int start = sb.Length;
                     this.Visit(u.Operand);
-                    BackwardsWrap(sb, "Len");
+                    BackwardsWrap(sb, start, "Len");
                     break;
                 default:
                     throw new ZentarixException(string.Format("The unary operator '{0}' is not supported", u.NodeType));
@@ -411,7 +412,7 @@ namespace Zentarix.Linq
 
         protected override Expression VisitBinary(BinaryExpression b)
         {
-            this.Visit(b.Left);
+            this.VisitOperand(b.Left, Rank(b.Left) < Rank(b));
             switch (b.NodeType)
             {
                 case ExpressionType.And:
@@ -468,7 +469,7 @@ namespace Zentarix.Linq
                     throw new ZentarixException(string.Format("The binary operator '{0}' is not supported", b.NodeType)); 
             }
 
-            this.Visit(b.Right);
+            this.VisitOperand(b.Right, Rank(b.Right) <= Rank(b));
             return b;
         }
 
@@ -500,13 +501,13 @@ namespace Zentarix.Linq
                         System.Reflection.FieldInfo fInfo = c.Value.GetType().GetField(MemberName, System.Reflection.BindingFlags.Instance 
                             | System.Reflection.BindingFlags.Public
                             | System.Reflection.BindingFlags.NonPublic);
-                        if (fInfo != null) sb.Append(fInfo.GetValue(c.Value));
+                        if (fInfo != null) AppendValue(fInfo.GetValue(c.Value));
                         else
                         {
                             System.Reflection.PropertyInfo propInfo = c.Value.GetType().GetProperty(MemberName, System.Reflection.BindingFlags.Instance
                             | System.Reflection.BindingFlags.Public
                             | System.Reflection.BindingFlags.NonPublic);
-                            if (propInfo != null) sb.Append(propInfo.GetValue(c.Value, null));
+                            if (propInfo != null) AppendValue(propInfo.GetValue(c.Value, null));
                         }
                         break;
                     case TypeCode.DBNull:
@@ -536,10 +537,11 @@ namespace Zentarix.Linq
                             return m;
                         }
 
+                        int start = sb.Length;
                         var result = this.Visit(m.Expression);
                         if (m.Member.Name == "Length" && m.Member.DeclaringType == typeof(string))
                         {
-                            BackwardsWrap(sb, "StrLen");
+                            BackwardsWrap(sb, start, "StrLen");
                             return result;
                         }
                         sb.Append(".");
@@ -550,11 +552,12 @@ namespace Zentarix.Linq
                         VisitConstant((ConstantExpression)m.Expression, m.Member.Name);
                         return m;
                     case ExpressionType.Call:
+                        int callStart = sb.Length;
                         var resultCall = this.Visit(m.Expression);
 
                         if (m.Member.Name == "Length" && m.Member.DeclaringType == typeof(string))
                         {
-                            BackwardsWrap(sb, "StrLen");
+                            BackwardsWrap(sb, callStart, "StrLen");
                             return resultCall;
                         }
 
@@ -613,26 +616,69 @@ namespace Zentarix.Linq
             return original;
         }
 
-        private void BackwardsWrap(StringBuilder sb, string methodName)
+        /// <summary>
+        /// Wraps the text written since start in a call to methodName.
+        /// </summary>
+        private void BackwardsWrap(StringBuilder sb, int start, string methodName)
         {
-            string methodToken = string.Empty;
-
-            string rawQuery = sb.ToString();
-            sb.Length = 0;
-
-            int lastSpaceIndex = rawQuery.LastIndexOf(" ");
-            if (lastSpaceIndex == -1)
-            {
-                methodToken = methodName + "(" + rawQuery + ")";
-
-                sb.Append(methodToken);
-                return;
-            }
-
-            sb.Append(rawQuery.Substring(0, lastSpaceIndex));
-            sb.Append(methodName + "(");
-            sb.Append(rawQuery.Substring(lastSpaceIndex));
+            sb.Insert(start, methodName + "(");
             sb.Append(")");
+        }
+
+        /// <summary>
+        /// Visits an operand, in parentheses when it binds more loosely than its operator.
+        /// </summary>
+        private void VisitOperand(Expression operand, bool group)
+        {
+            if (group) sb.Append("(");
+            this.Visit(operand);
+            if (group) sb.Append(")");
+        }
+
+        /// <summary>
+        /// Binding strength of an operator, from OR (1) up to operands and unary operators (7).
+        /// </summary>
+        private static int Rank(Expression e)
+        {
+            switch (e.NodeType)
+            {
+                case ExpressionType.Convert:
+                    return Rank(((UnaryExpression)e).Operand);
+                case ExpressionType.Or:
+                case ExpressionType.OrElse:
+                    return 1;
+                case ExpressionType.And:
+                case ExpressionType.AndAlso:
+                    return 2;
+                case ExpressionType.Equal:
+                case ExpressionType.NotEqual:
+                case ExpressionType.LessThan:
+                case ExpressionType.LessThanOrEqual:
+                case ExpressionType.GreaterThan:
+                case ExpressionType.GreaterThanOrEqual:
+                    return 3;
+                case ExpressionType.LeftShift:
+                case ExpressionType.RightShift:
+                    return 4;
+                case ExpressionType.Add:
+                case ExpressionType.Subtract:
+                    return 5;
+                case ExpressionType.Multiply:
+                case ExpressionType.Divide:
+                    return 6;
+                default:
+                    return 7;
+            }
+        }
+
+        /// <summary>
+        /// Appends a value read from a captured variable the way a literal of that value is written.
+        /// </summary>
+        private void AppendValue(object value)
+        {
+            if (value == null) sb.Append("NULL");
+            else if (value is string) sb.Append("'").Append(value).Append("'");
+            else sb.Append(value);
         }
     }
 }

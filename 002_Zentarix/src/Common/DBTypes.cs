@@ -101,6 +101,10 @@ namespace Zentarix.Common
         DecimalType = 14,
         SimpleArray = 15,
         ComplexArray = 16,
-        Object = 17
+        Object = 17,
+        /// <summary>
+        /// An array of strings, packed with SerializationUtils.PackStrings.
+        /// </summary>
+        StringArray = 18
     }
 }

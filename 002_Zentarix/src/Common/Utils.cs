@@ -95,7 +95,7 @@ namespace Zentarix.Common {
 		//
 		//	Optimized From segments of byte[].  
 		//
-		public static long CastToLong(byte[]rawdata, int offset) {
+		public static long CastToLong(this byte[]rawdata, int offset) {
 			if(rawdata.Length < (offset + 8))
 				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			unsafe {
@@ -104,7 +104,7 @@ namespace Zentarix.Common {
 			} 
 		}
 
-		public static int CastToInt(byte[] rawdata, int offset) {
+		public static int CastToInt(this byte[] rawdata, int offset) {
 			if(rawdata.Length < (offset + 4))
 				throw new InternalBufferOverflowException( "CastToInt" ); 
 			unsafe {
@@ -302,7 +302,7 @@ namespace Zentarix.Common {
 			} 
 		} 
 
-		public static void CastToBytes(int value, byte[]rawdata, int offset) {
+		public static void CastToBytes(this int value, byte[]rawdata, int offset) {
 			if(null == rawdata || rawdata.Length < (offset + 4))
 				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			unsafe {
@@ -365,7 +365,7 @@ namespace Zentarix.Common {
 			}
 		} 
 
-		public static void CastToBytes(long value, byte[]rawdata, int offset) {
+		public static void CastToBytes(this long value, byte[]rawdata, int offset) {
 			if(null == rawdata || rawdata.Length < (offset + 8))
 				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			unsafe {
@@ -573,7 +573,7 @@ namespace Zentarix.Common {
 			}
 		} 
 
-		public static unsafe void CastToBytes(long[] data, byte[]rawdata, int offset) {
+		public static unsafe void CastToBytes(this long[] data, byte[]rawdata, int offset) {
 			int len = data.Length << 3;
 			fixed (long* p = data) {
 				fixed (byte* b = &rawdata[offset])
@@ -698,9 +698,9 @@ namespace Zentarix.Common {
 			return longArr;
 		} 
 
-		public static unsafe void CastToLongArray(byte[] data, long[] LongArray, int offset, int len) {
+		public static unsafe void CastToLongArray(this byte[] data, long[] LongArray, int offset, int len) {
 			if(null == data || null == LongArray || data.Length < (offset + len))
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			len <<=3;
 			fixed (byte * pByte = &data[offset]) {
 				fixed (long *pLong = LongArray)
@@ -711,7 +711,7 @@ namespace Zentarix.Common {
 
 		public static unsafe int[] CastToIntArray(byte[] data, int offset, int len) {
 			if(null == data || data.Length < (offset + len))
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			int[] intArr = new int[len >> 2];
 			fixed (byte * p = data) {
 				fixed (int *pint = intArr)
@@ -722,7 +722,7 @@ namespace Zentarix.Common {
 
 		public static unsafe void BlockCopy(byte[] src, long srcOffset, byte[] dst, long dstOffset, int count) {
 			if(null == src || null == dst || srcOffset < 0 || dstOffset < 0 || dst.Length < (count + dstOffset) || src.Length < (count + srcOffset))
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			fixed (byte * p = src, d = dst)
 				MemCopy(p + srcOffset, d + dstOffset, count);
 		}
@@ -846,21 +846,21 @@ namespace Zentarix.Common {
 
 		public static unsafe void MemCopy(long[] src, int offset, long[] dest, int len) {
 			if (null == src || null == dest || dest.Length << 3 < (len << 3) || src.Length << 3 < offset || offset < 0)
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			fixed (long* s = src, d = dest)
 				MemCopy((byte*)(s + offset), (byte*)d, len << 3);
 		}
 
 		public static unsafe void MemCopy(string str, int srcOffset, byte[] dest, int dstOffset, int len) {
 			if (null == str || null == dest || dest.Length < len + dstOffset)
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			fixed (char* s = str) fixed (byte* d = dest) 
 					MemCopy((byte*)s + srcOffset, d + dstOffset, len);
 		}
 
 		public static unsafe void MemCopy(byte[] src, int srcOffset, byte[] dest, int dstOffset, int len) {
 			if (null == src || null == dest || dest.Length < len + dstOffset)
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			fixed (byte* s = src, d = dest) 
 				MemCopy( s + srcOffset, d + dstOffset, len);
 		}
@@ -1245,7 +1245,7 @@ namespace Zentarix.Common {
 
 		private static unsafe void CopySZArray(Array array, DBTypes type, int length, byte[] retArray, int retCounter) {
 			if (null == array || retArray.Length < length + retCounter) {
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			}
 			length *= typeInfo[type].Size;
 			fixed (byte* pretArray = retArray) {
@@ -1483,7 +1483,7 @@ namespace Zentarix.Common {
 
 		private static unsafe void CopySZArrayBack(byte[] inArray, int counter, Array array, DBTypes type, int length) {
 			if (null == inArray || null == array || array.Length < length) {
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			}
 			fixed(byte* pInArray = inArray) {
 				switch (type) {
@@ -1574,7 +1574,7 @@ namespace Zentarix.Common {
 
 		private static unsafe void BlockCopy(byte[] src, int srcOffset, char[] dst, int dstOffset, int lenBytes) {
 			if(null == src || null == dst || dst.Length < lenBytes) {
-				new ZentarixInternalException(Text.IndexOutOfRange);
+				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			}
 			fixed (byte* psrc = &src[srcOffset])
 			fixed (char* pdst = &dst[dstOffset])
@@ -1914,13 +1914,13 @@ namespace Zentarix.Common {
 			}
 		}
 
-		internal static bool IsDelegateType(Type type)
+		internal static bool IsDelegateType(this Type type)
 		{
 			return typeof(Delegate).IsAssignableFrom(type);
 		}
 
 
-		internal static bool IsTypeType(System.Type type)
+		internal static bool IsTypeType(this System.Type type)
 		{
 			return typeof(System.Type).IsAssignableFrom(type);
 		}

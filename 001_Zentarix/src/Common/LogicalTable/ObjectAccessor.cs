@@ -38,91 +38,91 @@ namespace Zentarix.Common.LogicalTable
 
         static ObjectAccessor()
         {
-            Type utils = typeof(Zentarix.Common.LogicalTable.Utils);
+            Type utils = typeof(Zentarix.Common.Utils);
 
             pCastFunctions.Add(typeof(int), new TypeServiceInfo(
                 4,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(int), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToInt", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I4) { Position = (int)LooseTypes.Int });
+                System.Reflection.Emit.OpCodes.Stind_I4) { Position = (int)LooseTypes.IntType });
 
             pCastFunctions.Add(typeof(uint), new TypeServiceInfo(
                 4,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(uint), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToUint", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I4) { Position = (int)LooseTypes.Uint });
+                System.Reflection.Emit.OpCodes.Stind_I4) { Position = (int)LooseTypes.UIntType });
 
             pCastFunctions.Add(typeof(long), new TypeServiceInfo(
                 8,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(long), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToLong", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I8) { Position = (int)LooseTypes.Long });
+                System.Reflection.Emit.OpCodes.Stind_I8) { Position = (int)LooseTypes.LongType });
 
             pCastFunctions.Add(typeof(ulong), new TypeServiceInfo(
                 8,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(ulong), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToUlong", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I8) { Position = (int)LooseTypes.Ulong });
+                System.Reflection.Emit.OpCodes.Stind_I8) { Position = (int)LooseTypes.ULongType });
 
             pCastFunctions.Add(typeof(DateTime), new TypeServiceInfo(
                 8,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(DateTime), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToDateTime", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stloc) { Position = (int)LooseTypes.DateTime });
+                System.Reflection.Emit.OpCodes.Stloc) { Position = (int)LooseTypes.DateTimeType });
 
             pCastFunctions.Add(typeof(Guid), new TypeServiceInfo(
                 16,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(Guid), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToGuid", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stloc) { Position = (int)LooseTypes.Guid });
+                System.Reflection.Emit.OpCodes.Stloc) { Position = (int)LooseTypes.GuidType });
 
             pCastFunctions.Add(typeof(short), new TypeServiceInfo(
                 2,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(short), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToShort", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I2) { Position = (int)LooseTypes.Short });
+                System.Reflection.Emit.OpCodes.Stind_I2) { Position = (int)LooseTypes.ShortType });
 
             pCastFunctions.Add(typeof(ushort), new TypeServiceInfo(
                 2,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(ushort), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToUshort", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I2) { Position = (int)LooseTypes.Ushort });
+                System.Reflection.Emit.OpCodes.Stind_I2) { Position = (int)LooseTypes.UShortType });
 
             pCastFunctions.Add(typeof(double), new TypeServiceInfo(
                 8,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(double), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToDouble", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_R8) { Position = (int)LooseTypes.Double });
+                System.Reflection.Emit.OpCodes.Stind_R8) { Position = (int)LooseTypes.DoubleType });
 
             pCastFunctions.Add(typeof(float), new TypeServiceInfo(
                 4,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(float), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToFloat", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_R4) { Position = (int)LooseTypes.Float });
+                System.Reflection.Emit.OpCodes.Stind_R4) { Position = (int)LooseTypes.FloatType });
 
             pCastFunctions.Add(typeof(byte), new TypeServiceInfo(
                 1,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(byte), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToByte", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I1) { Position = (int)LooseTypes.Byte });
+                System.Reflection.Emit.OpCodes.Stind_I1) { Position = (int)LooseTypes.ByteType });
 
             pCastFunctions.Add(typeof(sbyte), new TypeServiceInfo(
                 1,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(sbyte), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToSbyte", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I1) { Position = (int)LooseTypes.Sbyte });
+                System.Reflection.Emit.OpCodes.Stind_I1) { Position = (int)LooseTypes.SByteType });
 
             pCastFunctions.Add(typeof(decimal), new TypeServiceInfo(
                 16,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(decimal), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToDecimal", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_R8) { Position = (int)LooseTypes.Decimal });
+                System.Reflection.Emit.OpCodes.Stind_R8) { Position = (int)LooseTypes.DecimalType });
 
             pCastFunctions.Add(typeof(bool), new TypeServiceInfo(
                 1,
                 utils.GetMethod("CastToBytes", new Type[] { typeof(bool), typeof(byte[]), typeof(int) }),
                 utils.GetMethod("CastToBool", new Type[] { typeof(byte[]), typeof(int) }),
-                System.Reflection.Emit.OpCodes.Stind_I1) { Position = (int)LooseTypes.Bool });
+                System.Reflection.Emit.OpCodes.Stind_I1) { Position = (int)LooseTypes.BoolType });
 
             pStringCaster = utils.GetMethod("CastToBytes", new Type[] { typeof(string) });
             pStringUncaster = utils.GetMethod("CastToString", new Type[] { typeof(byte[]), typeof(int) });
@@ -829,7 +829,7 @@ namespace Zentarix.Common.LogicalTable
 
                 fields[ii].Type = (long)Utils.ToDBTypes(fieldInfo.TypeName);
 
-                if (fields[ii].Type >= (long)DBTypes.DB_CBO)
+                if (fields[ii].Type >= (long)DBTypes.Object)
                 {
                     fields[ii].TypeName = fieldInfo.TypeName;
                     fields[ii].Type = -1;
@@ -934,7 +934,7 @@ namespace Zentarix.Common.LogicalTable
             }
 
             if (type == typeof(string))
-                return LooseTypes.String;
+                return LooseTypes.VariableType;
 
             return LooseTypes.Object;
         }
@@ -961,19 +961,19 @@ namespace Zentarix.Common.LogicalTable
                     tc = pCastFunctions[type].Position;
 
                 //Decimal and Guid are stored in the var array.
-                if (tc == (int)LooseTypes.Decimal)
+                if (tc == (int)LooseTypes.DecimalType)
                 {
                     varData = new byte[][] {new byte[16]};
                     Utils.CastToBytes((decimal)data, varData[0], 0);
                 }
-                else if (tc == (int)LooseTypes.Guid)
+                else if (tc == (int)LooseTypes.GuidType)
                 {
                     varData = new byte[][] { new byte[16] };
                     Utils.CastToBytes((Guid)data, varData[0], 0);
                 }
                 else
                 {
-                    Utils.CastToBytes(data, tc, fixedData, 8);
+                    Utils.CastToBytes(data, (int)Utils.ToDBTypes(type), fixedData, 8);
                 }
 
                 SetLDTType(fixedData, tc);
@@ -986,7 +986,7 @@ namespace Zentarix.Common.LogicalTable
                 string str = (string)data;
                 varData = new byte[][] { new byte[str.Length * 2] };
                 Utils.CastToBytes(str, varData[0], 0);
-                SetLDTType(fixedData, (int)LooseTypes.String);
+                SetLDTType(fixedData, (int)LooseTypes.VariableType);
             }
         }
 
@@ -1000,7 +1000,7 @@ namespace Zentarix.Common.LogicalTable
 
             switch (tc)
             {
-                case LooseTypes.Array:
+                case LooseTypes.ComplexArray:
                     return ArrayParser.RestoreComplexArray(varData[0], typeResolver);
                 default:
                     return Utils.CastFromBytes(fixedData, varData, tc);
@@ -1009,7 +1009,7 @@ namespace Zentarix.Common.LogicalTable
 
         private static void SetLDTType(byte[] fixedData, int typeCode)
         {
-            Zentarix.Common.LogicalTable.Utils.CastToBytes(typeCode, fixedData,
+            Zentarix.Common.Utils.CastToBytes(typeCode, fixedData,
                 16);
         }
 

@@ -3,7 +3,7 @@ namespace Zentarix.LogicalTable.Client
     /// <summary>
     /// All values are negative so they never collide with real type codes, which are zero or more.
     /// </summary>
-    internal enum LoosePseudotypes
+    internal enum DataType
     {
         Null = -1,
         SimpleArray = -2,

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Zentarix.Server")]
+[assembly: InternalsVisibleTo("Zentarix.Tests")]

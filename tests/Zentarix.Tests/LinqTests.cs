@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using Xunit;
+using Zentarix.Linq;
+
+namespace Ns
+{
+    public class Person
+    {
+        public int Age;
+        public string Name;
+        public int[] Scores;
+    }
+}
+
+namespace Zentarix.Tests
+{
+    public class LinqTests
+    {
+        /// <summary>Runs the query on a DB whose server is a FakeServer and returns the text the server got.</summary>
+        static string Sent(Func<Query<Ns.Person>, Query<Ns.Person>> build)
+        {
+            var server = new FakeServer();
+            build(server.Client().Query<Ns.Person>()).ToList();
+            return server.Query;
+        }
+
+        [Fact]
+        public void WhereOrderSkipAndTakeBecomeTheServersQueryText()
+        {
+            Assert.Equal("SELECT SKIP 5 TOP 10 Ns.Person WHERE Age > 28 AND Name <> 'Bob' ORDER BY Age DESC",
+                Sent(q => q.Where(p => p.Age > 28 && p.Name != "Bob").OrderByDescending(p => p.Age).Skip(5).Take(10)));
+        }
+
+        [Fact]
+        public void CapturedVariablesAreWrittenAsLiterals()
+        {
+            string name = "Bob", none = null;
+            Assert.Equal("SELECT Ns.Person WHERE Name = 'Bob' OR Name = NULL", Sent(q => q.Where(p => p.Name == name || p.Name == none)));
+        }
+
+        [Fact]
+        public void GroupingParenthesesAreKept()
+        {
+            Assert.Equal("SELECT Ns.Person WHERE (Age + 1) * 2 >  -(Age - 30) AND (Name = 'Bob' OR Name = 'Al')",
+                Sent(q => q.Where(p => (p.Age + 1) * 2 > -(p.Age - 30) && (p.Name == "Bob" || p.Name == "Al"))));
+        }
+
+        [Fact]
+        public void LengthWrapsOnlyTheMemberItIsReadFrom()
+        {
+            Assert.Equal("SELECT Ns.Person WHERE Age > 1 AND StrLen(Name) > 3 AND  NOT (Len(Scores) > 2)",
+                Sent(q => q.Where(p => p.Age > 1 && p.Name.Length > 3 && !(p.Scores.Length > 2))));
+        }
+    }
+}
