@@ -368,7 +368,11 @@ namespace Zentarix
             /// <summary>
             /// Order
             /// </summary>
-            Order
+            Order,
+            /// <summary>
+            /// No operation
+            /// </summary>
+            None
         }
         #endregion
     }

@@ -5,6 +5,7 @@ using Zentarix.Common;
 using System.Globalization;
 using System.Threading;
 using Zentarix.FileSystem;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace LogicalTableSearch
 {

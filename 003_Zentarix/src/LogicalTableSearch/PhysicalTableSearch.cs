@@ -6,6 +6,7 @@ using Zentarix.LogicalTable.SQLJoin;
 using LogicalTableSearch;
 using Zentarix.FileSystem;
 using System;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace LogicalTableSearch
 {
@@ -195,7 +196,7 @@ namespace LogicalTableSearch
             DBTypes vtype = RpnCalculator.Calculate(cond.RpnValues, FieldCache, calcCache, typeMask, out wasError, out item,exceptionOnWhereError);
 
             // A where condition must yield a Boolean; the reported condition number is one-based.
-            if (vtype != DBTypes.Boolean)
+            if (vtype != DBTypes.Bool)
                 throw new Zentarix.Client.RPNChainException(Text.ConditionDoesNotProduceBooleanValue, currentCondition + 1); 
 
             // Array conditions are expanded: each Or alternative is tried in turn, and within it
@@ -241,7 +242,7 @@ namespace LogicalTableSearch
                 if (item.ItemType == RpnItemTypes.Parameter)
                 {
                     RpnParameter param = (RpnParameter)item;
-                    if (param.ArraySearcherMethod != ArraySearcher.None)
+                    if (param.ArraySearcherMethod != ArraySearcher.NoneArray)
                     {
                         EnumerableParameter arrayCont = cond.MakeArray(param, i, false);
                         arrayCont.SetDatabse(curDb);

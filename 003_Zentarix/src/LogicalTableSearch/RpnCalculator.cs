@@ -5,6 +5,7 @@ using System.Globalization;
 using Zentarix.Common;
 using Zentarix.Client;
 using Zentarix.LogicalTable;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace LogicalTableSearch
 {
@@ -284,9 +285,9 @@ namespace LogicalTableSearch
 		/// </summary>
 		static readonly RpnOperationType[] nullableOperations = 
 			new RpnOperationType[]
-			{RpnOperationType.eq, RpnOperationType.neq, RpnOperationType.nin, RpnOperationType.@in, 
-				RpnOperationType.isnotnull, RpnOperationType.isnull, RpnOperationType.gtordeq,
-				RpnOperationType.leordeq, RpnOperationType.contains};
+			{RpnOperationType.Equals, RpnOperationType.NotEquals, RpnOperationType.NotIn, RpnOperationType.In, 
+				RpnOperationType.Exists, RpnOperationType.NotExists, RpnOperationType.GreaterEquals,
+				RpnOperationType.LessEquals, RpnOperationType.Contains};
 
 		/// <summary>
 		/// Executes an operation on top element of calc stack
@@ -296,15 +297,15 @@ namespace LogicalTableSearch
 		{
 			try
 			{
-				if (operation.OperationType <= RpnOperationType.arcctan)
+				if (operation.OperationType <= RpnOperationType.Arcctn)
 					return MathOperation(values, operation, throwOnArithmeticsExceptions, arrays);
-				else if(operation.OperationType <= RpnOperationType.trims)
+				else if(operation.OperationType <= RpnOperationType.Trim)
 					return StringOperation(values, operation, arrays);
-                else if (operation.OperationType <= RpnOperationType.logicXor)
+                else if (operation.OperationType <= RpnOperationType.Xor)
 					return LogicOperation(values, operation, paramValues, arrays);
-                else if (operation.OperationType <= RpnOperationType.timesubtr)
+                else if (operation.OperationType <= RpnOperationType.SubTime)
 					return DateTimeOperation(values, operation, arrays);
-                else if (operation.OperationType <= RpnOperationType.acompare)
+                else if (operation.OperationType <= RpnOperationType.ArrayEquals)
 					return ArrayOperation(values, operation, paramValues, arrays);
 				else
 					return false;
@@ -371,11 +372,7 @@ namespace LogicalTableSearch
 
 			switch (operation.OperationType)
 			{
-				case RpnOperationType.set :
-				case RpnOperationType.cast:
-					values.Push(res);
-					return true;
-                case RpnOperationType.plus :
+                case RpnOperationType.Add :
                     // CutOutTypes brings both operands to one common type; false means they cannot
                     // be combined.
                     if (Converter.CutOutTypes(ref left, ref res, out type))
@@ -383,7 +380,7 @@ namespace LogicalTableSearch
                         switch (type)
                         {
                             case RpnItemTypes.NumericValue:
-                                values.Push(RpnNumericValue.ApplyOperation((RpnNumericValue)left, (RpnNumericValue)res, RpnOperationType.plus));
+                                values.Push(RpnNumericValue.ApplyOperation((RpnNumericValue)left, (RpnNumericValue)res, RpnOperationType.Add));
                                 break;
                             case RpnItemTypes.BoolValue:
                                 throw new QueryException(QueryExceptionCode.OperationWithWrongType, Text.UnableToUseAddOperationWithBooleanTypes); 
@@ -404,13 +401,13 @@ namespace LogicalTableSearch
                     }
                     else 
                         throw new QueryException(QueryExceptionCode.OperationWithWrongType, "Unable to use Add operation with this types");
-                case RpnOperationType.minus :
+                case RpnOperationType.Subtract :
                     if (Converter.CutOutTypes(ref left, ref res, out type))
                     {
                         switch (type)
                         {
                             case RpnItemTypes.NumericValue:
-                                values.Push(RpnNumericValue.ApplyOperation((RpnNumericValue)left, (RpnNumericValue)res, RpnOperationType.minus));
+                                values.Push(RpnNumericValue.ApplyOperation((RpnNumericValue)left, (RpnNumericValue)res, RpnOperationType.Subtract));
                                 break;
                             case RpnItemTypes.BoolValue:
                                 throw new QueryException(QueryExceptionCode.OperationWithWrongType, Text.UnableToUseSubOperationWithBooleanTypes);
@@ -428,8 +425,8 @@ namespace LogicalTableSearch
                         return true;
                     }
                     throw new QueryException(QueryExceptionCode.OperationWithWrongType, Text.UnableToUseSubOperationWithThisTypes);
-				case RpnOperationType.min :
-					// min keeps the larger of the two values, which is the same rule as max below
+				case RpnOperationType.Min :
+					// Min keeps the larger of the two values, which is the same rule as Max below
 					// except for ties and the null check.
 					if (left.EqualsTo(RpnObjectValue.nullVal) || res.EqualsTo(RpnObjectValue.nullVal))
 					{
@@ -442,8 +439,8 @@ namespace LogicalTableSearch
 						else values.Push(res);
 						return true;
 					}
-				case RpnOperationType.max :
-					// max has no null guard of its own; it relies on the null checks above.
+				case RpnOperationType.Max :
+					// Max has no null guard of its own; it relies on the null checks above.
 					if (left.CompareTo(res) <= 0) values.Push(left);
 					else values.Push(res);
 					return true;
@@ -457,52 +454,52 @@ namespace LogicalTableSearch
 
 					switch (operation.OperationType)
 					{
-						case RpnOperationType.uminus :
+						case RpnOperationType.UnaryMinus :
 							values.Push(lnvRes.UnaryMinus);
 							return true;
-						case RpnOperationType.sqr :
-							values.Push(RpnNumericValue.ApplyOperation(lnvRes, lnvRes, RpnOperationType.multip));
+						case RpnOperationType.Sqr :
+							values.Push(RpnNumericValue.ApplyOperation(lnvRes, lnvRes, RpnOperationType.Multiply));
 							return true;
-						case RpnOperationType.sqrt :                            
+						case RpnOperationType.Sqrt :                            
                             values.Push(new RpnNumericValue(Math.Sqrt(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.abs :
+						case RpnOperationType.Abs :
 							if (lnvRes.Sign < 0)
 								values.Push(lnvRes.UnaryMinus);
 							else values.Push((RpnNumericValue)lnvRes.Clone());
 							return true;
-						case RpnOperationType.exp :
+						case RpnOperationType.Exp :
 							values.Push(new RpnNumericValue(Math.Exp(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.log2 :
+						case RpnOperationType.Log2 :
 							// Logarithms of zero or negative values fail the whole expression
 							// rather than yield NaN.
 							if (lnvRes.Sign <= 0) return false;
 							values.Push(new RpnNumericValue(Math.Log(lnvRes.ToDouble(), 2)));
 							return true;
-						case RpnOperationType.log10 :
+						case RpnOperationType.Log10 :
 							if (lnvRes.Sign <= 0) return false;
 							values.Push(new RpnNumericValue(Math.Log10(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.ln :
+						case RpnOperationType.Ln :
 							if (lnvRes.Sign <= 0) return false;
 							values.Push(new RpnNumericValue(Math.Log(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.sin :
+						case RpnOperationType.Sin :
 							values.Push(new RpnNumericValue(Math.Sin(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.cos :
+						case RpnOperationType.Cos :
 							values.Push(new RpnNumericValue(Math.Cos(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.tan :
+						case RpnOperationType.Tan :
 							values.Push(new RpnNumericValue(Math.Tan(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.ctan :
-							// ctan, secans and cosec at poles divide by zero in double arithmetic,
+						case RpnOperationType.Ctn :
+							// Ctn, Sec and Csc at poles divide by zero in double arithmetic,
 							// giving infinity, not an error.
 							values.Push(new RpnNumericValue(1/Math.Tan(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.arcsin :
+						case RpnOperationType.Arcsin :
 							d = lnvRes.ToDouble();
 							// Outside [-1, 1] asin and acos are undefined, so the expression
 							// fails.
@@ -510,26 +507,26 @@ namespace LogicalTableSearch
 								return false;
 							values.Push(new RpnNumericValue(Math.Asin(d)));
 							return true;
-						case RpnOperationType.arccos :
+						case RpnOperationType.Arccos :
 							d = lnvRes.ToDouble();
 							if(d<-1 || d>1)
 								return false;
 							values.Push(new RpnNumericValue(Math.Acos(d)));
 							return true;
-						case RpnOperationType.arctan :
+						case RpnOperationType.Arctan :
 							values.Push(new RpnNumericValue(Math.Atan(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.arcctan :
+						case RpnOperationType.Arcctn :
 							values.Push(new RpnNumericValue(Math.Atan(1/lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.secans :
+						case RpnOperationType.Sec :
 							values.Push(new RpnNumericValue(1/Math.Cos(lnvRes.ToDouble())));
 							return true;
-						case RpnOperationType.cosec :
+						case RpnOperationType.Csc :
 							values.Push(new RpnNumericValue(1/Math.Sin(lnvRes.ToDouble())));
 							return true;
 
-						case RpnOperationType.not :
+						case RpnOperationType.BitwiseNot :
 							// Bitwise NOT is defined only on integer carriers.
 							if(lnvRes.type!=DBTypes.Long && lnvRes.type!=DBTypes.Ulong)
 								return false;
@@ -550,18 +547,18 @@ namespace LogicalTableSearch
                         throw new QueryException(QueryExceptionCode.InvalidArgumentType, Text.WrongTypeOfArgument);
 					switch (operation.OperationType)
 					{
-						case RpnOperationType.multip :
-							values.Push(RpnNumericValue.ApplyOperation(lnvLeft, lnvRes, RpnOperationType.multip));
+						case RpnOperationType.Multiply :
+							values.Push(RpnNumericValue.ApplyOperation(lnvLeft, lnvRes, RpnOperationType.Multiply));
 							return true;
-						case RpnOperationType.div :
+						case RpnOperationType.Divide :
 							if(lnvRes.Sign==0) return false;
-							values.Push(RpnNumericValue.ApplyOperation(lnvLeft, lnvRes, RpnOperationType.div));
+							values.Push(RpnNumericValue.ApplyOperation(lnvLeft, lnvRes, RpnOperationType.Divide));
 							return true;
-						case RpnOperationType.imod :
+						case RpnOperationType.Mod :
 							if(lnvRes.Sign==0) return false;
-							values.Push(RpnNumericValue.ApplyOperation(lnvLeft, lnvRes, RpnOperationType.imod));
+							values.Push(RpnNumericValue.ApplyOperation(lnvLeft, lnvRes, RpnOperationType.Mod));
 							return true;
-						case RpnOperationType.and :
+						case RpnOperationType.BitwiseAnd :
 							// Bitwise operations need both sides as integers. A mixed long and
 							// ulong pair is done in long, so a ulong above long.MaxValue flows
 							// through ToLong.
@@ -583,7 +580,7 @@ namespace LogicalTableSearch
 									values.Push(new RpnNumericValue((ulong)lnvLeft.Value & (ulong)lnvRes.Value));
 							}
 							return true;
-						case RpnOperationType.or :
+						case RpnOperationType.BitwiseOr :
 							if( (leftType!=DBTypes.Long && leftType!=DBTypes.Ulong) || (rightType!=DBTypes.Long && rightType!=DBTypes.Ulong))
 								return false;
 							if(leftType==DBTypes.Long)
@@ -602,7 +599,7 @@ namespace LogicalTableSearch
 									values.Push(new RpnNumericValue((ulong)lnvLeft.Value | (ulong)lnvRes.Value));
 							}
 							return true;
-						case RpnOperationType.xor :
+						case RpnOperationType.BitwiseXor :
 							if( (leftType!=DBTypes.Long && leftType!=DBTypes.Ulong) || (rightType!=DBTypes.Long && rightType!=DBTypes.Ulong))
 								return false;
 							if(leftType==DBTypes.Long)
@@ -621,7 +618,7 @@ namespace LogicalTableSearch
 									values.Push(new RpnNumericValue((ulong)lnvLeft.Value ^ (ulong)lnvRes.Value));
 							}
 							return true;
-						case RpnOperationType.shl :
+						case RpnOperationType.BitwiseLShift :
 							if( (leftType!=DBTypes.Long && leftType!=DBTypes.Ulong) || (rightType!=DBTypes.Long && rightType!=DBTypes.Ulong))
 								return false;
 							// The shift count is masked by C# to 6 bits for 64-bit operands, so 65
@@ -632,7 +629,7 @@ namespace LogicalTableSearch
 							else
 								values.Push(new RpnNumericValue(lnvLeft.ToUlong() << shift));
 							return true;
-						case RpnOperationType.shr :
+						case RpnOperationType.BitwiseRShift :
 							if( (leftType!=DBTypes.Long && leftType!=DBTypes.Ulong) || (rightType!=DBTypes.Long && rightType!=DBTypes.Ulong))
 								return false;
 							shift = lnvRes.ToInt();
@@ -641,7 +638,7 @@ namespace LogicalTableSearch
 							else
 								values.Push(new RpnNumericValue(lnvLeft.ToUlong() >> shift));
 							return true;
-						case RpnOperationType.pow :
+						case RpnOperationType.Power :
 							values.Push(new RpnNumericValue(Math.Pow(lnvLeft.ToDouble(), lnvRes.ToDouble())));
 							return true;
 						default :
@@ -674,11 +671,11 @@ namespace LogicalTableSearch
 			int i;
 			// Equality, in and contains must see whole arrays, so for them array elements are not
 			// reduced to their first element.
-			var toCheck = operation.OperationType != RpnOperationType.contains &&
-				operation.OperationType != RpnOperationType.nin &&
-				operation.OperationType != RpnOperationType.@in && 
-				operation.OperationType != RpnOperationType.eq && 
-				operation.OperationType != RpnOperationType.neq;
+			var toCheck = operation.OperationType != RpnOperationType.Contains &&
+				operation.OperationType != RpnOperationType.NotIn &&
+				operation.OperationType != RpnOperationType.In && 
+				operation.OperationType != RpnOperationType.Equals && 
+				operation.OperationType != RpnOperationType.NotEquals;
 
 			for (i = 0; i < argnum; ++i)
 			{
@@ -697,20 +694,20 @@ namespace LogicalTableSearch
 			{
 				switch (operation.OperationType)
 				{
-					case RpnOperationType.regex :
+					case RpnOperationType.StaticRegex :
 						RpnStaticRegexOperation regexS = (RpnStaticRegexOperation) operation;
 						RpnValueItem valueS = parameter[0];
 						string resultS = Converter.ToString(valueS);
 						values.Push(new RpnBoolValue(regexS.isMatch(resultS)));
 						return true;
-                    case RpnOperationType.regexD:
+                    case RpnOperationType.DynamicRegex:
 						RpnDynamicRegexOperation regexD = (RpnDynamicRegexOperation)operation;
 						string value = ((RpnStringValue)parameter[0]).Value;
                         string pattern = Converter.ToString(parameter[1]);
                         if (value == null || pattern == null) return false;
 						values.Push(new RpnBoolValue(regexD.isMatch(value, pattern)));
 						return true;
-                    case RpnOperationType.contains:
+                    case RpnOperationType.Contains:
                         RpnValueItem valueRight = parameter[1];
                         RpnValueItem valueLeft = parameter[0];
                         // Params[0] equal to 1 inverts the result of contains (the not form).
@@ -746,7 +743,7 @@ namespace LogicalTableSearch
                         // text sought, XORed with the inversion flag.
                         values.Push(new RpnBoolValue(Contains(str, operand) ^ checkAny));
                         return true;
-					case RpnOperationType.dist:
+					case RpnOperationType.Almost:
 						DBTypes leftType;
 						RpnNumericValue rpnLeft;
 						Converter.ToNumber(parameter[0], out leftType, out rpnLeft);
@@ -764,7 +761,7 @@ namespace LogicalTableSearch
 							
 							// Text distance is compared against the limit cut down to a whole
 							// number.
-							var vd = Almost.getDistance(Converter.ToString(s2), Converter.ToString(s1));
+							long vd = Almost.getDistance(Converter.ToString(s2), Converter.ToString(s1));
 							var res = vd <= (long)lnv;
 							values.Push(new RpnBoolValue(res));
 							if (paramValues.ContainsKey(RpnParameter.AlmostOrder.FieldInfo))
@@ -803,26 +800,26 @@ namespace LogicalTableSearch
 
 						switch(operation.OperationType)
 						{
-							case RpnOperationType.logicOr:
+							case RpnOperationType.Or:
 								RpnValueItem left = parameter[1];
                                 bool leftB, rightB;
                                 if (!Converter.ToBool(left, out leftB) || !Converter.ToBool(val2, out rightB))
                                     throw new QueryException(QueryExceptionCode.InvalidArgumentType, Text.WrongTypeOfArgument);
 								values.Push(new RpnBoolValue(leftB || rightB));
 								return true;
-							case RpnOperationType.logicAnd:
+							case RpnOperationType.And:
 								left = parameter[1];
                                 if (!Converter.ToBool(left, out leftB) || !Converter.ToBool(val2, out rightB))
 									 throw new QueryException(QueryExceptionCode.InvalidArgumentType, Text.WrongTypeOfArgument);
 								values.Push(new RpnBoolValue(leftB && rightB));
 								return true;
-							case RpnOperationType.logicXor:
+							case RpnOperationType.Xor:
 								left = parameter[1];
 								if (!Converter.ToBool(left, out leftB) || !Converter.ToBool(val2, out rightB))
 									throw new QueryException(QueryExceptionCode.InvalidArgumentType, Text.WrongTypeOfArgument);
 								values.Push(new RpnBoolValue(leftB ^ rightB));
 								return true;
-							case RpnOperationType.between:
+							case RpnOperationType.Between:
 								RpnValueItem val1 = val2;
 								RpnValueItem val3 = parameter[1];
 								RpnValueItem val4 = parameter[2];
@@ -834,7 +831,7 @@ namespace LogicalTableSearch
 								// parameter[2] is the tested value.
 								values.Push(new RpnBoolValue(val4.CompareTo(val3) >= 0 && val4.CompareTo(val1) <= 0));
 								return true;
-							case RpnOperationType.notbetween:
+							case RpnOperationType.NotBetween:
 								val1 = val2;
 								val3 = parameter[1];
 								val4 = parameter[2];
@@ -842,9 +839,9 @@ namespace LogicalTableSearch
 									return false;
 								values.Push(new RpnBoolValue(val4.CompareTo(val3) < 0 || val4.CompareTo(val1) > 0));
 								return true;
-							case RpnOperationType.nin:
-							case RpnOperationType.@in:
-								bool notContains = operation.OperationType == RpnOperationType.nin;
+							case RpnOperationType.NotIn:
+							case RpnOperationType.In:
+								bool notContains = operation.OperationType == RpnOperationType.NotIn;
 								// The count word packs two numbers: bits 8 and up hold len, the
 								// low 8 bits hold the total count of items. For example, 0x0203
 								// gives len 2 and 3 items in all, so 1 expression item.
@@ -941,16 +938,16 @@ namespace LogicalTableSearch
 						
 						switch(operation.OperationType)
 						{
-							case RpnOperationType.logicNot:
+							case RpnOperationType.Not:
 								boolRes = new RpnBoolValue(!((RpnBoolValue)val2).Value);
 								values.Push(boolRes);
 								return true;
 							
-							case RpnOperationType.isnotnull:
+							case RpnOperationType.Exists:
 								values.Push(new RpnBoolValue(!val2.EqualsTo(RpnObjectValue.nullVal)));
 								return true;
 							
-							case RpnOperationType.isnull:
+							case RpnOperationType.NotExists:
 								values.Push(new RpnBoolValue(val2.EqualsTo(RpnObjectValue.nullVal)));
 								return true;
 						}
@@ -959,7 +956,7 @@ namespace LogicalTableSearch
 						switch(operation.OperationType)
 						{
 							
-							case RpnOperationType.eq:
+							case RpnOperationType.Equals:
 								// Two plain arrays are equal as sets of members; both are marked
 								// as already computed.
 								if (val1B.IsArray && val2.IsArray)
@@ -990,7 +987,7 @@ namespace LogicalTableSearch
 								    values.Push(boolRes);
 								    return true;
                                 }
-							case RpnOperationType.neq:
+							case RpnOperationType.NotEquals:
 								if(val1B.IsArray && val2.IsArray)
 								{
 									var paramLeft = arrays[val1B];
@@ -1021,7 +1018,7 @@ namespace LogicalTableSearch
 								    values.Push(boolRes);
 								    return true;
                                 }
-							case RpnOperationType.gt:
+							case RpnOperationType.Greater:
                                 if (haveNull)
                                 {
                                     return false;
@@ -1032,7 +1029,7 @@ namespace LogicalTableSearch
    								    values.Push(boolRes);
 								    return true;
                                 }
-							case RpnOperationType.gtordeq:
+							case RpnOperationType.GreaterEquals:
                                 // Two nulls count as equal only when both or neither are arrays.
                                 if (val2.EqualsTo(RpnObjectValue.nullVal) && val1B.EqualsTo(RpnObjectValue.nullVal))
                                 {
@@ -1059,7 +1056,7 @@ namespace LogicalTableSearch
 								    values.Push(boolRes);
 								    return true;
                                 }
-							case RpnOperationType.le:
+							case RpnOperationType.Less:
                                 if (haveNull)
                                 {
                                     return false;
@@ -1070,7 +1067,7 @@ namespace LogicalTableSearch
 	    							values.Push(boolRes);
 		    						return true;
                                 }
-							case RpnOperationType.leordeq:
+							case RpnOperationType.LessEquals:
                                 if (val2.EqualsTo(RpnObjectValue.nullVal) && val1B.EqualsTo(RpnObjectValue.nullVal))
                                 {
                                     values.Push(new RpnBoolValue(!(val2.IsArray ^ val1B.IsArray)));
@@ -1194,14 +1191,14 @@ namespace LogicalTableSearch
 			else
 			{
 				RpnValueItem res = values.Pop();
-				// Null arrays give null and a failed step, except for contains and aany, which
-				// treat null as an empty match.
+				// Null arrays give null and a failed step, except for Contains and ArrayContains,
+				// which treat null as an empty match.
 				if (res.EqualsTo(RpnObjectValue.nullVal))
 				{
 					switch (operation.OperationType)
 					{
-						case RpnOperationType.contains:
-						case RpnOperationType.aany:
+						case RpnOperationType.Contains:
+						case RpnOperationType.ArrayContains:
 							break;
 						default:
 							{
@@ -1222,12 +1219,12 @@ namespace LogicalTableSearch
 			{
 				switch (operation.OperationType)
 				{
-					case RpnOperationType.contains:
-					case RpnOperationType.aany:
+					case RpnOperationType.Contains:
+					case RpnOperationType.ArrayContains:
 					{
 						
 							var count = Converter.ToInt(values.Pop());
-							// Here len sits in bits 8-15 only, unlike the in operation, which
+							// Here len sits in bits 8-15 only, unlike the In operation, which
 							// takes every bit above 8.
 							var len = (count >> 8) & 255;
 							var packed = (count & 255);
@@ -1273,7 +1270,7 @@ namespace LogicalTableSearch
 							values.Push(new RpnBoolValue(Contains(arrays, arr, arrval, notContains, sp)));
 							return true;
 					}
-					case RpnOperationType.avg:
+					case RpnOperationType.ArrayAverage:
 					{
 						double res = 0;
 						int len = 0;
@@ -1292,13 +1289,13 @@ namespace LogicalTableSearch
 						values.Push(new RpnNumericValue(res / len));
 						return true;
 					}
-					case RpnOperationType.alen:
+					case RpnOperationType.ArrayLen:
 					{
 						int len = param.GetLength();
 						values.Push(new RpnNumericValue(len));
 						return true;
 					}
-					case RpnOperationType.amax:
+					case RpnOperationType.ArrayMax:
 					{
 						if (param.MoveNext())
 						{
@@ -1320,7 +1317,7 @@ namespace LogicalTableSearch
 							return false;
 						}
 					}
-					case RpnOperationType.amedian:
+					case RpnOperationType.ArrayMedian:
 					{
 						List<double> arval = new List<double>();
 						if (param.MoveNext())
@@ -1341,7 +1338,7 @@ namespace LogicalTableSearch
 							return false;
 						}
 					}
-					case RpnOperationType.amin:
+					case RpnOperationType.ArrayMin:
 					{
 						if (param.MoveNext())
 						{
@@ -1360,7 +1357,7 @@ namespace LogicalTableSearch
 							return false;
 						}
 					}
-					case RpnOperationType.asum:
+					case RpnOperationType.ArraySum:
 					{
 						if (param.MoveNext())
 						{
@@ -1379,7 +1376,7 @@ namespace LogicalTableSearch
 							return false;
 						}
 					}
-					case RpnOperationType.acompare:
+					case RpnOperationType.ArrayEquals:
 					{
 						var count = Converter.ToInt(values.Pop());
 						var len = (count >> 8) & 255;
@@ -1554,43 +1551,43 @@ namespace LogicalTableSearch
 				switch (operation.OperationType)
 				{
 
-					case RpnOperationType.rawdata :
+					case RpnOperationType.ConcatStrings :
 						string val1 = (string) ((RpnStringValue) parameter[0]).Value;
 						string val2 = (string) ((RpnStringValue) parameter[1]).Value;
 
 						// The operand popped second comes first in the joined text.
 						values.Push(new RpnStringValue(val2+val1));
 						return true;
-					case RpnOperationType.substr :
+					case RpnOperationType.SubString :
 						RpnNumericValue len, pos;
 						Converter.ToNumber(parameter[0], out aType, out len);
 						Converter.ToNumber(parameter[1], out aType, out pos);
 						string val = parameter[2].ToString();
                         if (val == null)
                             return false;
-						// substr takes parameters as length, start, then string; a range past the
+						// SubString takes parameters as length, start, then string; a range past the
 						// string's end throws and is reported as an operation error.
 						values.Push(new RpnStringValue(val.Substring(pos.ToInt(), len.ToInt())));
 						return true;
-					case RpnOperationType.strlen :
+					case RpnOperationType.StringLength :
                         string val4 = ((RpnStringValue)parameter[0]).Value;
                         if (val4 == null)
                             return false;
 						values.Push(new RpnNumericValue(val4.Length));
 						return true;
-					case RpnOperationType.lower :
+					case RpnOperationType.ToLower :
                         val = ((RpnStringValue)parameter[0]).Value;
                         if (val == null)
                             return false;
                         values.Push(new RpnStringValue(val.ToLower()));
 						return true;
-					case RpnOperationType.upper :
+					case RpnOperationType.ToUpper :
                         val = ((RpnStringValue)parameter[0]).Value;
                         if (val == null)
                             return false;
 						values.Push(new RpnStringValue(val.ToUpper()));
 						return true;
-					case RpnOperationType.trims :
+					case RpnOperationType.Trim :
                         val = ((RpnStringValue)parameter[0]).Value;
                         if (val == null)
                             return false;
@@ -1637,10 +1634,10 @@ namespace LogicalTableSearch
 			DateTime value;
 		    switch (operation.OperationType)
 			{
-				case RpnOperationType.now :
+				case RpnOperationType.Today :
 					values.Push(new RpnDateTimeValue(DateTime.Now));
 					return true;
-				case RpnOperationType.dateadd :
+				case RpnOperationType.AddDate :
 					days	= Converter.ToDouble(parameter[0]);
 		            month	= Converter.ToDouble(parameter[1]);
 					year	= Converter.ToDouble(parameter[2]);
@@ -1650,7 +1647,7 @@ namespace LogicalTableSearch
 					value = value.AddDays(days).AddMonths((int)month).AddYears((int)year);
 					values.Push(new RpnDateTimeValue(value));
 					return true;
-				case RpnOperationType.timeadd :
+				case RpnOperationType.AddTime :
 					milliseconds	= Converter.ToDouble(parameter[0]);
 		            seconds	= Converter.ToDouble(parameter[1]);
 					minutes	= Converter.ToDouble(parameter[2]);
@@ -1659,7 +1656,7 @@ namespace LogicalTableSearch
 					value = value.Add(new TimeSpan(0, (int)hours, (int)minutes, (int)seconds, (int)milliseconds));
 					values.Push(new RpnDateTimeValue(value));
 					return true;
-				case RpnOperationType.datesubtr :
+				case RpnOperationType.SubDate :
 					days	= Converter.ToDouble(parameter[0]);
 		            month	= Converter.ToDouble(parameter[1]);
 					year	= Converter.ToDouble(parameter[2]);
@@ -1669,7 +1666,7 @@ namespace LogicalTableSearch
 					value = new DateTime(value.Subtract(new DateTime((int)year, (int)month, (int)days)).Ticks);
 					values.Push(new RpnDateTimeValue(value));
 					return true;
-				case RpnOperationType.timesubtr :
+				case RpnOperationType.SubTime :
 					milliseconds	= Converter.ToDouble(parameter[0]);
 		            seconds	= Converter.ToDouble(parameter[1]);
 					minutes	= Converter.ToDouble(parameter[2]);

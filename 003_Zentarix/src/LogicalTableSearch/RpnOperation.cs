@@ -45,9 +45,9 @@ namespace LogicalTableSearch
         }
 
         /// <summary>
-        /// Text shown for the operation in expression dumps. Several types share a label (ASMin and
-        /// LSMin both print "MIN", Sub and UnMin both print "-", Regex and StaticRegex both print
-        /// "REGEX/LIKE"), so the text alone cannot tell them apart. Unlisted types print
+        /// Text shown for the operation in expression dumps. Several types share a label (ArrayMin
+        /// and Min both print "MIN", Subtract and UnaryMinus both print "-", Regex and StaticRegex
+        /// both print "REGEX/LIKE"), so the text alone cannot tell them apart. Unlisted types print
         /// "OPERATION".
         /// </summary>
         public override string ToString()
@@ -66,46 +66,43 @@ namespace LogicalTableSearch
                 case RpnOperationType.And:
                     return "AND";
 
-                case RpnOperationType.arcCos:
+                case RpnOperationType.Arccos:
                     return "ARCCOS";
 
-                case RpnOperationType.arcCtn:
+                case RpnOperationType.Arcctn:
                     return "ARCCTN";
 
-                case RpnOperationType.arcSin:
+                case RpnOperationType.Arcsin:
                     return "ARCSIN";
 
-                case RpnOperationType.arcTan:
+                case RpnOperationType.Arctan:
                     return "ARCTAN";
 
                 case RpnOperationType.ArrayContains:
                     return "ARRAYCONTAINS";
 
-                case RpnOperationType.AskAll:
+                case RpnOperationType.All:
                     return "ALL";
 
-                case RpnOperationType.AskAny:
+                case RpnOperationType.Any:
                     return "ANY";
 
-                case RpnOperationType.Assign:
-                    return "{}={}";
-
-                case RpnOperationType.ASMin:
+                case RpnOperationType.ArrayMin:
                     return "MIN";
 
-                case RpnOperationType.Average:
+                case RpnOperationType.ArrayAverage:
                     return "AVERAGE";
 
-                case RpnOperationType.Length:
+                case RpnOperationType.ArrayLen:
                     return "LEN";
 
-                case RpnOperationType.Max:
+                case RpnOperationType.ArrayMax:
                     return "MAX";
 
-                case RpnOperationType.Median:
+                case RpnOperationType.ArrayMedian:
                     return "MEDIAN";
 
-                case RpnOperationType.Sum:
+                case RpnOperationType.ArraySum:
                     return "SUM";
 
                 case RpnOperationType.Between:
@@ -114,16 +111,16 @@ namespace LogicalTableSearch
                 case RpnOperationType.BitwiseAnd:
                     return "&";
 
-                case RpnOperationType.BitwiseLeftShift:
+                case RpnOperationType.BitwiseLShift:
                     return "<<";
 
-                case RpnOperationType.BitwiseNegate:
+                case RpnOperationType.BitwiseNot:
                     return "~";
 
                 case RpnOperationType.BitwiseOr:
                     return "|";
 
-                case RpnOperationType.BitwiseRightShift:
+                case RpnOperationType.BitwiseRShift:
                     return ">>";
 
                 case RpnOperationType.BitwiseXor:
@@ -138,7 +135,7 @@ namespace LogicalTableSearch
                 case RpnOperationType.Ctn:
                     return "CTN";
 
-                case RpnOperationType.Div:
+                case RpnOperationType.Divide:
                     return "/";
 
                 case RpnOperationType.DynamicRegex:
@@ -147,31 +144,31 @@ namespace LogicalTableSearch
                 case RpnOperationType.Contains:
                     return "CONTAINS";
 
-                case RpnOperationType.Equal:
+                case RpnOperationType.Equals:
                     return "=";
 
-                case RpnOperationType.Exsist:
+                case RpnOperationType.Exists:
                     return "EXSIST";
 
                 case RpnOperationType.Exp:
                     return "EXP";
 
-                case RpnOperationType.GreaterThan:
+                case RpnOperationType.Greater:
                     return ">";
 
-                case RpnOperationType.GreaterThanOrEqual:
+                case RpnOperationType.GreaterEquals:
                     return ">=";
 
                 case RpnOperationType.In:
                     return "IN";
 
-                case RpnOperationType.LeftBracket:
+                case RpnOperationType.LeftParenthesis:
                     return "(";
 
-                case RpnOperationType.LessThan:
+                case RpnOperationType.Less:
                     return "<";
 
-                case RpnOperationType.LessThanOrEqual:
+                case RpnOperationType.LessEquals:
                     return "<=";
 
                 case RpnOperationType.Like:
@@ -186,16 +183,16 @@ namespace LogicalTableSearch
                 case RpnOperationType.Log2:
                     return "LOG2";
 
-                case RpnOperationType.LSMax:
+                case RpnOperationType.Max:
                     return "MAX";
 
-                case RpnOperationType.LSMin:
+                case RpnOperationType.Min:
                     return "MIN";
 
                 case RpnOperationType.Mod:
                     return "%";
 
-                case RpnOperationType.Mul:
+                case RpnOperationType.Multiply:
                     return "*";
 
                 case RpnOperationType.Not:
@@ -204,10 +201,10 @@ namespace LogicalTableSearch
                 case RpnOperationType.NotBetween:
                     return "NOTBETWEEN";
 
-                case RpnOperationType.NotEqual:
+                case RpnOperationType.NotEquals:
                     return "!=";
 
-                case RpnOperationType.NotExsist:
+                case RpnOperationType.NotExists:
                     return "NOT EXSIST";
 
                 case RpnOperationType.NotIn:
@@ -219,13 +216,13 @@ namespace LogicalTableSearch
                 case RpnOperationType.Or:
                     return "OR";
 
-                case RpnOperationType.Power1:
+                case RpnOperationType.Power:
                     return "POWER";
 
                 case RpnOperationType.Regex:
                     return "REGEX/LIKE";
 
-                case RpnOperationType.RightBracket:
+                case RpnOperationType.RightParenthesis:
                     return ")";
 
                 case RpnOperationType.Sec:
@@ -243,13 +240,13 @@ namespace LogicalTableSearch
                 case RpnOperationType.StaticRegex:
                     return "REGEX/LIKE";
 
-                case RpnOperationType.StrLength:
+                case RpnOperationType.StringLength:
                     return "STRLEN";
 
                 case RpnOperationType.SubString:
                     return "SUBSTRING";
 
-                case RpnOperationType.Sub:
+                case RpnOperationType.Subtract:
                     return "-";
 
                 case RpnOperationType.Tan:
@@ -261,11 +258,8 @@ namespace LogicalTableSearch
                 case RpnOperationType.ToUpper:
                     return "TOUPPER";
 
-                case RpnOperationType.UnMin:
+                case RpnOperationType.UnaryMinus:
                     return "-";
-
-                case RpnOperationType.Power2:
-                    return "^";
 
                 case RpnOperationType.Today:
                     return "TODAY";
@@ -273,16 +267,16 @@ namespace LogicalTableSearch
                 case RpnOperationType.Trim:
                     return "TRIM";
 
-                case RpnOperationType.MathematicalAdd:
+                case RpnOperationType.AddDate:
                     return "ADDDATE";
 
-                case RpnOperationType.MathematicalAddTime:
+                case RpnOperationType.AddTime:
                     return "ADDTIME";
 
-                case RpnOperationType.MathematicalSub:
+                case RpnOperationType.SubDate:
                     return "SUBDATE";
 
-                case RpnOperationType.MathematicalSubTime:
+                case RpnOperationType.SubTime:
                     return "SUBTIME";
             }
             return "OPERATION";
@@ -290,7 +284,7 @@ namespace LogicalTableSearch
 
         /// <summary>
         /// Returns the comparison to use when the two operands swap sides, so "a &lt; b" becomes "b
-        /// &gt; a". Equal maps to itself, and any type not listed, including NotEqual, comes back
+        /// &gt; a". Equals maps to itself, and any type not listed, including NotEquals, comes back
         /// unchanged.
         /// </summary>
         public static RpnOperationType reverseBoolOperation(RpnOperationType type)
@@ -298,11 +292,11 @@ namespace LogicalTableSearch
             RpnOperationType ret = type;
             switch (type)
             {
-                case RpnOperationType.LessThan: return RpnOperationType.GreaterThan;
-                case RpnOperationType.LessThanOrEqual: return RpnOperationType.GreaterThanOrEqual;
-                case RpnOperationType.Equal: return RpnOperationType.Equal;
-                case RpnOperationType.GreaterThan: return RpnOperationType.LessThan;
-                case RpnOperationType.GreaterThanOrEqual: return RpnOperationType.LessThanOrEqual;
+                case RpnOperationType.Less: return RpnOperationType.Greater;
+                case RpnOperationType.LessEquals: return RpnOperationType.GreaterEquals;
+                case RpnOperationType.Equals: return RpnOperationType.Equals;
+                case RpnOperationType.Greater: return RpnOperationType.Less;
+                case RpnOperationType.GreaterEquals: return RpnOperationType.LessEquals;
             }
             return ret;
         }

@@ -68,7 +68,7 @@ namespace LogicalTableSearch
                     almostOrder.FieldInfo = new FieldMetatable();
                     almostOrder.FieldInfo.FieldName = "$ALMOST WEIGHT";
                     almostOrder.FieldInfo.FieldOrder = 1;
-                    almostOrder.FieldInfo.FieldType =(long) DBTypes.Int64;                    
+                    almostOrder.FieldInfo.FieldType =(long) DBTypes.Long;                    
                 }
                 return almostOrder;
             }
@@ -96,7 +96,7 @@ namespace LogicalTableSearch
         /// returned value stays valid only until the next step of the iteration.
         /// </summary>
         protected RpnBoolValue blValue = new RpnBoolValue(true);
-        protected RpnNumericValue numValue = new RpnNumericValue(DBTypes.Int64);
+        protected RpnNumericValue numValue = new RpnNumericValue(DBTypes.Long);
         protected RpnStringValue strValue = new RpnStringValue(String.Empty);
         protected RpnObjectValue objValue = new RpnObjectValue(0L);
         protected RpnDateTimeValue dtValue = new RpnDateTimeValue(DateTime.MinValue);
@@ -585,25 +585,25 @@ namespace LogicalTableSearch
                 case DBTypes.Byte:
                     numValue.SetValue((byte)obj);
                     return numValue;
-                case DBTypes.Int32:
+                case DBTypes.Int:
                     numValue.SetValue((int)obj);
                     return numValue;    
-                case DBTypes.UInt32:
+                case DBTypes.Uint:
                     numValue.SetValue((uint)obj);
                     return numValue;
-                case DBTypes.UInt64:
+                case DBTypes.Ulong:
                     numValue.SetValue((UInt64)obj);
                     return numValue;
-                case DBTypes.UInt16:
+                case DBTypes.Ushort:
                     numValue.SetValue((ushort)obj);
                     return numValue;
-                case DBTypes.Int64:
+                case DBTypes.Long:
                     numValue.SetValue((Int64)obj);
                     return numValue;
-                case DBTypes.SByte:
+                case DBTypes.Sbyte:
                     numValue.SetValue((sbyte)obj);
                     return numValue;
-                case DBTypes.Int16:
+                case DBTypes.Short:
                     numValue.SetValue((Int16)obj);
                     return numValue;                
                 case DBTypes.DateTime:
@@ -624,7 +624,7 @@ namespace LogicalTableSearch
                 case DBTypes.Double:                    
                      numValue.SetValue((double)obj);
                     return numValue;
-                case DBTypes.Single:
+                case DBTypes.Float:
                     numValue.SetValue((float)obj);
                     return numValue;
                 case DBTypes.Guid:
@@ -737,7 +737,7 @@ namespace LogicalTableSearch
                     Type arElementType = this.ienum.Current.GetType();
                     if (arElementType == typeof(Int32))
                     {
-                        this.type = DBTypes.Int32;
+                        this.type = DBTypes.Int;
                     }
                     else if (arElementType == typeof(bool))
                     {
@@ -761,19 +761,19 @@ namespace LogicalTableSearch
                     }
                     else if (arElementType == typeof(float))
                     {
-                        this.type = DBTypes.Single;
+                        this.type = DBTypes.Float;
                     }
                     else if (arElementType == typeof(Int64))
                     {
-                        this.type = DBTypes.Int64;
+                        this.type = DBTypes.Long;
                     }
                     else if (arElementType == typeof(sbyte))
                     {
-                        this.type = DBTypes.SByte;
+                        this.type = DBTypes.Sbyte;
                     }
                     else if (arElementType == typeof(Int16))
                     {
-                        this.type = DBTypes.Int16;
+                        this.type = DBTypes.Short;
                     }
                     else if (arElementType == typeof(String))
                     {
@@ -781,15 +781,15 @@ namespace LogicalTableSearch
                     }
                     else if (arElementType == typeof(UInt32))
                     {
-                        this.type = DBTypes.UInt32;
+                        this.type = DBTypes.Uint;
                     }
                     else if (arElementType == typeof(UInt64))
                     {
-                        this.type = DBTypes.UInt64;
+                        this.type = DBTypes.Ulong;
                     }
                     else if (arElementType == typeof(UInt16))
                     {
-                        this.type = DBTypes.UInt16;
+                        this.type = DBTypes.Ushort;
                     }
                     else if (arElementType == typeof(Guid))
                     {

@@ -48,53 +48,48 @@ namespace SQLParser
 
             switch (operation)
             {
-                case RpnOperationType.Plus: // '+'
-                case RpnOperationType.Minus: // '-'
+                case RpnOperationType.Add: // '+'
+                case RpnOperationType.Subtract: // '-'
                     return OperatorType.ArithmeticAdditive;
                 case RpnOperationType.Multiply: // '*'
                 case RpnOperationType.Divide: // '/'
-                case RpnOperationType.Modulo: // '%'
+                case RpnOperationType.Mod: // '%'
                     return OperatorType.ArithmeticMultiplicative;
-                case RpnOperationType.BitNot: // '~'
+                case RpnOperationType.BitwiseNot: // '~'
                 case RpnOperationType.UnaryMinus: // '-'
-                case RpnOperationType.UnaryPlus: // '+'
                 case RpnOperationType.Not: //not
-                case RpnOperationType.SpecialIs:
-                case RpnOperationType.SpecialIsNull:
-                case RpnOperationType.SpecialIsNotNull:
+                case RpnOperationType.NotExists:
+                case RpnOperationType.Exists:
                     return OperatorType.Unary;
-                // Minus2 groups with Plus and Minus as additive.
-                case RpnOperationType.Minus2:
-                    return OperatorType.ArithmeticAdditive;
-                case RpnOperationType.Equal: // '='
-                case RpnOperationType.NotEqual: // '!='
+                case RpnOperationType.Equals: // '='
+                case RpnOperationType.NotEquals: // '!='
                     return OperatorType.Equality;
                 case RpnOperationType.Greater: // '>'
                 case RpnOperationType.Less: // '<'
-                case RpnOperationType.GreaterOrEqual: // '>='
-                case RpnOperationType.LessOrEqual: // '<='
-                case RpnOperationType.BetweenOp:
-                case RpnOperationType.NotInOp:
-                case RpnOperationType.InOp:
-                case RpnOperationType.PatternOp:
-                case RpnOperationType.NotPatternOp:
+                case RpnOperationType.GreaterEquals: // '>='
+                case RpnOperationType.LessEquals: // '<='
+                case RpnOperationType.Between:
+                case RpnOperationType.NotIn:
+                case RpnOperationType.In:
+                case RpnOperationType.Like:
+                case RpnOperationType.NotLike:
                     return OperatorType.Relational;
 
-                // And and BitAnd share one class, above BitOr, which is separate from the word
-                // operators under Logical.
-                case RpnOperationType.And: // '&&'
-                case RpnOperationType.BitAnd: // '&'
+                // BitwiseXor and BitwiseAnd share one class, above BitwiseOr, which is separate
+                // from the word operators under Logical.
+                case RpnOperationType.BitwiseXor: // '~~', '^^'
+                case RpnOperationType.BitwiseAnd: // '&'
                     return OperatorType.ConditionalMultiplicative;
-                case RpnOperationType.BitOr: // '|'
+                case RpnOperationType.BitwiseOr: // '|'
                     return OperatorType.ConditionalAdditive;
-                case RpnOperationType.ArgumentsSplitter: // ','
+                case RpnOperationType.Comma: // ','
                     return OperatorType.Comma;
-                case RpnOperationType.LogicalOr: // or
-                case RpnOperationType.LogicalAnd: // and
-                case RpnOperationType.LogicalNot: // not
+                case RpnOperationType.Or: // or
+                case RpnOperationType.And: // and
+                case RpnOperationType.Xor: // xor
                     return OperatorType.Logical;
-                case RpnOperationType.LeftShift:
-                case RpnOperationType.RightShift:
+                case RpnOperationType.BitwiseLShift:
+                case RpnOperationType.BitwiseRShift:
                     return OperatorType.Shift;
                 default:
                     return OperatorType.Functions;
@@ -124,8 +119,8 @@ namespace SQLParser
     }
 
     /// <summary>
-    /// Function token. An unknown name keeps IsFunction false and FunctionType UnknownFunctionName,
-    /// and leaves Function null.
+    /// Function token. An unknown name keeps IsFunction false and FunctionType None, and leaves
+    /// Function null.
     /// </summary>
     internal class FunctionToken : SqlToken
     {
@@ -152,7 +147,7 @@ namespace SQLParser
             ArgumentNums = FunctionArgNums(functionType);
             if (ArgumentNums < 0)
             {
-                FunctionType = RpnOperationType.UnknownFunctionName;
+                FunctionType = RpnOperationType.None;
                 IsFunction = false;
             }
             else
@@ -171,73 +166,70 @@ namespace SQLParser
         {
             switch (function)
             {
-                case RpnOperationType.StringType:
-                case RpnOperationType.DateType:
-                case RpnOperationType.DateTimeType:
+                case RpnOperationType.Power:
+                case RpnOperationType.Max:
+                case RpnOperationType.Min:
                     return 2;
                 case RpnOperationType.UnaryMinus:
-                case RpnOperationType.UnaryPlus:
-                case RpnOperationType.GuidType:
-                case RpnOperationType.IntType:
-                case RpnOperationType.Int64Type:
-                case RpnOperationType.DoubleType:
-                case RpnOperationType.BooleanType:
-                case RpnOperationType.DecimalType:
-                case RpnOperationType.TrimFunction:
-                case RpnOperationType.TrimLeftFunction:
-                case RpnOperationType.TrimRightFunction:
-                case RpnOperationType.SubStrLengthFunction:
-                case RpnOperationType.UpperFunction:
-                case RpnOperationType.LowerFunction:
-                case RpnOperationType.ReverseFunction:
-                case RpnOperationType.ArrayLengthFunction:
-                case RpnOperationType.StringLengthFunction:
-                case RpnOperationType.Metaphone:
-                case RpnOperationType.Soundex:
-                case RpnOperationType.RegexMatch:
-                case RpnOperationType.RegexName:
-                case RpnOperationType.RegexNumber:
-                case RpnOperationType.RegexSum:
-                case RpnOperationType.RegexDateTime:
-                case RpnOperationType.RegexGroup:
+                case RpnOperationType.Abs:
+                case RpnOperationType.Sqr:
+                case RpnOperationType.Sqrt:
+                case RpnOperationType.Exp:
+                case RpnOperationType.Log2:
+                case RpnOperationType.Log10:
+                case RpnOperationType.Trim:
+                case RpnOperationType.Ln:
+                case RpnOperationType.Sin:
+                case RpnOperationType.Cos:
+                case RpnOperationType.ToUpper:
+                case RpnOperationType.ToLower:
+                case RpnOperationType.Tan:
+                case RpnOperationType.ArrayLen:
+                case RpnOperationType.StringLength:
+                case RpnOperationType.Ctn:
+                case RpnOperationType.Sec:
+                case RpnOperationType.StaticRegex:
+                case RpnOperationType.Csc:
+                case RpnOperationType.Arcsin:
+                case RpnOperationType.Arccos:
+                case RpnOperationType.Arctan:
+                case RpnOperationType.Arcctn:
                     return 1;
-                case RpnOperationType.SubStrFunction:
+                case RpnOperationType.SubString:
                     return 3;
-                case RpnOperationType.Size:
-                case RpnOperationType.GuidKey:
+                case RpnOperationType.ArrayAverage:
+                case RpnOperationType.ArrayMedian:
                     return 1;
                 // Comparison operators reach here as names, so they are marked as non-functions.
                 case RpnOperationType.Greater:
                 case RpnOperationType.Less:
-                case RpnOperationType.GreaterOrEqual:
-                case RpnOperationType.BetweenOp:
+                case RpnOperationType.GreaterEquals:
+                case RpnOperationType.LessEquals:
                     return -1;
-                case RpnOperationType.Year:
-                case RpnOperationType.Month:
-                case RpnOperationType.Day:
+                case RpnOperationType.ArraySum:
+                case RpnOperationType.ArrayMin:
+                case RpnOperationType.ArrayMax:
                     return 1;
-                case RpnOperationType.RegexReplace:
-                case RpnOperationType.RegexReplace2:
+                case RpnOperationType.Between:
+                case RpnOperationType.NotBetween:
                     return 3;
-                case RpnOperationType.CurrentStamp:
-                case RpnOperationType.DatePart:
-                case RpnOperationType.DateDiff:
+                case RpnOperationType.Almost:
+                case RpnOperationType.AddDate:
+                case RpnOperationType.SubDate:
                     return 4;
-                case RpnOperationType.DatePartS:
-                case RpnOperationType.DateAdd:
+                case RpnOperationType.SubTime:
+                case RpnOperationType.AddTime:
                     return 5;
-                case RpnOperationType.ArrayTypes:
-                case RpnOperationType.Null:
-                case RpnOperationType.Concat:
-                case RpnOperationType.Coalesce:
+                case RpnOperationType.ArrayContains:
+                case RpnOperationType.ArrayEquals:
+                case RpnOperationType.In:
+                case RpnOperationType.NotIn:
                     return Int32.MaxValue;
-                case RpnOperationType.Culture:
-                case RpnOperationType.CultureTrue:
+                case RpnOperationType.Any:
+                case RpnOperationType.All:
                     return 1;
-                case RpnOperationType.Now:
+                case RpnOperationType.Today:
                     return 0;
-                case RpnOperationType.SpecialIs:
-                    return 1;
                 default:
                     return -1;
             }

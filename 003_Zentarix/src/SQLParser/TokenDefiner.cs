@@ -36,35 +36,35 @@ namespace SQLParser
             if (l == 1)
                 switch (token[0])
                 {
-                    case '+': type = RpnOperationType.OpAddition;
+                    case '+': type = RpnOperationType.Add;
                         break;
-                    case '-': type = RpnOperationType.OpSubstraction;
+                    case '-': type = RpnOperationType.Subtract;
                         break;
-                    case '*': type = RpnOperationType.OpMult;
+                    case '*': type = RpnOperationType.Multiply;
                         break;
-                    case '/': type = RpnOperationType.OpDiv;
+                    case '/': type = RpnOperationType.Divide;
                         break;
-                    case '%': type = RpnOperationType.OpMod;
+                    case '%': type = RpnOperationType.Mod;
                         break;
-                    case '~': type = RpnOperationType.OpBitwiseComplement;
+                    case '~': type = RpnOperationType.BitwiseNot;
                         break;
-                    case '|': type = RpnOperationType.OpBitwiseOr;
+                    case '|': type = RpnOperationType.BitwiseOr;
                         break;
-                    case '&': type = RpnOperationType.OpBitwiseAnd;
+                    case '&': type = RpnOperationType.BitwiseAnd;
                         break;
-                    case '!': type = RpnOperationType.OpNot;
+                    case '!': type = RpnOperationType.Not;
                         break;
-                    case '=': type = RpnOperationType.OpEqual;
+                    case '=': type = RpnOperationType.Equals;
                         break;
-                    case '>': type = RpnOperationType.OpGreater;
+                    case '>': type = RpnOperationType.Greater;
                         break;
-                    case '<': type = RpnOperationType.OpLess;
+                    case '<': type = RpnOperationType.Less;
                         break;
-                    case '(': type = RpnOperationType.OpInputBracket;
+                    case '(': type = RpnOperationType.LeftParenthesis;
                         break;
-                    case ')': type = RpnOperationType.OpOutputBracket;
+                    case ')': type = RpnOperationType.RightParenthesis;
                         break;
-                    case ',': type = RpnOperationType.OpCommaDelimeter;
+                    case ',': type = RpnOperationType.Comma;
                         break;
                     default:
                         return new FieldToken(token);
@@ -78,192 +78,192 @@ namespace SQLParser
                 switch (s)
                 {
                     case "~~":
-                        type = RpnOperationType.OpBitwiseXor;
+                        type = RpnOperationType.BitwiseXor;
                         break;
                     case "ABS":
-                        type = RpnOperationType.OpAbs;
+                        type = RpnOperationType.Abs;
                         break;
                     case "ALL":
-                        type = RpnOperationType.OpAll;
+                        type = RpnOperationType.All;
                         break;
                     case "ANY":
-                        type = RpnOperationType.OpAny;
+                        type = RpnOperationType.Any;
                         break;
                     case ">>":
-                        type = RpnOperationType.OpRightShift;
+                        type = RpnOperationType.BitwiseRShift;
                         break;
                     case "<<":
-                        type = RpnOperationType.OpLeftShift;
+                        type = RpnOperationType.BitwiseLShift;
                         break;
                     case "NOT":
-                        type = RpnOperationType.OpNot;
+                        type = RpnOperationType.Not;
                         break;
                     // Both spellings map to the same not-equal operator.
                     case "!=":
                     case "<>":
-                        type = RpnOperationType.OpNotEqual;
+                        type = RpnOperationType.NotEquals;
                         break;
                     case ">=":
-                        type = RpnOperationType.OpGreaterEqual;
+                        type = RpnOperationType.GreaterEquals;
                         break;
                     case "<=":
-                        type = RpnOperationType.OpLessEqual;
+                        type = RpnOperationType.LessEquals;
                         break;
                     case "AND":
-                        type = RpnOperationType.OpAnd;
+                        type = RpnOperationType.And;
                         break;
                     case "&&":
-                        type = RpnOperationType.OpAnd;
+                        type = RpnOperationType.And;
                         break;
                     case "OR":
-                        type = RpnOperationType.OpOr;
+                        type = RpnOperationType.Or;
                         break;
                     case "||":
-                        type = RpnOperationType.OpOr;
+                        type = RpnOperationType.Or;
                         break;
                     case "XOR":
-                        type = RpnOperationType.OpXor;
+                        type = RpnOperationType.Xor;
                         break;
                     case "^^":
-                        type = RpnOperationType.OpBitwiseExclusiveOr;
+                        type = RpnOperationType.BitwiseXor;
                         break;
                     case "SQR":
-                        type = RpnOperationType.OpSqr;
+                        type = RpnOperationType.Sqr;
                         break;
                     case "SQRT":
-                        type = RpnOperationType.OpSqrt;
+                        type = RpnOperationType.Sqrt;
                         break;
                     case "MAX":
-                        type = RpnOperationType.OpMax;
+                        type = RpnOperationType.Max;
                         break;
                     case "MIN":
-                        type = RpnOperationType.OpMin;
+                        type = RpnOperationType.Min;
                         break;
                     case "EXP":
-                        type = RpnOperationType.OpExp;
+                        type = RpnOperationType.Exp;
                         break;
                     case "POWER":
-                        type = RpnOperationType.OpPow;
+                        type = RpnOperationType.Power;
                         break;
                     case "LOG2":
-                        type = RpnOperationType.OpLog2;
+                        type = RpnOperationType.Log2;
                         break;
                     case "LOG10":
-                        type = RpnOperationType.OpLog1O;
+                        type = RpnOperationType.Log10;
                         break;
                     case "LN":
-                        type = RpnOperationType.OpLn;
+                        type = RpnOperationType.Ln;
                         break;
                     case "SIN":
-                        type = RpnOperationType.OpSin;
+                        type = RpnOperationType.Sin;
                         break;
                     case "COS":
-                        type = RpnOperationType.OpCos;
+                        type = RpnOperationType.Cos;
                         break;
                     case "TAN":
-                        type = RpnOperationType.OpTan;
+                        type = RpnOperationType.Tan;
                         break;
                     case "CTN":
-                        type = RpnOperationType.OpCotan;
+                        type = RpnOperationType.Ctn;
                         break;
                     case "SEC":
-                        type = RpnOperationType.OpSec;
+                        type = RpnOperationType.Sec;
                         break;
                     case "CSC":
-                        type = RpnOperationType.OpCsec;
+                        type = RpnOperationType.Csc;
                         break;
                     case "ARCSIN":
-                        type = RpnOperationType.OpArcSin;
+                        type = RpnOperationType.Arcsin;
                         break;
                     case "ARCCOS":
-                        type = RpnOperationType.OpArcCos;
+                        type = RpnOperationType.Arccos;
                         break;
                     case "ARCTAN":
-                        type = RpnOperationType.OpArcTan;
+                        type = RpnOperationType.Arctan;
                         break;
                     case "ARCCTN":
-                        type = RpnOperationType.OpArcCotan;
+                        type = RpnOperationType.Arcctn;
                         break;
                     case "SUBSTRING":
-                        type = RpnOperationType.OpSubstring;
+                        type = RpnOperationType.SubString;
                         break;
                     case "STRLEN":
-                        type = RpnOperationType.OpStrlen;
+                        type = RpnOperationType.StringLength;
                         break;
                     case "LIKE":
-                        type = RpnOperationType.OpLike;
+                        type = RpnOperationType.Like;
                         break;
                     case "CONTAINS":
-                        type = RpnOperationType.OpContains;
+                        type = RpnOperationType.Contains;
                         break;
                     case "NOTLIKE":
-                        type = RpnOperationType.OpNotLike;
+                        type = RpnOperationType.NotLike;
                         break;
                     case "REGEX":
-                        type = RpnOperationType.OpRegEx;
+                        type = RpnOperationType.Regex;
                         break;
                     case "TOUPPER":
-                        type = RpnOperationType.OpToupper;
+                        type = RpnOperationType.ToUpper;
                         break;
                     case "TOLOWER":
-                        type = RpnOperationType.OpTolower;
+                        type = RpnOperationType.ToLower;
                         break;
                     case "BETWEEN":
-                        type = RpnOperationType.OpBetween;
+                        type = RpnOperationType.Between;
                         break;
                     case "NOTBETWEEN":
-                        type = RpnOperationType.OpNotBetween;
+                        type = RpnOperationType.NotBetween;
                         break;
                     case "IN":
-                        type = RpnOperationType.OpIn;
+                        type = RpnOperationType.In;
                         break;
                     case "NOTIN":
-                        type = RpnOperationType.OpNotIn;
+                        type = RpnOperationType.NotIn;
                         break;
                     case "EXIST":
-                        type = RpnOperationType.OpExist;
+                        type = RpnOperationType.Exists;
                         break;
                     case "NOTEXIST":
-                        type = RpnOperationType.OpNotExist;
+                        type = RpnOperationType.NotExists;
                         break;
                     case "ALMOST":
-                        type = RpnOperationType.OpApproximately;
+                        type = RpnOperationType.Almost;
                         break;
                     case "TODAY":
-                        type = RpnOperationType.OpToday;
+                        type = RpnOperationType.Today;
                         break;
                     case "TRIM":
-                        type = RpnOperationType.OpTrim;
+                        type = RpnOperationType.Trim;
                         break;
                     case "ADDDATE":
-                        type = RpnOperationType.OpDateAdd;
+                        type = RpnOperationType.AddDate;
                         break;
                     case "ADDTIME":
-                        type = RpnOperationType.OpTimeAdd;
+                        type = RpnOperationType.AddTime;
                         break;
                     case "SUBDATE":
-                        type = RpnOperationType.OpDateSubtract;
+                        type = RpnOperationType.SubDate;
                         break;
                     case "SUBTIME":
-                        type = RpnOperationType.OpTimeSubtract;
+                        type = RpnOperationType.SubTime;
                         break;
                     case "ARCONTAINS":
-                        type = RpnOperationType.OpArContains;
+                        type = RpnOperationType.ArrayContains;
                         break;
                     case "ARRAYEQUALS":
-                        type = RpnOperationType.OpArrayEquals;
+                        type = RpnOperationType.ArrayEquals;
                         break;
                     case "AVERAGE":
-                        type = RpnOperationType.OpAvr;
+                        type = RpnOperationType.ArrayAverage;
                         break;
                     case "MEDIAN":
-                        type = RpnOperationType.OpMedian;
+                        type = RpnOperationType.ArrayMedian;
                         break;
                     case "SUM":
-                        type = RpnOperationType.OpSum;
+                        type = RpnOperationType.ArraySum;
                         break;
                     case "LEN":
-                        type = RpnOperationType.OpLength;
+                        type = RpnOperationType.ArrayLen;
                         break;
                     // NULL becomes a value token holding null rather than a field named NULL.
                     case "NULL":

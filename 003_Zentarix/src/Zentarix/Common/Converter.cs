@@ -209,7 +209,7 @@ namespace Zentarix.Common
                 case RpnItemTypes.NumericValue:
                     // Only values that compare greater than zero count as true, so negatives
                     // become false: 5 gives true, 0 and -3 give false.
-                    boolValue = value.CompareTo(new RpnNumericValue(0)) == 1;
+                    boolValue = value.CompareTo(new RpnNumericValue(0L)) == 1;
                     return true;
                 case RpnItemTypes.BoolValue:
                     boolValue = ((RpnBoolValue)value).Value;

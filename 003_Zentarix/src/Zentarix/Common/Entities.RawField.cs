@@ -84,20 +84,20 @@ namespace Zentarix.Common {
             ItemSubType = RpnItemTypes.NumericValue;
         }
 
-        public RpnNumericValue(double value) : this(DBTypes.double_){
+        public RpnNumericValue(double value) : this(DBTypes.Double){
             dblValue = value;   
         }
 
-        public RpnNumericValue(decimal value) : this(DBTypes.decimal_)
+        public RpnNumericValue(decimal value) : this(DBTypes.Decimal)
         {
             decValue = value;
         }
 
-        public RpnNumericValue(long value): this(DBTypes.long_){
+        public RpnNumericValue(long value): this(DBTypes.Long){
             lngValue = value;
         }
 
-        public RpnNumericValue(ulong value) : this(DBTypes.ulong_)
+        public RpnNumericValue(ulong value) : this(DBTypes.Ulong)
         {
             ulngValue = value;
         }
@@ -107,35 +107,35 @@ namespace Zentarix.Common {
         /// longer read.
         /// </summary>
         public void SetValue(double value){
-            type = DBTypes.double_;
+            type = DBTypes.Double;
             dblValue = value;
         }
 
         public void SetValue(decimal value){
-            type = DBTypes.decimal_;
+            type = DBTypes.Decimal;
             decValue = value;
         }
 
         public void SetValue(long value){
-            type = DBTypes.long_;
+            type = DBTypes.Long;
             lngValue = value;
         }
 
         public void SetValue(ulong value){
-            type = DBTypes.ulong_;
+            type = DBTypes.Ulong;
             ulngValue = value;
         }
 
         public int Sign{
             get{
                 switch(type){
-                    case DBTypes.decimal_:
+                    case DBTypes.Decimal:
                         return Math.Sign(decValue);
-                    case DBTypes.double_:
+                    case DBTypes.Double:
                         return Math.Sign(dblValue);
-                    case DBTypes.long_:
+                    case DBTypes.Long:
                         return Math.Sign(lngValue);
-                    case DBTypes.ulong_:
+                    case DBTypes.Ulong:
                         // Returns 1 even when the ulong value is 0, so a zero ulong reports as
                         // positive.
                         return 1;
@@ -148,15 +148,15 @@ namespace Zentarix.Common {
         public RpnNumericValue UnaryMinus{
             get{
                 switch (type){
-                    case DBTypes.decimal_:
+                    case DBTypes.Decimal:
                         return new RpnNumericValue(-decValue);
-                    case DBTypes.double_:
+                    case DBTypes.Double:
                         return new RpnNumericValue(-dblValue);
-                    case DBTypes.long_:
+                    case DBTypes.Long:
                         // Negating long.MinValue wraps back to long.MinValue under unchecked
                         // arithmetic.
                         return new RpnNumericValue(-lngValue);
-                    case DBTypes.ulong_:
+                    case DBTypes.Ulong:
                         // The value is negated through decimal, because a ulong above
                         // long.MaxValue does not fit into a negative long.
                         return new RpnNumericValue(-(decimal)ulngValue);
@@ -168,13 +168,13 @@ namespace Zentarix.Common {
         public ValueType Value{
             get{
                 switch (type){
-                    case DBTypes.decimal_:
+                    case DBTypes.Decimal:
                         return decValue;
-                    case DBTypes.double_:
+                    case DBTypes.Double:
                         return dblValue;
-                    case DBTypes.long_:
+                    case DBTypes.Long:
                         return lngValue;
-                    case DBTypes.ulong_:
+                    case DBTypes.Ulong:
                         return ulngValue;
                 }
                 throw new ZentarixInternalException(Zentarix.LogicalTable.Text.NumericValueError);
@@ -186,13 +186,13 @@ namespace Zentarix.Common {
                 return ParamName;
             // Constants print their value; named parameters print their name instead.
             switch (type){
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     return decValue.ToString();
-                case DBTypes.double_:
+                case DBTypes.Double:
                     return dblValue.ToString();
-                case DBTypes.long_:
+                case DBTypes.Long:
                     return lngValue.ToString();
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     return ulngValue.ToString();
                 default:
                     return string.Empty;
@@ -212,59 +212,59 @@ namespace Zentarix.Common {
             var othercasted = (RpnNumericValue)other;
             switch (type)
             {
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     switch (othercasted.type)
                     {
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             return decValue.CompareTo(othercasted.decValue);
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             // Both comparisons with a double convert the decimal side to double,
                             // so decimal precision beyond what a double holds is lost.
                             return decimal.ToDouble(decValue).CompareTo(othercasted.dblValue);
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             return decValue.CompareTo(othercasted.lngValue);
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             return decValue.CompareTo(othercasted.ulngValue);
                     }
                     break;
-                case DBTypes.double_:
+                case DBTypes.Double:
                     switch (othercasted.type){
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             return dblValue.CompareTo(decimal.ToDouble(othercasted.decValue));
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             return dblValue.CompareTo(othercasted.dblValue);
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             return dblValue.CompareTo(othercasted.lngValue);
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             return dblValue.CompareTo(othercasted.ulngValue);
                     }
                     break;
-                case DBTypes.long_:
+                case DBTypes.Long:
                     switch (othercasted.type)
                     {
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             return ((decimal) lngValue).CompareTo(othercasted.decValue);
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             return ((double)lngValue).CompareTo(othercasted.dblValue);
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             return lngValue.CompareTo(othercasted.lngValue);
 
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             // A long against a ulong is compared as doubles, which avoids an
                             // overflow when the long is negative.
                             return ((double)lngValue).CompareTo(othercasted.ulngValue);
                     }
                     break;
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     switch (othercasted.type)
                     {
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             return ((decimal) ulngValue).CompareTo(othercasted.decValue);
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             return ((double) ulngValue).CompareTo(othercasted.dblValue);
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             return ((double)ulngValue).CompareTo(othercasted.lngValue);
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             return ulngValue.CompareTo(othercasted.ulngValue);
                     }
                     break;
@@ -302,73 +302,73 @@ namespace Zentarix.Common {
 
         /// <summary>
         /// The result type follows the operands. Double with anything gives double; long with long
-        /// stays long except for Div.
+        /// stays long except for Divide.
         /// </summary>
         public static RpnNumericValue ApplyOperation(RpnNumericValue a, RpnNumericValue b, RpnOperationType op)
         {
             switch (a.type)
             {
-                case DBTypes.double_:
+                case DBTypes.Double:
                     switch (b.type)
                     {
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.dblValue + b.dblValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.dblValue - b.dblValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.dblValue * b.dblValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.dblValue / b.dblValue));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((a.dblValue % b.dblValue));
                                     
                             }
                             break;
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.dblValue + b.lngValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.dblValue - b.lngValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.dblValue * b.lngValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.dblValue / b.lngValue));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((a.dblValue % b.lngValue));
 
                             }
                             break;
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.dblValue + b.ulngValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.dblValue - b.ulngValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.dblValue * b.ulngValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.dblValue / b.ulngValue));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((a.dblValue % b.ulngValue));
 
                             }
                             break;
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.dblValue + decimal.ToDouble(b.decValue)));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.dblValue - decimal.ToDouble(b.decValue)));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.dblValue * decimal.ToDouble(b.decValue)));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.dblValue / decimal.ToDouble(b.decValue)));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((a.dblValue % decimal.ToDouble(b.decValue)));
@@ -377,35 +377,35 @@ namespace Zentarix.Common {
                             break;
                     }
                     break;
-                case DBTypes.long_:
+                case DBTypes.Long:
                     switch (b.type){
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.lngValue + b.dblValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.lngValue - b.dblValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.lngValue * b.dblValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.lngValue / b.dblValue));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((a.lngValue % b.dblValue));
 
                             }
                             break;
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.lngValue + b.lngValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.lngValue - b.lngValue));
-                                case RpnOperationType.Mul:
-                                    // Long Add, Sub and Mul are unchecked and wrap on overflow.
+                                case RpnOperationType.Multiply:
+                                    // Long Add, Subtract and Multiply are unchecked and wrap on overflow.
                                     return new RpnNumericValue((a.lngValue * b.lngValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     // Long division goes through double, so 7/2 gives 3.5 rather
                                     // than 3.
                                     return new RpnNumericValue(((double)a.lngValue / (double)b.lngValue));
@@ -416,19 +416,19 @@ namespace Zentarix.Common {
 
                             }
                             break;
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     // A mix of long and ulong is widened to decimal, so -1 +
                                     // 18446744073709551615 gives the exact 18446744073709551614.
                                     return new RpnNumericValue(((decimal)a.lngValue + b.ulngValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue(((decimal)a.lngValue - b.ulngValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue(((decimal)a.lngValue * b.ulngValue));
-                                case RpnOperationType.Div:
-                                    // Div and Mod for this mix go through double instead and can
+                                case RpnOperationType.Divide:
+                                    // Divide and Mod for this mix go through double instead and can
                                     // lose precision above 2^53.
                                     return new RpnNumericValue(((double)a.lngValue / (double)b.ulngValue));
 
@@ -438,16 +438,16 @@ namespace Zentarix.Common {
 
                             }
                             break;
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.lngValue + b.decValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.lngValue - b.decValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.lngValue * b.decValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     // A decimal division by zero throws, while the double branches
                                     // return Infinity or NaN instead.
                                     return new RpnNumericValue((a.lngValue / b.decValue));
@@ -458,32 +458,32 @@ namespace Zentarix.Common {
                             break;
                     }
                     break;
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     switch (b.type){
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             switch (op){
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.ulngValue + b.dblValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.ulngValue - b.dblValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.ulngValue * b.dblValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.ulngValue / b.dblValue));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((a.ulngValue % b.dblValue));
                             }
                             break;
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue(((decimal)a.ulngValue + b.lngValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue(((decimal)a.ulngValue - b.lngValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue(((decimal)a.ulngValue * b.lngValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     // Division of a ulong by a long is done in decimal and stays
                                     // exact, unlike the long/long case.
                                     return new RpnNumericValue(((decimal)a.ulngValue / b.lngValue));
@@ -492,18 +492,18 @@ namespace Zentarix.Common {
 
                             }
                             break;
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.ulngValue + b.ulngValue));
-                                case RpnOperationType.Sub:
-                                    // ulong Sub wraps below zero under unchecked arithmetic, so 1
+                                case RpnOperationType.Subtract:
+                                    // ulong Subtract wraps below zero under unchecked arithmetic, so 1
                                     // - 2 gives 18446744073709551615.
                                     return new RpnNumericValue((a.ulngValue - b.ulngValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.ulngValue * b.ulngValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     // ulong division is integer division, so 7/2 gives 3, unlike
                                     // the long/long case. A zero divisor throws.
                                     return new RpnNumericValue((a.ulngValue / b.ulngValue));
@@ -513,17 +513,17 @@ namespace Zentarix.Common {
 
                             }
                             break;
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.ulngValue + b.decValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.ulngValue - b.decValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.ulngValue * b.decValue));
-                                case RpnOperationType.Div:
-                                    // Only this Div converts the decimal to double. The other
+                                case RpnOperationType.Divide:
+                                    // Only this Divide converts the decimal to double. The other
                                     // operations in this branch stay in decimal.
                                     return new RpnNumericValue((a.ulngValue / decimal.ToDouble(b.decValue)));
                                 case RpnOperationType.Mod:
@@ -534,49 +534,49 @@ namespace Zentarix.Common {
                     }
                     break;
                 
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     switch (b.type){
-                        case DBTypes.double_:
+                        case DBTypes.Double:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((decimal.ToDouble(a.decValue) + b.dblValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((decimal.ToDouble(a.decValue) - b.dblValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((decimal.ToDouble(a.decValue) * b.dblValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((decimal.ToDouble(a.decValue) / b.dblValue));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((decimal.ToDouble(a.decValue) % b.dblValue));
 
                             }
                             break;
-                        case DBTypes.long_:
+                        case DBTypes.Long:
                             switch (op){
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.decValue + b.lngValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.decValue - b.lngValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.decValue * b.lngValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.decValue / b.lngValue));
                                 case RpnOperationType.Mod:
                                     return new RpnNumericValue((a.decValue % b.lngValue));
 
                             }
                             break;
-                        case DBTypes.ulong_:
+                        case DBTypes.Ulong:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.decValue + b.ulngValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.decValue - b.ulngValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.decValue * b.ulngValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.decValue / b.ulngValue));
 
                                 case RpnOperationType.Mod:
@@ -584,16 +584,16 @@ namespace Zentarix.Common {
 
                             }
                             break;
-                        case DBTypes.decimal_:
+                        case DBTypes.Decimal:
                             switch (op)
                             {
                                 case RpnOperationType.Add:
                                     return new RpnNumericValue((a.decValue + b.decValue));
-                                case RpnOperationType.Sub:
+                                case RpnOperationType.Subtract:
                                     return new RpnNumericValue((a.decValue - b.decValue));
-                                case RpnOperationType.Mul:
+                                case RpnOperationType.Multiply:
                                     return new RpnNumericValue((a.decValue * b.decValue));
-                                case RpnOperationType.Div:
+                                case RpnOperationType.Divide:
                                     return new RpnNumericValue((a.decValue / b.decValue));
 
                                 case RpnOperationType.Mod:
@@ -615,13 +615,13 @@ namespace Zentarix.Common {
         public long ToLong()
         {
             switch (type){
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     return (long)decValue;
-                case DBTypes.double_:
+                case DBTypes.Double:
                     return (long)dblValue;
-                case DBTypes.long_:
+                case DBTypes.Long:
                     return lngValue;
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     return (long)ulngValue;
             }
             return long.MaxValue;
@@ -630,13 +630,13 @@ namespace Zentarix.Common {
         {
             switch (type)
             {
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     return (double)decValue;
-                case DBTypes.double_:
+                case DBTypes.Double:
                     return dblValue;
-                case DBTypes.long_:
+                case DBTypes.Long:
                     return lngValue;
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     return ulngValue;
             }
             return double.MaxValue;
@@ -645,14 +645,14 @@ namespace Zentarix.Common {
         {
             switch (type)
             {
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     return (ulong)decValue;
-                case DBTypes.double_:
+                case DBTypes.Double:
                     return (ulong)dblValue;
-                case DBTypes.long_:
+                case DBTypes.Long:
                     // A negative long reinterprets its bits, so -1 becomes 18446744073709551615.
                     return (ulong)lngValue;
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     return ulngValue;
             }
             return ulong.MaxValue;
@@ -661,15 +661,15 @@ namespace Zentarix.Common {
         {
             switch (type)
             {
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     return decValue;
-                case DBTypes.double_:
+                case DBTypes.Double:
                     // A double that is NaN, infinite, or larger than decimal can hold throws on
                     // this cast.
                     return (decimal)dblValue;
-                case DBTypes.long_:
+                case DBTypes.Long:
                     return (decimal)lngValue;
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     return ulngValue;
             }
             return Decimal.MaxValue;
@@ -683,13 +683,13 @@ namespace Zentarix.Common {
         {
             switch (type)
             {
-                case DBTypes.decimal_:
+                case DBTypes.Decimal:
                     return (int)decValue;
-                case DBTypes.double_:
+                case DBTypes.Double:
                     return (int)dblValue;
-                case DBTypes.long_:
+                case DBTypes.Long:
                     return (int)lngValue;
-                case DBTypes.ulong_:
+                case DBTypes.Ulong:
                     return (int)ulngValue;
             }
             return 0;

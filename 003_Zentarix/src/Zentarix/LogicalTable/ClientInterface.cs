@@ -88,7 +88,7 @@ namespace Zentarix.LogicalTable {
             } catch (ZentarixException) {
                 throw;
             } catch (Exception ex) {
-                Logger.WriteLine (LoggerMode.c_valuesOnly, "ExecuteQuery(int, string, byte[][]) :\n" + ex.ToString () + "\n\n");
+                Logger.WriteLine (LoggerMode.Error, "ExecuteQuery(int, string, byte[][]) :\n" + ex.ToString () + "\n\n");
                 throw new ZentarixException (Text.CannotExecuteQuery, ex);
             }
         }
@@ -101,7 +101,7 @@ namespace Zentarix.LogicalTable {
             } catch (ZentarixException) {
                 throw;
             } catch (Exception ex) {
-                Logger.WriteLine (LoggerMode.c_valuesOnly, "ExecuteQuery(int, string, out string[], out int, byte[][]) :\n" + ex.ToString () + "\n\n");
+                Logger.WriteLine (LoggerMode.Error, "ExecuteQuery(int, string, out string[], out int, byte[][]) :\n" + ex.ToString () + "\n\n");
                 throw new ZentarixException (Text.CannotExecuteQuery, ex);
             }
         }

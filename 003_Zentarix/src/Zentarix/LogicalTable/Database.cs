@@ -16,7 +16,6 @@ using Zentarix.Common.ClientInterface;
 using Zentarix.LogicalTable.LogicalTableSearch;
 using Zentarix.LogicalTable.Optimizer;
 using Zentarix.LogicalTable.Backup;
-using Zentarix.Common.ComparerClasses;
 
 namespace Zentarix.LogicalTable
 {
@@ -209,7 +208,7 @@ namespace Zentarix.LogicalTable
         {
             switch (property)
             {
-                case Zentarix.Client.Property.DatabaseList:
+                case Zentarix.Client.Property.DatabasesList:
                     return GetDbList();
                 case Zentarix.Client.Property.DatabasePath:
                     return new string[] { DatabasePath };
@@ -882,12 +881,12 @@ namespace Zentarix.LogicalTable
 
             switch (Utils.ToDBTypes(fieldType))
             {
-                case DBTypes.UInt64:
+                case DBTypes.Ulong:
                     TreeFactory<ulong>.CreateTree(header, stIdx, stData);
                     break;
-                case DBTypes.Int64:
-                case DBTypes.UInt:
-                case DBTypes.SessionType:
+                case DBTypes.Long:
+                case DBTypes.Uint:
+                case DBTypes.Object:
                     TreeFactory<long>.CreateTree(header, stIdx, stData);
                     break;
                 case DBTypes.Double:
@@ -899,10 +898,10 @@ namespace Zentarix.LogicalTable
                     break;
                 case DBTypes.Int:
                 case DBTypes.Short:
-                case DBTypes.UShort:
+                case DBTypes.Ushort:
                 case DBTypes.Byte:
-                case DBTypes.SByte:
-                case DBTypes.Char:
+                case DBTypes.Sbyte:
+                case DBTypes.Bool:
                     TreeFactory<int>.CreateTree(header, stIdx, stData);
                     break;
                 case DBTypes.Guid:
@@ -950,7 +949,7 @@ namespace Zentarix.LogicalTable
 
                 switch (Utils.ToDBTypes(fieldType))
                 {
-                    case DBTypes.UInt64:
+                    case DBTypes.Ulong:
                         if (isUnique)
                         {
                             opentree = TreeFactory<ulong>.OpenTree(stIdx);
@@ -960,9 +959,9 @@ namespace Zentarix.LogicalTable
                             opentree = TreeFactory<ulong>.OpenTree(stIdx, stData, new ComparerNumber());
                         }
                         break;
-                    case DBTypes.Int64:
-                    case DBTypes.UInt:
-                    case DBTypes.SessionType:
+                    case DBTypes.Long:
+                    case DBTypes.Uint:
+                    case DBTypes.Object:
                         if (isUnique)
                         {
                             opentree = TreeFactory<long>.OpenTree(stIdx);
@@ -995,10 +994,10 @@ namespace Zentarix.LogicalTable
                         break;
                     case DBTypes.Int:
                     case DBTypes.Short:
-                    case DBTypes.UShort:
+                    case DBTypes.Ushort:
                     case DBTypes.Byte:
-                    case DBTypes.SByte:
-                    case DBTypes.Char:
+                    case DBTypes.Sbyte:
+                    case DBTypes.Bool:
                         if (isUnique)
                         {
                             opentree = TreeFactory<int>.OpenTree(stIdx);
@@ -1074,7 +1073,7 @@ namespace Zentarix.LogicalTable
         public long[] GetJoined(string query, Parameters parameters, out string[] aliases, bool throwOnWhereError, bool throwOnOrderError, out int columnsCount)
         {
             global::SQLParser.PreparsedQuery pq = global::SQLParser.QueryParser.PreParsing(query);
-            if (pq.Root == null || pq.Root.itemType == JoinItemType.SimpleNotJoined)
+            if (pq.Root == null || pq.Root.itemType == JoinItemType.Single)
             {
                 throw new ZentarixException(Text.SyntaxErrorInSelectClauseJOINQueryExpected);
             }
@@ -1311,7 +1310,7 @@ namespace Zentarix.LogicalTable
                     {
                         global::LogicalTableSearch.RpnParameter param = (global::LogicalTableSearch.RpnParameter)conditions[0].RpnValues[0];
                         table.GetField(param, true, LTbyMask);
-                        if (param.ArraySearcherMethod != Zentarix.Common.RpnOperationType.None)
+                        if (param.ArraySearcherMethod != global::LogicalTableSearch.ArraySearcher.NoneArray)
                         {
                             throw new ZentarixException(Text.ArraysAreNotSupportedInORDERBYStatement);
                         }
@@ -1326,18 +1325,18 @@ namespace Zentarix.LogicalTable
                                 {
                                     RpnStringValue idxMin = new RpnStringValue();
                                     idxMin.ParamName = "$min";
-                                    mainCondition = new Condition(conditions[0].RpnValues[0], idxMin, new global::LogicalTableSearch.RpnOperation(Zentarix.Common.RpnOperationType.GreatEqual));
+                                    mainCondition = new Condition(conditions[0].RpnValues[0], idxMin, new global::LogicalTableSearch.RpnOperation(Zentarix.Common.RpnOperationType.GreaterEquals));
                                     mainCondition.mainParameter = (global::LogicalTableSearch.RpnParameter)conditions[0].RpnValues[0];
-                                    mainCondition.mainOperation = Zentarix.Common.RpnOperationType.GreatEqual;
+                                    mainCondition.mainOperation = Zentarix.Common.RpnOperationType.GreaterEquals;
 
                                 }
                                 else
                                 {
                                     RpnStringValue idxMax = new RpnStringValue();
                                     idxMax.ParamName = "$max";
-                                    mainCondition = new Condition(conditions[0].RpnValues[0], idxMax, new global::LogicalTableSearch.RpnOperation(Zentarix.Common.RpnOperationType.LessEqual));
+                                    mainCondition = new Condition(conditions[0].RpnValues[0], idxMax, new global::LogicalTableSearch.RpnOperation(Zentarix.Common.RpnOperationType.LessEquals));
                                     mainCondition.mainParameter = (global::LogicalTableSearch.RpnParameter)conditions[0].RpnValues[0];
-                                    mainCondition.mainOperation = Zentarix.Common.RpnOperationType.LessEqual;
+                                    mainCondition.mainOperation = Zentarix.Common.RpnOperationType.LessEquals;
                                 }
 
                                 long[] uids = global::LogicalTableSearch.IndexedTableSearch.Find(this, new Condition[] { mainCondition }, null,
@@ -1757,7 +1756,7 @@ namespace Zentarix.LogicalTable
         {
             switch (property)
             {
-                case Zentarix.Client.Property.TypeList:
+                case Zentarix.Client.Property.TypesList:
                     return GetLTableList();
                 default:
                     return Utils.EmptyStringArray;

@@ -7,7 +7,6 @@ using Zentarix.BPlusTree;
 using Zentarix.FileSystem;
 using Zentarix.Common;
 using Zentarix.Client;
-using Zentarix.Client.Query;
 using Zentarix.FileSystem.Cache;
 
 namespace Zentarix.LogicalTable
@@ -68,7 +67,7 @@ namespace Zentarix.LogicalTable
                 indexedFields = ifs.ToArray();
             }
             OpenTable();
-            Logger.WriteLine(LoggerMode.DebugLog, "LogicalTable constructor: " + name);
+            Logger.WriteLine(LoggerMode.Debug, "LogicalTable constructor: " + name);
         }
 
         /// <summary>
@@ -167,7 +166,7 @@ namespace Zentarix.LogicalTable
         }
 
         /// <summary>
-        /// Builds the layout from metadata. STRING fields only add to the variable-part count.
+        /// Builds the layout from metadata. String fields only add to the variable-part count.
         /// Every other field adds its type size to the fixed layout, in field order.
         /// </summary>
         internal static void CreateTable(Database db, TypeMetatable meta, IClientInterface client)
@@ -180,7 +179,7 @@ namespace Zentarix.LogicalTable
                 List<int> fixedFields = new List<int>();
                 foreach (FieldMetatable fmt in meta.Fields)
                 {
-                    if (fmt.FieldType == (int)DBTypes.STRING)
+                    if (fmt.FieldType == (int)DBTypes.String)
                         strings++;
                     else
                         fixedFields.Add(Utils.GetSize((DBTypes)fmt.FieldType));
@@ -277,24 +276,24 @@ namespace Zentarix.LogicalTable
         /// </summary>
         internal long InsertSimpleArray(long uid, byte[][] arrayRecord)
         {
-            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.SIMPLE_ARRAY);
+            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.SimpleArray);
             return Insert(fixedRec, arrayRecord);
         }
         internal void UpdateSimpleArray(long uid, byte[][] arrayRecord)
         {
-            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.SIMPLE_ARRAY);
+            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.SimpleArray);
             Update(uid, fixedRec, arrayRecord);
         }
 
         internal long InsertComplexArray(long uid, byte[][] arrayRecord)
         {
-            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.COMPLEX_ARRAY);
+            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.ComplexArray);
             return Insert(fixedRec, arrayRecord);
         }
 
         internal void UpdateComplexArray(long uid, byte[][] arrayRecord)
         {
-            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.COMPLEX_ARRAY);
+            byte[] fixedRec = ((LoosePhysicalTable)pTable).CreateFixedRec(uid, LooseTypes.ComplexArray);
             Update(uid, fixedRec, arrayRecord);
         }
 
@@ -380,7 +379,7 @@ namespace Zentarix.LogicalTable
 
         internal void Close()
         {
-            Logger.WriteLine(LoggerMode.DebugLog, "Logical table Close(): " + name);
+            Logger.WriteLine(LoggerMode.Debug, "Logical table Close(): " + name);
             // Only an open table closes its streams and trees, so a second Close only logs.
             if (isOpen)
             {
@@ -495,43 +494,43 @@ namespace Zentarix.LogicalTable
                 offset = fieldOffset;
                 switch (this.type)
                 {
-                    case DBTypes.ULONG:
+                    case DBTypes.Ulong:
                         insertValue = new AddToULongTree(((ITree<ulong>)tree).Insert);
                         deleteValue = new RemoveFromTree<ulong>(((ITree<ulong>)tree).Remove);
                         break;
-                    case DBTypes.LONG:
-                    case DBTypes.UINT:
-                    case DBTypes.SIMPLE_ARRAY:
+                    case DBTypes.Long:
+                    case DBTypes.Uint:
+                    case DBTypes.Object:
                         insertValue = new AddToLongTree(((ITree<long>)tree).Insert);
                         deleteValue = new RemoveFromTree<long>(((ITree<long>)tree).Remove);
                         break;
-                    case DBTypes.DOUBLE:
-                    case DBTypes.FLOAT:
+                    case DBTypes.Double:
+                    case DBTypes.Float:
                         insertValue = new AddToDoubleTree(((ITree<double>)tree).Insert);
                         deleteValue = new RemoveFromTree<double>(((ITree<double>)tree).Remove);
                         break;
-                    case DBTypes.DATETIME:
+                    case DBTypes.DateTime:
                         insertValue = new AddToDateTimeTree(((ITree<DateTime>)tree).Insert);
                         deleteValue = new RemoveFromTree<DateTime>(((ITree<DateTime>)tree).Remove);
                         break;
-                    case DBTypes.GUID:
+                    case DBTypes.Guid:
                         insertValue = new AddToGuidTree(((ITree<Guid>)tree).Insert);
                         deleteValue = new RemoveFromTree<Guid>(((ITree<Guid>)tree).Remove);
                         break;
-                    case DBTypes.INT:
-                    case DBTypes.BOOL:
-                    case DBTypes.SHORT:
-                    case DBTypes.USHORT:
-                    case DBTypes.BYTE:
-                    case DBTypes.SBYTE:
+                    case DBTypes.Int:
+                    case DBTypes.Bool:
+                    case DBTypes.Short:
+                    case DBTypes.Ushort:
+                    case DBTypes.Byte:
+                    case DBTypes.Sbyte:
                         insertValue = new AddToIntTree(((ITree<int>)tree).Insert);
                         deleteValue = new RemoveFromTree<int>(((ITree<int>)tree).Remove);
                         break;
-                    case DBTypes.STRING:
+                    case DBTypes.String:
                         insertValue = new AddToStringTree(((ITree<string>)tree).Insert);
                         deleteValue = new RemoveFromTree<string>(((ITree<string>)tree).Remove);
                         break;
-                    case DBTypes.DECIMAL:
+                    case DBTypes.Decimal:
                         insertValue = new AddToDecimalTree(((ITree<decimal>)tree).Insert);
                         deleteValue = new RemoveFromTree<decimal>(((ITree<decimal>)tree).Remove);
                         break;
@@ -551,50 +550,50 @@ namespace Zentarix.LogicalTable
             {
                 switch (this.type)
                 {
-                    case DBTypes.ULONG:
+                    case DBTypes.Ulong:
                         ((AddToULongTree)insertValue)(Utils.CastToUlong(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.LONG:
+                    case DBTypes.Long:
                         ((AddToLongTree)insertValue)(Utils.CastToLong(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.UINT:
+                    case DBTypes.Uint:
                         ((AddToLongTree)insertValue)(Utils.CastToUint(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.DOUBLE:
+                    case DBTypes.Double:
                         ((AddToDoubleTree)insertValue)(Utils.CastToDouble(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.FLOAT:
+                    case DBTypes.Float:
                         ((AddToDoubleTree)insertValue)(Utils.CastToFloat(fixedData, offset), sectorNo);
                         break;
-                    // DATETIME fields hold DateTime.ToBinary form as eight bytes at the offset.
-                    case DBTypes.DATETIME:
+                    // DateTime fields hold DateTime.ToBinary form as eight bytes at the offset.
+                    case DBTypes.DateTime:
                         ((AddToDateTimeTree)insertValue)(DateTime.FromBinary(Utils.CastToLong(fixedData, offset)), sectorNo);
                         break;
-                    case DBTypes.INT:
+                    case DBTypes.Int:
                         ((AddToIntTree)insertValue)(Utils.CastToInt(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.SHORT:
+                    case DBTypes.Short:
                         ((AddToIntTree)insertValue)(Utils.CastToShort(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.USHORT:
+                    case DBTypes.Ushort:
                         ((AddToIntTree)insertValue)(Utils.CastToUshort(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.BYTE:
-                    case DBTypes.BOOL:
+                    case DBTypes.Byte:
+                    case DBTypes.Bool:
                         ((AddToIntTree)insertValue)(Utils.CastToByte(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.SBYTE:
+                    case DBTypes.Sbyte:
                         ((AddToIntTree)insertValue)(Utils.CastToSbyte(fixedData, offset), sectorNo);
                         break;
-                    // For STRING fields the offset is an index into varData, not a byte offset
+                    // For String fields the offset is an index into varData, not a byte offset
                     // into fixedData. The string is decoded from the start of that entry.
-                    case DBTypes.STRING:
+                    case DBTypes.String:
                         ((AddToStringTree)insertValue)(Utils.CastToString(varData[offset], 0), sectorNo);
                         break;
-                    case DBTypes.DECIMAL:
+                    case DBTypes.Decimal:
                         ((AddToDecimalTree)insertValue)(Utils.CastToDecimal(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.GUID:
+                    case DBTypes.Guid:
                         ((AddToGuidTree)insertValue)(Utils.CastToGuid(fixedData, offset), sectorNo);
                         break;
                 }
@@ -603,47 +602,47 @@ namespace Zentarix.LogicalTable
             {
                 switch (this.type)
                 {
-                    case DBTypes.ULONG:
+                    case DBTypes.Ulong:
                         ((RemoveFromTree<ulong>)deleteValue)(Utils.CastToUlong(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.LONG:
+                    case DBTypes.Long:
                         ((RemoveFromTree<long>)deleteValue)(Utils.CastToLong(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.UINT:
+                    case DBTypes.Uint:
                         ((RemoveFromTree<long>)deleteValue)(Utils.CastToUint(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.DOUBLE:
+                    case DBTypes.Double:
                         ((RemoveFromTree<double>)deleteValue)(Utils.CastToDouble(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.FLOAT:
+                    case DBTypes.Float:
                         ((RemoveFromTree<double>)deleteValue)(Utils.CastToFloat(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.DATETIME:
+                    case DBTypes.DateTime:
                         ((RemoveFromTree<DateTime>)deleteValue)(DateTime.FromBinary(Utils.CastToLong(fixedData, offset)), sectorNo);
                         break;
-                    case DBTypes.INT:
+                    case DBTypes.Int:
                         ((RemoveFromTree<int>)deleteValue)(Utils.CastToInt(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.SHORT:
+                    case DBTypes.Short:
                         ((RemoveFromTree<int>)deleteValue)(Utils.CastToShort(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.USHORT:
+                    case DBTypes.Ushort:
                         ((RemoveFromTree<int>)deleteValue)(Utils.CastToUshort(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.BYTE:
-                    case DBTypes.BOOL:
+                    case DBTypes.Byte:
+                    case DBTypes.Bool:
                         ((RemoveFromTree<int>)deleteValue)(Utils.CastToByte(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.SBYTE:
+                    case DBTypes.Sbyte:
                         ((RemoveFromTree<int>)deleteValue)(Utils.CastToSbyte(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.STRING:
+                    case DBTypes.String:
                         ((RemoveFromTree<string>)deleteValue)(Utils.CastToString(varData[offset], 0), sectorNo);
                         break;
-                    case DBTypes.DECIMAL:
+                    case DBTypes.Decimal:
                         ((RemoveFromTree<decimal>)deleteValue)(Utils.CastToDecimal(fixedData, offset), sectorNo);
                         break;
-                    case DBTypes.GUID:
+                    case DBTypes.Guid:
                         ((RemoveFromTree<Guid>)deleteValue)(Utils.CastToGuid(fixedData, offset), sectorNo);
                         break;
                 }

@@ -5,9 +5,6 @@ using Zentarix.BPlusTree;
 using Zentarix.Client;
 using Zentarix.Common;
 using Zentarix.FileSystem;
-using Zentarix.LogicalTable.Memory.Indexes;
-using Zentarix.LogicalTable.Memory.Serialization;
-using Zentarix.LogicalTable.Requests;
 
 namespace Zentarix.LogicalTable
 {
@@ -45,7 +42,7 @@ namespace Zentarix.LogicalTable
 
         public MetaTables(Database db, IClientInterface client) 
         {
-            Logger.WriteLine(LoggerMode.Info, "MetaTables constructor: " + db.Name);
+            Logger.WriteLine(LoggerMode.Debug, "MetaTables constructor: " + db.Name);
             this.db = db;
             tables = new SyncLockDictionary<string, TypeMetatable>();
             shortNames = new SyncLockDictionary<string, TypeMetatable>();
@@ -61,7 +58,7 @@ namespace Zentarix.LogicalTable
         /// </summary>
         internal void LoadMetaInfo(IClientInterface client, int dbCode)
         {
-            Client.DB DB = new Client.DB(client, DbPool.currentDbPoolId, dbCode);
+            Zentarix.Client.DB DB = new Zentarix.Client.DB(client, DbPool.currentDbPoolId, dbCode);
 
             ((Dictionary<string, TypeMetatable>)tables).Clear();
             ((Dictionary<long, TypeMetatable>)uids).Clear();
@@ -197,7 +194,7 @@ namespace Zentarix.LogicalTable
         /// </summary>
         public void AddTableData(ClientTypeInfo typeInfo, IClientInterface client, int dbCode)
         {
-            Client.DB DB = new Client.DB(client, DbPool.currentDbPoolId, dbCode);
+            Zentarix.Client.DB DB = new Zentarix.Client.DB(client, DbPool.currentDbPoolId, dbCode);
 
             var parentTypeName = String.Empty;
             var parentShortName = String.Empty;
@@ -384,7 +381,7 @@ namespace Zentarix.LogicalTable
 
         internal void UpdateMetaTable(TypeMetatable metaTable, IClientInterface client)
         {
-            Client.DB DB = new Client.DB(client, DbPool.currentDbPoolId, db.DbCode);
+            Zentarix.Client.DB DB = new Zentarix.Client.DB(client, DbPool.currentDbPoolId, db.DbCode);
 
             byte[] data;
             byte[][] varData;

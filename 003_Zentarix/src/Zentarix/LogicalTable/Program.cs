@@ -60,8 +60,9 @@ namespace Zentarix.LogicalTable
             try
             {
                 // With no interactive user, the server runs under the service control manager.
-                // Otherwise it runs as a console application.
-                if (System.Environment.UserInteractive == false)
+                // Otherwise it runs as a console application. Mono reports no interactive user
+                // even in a console, so there it always runs as a console application.
+                if (System.Environment.UserInteractive == false && Type.GetType("Mono.Runtime") == null)
                 {
                     System.ServiceProcess.ServiceBase[] servicesToRun;
                     servicesToRun = new System.ServiceProcess.ServiceBase[] { new Program() };
@@ -198,7 +199,7 @@ namespace Zentarix.LogicalTable
             // from it.
             ConfigManager<ServerConfig>.ReadConfig();
             Database.DatabasePath = ConfigManager<ServerConfig>.Config.ServerSettings.DatabasePath;
-            FileSystem.Cache.CacheManager.GetInstance().ResetConfig();
+            Zentarix.FileSystem.Cache.CacheManager.GetInstance().ResetConfig();
         }
 
         private void InitializeComponent()

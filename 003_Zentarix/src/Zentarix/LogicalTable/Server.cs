@@ -57,7 +57,7 @@ namespace Zentarix.LogicalTable
                 }
                 catch (Exception e)
                 {
-                    Logger.WriteLine(LoggerMode.EXCEPTION, "Server.Unpublish: " + e.ToString());
+                    Logger.WriteLine(LoggerMode.Error, "Server.Unpublish: " + e.ToString());
                 }
                 finally
                 {

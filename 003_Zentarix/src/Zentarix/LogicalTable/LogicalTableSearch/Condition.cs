@@ -5,7 +5,6 @@ using Zentarix.FileSystem;
 using Zentarix.Common;
 using Zentarix.Client;
 using LogicalTableSearch;
-using Zentarix.Client.Reflection;
 
 namespace Zentarix.LogicalTable.LogicalTableSearch
 {
@@ -55,6 +54,22 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
         }
 
         /// <summary>
+        /// A condition made of one item, such as a constant true.
+        /// </summary>
+        public Condition(RpnItem single)
+            : this(new RpnItem[] { single })
+        {
+        }
+
+        /// <summary>
+        /// The binary condition "left op right", in RPN order: left, right, op.
+        /// </summary>
+        public Condition(RpnItem left, RpnItem right, RpnOperation op)
+            : this(new RpnItem[] { left, right, op })
+        {
+        }
+
+        /// <summary>
         /// Collects the field for every parameter item. For a field chain this is the chain's first
         /// link, so positional and named parameters appear alike, in RPN order.
         /// </summary>
@@ -99,10 +114,10 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                             RpnParameter par = (RpnParameter)ri;
                             //skip RpnOrder
                             if (par == RpnParameter.AlmostOrder) break;
-                            // Every non-constant parameter is assumed to be an
+                            // Every parameter other than a plain field is assumed to be an
                             // EnumerableParameter. The cast throws if another subtype reaches this
                             // point.
-                            if (par.ParamType != ParamTypeEnum.Constant)
+                            if (par.ParamType != ParamTypeEnum.Field)
                             {
                                 switch (par.ArraySearcherMethod)
                                 {
@@ -228,14 +243,14 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
         }
 
         /// <summary>
-        /// Only Constant parameters are wrapped. The wrapper replaces the item in the RPN array at
-        /// index and is registered in the All or Any list. Any other parameter is returned by cast,
-        /// and the cast throws if it is not already enumerable.
+        /// Only plain Field parameters are wrapped. The wrapper replaces the item in the RPN array
+        /// at index and is registered in the All or Any list. Any other parameter is returned by
+        /// cast, and the cast throws if it is not already enumerable.
         /// </summary>
         internal EnumerableParameter MakeArray(RpnParameter param, int index, bool constant)
         {
             EnumerableParameter oldParam;
-            if (param.ParamType == ParamTypeEnum.Constant)
+            if (param.ParamType == ParamTypeEnum.Field)
             {
                 oldParam = constant ? new ConstantArray(param) : new EnumerableParameter(param);
                 this.RpnValues[index] = oldParam;
@@ -387,7 +402,7 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
 
                         switch (par.Type)
                         {
-                            case LooseTypes.OID:
+                            case LooseTypes.Object:
                                 // The upper 24 bits of an OID are compared with this database's
                                 // mask. For example, 0x0000010000000005 masks to
                                 // 0x0000010000000000. A match means the id belongs to this
@@ -410,8 +425,8 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                                     this.rpnValues[i] = onev;
                                 }
                                 break;
-                            case LooseTypes.OIDArray:
-                            case LooseTypes.AnyArray:
+                            case LooseTypes.StringArray:
+                            case LooseTypes.SimpleArray:
                                 // Array-typed parameters replace the slot with an external
                                 // constant array. The slot's All/Any search method carries over,
                                 // so the replacing item keeps the quantifier written in the query.
@@ -429,52 +444,52 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                                 this.rpnValues[i] = cea;
                                 break;
 
-                            case LooseTypes.String:
+                            case LooseTypes.VariableType:
                                 this.rpnValues[i] = new RpnStringValue((par.Value).ToString());
                                 break;
-                            case LooseTypes.Boolean:
+                            case LooseTypes.BoolType:
                                 this.rpnValues[i] = new RpnBoolValue((bool)par.Value);
                                 break;
-                            case LooseTypes.Byte:
+                            case LooseTypes.ByteType:
                                 this.rpnValues[i] = new RpnNumericValue((long)par.Value);
                                 break;
-                            case LooseTypes.DateTime:
+                            case LooseTypes.DateTimeType:
                                 this.rpnValues[i] = new RpnDateTimeValue((DateTime)par.Value);
                                 break;
-                            case LooseTypes.Character:
+                            case LooseTypes.GuidType:
                                 this.rpnValues[i] = new RpnStringValue((par.Value).ToString());
                                 break;
-                            case LooseTypes.Decimal:
+                            case LooseTypes.DecimalType:
                                 this.rpnValues[i] = new RpnNumericValue((decimal)par.Value);
                                 break;
-                            case LooseTypes.Double:
+                            case LooseTypes.DoubleType:
                                 this.rpnValues[i] = new RpnNumericValue((double)par.Value);
                                 break;
-                            // Single values are widened to double. Byte, SByte, Int16, UInt16 and
-                            // UInt32 are unboxed as long, which only succeeds if the supplied
-                            // object is actually boxed as a long.
-                            case LooseTypes.Single:
+                            // FloatType values are widened to double. ByteType, SByteType,
+                            // ShortType, UShortType and UIntType are unboxed as long, which only
+                            // succeeds if the supplied object is actually boxed as a long.
+                            case LooseTypes.FloatType:
                                 this.rpnValues[i] = new RpnNumericValue((double)par.Value);
                                 break;
-                            case LooseTypes.Int32:
+                            case LooseTypes.IntType:
                                 this.rpnValues[i] = new RpnNumericValue((int)par.Value);
                                 break;
-                            case LooseTypes.Int64:
+                            case LooseTypes.LongType:
                                 this.rpnValues[i] = new RpnNumericValue((long)par.Value);
                                 break;
-                            case LooseTypes.SByte:
+                            case LooseTypes.SByteType:
                                 this.rpnValues[i] = new RpnNumericValue((long)par.Value);
                                 break;
-                            case LooseTypes.Int16:
+                            case LooseTypes.ShortType:
                                 this.rpnValues[i] = new RpnNumericValue((long)par.Value);
                                 break;
-                            case LooseTypes.UInt32:
+                            case LooseTypes.UIntType:
                                 this.rpnValues[i] = new RpnNumericValue((long)par.Value);
                                 break;
-                            case LooseTypes.UInt64:
+                            case LooseTypes.ULongType:
                                 this.rpnValues[i] = new RpnNumericValue((ulong)par.Value);
                                 break;
-                            case LooseTypes.UInt16:
+                            case LooseTypes.UShortType:
                                 this.rpnValues[i] = new RpnNumericValue((long)par.Value);
                                 break;
                         }

@@ -13,18 +13,18 @@ namespace Zentarix.LogicalTable.Optimizer
     {
         /// <summary>
         /// Earlier entries rank higher. An operator not listed gets index -1 from Array.IndexOf, so
-        /// it outranks Eq.
+        /// it outranks Equals.
         /// </summary>
         private static readonly RpnOperationType[] operationPriority =
         {
-            RpnOperationType.Eq,
+            RpnOperationType.Equals,
             RpnOperationType.Like,
-            RpnOperationType.More,
-            RpnOperationType.MoreEq,
+            RpnOperationType.Greater,
+            RpnOperationType.GreaterEquals,
             RpnOperationType.Less,
-            RpnOperationType.LessEq,
+            RpnOperationType.LessEquals,
             RpnOperationType.In,
-            RpnOperationType.NotEq,
+            RpnOperationType.NotEquals,
             RpnOperationType.NotIn,
             RpnOperationType.NotLike
         };
@@ -39,8 +39,8 @@ namespace Zentarix.LogicalTable.Optimizer
         }
 
         /// <summary>
-        /// The sign is inverted: a lower array index compares as greater. Eq against NotLike gives
-        /// diff 0-9 = -9, so the result is 1.
+        /// The sign is inverted: a lower array index compares as greater. Equals against NotLike
+        /// gives diff 0-9 = -9, so the result is 1.
         /// </summary>
         private int operationRule(Condition x, Condition y)
         {
@@ -55,35 +55,33 @@ namespace Zentarix.LogicalTable.Optimizer
         }
 
         /// <summary>
-        /// Only the numeric, char, bool, DateTime and TimeSpan types report a distinct-key estimate
-        /// from the tree. Every other type gets -1, which ranks below any real count.
+        /// Only the numeric, bool and DateTime types report a distinct-key estimate from the tree.
+        /// Every other type gets -1, which ranks below any real count.
         /// </summary>
-        public int getDiffKeysCount(DBTypes type, BPlusTree.ITree tree)
+        public int getDiffKeysCount(DBTypes type, Zentarix.BPlusTree.ITree tree)
         {
             switch (type)
             {
-                case DBTypes.sbyte_:
-                case DBTypes.byte_:
-                case DBTypes.short_:
-                case DBTypes.ushort_:
-                case DBTypes.int_:
-                case DBTypes.uint_:
-                case DBTypes.decimal_:
-                case DBTypes.double_:
-                case DBTypes.float_:
-                case DBTypes.char_:
-                case DBTypes.bool_:
-                case DBTypes.DateTime_:
-                case DBTypes.TimeSpan_:
-                case DBTypes.long_:
-                case DBTypes.ulong_:
+                case DBTypes.Sbyte:
+                case DBTypes.Byte:
+                case DBTypes.Short:
+                case DBTypes.Ushort:
+                case DBTypes.Int:
+                case DBTypes.Uint:
+                case DBTypes.Decimal:
+                case DBTypes.Double:
+                case DBTypes.Float:
+                case DBTypes.Bool:
+                case DBTypes.DateTime:
+                case DBTypes.Long:
+                case DBTypes.Ulong:
                     return tree.GetDiffKeysIndication();
                 default:
                     return -1;
             }
         }
 
-        private BPlusTree.ITree GetIndex(FieldMetatable field)
+        private Zentarix.BPlusTree.ITree GetIndex(FieldMetatable field)
         {
             // The indexer result is used as-is. For a non-indexed type the tree is never read,
             // because getDiffKeysCount returns -1 first.

@@ -4,10 +4,8 @@ using System.Linq;
 using Zentarix.LogicalTable.SQLJoin;
 using Zentarix.Common;
 using Zentarix.LogicalTable.LogicalTableSearch;
-using Zentarix.LogicalTable.SQLSearchParser;
 using Zentarix.BPlusTree;
 using Zentarix.Client;
-using Zentarix.Qurying.RpnOperations;
 using LogicalTableSearch;
 
 namespace Zentarix.LogicalTable.Optimizer
@@ -324,13 +322,13 @@ namespace Zentarix.LogicalTable.Optimizer
                 if (IsParameterIndexed(chain[0],table))
                 {
                     if (IsValue(chain[1]) && chain[2].ItemType == RpnItemTypes.Operation
-                        && IsOperation(chain[4], RpnOperationType.BoolOperation) && IsValue(chain[3]))
+                        && IsOperation(chain[4], RpnOperationType.BooleanOperations) && IsValue(chain[3]))
                     {
                         RpnOperationType internalOp = ((RpnOperation)chain[2]).OperationType;
                         switch (internalOp)
                         {
-                            case  RpnOperationType.Plus:
-                            case RpnOperationType.Minus:
+                            case  RpnOperationType.Add:
+                            case RpnOperationType.Subtract:
                                 {
                                     RpnItem[] finalChain = new RpnItem[] { chain[0], chain[3], chain[1], 
                                 ReverseRpnOperation(chain[2]), chain[4] };
@@ -373,13 +371,13 @@ namespace Zentarix.LogicalTable.Optimizer
                     if (IsParameterIndexed(chain[1], table))
                     {
                         if (chain[2].ItemType == RpnItemTypes.Operation && IsValue(chain[3])
-                            && IsOperation(chain[4], RpnOperationType.BoolOperation))
+                            && IsOperation(chain[4], RpnOperationType.BooleanOperations))
                         {
                             RpnOperationType internalOp = ((RpnOperation)chain[2]).OperationType;
                             switch (internalOp)
                             {
-                                case RpnOperationType.Plus:
-                                case RpnOperationType.Minus:
+                                case RpnOperationType.Add:
+                                case RpnOperationType.Subtract:
                                     {
                                         RpnItem[] finalChain = new RpnItem[] { chain[1], chain[3], chain[0], 
                                 ReverseRpnOperation(chain[2]), chain[4] };
@@ -414,13 +412,13 @@ namespace Zentarix.LogicalTable.Optimizer
                             }
                         }
                         else if (IsValue(chain[2]) && chain[3].ItemType == RpnItemTypes.Operation
-                            && IsOperation(chain[4], RpnOperationType.BoolOperation))
+                            && IsOperation(chain[4], RpnOperationType.BooleanOperations))
                         {
                             RpnOperationType internalOp = ((RpnOperation)chain[3]).OperationType;
                             switch (internalOp)
                             {
-                                case RpnOperationType.Plus:
-                                case RpnOperationType.Minus:
+                                case RpnOperationType.Add:
+                                case RpnOperationType.Subtract:
                                     {
                                         // With value on the left, 5 < f + 2 becomes f > 5 - 2. The
                                         // comparison is reversed because the sides swap.
@@ -460,15 +458,15 @@ namespace Zentarix.LogicalTable.Optimizer
                         }
                     }
                     else if (IsValue(chain[1]) && IsParameterIndexed(chain[2],table) && chain[3].ItemType == RpnItemTypes.Operation
-                            && IsOperation(chain[4], RpnOperationType.BoolOperation))
+                            && IsOperation(chain[4], RpnOperationType.BooleanOperations))
                     {
                         RpnOperationType internalOp = ((RpnOperation)chain[3]).OperationType;
                         switch (internalOp)
                         {
-                            // For Minus the chain is value (value - f), so this reversal keeps the
-                            // shape of the Plus rule rather than solving for f exactly.
-                            case RpnOperationType.Plus:
-                            case RpnOperationType.Minus:
+                            // For Subtract the chain is value (value - f), so this reversal keeps the
+                            // shape of the Add rule rather than solving for f exactly.
+                            case RpnOperationType.Add:
+                            case RpnOperationType.Subtract:
                                 {
                                     RpnItem[] finalChain = new RpnItem[] { chain[2], chain[0], chain[1], 
                                 ReverseRpnOperation(chain[3]), ReverseRpnOperation(chain[4])};
@@ -516,7 +514,7 @@ namespace Zentarix.LogicalTable.Optimizer
             RpnOperation op = (RpnOperation)item;
             RpnOperation newOp = new RpnOperation(op.OperationType);
             newOp.Culture = op.Culture;
-            if (op.OperationType >= RpnOperationType.Not && op.OperationType <= RpnOperationType.LessThanEqual)
+            if (op.OperationType >= RpnOperationType.Not && op.OperationType <= RpnOperationType.LessEquals)
             {
                 newOp.OperationType = RpnOperation.reverseBoolOperation(op.OperationType);
                 return newOp;
@@ -524,11 +522,11 @@ namespace Zentarix.LogicalTable.Optimizer
 
             switch (op.OperationType)
             {
-                case RpnOperationType.Plus:
-                    newOp.OperationType = RpnOperationType.Minus;
+                case RpnOperationType.Add:
+                    newOp.OperationType = RpnOperationType.Subtract;
                     break;
-                case RpnOperationType.Minus:
-                    newOp.OperationType = RpnOperationType.Plus;
+                case RpnOperationType.Subtract:
+                    newOp.OperationType = RpnOperationType.Add;
                     break;
                 case RpnOperationType.Multiply:
                     newOp.OperationType = RpnOperationType.Divide;
@@ -591,10 +589,10 @@ namespace Zentarix.LogicalTable.Optimizer
             RpnOperationType opType = ((RpnOperation)item).OperationType;
             switch (operationType)
             {
-                case RpnOperationType.BoolOperation:
-                    // BoolOperation means any operation in the range Not through LessThanEqual, so
+                case RpnOperationType.BooleanOperations:
+                    // BooleanOperations means any operation in the range Not through LessEquals, so
                     // the enum order of that range matters.
-                    return opType >= RpnOperationType.Not && opType <= RpnOperationType.LessThanEqual;
+                    return opType >= RpnOperationType.Not && opType <= RpnOperationType.LessEquals;
                 default:
                     return opType == operationType;
             }

@@ -13,7 +13,7 @@ namespace Zentarix.LogicalTable.SQLJoin
 #endif
         sealed class JoinedTable : JoinItem
     {
-        public RpnOperationType opType = RpnOperationType.RpnNONE;
+        public RpnOperationType opType = RpnOperationType.None;
         public JoinItem leftItem;
         public JoinItem rightItem;
         public bool fullyOptimized = false;
