@@ -426,8 +426,6 @@ namespace LogicalTableSearch
                     }
                     throw new QueryException(QueryExceptionCode.OperationWithWrongType, Text.UnableToUseSubOperationWithThisTypes);
 				case RpnOperationType.Min :
-					// Min keeps the larger of the two values, which is the same rule as Max below
-					// except for ties and the null check.
 					if (left.EqualsTo(RpnObjectValue.nullVal) || res.EqualsTo(RpnObjectValue.nullVal))
 					{
 						values.Push(RpnObjectValue.nullVal);
@@ -435,13 +433,13 @@ namespace LogicalTableSearch
 					}
 					else
 					{
-						if (left.CompareTo(res) >= 0) values.Push(left);
+						if (left.CompareTo(res) <= 0) values.Push(left);
 						else values.Push(res);
 						return true;
 					}
 				case RpnOperationType.Max :
 					// Max has no null guard of its own; it relies on the null checks above.
-					if (left.CompareTo(res) <= 0) values.Push(left);
+					if (left.CompareTo(res) >= 0) values.Push(left);
 					else values.Push(res);
 					return true;
 				default:

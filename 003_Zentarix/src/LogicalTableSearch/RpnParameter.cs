@@ -50,6 +50,8 @@ namespace LogicalTableSearch
 
         public override RpnItem Clone()
         {
+            if (this == almostOrder)
+                return this;
             return new RpnParameter(this.Name) { ArraySearcherMethod= this.ArraySearcherMethod };
         }
 

@@ -24,10 +24,10 @@ namespace SQLParser {
             new Regex(@"^\s*\[c(?<culture>\d+)\]", RegexOptions.Compiled);
 
         private static Regex descPattern =
-            new Regex(@"(\s*desc\s*)|(\s*desc\s*$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            new Regex(@"(\s*\bdesc\b\s*)|(\s*\bdesc\b\s*$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static Regex ascPattern =
-            new Regex(@"(\s*asc\s*)|(\s*asc\s*$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            new Regex(@"(\s*\basc\b\s*)|(\s*\basc\b\s*$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static SimpleCache<string, ParserOut> queryCache = new SimpleCache<string, ParserOut>(80, 120);
 
@@ -101,8 +101,8 @@ namespace SQLParser {
         private static Regex paramsPattern = new Regex("");
 
         private struct ParserOut {
-            public LogicalTableSearch.Condition condition;
-            public LogicalTableSearch.Condition[] order;
+            public Zentarix.LogicalTable.LogicalTableSearch.Condition condition;
+            public Zentarix.LogicalTable.LogicalTableSearch.Condition[] order;
             public LogicalTableSearch.OrderParameter[] orderParameters;
             public string normalizedWhere;
             public string[] normalizedOrder;
@@ -110,8 +110,8 @@ namespace SQLParser {
         }
 
         public static bool ParseQuery(string query, string conditionStatement, string orderByStatement,
-                                      out LogicalTableSearch.Condition condition,
-            out LogicalTableSearch.Condition[] order, out LogicalTableSearch.OrderParameter[] orderParameters) {
+                                      out Zentarix.LogicalTable.LogicalTableSearch.Condition condition,
+            out Zentarix.LogicalTable.LogicalTableSearch.Condition[] order, out LogicalTableSearch.OrderParameter[] orderParameters) {
             condition = null;
             order = null;
             orderParameters = null;
@@ -129,8 +129,8 @@ namespace SQLParser {
                     order = null;
                 }
                 else {
-                    order = new LogicalTableSearch.Condition[opart.order.Length];
-                    foreach (LogicalTableSearch.Condition cs in opart.order) {
+                    order = new Zentarix.LogicalTable.LogicalTableSearch.Condition[opart.order.Length];
+                    foreach (Zentarix.LogicalTable.LogicalTableSearch.Condition cs in opart.order) {
                         order[c++] = cs.Clone();
                     }
                 }
@@ -141,22 +141,24 @@ namespace SQLParser {
 
             bool normalized;
             ParserOut ps;
-            List<LogicalTableSearch.Condition> conds;
+            List<Zentarix.LogicalTable.LogicalTableSearch.Condition> conds;
             string where;
             string whereText;
 
-            conds = new List<LogicalTableSearch.Condition>();
+            conds = new List<Zentarix.LogicalTable.LogicalTableSearch.Condition>();
+            var orderParams = new List<LogicalTableSearch.OrderParameter>();
 
             where = conditionStatement;
             if (where != string.Empty) {
                 var rpr1 = ExpressionParser.Parse(where, out whereText, null, out normalized).ToArray();
-                condition = new LogicalTableSearch.Condition(rpr1);
+                condition = new Zentarix.LogicalTable.LogicalTableSearch.Condition(rpr1);
                 // When the where parser reports a normalized expression, an AlmostOrder marker is
-                // put first in the order list, ahead of every sort key.
+                // put first in the order list, ahead of every sort key, sorted ascending.
                 if (normalized) {
-                    conds.Add(new LogicalTableSearch.Condition(new RpnItem[] {
+                    conds.Add(new Zentarix.LogicalTable.LogicalTableSearch.Condition(new RpnItem[] {
                                                                          LogicalTableSearch.RpnParameter.AlmostOrder
                                                                      }));
+                    orderParams.Add(new LogicalTableSearch.OrderParameter(true));
                 }
             }
             
@@ -186,7 +188,6 @@ namespace SQLParser {
                 orderByStatement = descPattern.Replace(orderByStatement, ",");
                 orderByStatement = ascPattern.Replace(orderByStatement, " ");
                 
-                var orderParams = new List<LogicalTableSearch.OrderParameter>();
                 var normOrder = new List<string>();
                 LogicalTableSearch.OrderParameter temp = new LogicalTableSearch.OrderParameter();
 
@@ -218,7 +219,7 @@ namespace SQLParser {
                             var rpr2 = ExpressionParser.Parse(orderByStatement.Substring(c, i - c), out cult
                                                 , stringValues, out normalized).ToArray();
 
-                            conds.Add(new LogicalTableSearch.Condition(rpr2));
+                            conds.Add(new Zentarix.LogicalTable.LogicalTableSearch.Condition(rpr2));
 
                             normOrder.Add(cult);
                             // A second comma right after the first marks the key as descending,
@@ -255,14 +256,14 @@ namespace SQLParser {
                         var rpr2 = ExpressionParser.Parse(orderByStatement.Substring(c, chars.Length - c), out cult,
                                                           null, out normalized).ToArray();
 
-                           conds.Add(new LogicalTableSearch.Condition(rpr2));
+                           conds.Add(new Zentarix.LogicalTable.LogicalTableSearch.Condition(rpr2));
                            normOrder.Add(cult);
                     }
                 }
 
-                orderParameters = orderParams.ToArray();
             }
 
+            orderParameters = orderParams.Count == 0 ? null : orderParams.ToArray();
             order = conds.Count == 0 ? null : conds.ToArray();
 
             if (condition != null) {
@@ -273,7 +274,7 @@ namespace SQLParser {
 
             ps.normalizedOrder = new string[0];
             ps.normalizedWhere = string.Empty;
-            ps.order = order;
+            ps.order = order == null ? null : Array.ConvertAll(order, cs => cs.Clone());
             ps.orderParameters = orderParameters;
             ps.tableName = string.Empty;
             
@@ -312,10 +313,8 @@ namespace SQLParser {
                 int stringValuesCount = 0;
                 int functionValuesCount = 0;
 
-                // The leading word must be exactly "select" followed by a space; a query with no
-                // space makes IndexOf return -1 and Substring throw before this check can report
-                // the syntax error.
-                if (!query.Substring(0,query.IndexOf(' ')).Equals("select", StringComparison.InvariantCultureIgnoreCase)) {
+                // The leading word must be exactly "select" followed by a space.
+                if (!query.Split(' ')[0].Equals("select", StringComparison.InvariantCultureIgnoreCase)) {
                     throw new QueryException(QueryExceptionCode.QueryIsNotSelectWhere, Zentarix.LogicalTable.Text.SELECTWHERESyntaxIsCorrupted);   
                 }
 
@@ -488,7 +487,7 @@ namespace SQLParser {
                     string from = string.Empty;
                     selectedTypes = fromPattern.Replace(selectedTypes, delegate(Match fromMatcher) {
                         from = fromMatcher.Groups["from"].Value;
-                        return string.Empty;
+                        return " ";
                     });
                     // The last character of the selected types is dropped. This expects a trailing
                     // space after the type list, which the operator padding and the removed FROM

@@ -73,6 +73,9 @@ namespace SQLParser
                 case RpnOperationType.In:
                 case RpnOperationType.Like:
                 case RpnOperationType.NotLike:
+                case RpnOperationType.NotBetween:
+                case RpnOperationType.Regex:
+                case RpnOperationType.Contains:
                     return OperatorType.Relational;
 
                 // BitwiseXor and BitwiseAnd share one class, above BitwiseOr, which is separate

@@ -11,6 +11,113 @@ namespace Zentarix.BPlusTree
     internal class BTreeUtils
     {
         /// <summary>
+        /// Page number that stands for "no page" in every node link and in the tree root.
+        /// </summary>
+        public const long NullPage = -1;
+
+        /// <summary>
+        /// Searches the sorted keys from start to start + count. Returns the index when found;
+        /// otherwise the negated insertion point, with int.MinValue standing for insertion point 0.
+        /// </summary>
+        public static int BinarySearch(long[] keys, long key, int start, int count)
+        {
+            int lo = start;
+            int hi = start + count - 1;
+            while (lo <= hi)
+            {
+                int mid = (lo + hi) >> 1;
+                if (keys[mid] == key)
+                {
+                    return mid;
+                }
+                if (keys[mid] < key)
+                {
+                    lo = mid + 1;
+                }
+                else
+                {
+                    hi = mid - 1;
+                }
+            }
+            return lo == 0 ? int.MinValue : -lo;
+        }
+
+        /// <summary>
+        /// Ids present in both sorted arrays, in ascending order.
+        /// </summary>
+        public static long[] Intersection(long[] a, long[] b)
+        {
+            System.Collections.Generic.List<long> ret = new System.Collections.Generic.List<long>(Math.Min(a.Length, b.Length));
+            int i = 0, j = 0;
+            while (i < a.Length && j < b.Length)
+            {
+                if (a[i] < b[j])
+                {
+                    i++;
+                }
+                else if (a[i] > b[j])
+                {
+                    j++;
+                }
+                else
+                {
+                    ret.Add(a[i]);
+                    i++;
+                    j++;
+                }
+            }
+            return ret.Count == 0 ? EmptyArray : ret.ToArray();
+        }
+
+        /// <summary>
+        /// Ids of the sorted array a that are not in the sorted array b, in ascending order.
+        /// </summary>
+        public static long[] Minus(long[] a, long[] b)
+        {
+            System.Collections.Generic.List<long> ret = new System.Collections.Generic.List<long>(a.Length);
+            int j = 0;
+            for (int i = 0; i < a.Length; i++)
+            {
+                while (j < b.Length && b[j] < a[i])
+                {
+                    j++;
+                }
+                if (j == b.Length || b[j] != a[i])
+                {
+                    ret.Add(a[i]);
+                }
+            }
+            return ret.Count == 0 ? EmptyArray : ret.ToArray();
+        }
+
+        /// <summary>
+        /// Merges two sorted arrays into one ascending array; an id in both is kept once.
+        /// </summary>
+        public static long[] Union(long[] a, long[] b)
+        {
+            System.Collections.Generic.List<long> ret = new System.Collections.Generic.List<long>(a.Length + b.Length);
+            int i = 0, j = 0;
+            while (i < a.Length || j < b.Length)
+            {
+                if (j == b.Length || (i < a.Length && a[i] < b[j]))
+                {
+                    ret.Add(a[i++]);
+                }
+                else if (i == a.Length || b[j] < a[i])
+                {
+                    ret.Add(b[j++]);
+                }
+                else
+                {
+                    ret.Add(a[i]);
+                    i++;
+                    j++;
+                }
+            }
+            return ret.Count == 0 ? EmptyArray : ret.ToArray();
+        }
+
+        /// <summary>
         /// Nested loops: O(lA*lB). Each matching pair adds one element, so a value repeated in both
         /// inputs appears several times.
         /// </summary>

@@ -3,6 +3,7 @@ using Zentarix.Client;
 using Zentarix.Common;
 using Zentarix.LogicalTable;
 using Zentarix.LogicalTable.BPlusTree;
+using Text = Zentarix.LogicalTable.Text;
 
 #pragma warning disable 0420
 namespace Zentarix.BPlusTree {
@@ -717,7 +718,7 @@ namespace Zentarix.BPlusTree {
                 // The last moved child of the right sibling becomes this page's downNode. Its key,
                 // Node.keys[tmp - 1], replaces the parent separator.
                 downNode = Node.LowNodes[tmp - 1];
-                for ( var i = KeyCount; i < KeyCount + tmp; i++ ) {
+                for ( var i = KeyCount; i < KeyCount + tmp - 1; i++ ) {
                     var childNode = Loader.LoadNode(LowNodes[i]);
                     if ( childNode != null ) {
                         childNode.Parent = Page;

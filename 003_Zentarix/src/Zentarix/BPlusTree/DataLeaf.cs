@@ -3,6 +3,7 @@ using Zentarix.Client;
 using Zentarix.LogicalTable;
 using Zentarix.LogicalTable.BPlusTree;
 using Zentarix.Common;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.BPlusTree
 {

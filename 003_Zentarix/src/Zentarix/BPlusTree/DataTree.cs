@@ -1,7 +1,6 @@
 using Zentarix.BPlusTree.Loaders;
 using Zentarix.LogicalTable.BPlusTree;
 using Zentarix.LogicalTable;
-using Zentarix.LogicalTable.RowStorage;
 using System.Collections.Generic;
 
 namespace Zentarix.BPlusTree

@@ -596,6 +596,17 @@ namespace Zentarix.BPlusTree
             
             val = values[position];
 
+            // A single tree keeps the value in the leaf itself, so the key goes with it.
+            if (this.Tree.SingleTree)
+            {
+                if (val == value)
+                {
+                    RemoveKey(key, false);
+                    lastValue = true;
+                }
+                return false;
+            }
+
             long result = this.Tree.DTree.Remove(value, val);
 
             // A result of 0 means the data tree is now empty, so the key itself is dropped without

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using Zentarix.Client;
 using Zentarix.LogicalTable;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.BPlusTree
 {

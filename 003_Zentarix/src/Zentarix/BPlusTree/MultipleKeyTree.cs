@@ -555,7 +555,7 @@ namespace Zentarix.BPlusTree
                 else
                     ls.LastLeafKeyIndex = l.KeyCount - 1;
             }
-            else if (limit == 0)
+            else if (limit == 0 && checklimit)
                 ls.LastLeafKeyIndex = l.KeyCount - 1;
             else
             {
@@ -630,7 +630,7 @@ namespace Zentarix.BPlusTree
                 if (ls.FirstLeafKeyIndex < 0)
                     ls.FirstLeafKeyIndex= 0;
             }
-            else if (limit == 0)
+            else if (limit == 0 && checklimit)
                 ls.FirstLeafKeyIndex = 0;
             else
                 if (checklimit)

@@ -389,7 +389,7 @@ namespace Zentarix.BPlusTree {
                 return LeafSetToLong (ls[0], false);
             }
             long[] result = LeafSetToLong (ls[0], false);
-            for (int i = 1; i < ls.Length - 1; i++) {
+            for (int i = 1; i < ls.Length; i++) {
                 result = Intersection (ls[i], result);
                 if (result == null) {
                     return null;

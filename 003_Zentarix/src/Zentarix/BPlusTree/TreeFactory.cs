@@ -7,6 +7,7 @@ using Zentarix.BPlusTree.Tree;
 using Zentarix.BPlusTree.Comparers;
 using Zentarix.Common;
 using Zentarix.Client;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.BPlusTree {
     /// <summary>

@@ -99,7 +99,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(int value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.Int32);
+            return InsertLong((long)value, UUID, LooseTypes.IntType);
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(uint value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.UInt32);
+            return InsertLong((long)value, UUID, LooseTypes.UIntType);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(long value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.Int64);
+            return InsertLong((long)value, UUID, LooseTypes.LongType);
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace Zentarix.FileSystem
         {
             // The ulong is reinterpreted bit for bit. Values above long.MaxValue are stored as
             // negative longs under the UInt64 tag.
-            return InsertLong((long)value, UUID, LooseTypes.UInt64);
+            return InsertLong((long)value, UUID, LooseTypes.ULongType);
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(Int16 value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.Int16);
+            return InsertLong((long)value, UUID, LooseTypes.ShortType);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(UInt16 value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.UInt16);
+            return InsertLong((long)value, UUID, LooseTypes.UShortType);
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(byte value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.Byte);
+            return InsertLong((long)value, UUID, LooseTypes.ByteType);
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(SByte value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.SByte);
+            return InsertLong((long)value, UUID, LooseTypes.SByteType);
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace Zentarix.FileSystem
         public long Insert(Boolean value, long UUID)
         {
             // Booleans are stored inline as 1 or 0. GetBool treats any non-zero value as true.
-            return InsertLong(value ? 1L : 0L, UUID, LooseTypes.Boolean);
+            return InsertLong(value ? 1L : 0L, UUID, LooseTypes.BoolType);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(Double value, long UUID)
         {
-            return InsertDouble(value, UUID, LooseTypes.Double);
+            return InsertDouble(value, UUID, LooseTypes.DoubleType);
         }
 
         /// <summary>
@@ -214,7 +214,7 @@ namespace Zentarix.FileSystem
         {
             // Singles are widened to double and tagged Double, so a read returns them as doubles
             // with no Single tag.
-            return InsertDouble(value, UUID, LooseTypes.Double);
+            return InsertDouble(value, UUID, LooseTypes.DoubleType);
         }
 
         public byte[] Get(long HeadSector, out long UUID, out LooseTypes Type)
@@ -228,7 +228,7 @@ namespace Zentarix.FileSystem
 
             // For String records the value is returned from the first variable chunk. For every
             // other tag the 8 inline value bytes are copied from the fixed record.
-            if (Type == LooseTypes.String) return chunks[0];
+            if (Type == LooseTypes.VariableType) return chunks[0];
 
             byte[] tmp = new byte[8];
             Utils.BlockCopy(FixedBuffer, 8, tmp, 0, 8);

@@ -105,7 +105,7 @@ namespace Zentarix.FileSystem
             // creation fails.
             if (z != PhysicalTable.HeaderLayoutPageNo)
             {
-                throw new ZentarixException(LogicalTable.Text.CannotUpdateHeader);
+                throw new ZentarixException(Zentarix.LogicalTable.Text.CannotUpdateHeader);
             }
             LF.Flush();
             LF.Close();

@@ -1405,7 +1405,7 @@ namespace Zentarix.LogicalTable
                         if (orderClause != null && orderClause.Length > 0)
                         {
                             List<Condition> indexConditions;
-                            resultByType = global::LogicalTableSearch.IndexedTableSearch.Find(this, orderClause, aType, additionalNextOrOperation, top, false, out indexConditions);
+                            resultByType = global::LogicalTableSearch.IndexedTableSearch.Find(this, orderClause, aType, additionalNextOrOperation, (whereClause == null || whereClause.Length == 0) ? top : -1, false, out indexConditions);
                             if (indexConditions.Count > 0)
                             {
                                 if (whereClause == null)

@@ -179,10 +179,10 @@ namespace Zentarix.LogicalTable
                 List<int> fixedFields = new List<int>();
                 foreach (FieldMetatable fmt in meta.Fields)
                 {
-                    if (fmt.FieldType == (int)DBTypes.String)
+                    if (fmt.FieldType == (int)DBTypes.String && fmt.IsArray == 0)
                         strings++;
                     else
-                        fixedFields.Add(Utils.GetSize((DBTypes)fmt.FieldType));
+                        fixedFields.Add(fmt.IsArray > 0 ? 8 : Utils.GetSize((DBTypes)fmt.FieldType));
                 }
                 TableFactory.CreateTable(db.Storage, meta.TypeName, fixedFields.ToArray(), strings, db.VarFieldChunkSize);
             }

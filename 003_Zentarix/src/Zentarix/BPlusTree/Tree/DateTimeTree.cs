@@ -5,6 +5,7 @@ using Zentarix.Client;
 using Zentarix.LogicalTable;
 using Zentarix.Common;
 using Zentarix.BPlusTree.Comparers;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.BPlusTree.Tree
 {

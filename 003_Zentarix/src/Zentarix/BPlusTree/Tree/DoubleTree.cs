@@ -4,6 +4,7 @@ using Zentarix.Common;
 using Zentarix.BPlusTree.Comparers;
 using Zentarix.BPlusTree.Loaders;
 using Zentarix.LogicalTable;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.BPlusTree.Tree
 {

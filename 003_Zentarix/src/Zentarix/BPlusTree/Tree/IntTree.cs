@@ -5,6 +5,7 @@ using Zentarix.BPlusTree.Loaders;
 using Zentarix.Common;
 using Zentarix.LogicalTable;
 using Zentarix.Client;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.BPlusTree.Tree
 {

@@ -8,6 +8,7 @@ namespace Zentarix.BPlusTree.Tree
     using LogicalTable;
     using System;
     using System.Collections.Generic;
+    using Text = Zentarix.LogicalTable.Text;
 
     /// <summary>
     /// B+ tree keyed on 64-bit integers, ordered by ComparerNumber unless another comparer is

@@ -9,7 +9,6 @@ namespace Zentarix.BPlusTree.Tree
     // 64 bit long number
 	using System;
 	using System.Collections;
-    using Zentarix.BPlusTree.Nodes;
 
     /// <summary>
     /// B+ tree keyed by unsigned 64-bit values, using ComparerNumber unless another comparer is

@@ -5,6 +5,7 @@ using Zentarix.Client;
 using System.Threading;
 using Zentarix.Common;
 using Zentarix.LogicalTable;
+using Text = Zentarix.LogicalTable.Text;
 namespace Zentarix.FileSystem.Cache
 {
     class CacheManager

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Zentarix.Common;
-using Zentarix.FileSystem.Compression;
 
 namespace Zentarix.FileSystem.Cache
 {

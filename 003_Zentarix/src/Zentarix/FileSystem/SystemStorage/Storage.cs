@@ -7,6 +7,7 @@ using Zentarix.Common;
 using Zentarix.LogicalTable;
 using Zentarix.BPlusTree;
 using Zentarix.BPlusTree.Tree;
+using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.FileSystem.SystemStorage
 {
@@ -193,6 +194,8 @@ namespace Zentarix.FileSystem.SystemStorage
             fs.Write(Block, 0, Block.Length);
            
             EntryTable ETable = new EntryTable();
+            // Mono's marshaller leaves a null ByValArray unwritten, so the slots are allocated.
+            ETable.Entries = new Entry[MaxEntries];
             ETable.Header.NextEntryTable = -1;
             ETable.Header.EntriesNo = 0;
             // The empty table is written at EntryTableStart, directly after the header, which is
@@ -375,6 +378,7 @@ namespace Zentarix.FileSystem.SystemStorage
                         ETable = (EntryTable)Utils.CastToObject(Block, 0, typeof(EntryTable));
 
                         FAT SFATable = new FAT();
+                        SFATable.FragmentsSeekPos = new long[MaxEntryNameLen];
                         SFATable.NextFAT = -1;
                         SFATable.FreeSeekPos = 0;
 
@@ -534,7 +538,7 @@ namespace Zentarix.FileSystem.SystemStorage
         /// </summary>
         public Stream GetStream(string entryFullName)
         {
-            Logger.WriteLine(LoggerMode.SystemTable, "Storage.GetStream method: " + entryFullName);
+            Logger.WriteLine(LoggerMode.Debug, "Storage.GetStream method: " + entryFullName);
 
             string entryName = GetHashedEntryName(entryFullName);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zentarix.LogicalTable.Hashing;
 using Zentarix.Common;
 using Zentarix.Client;
 
@@ -48,6 +47,15 @@ namespace Zentarix.LogicalTable.Backup
                         dbOut.Store(BUD);
                     }
                 }
+            }
+            // The $LDT table has no table info, but holds the arrays and values the objects
+            // refer to, so its records are tagged with its own mask.
+            foreach (long index in databaseIn.ldt.pTable.GetAll())
+            {
+                BUD = new BackUpData();
+                BUD.parent = databaseIn.ldt.UidMask;
+                databaseIn.ldt.pTable.Get(index, out BUD.fixedRecord, out BUD.varRecord);
+                dbOut.Store(BUD);
             }
         }
 
@@ -118,6 +126,12 @@ namespace Zentarix.LogicalTable.Backup
                 {
                     table.Insert(Aobj.fixedRecord, Aobj.varRecord);
                 }
+            }
+            Parameters ldtParameters = dbIn.CreateParameters();
+            ldtParameters["parent"] = databaseOut.ldt.UidMask;
+            foreach (BackUpData Aobj in dbIn.ExecuteQuery("select BackUpData where parent = @parent", ldtParameters))
+            {
+                databaseOut.ldt.Insert(Aobj.fixedRecord, Aobj.varRecord);
             }
 
 

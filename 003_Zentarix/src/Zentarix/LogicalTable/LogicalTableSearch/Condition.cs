@@ -207,7 +207,7 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                     RpnParameter val = (RpnParameter)ri;
 
                     //skip RpnConst
-                    if (val.ParamType != ParamTypeEnum.ConstantArray && val.Name[0] != '@')
+                    if (val.ParamType != ParamTypeEnum.ConstantArray && val.Name[0] != '@' && val.Name != RpnParameter.AlmostOrder.Name)
                     {
                         if (firstTypeMask > 0)
                         {

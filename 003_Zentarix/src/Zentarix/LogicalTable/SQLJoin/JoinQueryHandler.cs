@@ -1,5 +1,5 @@
 using Zentarix.Client;
-using Zentarix.LogicalTable.SQLParser;
+using SQLParser;
 using Zentarix.LogicalTable.LogicalTableSearch;
 using System.Collections.Generic;
 using Zentarix.Common;

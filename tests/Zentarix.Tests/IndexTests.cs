@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Xunit;
+using Zentarix.BPlusTree;
+using Zentarix.FileSystem.SystemStorage;
+
+namespace Zentarix.Tests
+{
+    /// <summary>
+    /// Index trees made and opened through TreeFactory over storage entries, as Database does.
+    /// The storage keeps its in-memory switch in static state, so its users run one at a time.
+    /// </summary>
+    [Collection("Storage")]
+    public class IndexTests : IDisposable
+    {
+        readonly string path = Path.Combine(Path.GetTempPath(), "zx_index_" + Guid.NewGuid().ToString("N"));
+        Storage storage;
+
+        public IndexTests()
+        {
+            Storage.CreateStorage(path, 64 * 1024, true);
+            storage = new Storage(path);
+        }
+
+        public void Dispose()
+        {
+            storage.Close();
+            File.Delete(path);
+        }
+
+        void Create<T>(string name, bool unique, int keySize)
+        {
+            storage.CreateEntry(name + ".idx");
+            if (!unique)
+                storage.CreateEntry(name + ".dat");
+            TreeHeader header = new TreeHeader(128, unique ? 1 : 16);
+            header.KeySize = keySize;
+            TreeFactory<T>.CreateTree(header, storage.GetStream(name + ".idx"), unique ? null : storage.GetStream(name + ".dat"));
+        }
+
+        ITree<T> Open<T>(string name, bool unique, IComparer<T> comparer)
+        {
+            if (unique)
+                return TreeFactory<T>.OpenTree(storage.GetStream(name + ".idx"), comparer);
+            return TreeFactory<T>.OpenTree(storage.GetStream(name + ".idx"), storage.GetStream(name + ".dat"), comparer);
+        }
+
+        ITree<T> Reopen<T>(ITree<T> tree, string name, bool unique, IComparer<T> comparer)
+        {
+            tree.Close();
+            storage.Close();
+            storage = new Storage(path);
+            return Open<T>(name, unique, comparer);
+        }
+
+        static long[] Ids<T>(SortedDictionary<T, SortedSet<long>> model, Func<T, bool> take)
+        {
+            return model.Where(p => take(p.Key)).SelectMany(p => p.Value).Distinct().OrderBy(v => v).ToArray();
+        }
+
+        static long[] Sorted(long[] ids)
+        {
+            return ids.OrderBy(v => v).ToArray();
+        }
+
+        /// <summary>
+        /// Lookups and ranges around each probe key give what the model holds.
+        /// </summary>
+        static void AssertAnswers<T>(ITree<T> tree, SortedDictionary<T, SortedSet<long>> model, T[] probes)
+        {
+            IComparer<T> c = model.Comparer;
+            for (int i = 0; i < probes.Length; i++)
+            {
+                T p = probes[i];
+                Assert.Equal(Ids(model, k => c.Compare(k, p) == 0), tree.LeafSetToLong(tree.GetLS(p), false));
+                Assert.Equal(Ids(model, k => c.Compare(k, p) < 0), Sorted(tree.GetLeft(p, false, 0)));
+                Assert.Equal(Ids(model, k => c.Compare(k, p) >= 0), Sorted(tree.GetRight(p, true, 0)));
+                if (i > 0)
+                {
+                    T q = probes[i - 1];
+                    Assert.Equal(Ids(model, k => c.Compare(k, q) >= 0 && c.Compare(k, p) <= 0), tree.LeafSetToLong(tree.Between(p, q), false));
+                }
+            }
+        }
+
+        [Fact]
+        public void NonUniqueNumericIndexAnswersAfterRemovalsAndReopen()
+        {
+            const int n = 20000;
+            var model = new SortedDictionary<long, SortedSet<long>>();
+            Create<long>("num", false, 0);
+            ITree<long> tree = Open<long>("num", false, null);
+            Action<long, long> insert = (k, v) =>
+            {
+                tree.Insert(k, v);
+                if (!model.ContainsKey(k))
+                    model[k] = new SortedSet<long>();
+                model[k].Add(v);
+            };
+            // Scrambled order, a third of the keys twice, and one key with 60 values given in
+            // descending order: pages split on all levels of the index and in a data tree.
+            for (long i = 0; i < n; i++)
+                insert(i * 7919 % n * 2, i);
+            for (long i = 0; i < n; i += 3)
+                insert(i * 2, n + i);
+            for (long v = 60; v >= 1; v--)
+                insert(-2, v);
+
+            for (long k = 10000; k < 30000; k += 2)
+            {
+                foreach (long v in model[k])
+                    Assert.True(tree.Remove(k, v));
+                model.Remove(k);
+            }
+            for (long v = 1; v <= 50; v++)
+            {
+                tree.Remove(-2, v);
+                model[-2].Remove(v);
+            }
+
+            long[] probes = { -3, -2, -1, 0, 499, 500, 9998, 10000, 20001, 29999, 30000, 33334, 39998, 40000 };
+            AssertAnswers(tree, model, probes);
+            Assert.Equal(model[-2].ToArray(), tree.Get(-2));
+            tree = Reopen(tree, "num", false, null);
+            AssertAnswers(tree, model, probes);
+            tree.Close();
+        }
+
+        [Fact]
+        public void UniqueStringIndexAnswersAfterRemovalsAndReopen()
+        {
+            const int n = 15000;
+            var model = new SortedDictionary<string, SortedSet<long>>(StringComparer.Ordinal);
+            Create<string>("str", true, 64);
+            ITree<string> tree = Open<string>("str", true, null);
+            for (int i = 0; i < n; i++)
+            {
+                string k = "k" + (i * 7919 % n).ToString("D6");
+                tree.Insert(k, i);
+                model[k] = new SortedSet<long> { i };
+            }
+            // A key inserted again keeps only its new value.
+            tree.Insert("k000007", 99999);
+            model["k000007"] = new SortedSet<long> { 99999 };
+            for (int i = 2000; i < 9000; i++)
+            {
+                string k = "k" + i.ToString("D6");
+                Assert.True(tree.Remove(k, model[k].Min));
+                model.Remove(k);
+            }
+
+            string[] probes = { "a", "k000007", "k001999", "k002000", "k005", "k009000", "k012345", "k0123456", "l" };
+            AssertAnswers(tree, model, probes);
+            tree = Reopen(tree, "str", true, null);
+            AssertAnswers(tree, model, probes);
+            tree.Close();
+        }
+
+        [Fact]
+        public void CaseInsensitiveStringIndexFindsKeyInOtherCase()
+        {
+            IComparer<string> comparer = new Zentarix.Common.StringComparer(true, CultureInfo.InvariantCulture);
+            Create<string>("ci", false, 64);
+            ITree<string> tree = Open("ci", false, comparer);
+            tree.Insert("Zürich", 1);
+            tree.Insert("Bern", 2);
+            tree.Insert("ZÜRICH", 3);
+            tree = Reopen(tree, "ci", false, comparer);
+            Assert.Equal(new long[] { 1, 3 }, tree.Get("zürich"));
+            Assert.Equal(new long[] { 2 }, tree.Get("BERN"));
+            tree.Close();
+        }
+    }
+}
