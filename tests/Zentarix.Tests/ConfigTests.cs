@@ -30,5 +30,18 @@ namespace Zentarix.Tests
                 ConfigManager<ServerConfig>.ReadConfig();
             }
         }
+
+        [Fact]
+        public void ServerMessagesComeFromBothResourceClasses()
+        {
+            // Zentarix.Common.Text
+            var conversion = Assert.Throws<QueryException>(() => Converter.ToInt(new RpnStringValue("abc")));
+            Assert.Equal(string.Format(Zentarix.Common.Text.CannotConvert0ToInt, "abc"), conversion.Message);
+            Assert.Contains("abc", conversion.Message);
+            // Zentarix.LogicalTable.Text
+            var index = Assert.Throws<Zentarix.Client.ZentarixException>(() => Zentarix.BPlusTree.TreeFactory<long>.OpenTree((Stream)null, (Stream)null));
+            Assert.Equal(Zentarix.LogicalTable.Text.IndexStreamIsNULL, index.Message);
+            Assert.False(string.IsNullOrEmpty(index.Message));
+        }
     }
 }

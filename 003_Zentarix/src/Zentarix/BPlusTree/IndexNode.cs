@@ -7,11 +7,14 @@ using Text = Zentarix.LogicalTable.Text;
 namespace Zentarix.BPlusTree
 {
     /// <summary>
-    /// Внутренний узел Б-дерева. It holds up to MaxKeyCount separator keys, and each key has a
-    /// child page in LowNodes holding the keys up to it. DownNode is the child for keys greater
-    /// than every separator, so a page with n keys routes to n + 1 children. An empty page keeps
-    /// its only child in LowNodes[0].
+    /// Внутренний узел Б-дерева
     /// </summary>
+    /// <remarks>
+    /// It holds up to MaxKeyCount separator keys, and each key has a child page in LowNodes that
+    /// holds the keys up to it. DownNode is the child for keys greater than every separator, so a
+    /// page with n keys routes to n + 1 children. An empty page keeps its only child in
+    /// LowNodes[0]. DataIndexNode is the same page for the long keys of the data trees.
+    /// </remarks>
     [Serializable()]
     internal class IndexNode<T> : Node<T>
     {
@@ -24,7 +27,7 @@ namespace Zentarix.BPlusTree
         private long downNode = -1;
 
         /// <summary>
-        /// Создает новый пустой внутренний узел. It gets a page only when the loader saves it.
+        /// Создает новый пустой внутренний узел; it gets a page when the loader saves it.
         /// </summary>
         internal IndexNode(MultipleKeyTree<T> Tree)
             : base(Tree)

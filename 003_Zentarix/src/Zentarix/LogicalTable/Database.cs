@@ -1021,11 +1021,11 @@ namespace Zentarix.LogicalTable
                         CultureInfo cultureCache = string.IsNullOrEmpty(culture) ? CultureInfo.CurrentCulture : new CultureInfo(culture);
                         if (isUnique)
                         {
-                            opentree = TreeFactory<string>.OpenTree(stIdx, new Zentarix.Common.StringComparer(isCaseSensitive, cultureCache));
+                            opentree = TreeFactory<string>.OpenTree(stIdx, new Zentarix.Common.StringComparer(!isCaseSensitive, cultureCache));
                         }
                         else
                         {
-                            opentree = TreeFactory<string>.OpenTree(stIdx, stData, new Zentarix.Common.StringComparer(isCaseSensitive, cultureCache));
+                            opentree = TreeFactory<string>.OpenTree(stIdx, stData, new Zentarix.Common.StringComparer(!isCaseSensitive, cultureCache));
                         }
                         break;
                     case DBTypes.Decimal:
