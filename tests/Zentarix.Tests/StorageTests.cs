@@ -7,6 +7,7 @@ using Zentarix.FileSystem.SystemStorage;
 
 namespace Zentarix.Tests
 {
+    [Collection("Storage")]
     public class StorageTests
     {
         static byte[] Bytes(int count, int seed)

@@ -61,6 +61,8 @@ namespace Zentarix.Common {
 		public static byte[] CastToBytes(ValueType anything) {
 			int len = Marshal.SizeOf(anything);
 			IntPtr i = Marshal.AllocHGlobal(len);
+			// Fields the marshaller leaves unwritten (a null fixed-size array) stay zero.
+			Marshal.Copy(new byte[len], 0, i, len);
 
 			// Create another array to receive the data
 			Marshal.StructureToPtr(anything, i, false);
@@ -1909,6 +1911,10 @@ namespace Zentarix.Common {
 					return "bool";
 				case DBTypes.DateTime:
 					return "DateTime";
+				case DBTypes.Guid:
+					return "Guid";
+				case DBTypes.String:
+					return "string";
 				default:
 					return "long";
 			}
