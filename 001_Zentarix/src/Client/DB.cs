@@ -296,6 +296,7 @@ namespace Zentarix.Client
             {
                 serverConn.CloseDb(connectionID, currentDb);
                 server.Close();
+                currentDb = -1;
             }
         }
 
@@ -1188,7 +1189,7 @@ namespace Zentarix.Client
         }
 
         /// <summary>
-        /// Deletes all objects of the type of the supplied object.
+        /// Deletes the supplied object and every object it refers to.
         /// </summary>
         /// <param name="obj">The obj.</param>
         public void DeleteAll(object obj)
@@ -1203,7 +1204,7 @@ namespace Zentarix.Client
         private void DeleteAll(long uid)
         {
             // The "all" argument widens the delete from the object with this uid to every object
-            // of its type.
+            // it refers to.
             serverConn.Delete(connectionID, currentDb, "all", uid);
         }
 

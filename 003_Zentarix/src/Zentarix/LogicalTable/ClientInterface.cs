@@ -144,6 +144,7 @@ namespace Zentarix.LogicalTable {
 
         public void Compact (Guid connectionId, int curDbCode) {
             GetDb (connectionId, curDbCode).Compact ();
+            DbPool.Reopen (curDbCode, this);
         }
         
         public void Update (Guid connectionId, int dbCode, long objectUid, byte[] fixedData, byte[][] varData) {

@@ -59,6 +59,22 @@ namespace Zentarix.LogicalTable
             return dbCode;
         }
 
+        /// <summary>
+        /// Opens the database of the given code again under the same code; Compact leaves it
+        /// closed.
+        /// </summary>
+        internal static void Reopen(int dbCode, IClientInterface client)
+        {
+            lock (lockMe)
+            {
+                Database db = dbList[dbCode];
+                string dbFile = Path.Combine(ConfigManager<ServerConfig>.Config.ServerSettings.DatabasePath, db.Name + ".eq");
+                dbList[dbCode] = db = new Database(db.Name, dbFile, client);
+                db.DbCode = dbCode;
+                db.InitializeDbData(client);
+            }
+        }
+
         private static bool IsInsideFolder(string basePath, string filePath)
         {
             // A null or empty base path means the current directory.
@@ -75,7 +91,8 @@ namespace Zentarix.LogicalTable
             // Walking from the end keeps RemoveAt from shifting entries not yet visited.
             for (int i = dbList.Count - 1; i >= 0; i--)
             {
-                dbList[i].Close();
+                if (dbList[i] != null)
+                    dbList[i].Close();
                 dbList.RemoveAt(i);
             }
         }
@@ -86,7 +103,8 @@ namespace Zentarix.LogicalTable
             if (db != null)
             {
                 db.Close();
-                dbList.RemoveAt(dbCode);
+                // The slot is emptied, not removed, so the codes of the other open databases stay.
+                dbList[dbCode] = null;
                 dbNameList.Remove(db.Name.ToLowerInvariant());
             }
         }
