@@ -283,9 +283,9 @@ namespace Client
                         break;
 
                     default:
-                        // DateTime and Guid values get a sixteen-byte buffer; every other scalar
-                        // gets eight bytes, the size of a long.
-                        if (param.Type == LooseTypes.DateTimeType || param.Type == LooseTypes.GuidType)
+                        // DateTime, Guid and decimal values get a sixteen-byte buffer; every other
+                        // scalar gets eight bytes, the size of a long.
+                        if (param.Type == LooseTypes.DateTimeType || param.Type == LooseTypes.GuidType || param.Type == LooseTypes.DecimalType)
                         {
                             data = new byte[16];
                         }

@@ -39,28 +39,28 @@ namespace Zentarix.Linq
 		public static Query<TSource> OrderByDescending<TSource, TKey> (this Query<TSource> source, Expression<Func<TSource, TKey>> keySelector)
 		{
             source.OrderByExpression.Push(keySelector);
-            source.IsOrderDescending = true;
+            source.DescendingKeys.Add(keySelector);
 			return source;
 		}
 
 		public static Query<TSource> OrderByDescending<TSource, TKey> (this Query<TSource> source, Expression<Func<TSource, TKey>> keySelector, IComparer<TKey> comparer)
 		{
             source.OrderByExpression.Push(keySelector);
-            source.IsOrderDescending = true;
+            source.DescendingKeys.Add(keySelector);
 			return source;
 		}
 
 		public static Query<TSource> ThenByDescending<TSource, TKey> (this Query<TSource> source, Expression<Func<TSource, TKey>> keySelector)
 		{
             source.OrderByExpression.Push(keySelector);
-            source.IsOrderDescending = true;
+            source.DescendingKeys.Add(keySelector);
 			return source;
 		}
 
 		public static Query<TSource> ThenByDescending<TSource, TKey> (this Query<TSource> source, Expression<Func<TSource, TKey>> keySelector, IComparer<TKey> comparer)
 		{
             source.OrderByExpression.Push(keySelector);
-            source.IsOrderDescending = true;
+            source.DescendingKeys.Add(keySelector);
 			return source;
 		}
 

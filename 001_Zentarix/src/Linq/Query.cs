@@ -29,7 +29,7 @@ namespace Zentarix.Linq
         /// </summary>
         internal int SelectTop = -1;
         internal int Skip = -1;
-        internal bool IsOrderDescending;
+        internal HashSet<Expression> DescendingKeys = new HashSet<Expression>();
         internal Type SourceType;
         internal string typeName;
 
@@ -121,13 +121,13 @@ namespace Zentarix.Linq
                 queryText += " ORDER BY ";
                 string separator = String.Empty;
 
-                // A stack enumerates the newest entry first, so Reverse restores call order. After
-                // any descending call, DESC applies to every key: OrderBy(a).ThenByDescending(b)
-                // gives "a DESC, b DESC".
+                // A stack enumerates the newest entry first, so Reverse restores call order. DESC
+                // goes to the keys given by a descending call: OrderBy(a).ThenByDescending(b)
+                // gives "a, b DESC".
                 foreach (Expression e in OrderByExpression.Reverse())
                 {
                     queryText += separator;
-                    queryText += provider.GetQueryText(e) + (IsOrderDescending ? " DESC" : String.Empty);
+                    queryText += provider.GetQueryText(e) + (DescendingKeys.Contains(e) ? " DESC" : String.Empty);
                     separator = ", ";
                 }
             }

@@ -429,11 +429,12 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                             case LooseTypes.SimpleArray:
                                 // Array-typed parameters replace the slot with an external
                                 // constant array. The slot's All/Any search method carries over,
-                                // so the replacing item keeps the quantifier written in the query.
+                                // so the replacing item keeps the quantifier written in the query;
+                                // a slot without one gets Default, so the list is rewound each row.
                                 ConstantExternalArray cea = new ConstantExternalArray(par.Name);
                                 cea.SetValues((Array)par.Value);
                                 RpnParameter prp = (RpnParameter)this.rpnValues[i];
-                                if (prp.ArraySearcherMethod == ArraySearcher.Default)
+                                if (prp.ArraySearcherMethod == ArraySearcher.NoneArray)
                                 {
                                     cea.ArraySearcherMethod = ArraySearcher.Default;
                                 }
@@ -451,7 +452,7 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                                 this.rpnValues[i] = new RpnBoolValue((bool)par.Value);
                                 break;
                             case LooseTypes.ByteType:
-                                this.rpnValues[i] = new RpnNumericValue((long)par.Value);
+                                this.rpnValues[i] = new RpnNumericValue(Convert.ToInt64(par.Value));
                                 break;
                             case LooseTypes.DateTimeType:
                                 this.rpnValues[i] = new RpnDateTimeValue((DateTime)par.Value);
@@ -465,11 +466,10 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                             case LooseTypes.DoubleType:
                                 this.rpnValues[i] = new RpnNumericValue((double)par.Value);
                                 break;
-                            // FloatType values are widened to double. ByteType, SByteType,
-                            // ShortType, UShortType and UIntType are unboxed as long, which only
-                            // succeeds if the supplied object is actually boxed as a long.
+                            // FloatType values are widened to double; ByteType, SByteType,
+                            // ShortType, UShortType and UIntType to long.
                             case LooseTypes.FloatType:
-                                this.rpnValues[i] = new RpnNumericValue((double)par.Value);
+                                this.rpnValues[i] = new RpnNumericValue(Convert.ToDouble(par.Value));
                                 break;
                             case LooseTypes.IntType:
                                 this.rpnValues[i] = new RpnNumericValue((int)par.Value);
@@ -478,19 +478,19 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                                 this.rpnValues[i] = new RpnNumericValue((long)par.Value);
                                 break;
                             case LooseTypes.SByteType:
-                                this.rpnValues[i] = new RpnNumericValue((long)par.Value);
+                                this.rpnValues[i] = new RpnNumericValue(Convert.ToInt64(par.Value));
                                 break;
                             case LooseTypes.ShortType:
-                                this.rpnValues[i] = new RpnNumericValue((long)par.Value);
+                                this.rpnValues[i] = new RpnNumericValue(Convert.ToInt64(par.Value));
                                 break;
                             case LooseTypes.UIntType:
-                                this.rpnValues[i] = new RpnNumericValue((long)par.Value);
+                                this.rpnValues[i] = new RpnNumericValue(Convert.ToInt64(par.Value));
                                 break;
                             case LooseTypes.ULongType:
                                 this.rpnValues[i] = new RpnNumericValue((ulong)par.Value);
                                 break;
                             case LooseTypes.UShortType:
-                                this.rpnValues[i] = new RpnNumericValue((long)par.Value);
+                                this.rpnValues[i] = new RpnNumericValue(Convert.ToInt64(par.Value));
                                 break;
                         }
                     }

@@ -94,6 +94,11 @@ namespace Zentarix.LogicalTable.SQLJoin
             parameter.infoChain = chain.Count > 1 ? chain : null;
             parameter.firstFieldByType = FieldsByType(type, chain[0]);
             parameter.lastFieldByType = FieldsByType(current, chain[chain.Count - 1]);
+            // a path through an array is iterated (Default) unless ANY or ALL asked otherwise
+            if (parameter.ArraySearcherMethod == ArraySearcher.NoneArray && chain.Exists(f => f.IsArray > 0))
+            {
+                parameter.ArraySearcherMethod = ArraySearcher.Default;
+            }
             return true;
         }
 

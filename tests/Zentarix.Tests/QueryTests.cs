@@ -1,0 +1,104 @@
+using System.Collections;
+using System.Linq;
+using Xunit;
+using Zentarix.Client;
+using Zentarix.Linq;
+using Text = Zentarix.LogicalTable.Text;
+
+namespace Zentarix.Tests
+{
+    public class QueryTests
+    {
+        /// <summary>Ann 30, Bob 40, Cy 25 and Dan 40, stored in this order; Ann and Cy live in Oslo.</summary>
+        static TestDatabase Seed()
+        {
+            var t = new TestDatabase();
+            City oslo = new City { Name = "Oslo" }, paris = new City { Name = "Paris" };
+            t.Db.Store(new Person { Name = "Ann", Age = 30, Email = "ann@x", Home = oslo, Scores = new[] { 1, 2 } });
+            t.Db.Store(new Person { Name = "Bob", Age = 40, Email = "bob@x", Home = paris, Scores = new[] { 3 } });
+            t.Db.Store(new Person { Name = "Cy", Age = 25, Email = "cy@x", Home = oslo });
+            t.Db.Store(new Person { Name = "Dan", Age = 40, Email = "dan@x", Home = paris, Scores = new[] { 2, 5 } });
+            return t;
+        }
+
+        static string Names(IEnumerable people) => string.Join(" ", people.Cast<Person>().Select(p => p.Name));
+
+        [Fact]
+        public void WhereMatchesIndexedPlainAndPathFields()
+        {
+            using (var t = Seed())
+            {
+                Assert.Equal("Bob", Names(t.Db.ExecuteQuery("select Person where Email = 'bob@x'")));
+                Assert.Equal("Ann Bob Dan", Names(t.Db.ExecuteQuery("select Person where Age > 28")));
+                Assert.Equal("Ann Cy", Names(t.Db.ExecuteQuery("select Person where Home.Name = 'Oslo'")));
+            }
+        }
+
+        [Fact]
+        public void LikeBetweenInAndContainsOnAnArray()
+        {
+            using (var t = Seed())
+            {
+                Assert.Equal("Ann Dan", Names(t.Db.ExecuteQuery("select Person where Name like '%n'")));
+                Assert.Equal("Ann", Names(t.Db.ExecuteQuery("select Person where Age between 26 and 35")));
+                Assert.Equal("Cy Dan", Names(t.Db.ExecuteQuery("select Person where Name in ('Dan', 'Cy')")));
+                Assert.Equal("Ann Dan", Names(t.Db.ExecuteQuery("select Person where Scores contains 2")));
+            }
+        }
+
+        [Fact]
+        public void OrderByTwoKeysThenSkipAndTop()
+        {
+            using (var t = Seed())
+            {
+                Assert.Equal("Bob Dan Ann Cy", Names(t.Db.ExecuteQuery("select Person order by Age desc, Name asc")));
+                Assert.Equal("Dan Ann", Names(t.Db.ExecuteQuery("select skip 1 top 2 Person order by Age desc, Name")));
+            }
+        }
+
+        [Fact]
+        public void ParametersOfEveryKindAndDepthReachTheServer()
+        {
+            using (var t = Seed())
+            {
+                var ps = t.Db.CreateParameters();
+                ps["min"] = (short)26;
+                ps["max"] = 35m;
+                ps.AddList("names", new[] { "Cy", "Ann" });
+                Assert.Equal("Ann", Names(t.Db.ExecuteQuery("select Person where Age between @min and @max", ps)));
+                Assert.Equal("Ann Cy", Names(t.Db.ExecuteQuery("select Person where Name in (@names)", ps)));
+
+                // depth 0 leaves references out; the default (-1) brings the whole graph
+                var ann = (Person)t.Connect().ExecuteScalar("select Person where Age between @min and @max", 0, ps);
+                Assert.Null(ann.Home);
+                Assert.Equal("Oslo", ((Person)t.Connect().ExecuteScalar("select Person where Name = 'Ann'")).Home.Name);
+            }
+        }
+
+        [Fact]
+        public void LinqGivesTheObjectsOfTheQueryTextItBuilds()
+        {
+            using (var t = Seed())
+            {
+                var linq = t.Db.Query<Person>().Where(p => p.Age > 26).OrderByDescending(p => p.Age).ThenBy(p => p.Name).ToList();
+                var text = t.Db.ExecuteQuery("SELECT Zentarix.Tests.Person WHERE Age > 26 ORDER BY Age DESC, Name").Cast<Person>();
+                Assert.Equal(text, linq);
+                Assert.Equal("Bob Dan Ann", Names(linq));
+            }
+        }
+
+        [Fact]
+        public void QueryMistakesComeBackWithTheServersMessages()
+        {
+            using (var t = Seed())
+            {
+                Assert.Equal(string.Format(Text.SyntaxOf0IsCorrupted, "Age >"),
+                    Assert.ThrowsAny<ZentarixException>(() => t.Db.ExecuteScalar("select Person where Age >")).Message);
+                Assert.Equal(string.Format(Text.CouldnTFindRequestedType0, "Nobody"),
+                    Assert.ThrowsAny<ZentarixException>(() => t.Db.ExecuteScalar("select Nobody")).Message);
+                Assert.Equal(Text.JOINNotSupported,
+                    Assert.ThrowsAny<ZentarixException>(() => t.Db.ExecuteScalar("select p, c from Person p join City c on p.Home = c.$ID")).Message);
+            }
+        }
+    }
+}
