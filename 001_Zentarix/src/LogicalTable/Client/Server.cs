@@ -105,7 +105,8 @@ namespace Zentarix.LogicalTable.Client
                 serverFormatter.TypeFilterLevel = TypeFilterLevel.Low;
 
                 channel = new TcpChannel(dictionary, clientFormatter, serverFormatter);
-                ChannelServices.RegisterChannel(channel, useSecurity);
+                // Mono has no secure TCP channel and refuses to register one asked to be secure.
+                ChannelServices.RegisterChannel(channel, useSecurity && Type.GetType("Mono.Runtime") == null);
             }
 
             this.EntryPoint = (IClientInterface)Activator.GetObject(typeof(IClientInterface), 

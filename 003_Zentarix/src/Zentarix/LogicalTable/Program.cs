@@ -61,8 +61,9 @@ namespace Zentarix.LogicalTable
             {
                 // With no interactive user, the server runs under the service control manager.
                 // Otherwise it runs as a console application. Mono reports no interactive user
-                // even in a console, so there it always runs as a console application.
-                if (System.Environment.UserInteractive == false && Type.GetType("Mono.Runtime") == null)
+                // even in a console, so there it runs as a service only under mono-service.
+                if (System.Environment.UserInteractive == false && (Type.GetType("Mono.Runtime") == null
+                    || Environment.GetCommandLineArgs()[0].EndsWith("mono-service.exe")))
                 {
                     System.ServiceProcess.ServiceBase[] servicesToRun;
                     servicesToRun = new System.ServiceProcess.ServiceBase[] { new Program() };

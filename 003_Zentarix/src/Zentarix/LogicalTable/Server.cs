@@ -31,13 +31,15 @@ namespace Zentarix.LogicalTable
                 props.Add("bindTo", ConfigManager<ServerConfig>.Config.ServerSettings.IpAddress);
             props.Add("port", ConfigManager<ServerConfig>.Config.ServerSettings.ServerPort.ToString());
 
-            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider(null,null);
+            BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
             serverProvider.TypeFilterLevel = TypeFilterLevel.Low;
 
             props.Add("authorizationModule", typeof(WindowsUserValidator).AssemblyQualifiedName);
             BinaryClientFormatterSinkProvider clientProvider = new BinaryClientFormatterSinkProvider();
-            channel = new TcpServerChannel(props, serverProvider, new WindowsUserValidator());
-            bool secure = ConfigManager<ServerConfig>.Config.ServerSettings.Secure;
+            // Mono has neither the authorizing constructor nor a secure TCP channel: there the channel is plain.
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            channel = mono ? new TcpServerChannel(props, serverProvider) : AuthorizingChannel(props, serverProvider);
+            bool secure = ConfigManager<ServerConfig>.Config.ServerSettings.Secure && !mono;
             ChannelServices.RegisterChannel(channel,secure);
             
             RemotingConfiguration.RegisterWellKnownServiceType(
@@ -46,6 +48,14 @@ namespace Zentarix.LogicalTable
                 WellKnownObjectMode.Singleton);
             RemotingConfiguration.CustomErrorsMode = CustomErrorsModes.Off;
             alreadyPublished = true;
+        }
+
+        /// <summary>
+        /// Kept out of Publish, so that Mono, which lacks this constructor, never compiles the call.
+        /// </summary>
+        IChannel AuthorizingChannel(IDictionary props, IServerChannelSinkProvider serverProvider)
+        {
+            return new TcpServerChannel(props, serverProvider, new WindowsUserValidator());
         }
 
         public void Unpublish()
