@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Linq.Expressions;
@@ -89,84 +88,20 @@ namespace Zentarix.Linq
             }
         }
 
-        protected virtual Expression VisitUnary(UnaryExpression u)
-        {
-            Expression operand = this.Visit(u.Operand);
-            if (operand != u.Operand)
-            {
-                return Expression.MakeUnary(u.NodeType, operand, u.Type, u.Method);
-            }
-            return u;
-        }
+        protected abstract Expression VisitUnary(UnaryExpression u);
 
-        protected virtual Expression VisitBinary(BinaryExpression b)
-        {
-            Expression left = this.Visit(b.Left);
-            Expression right = this.Visit(b.Right);
-            if (left != b.Left || right != b.Right)
-            {
-                return Expression.MakeBinary(b.NodeType, left, right, b.IsLiftedToNull, b.Method);
-            }
-            return b;
-        }
+        protected abstract Expression VisitBinary(BinaryExpression b);
 
         /// <summary>
         /// Visits a constant. memberName is the name of the member read from the constant, or an
         /// empty string when the constant is used by itself; it is never null.
         /// </summary>
-        protected virtual Expression VisitConstant(ConstantExpression c, string memberName)
-        {
-            return c;
-        }
+        protected abstract Expression VisitConstant(ConstantExpression c, string memberName);
 
-        protected virtual Expression VisitMemberAccess(MemberExpression m)
-        {
-            Expression exp = m.Expression != null && m.Expression.NodeType == ExpressionType.Constant
-                ? this.VisitConstant((ConstantExpression)m.Expression, m.Member.Name)
-                : this.Visit(m.Expression);
-            if (exp != m.Expression)
-            {
-                return Expression.MakeMemberAccess(exp, m.Member);
-            }
-            return m;
-        }
+        protected abstract Expression VisitMemberAccess(MemberExpression m);
 
-        protected virtual Expression VisitMethodCall(MethodCallExpression m)
-        {
-            Expression obj = this.Visit(m.Object);
-            IEnumerable<Expression> args = this.VisitExpressionList(m.Arguments);
-            if (obj != m.Object || args != m.Arguments)
-            {
-                return Expression.Call(obj, m.Method, args);
-            }
-            return m;
-        }
+        protected abstract Expression VisitMethodCall(MethodCallExpression m);
 
-        protected virtual ReadOnlyCollection<Expression> VisitExpressionList(ReadOnlyCollection<Expression> original)
-        {
-            List<Expression> list = null;
-            for (int i = 0, n = original.Count; i < n; i++)
-            {
-                Expression p = this.Visit(original[i]);
-                if (list != null)
-                {
-                    list.Add(p);
-                }
-                else if (p != original[i])
-                {
-                    list = new List<Expression>(n);
-                    for (int j = 0; j < i; j++)
-                    {
-                        list.Add(original[j]);
-                    }
-                    list.Add(p);
-                }
-            }
-            if (list != null)
-            {
-                return list.AsReadOnly();
-            }
-            return original;
-        }
+        protected abstract ReadOnlyCollection<Expression> VisitExpressionList(ReadOnlyCollection<Expression> original);
     }
 }
