@@ -9,6 +9,12 @@ using ServerText = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.Tests
 {
+    public class GuidHolder
+    {
+        public Guid V;
+        public int After;
+    }
+
     public class JobTests
     {
         [Fact]
@@ -145,6 +151,30 @@ namespace Zentarix.Tests
                     Assert.Equal("Oslo", ann.Home.Name);
                     Assert.Equal(new[] { 1, 2 }, ann.Scores);
                     Assert.Equal(new[] { "Oslo", "Rome" }, db.Get<City>().Select(c => c.Name).OrderBy(n => n));
+                }
+                finally
+                {
+                    source.Db.DeleteDatabase(backup, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void BackupRestoresAGuidAndTheFieldAfterIt()
+        {
+            using (var source = new TestDatabase())
+            using (var target = new TestDatabase())
+            {
+                var stored = new GuidHolder { V = Guid.NewGuid(), After = 77 };
+                source.Db.Store(stored);
+                string backup = source.Name + "b";
+                source.Db.Backup(backup);
+                try
+                {
+                    target.Db.Restore(backup);
+                    GuidHolder restored = target.Connect().ExecuteQuery("select GuidHolder").Cast<GuidHolder>().Single();
+                    Assert.Equal(stored.V, restored.V);
+                    Assert.Equal(77, restored.After);
                 }
                 finally
                 {

@@ -1867,6 +1867,8 @@ namespace Zentarix.Common {
 					return 4;
 				case DBTypes.Decimal:
 					return 16;
+				case DBTypes.Guid:
+					return 16;
 				case DBTypes.Byte:
 					return 4;
 				case DBTypes.Sbyte:
