@@ -88,6 +88,16 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void SelectXProjectsTheObjectsOfTheSourceQuery()
+        {
+            using (var t = Seed())
+            {
+                var projected = t.Db.Query<Person>().Where(p => p.Age > 26).OrderByDescending(p => p.Name).Take(2).SelectX(p => p.Name + ":" + p.Age);
+                Assert.Equal(new[] { "Dan:40", "Bob:40" }, projected.ToList());
+            }
+        }
+
+        [Fact]
         public void QueryMistakesComeBackWithTheServersMessages()
         {
             using (var t = Seed())

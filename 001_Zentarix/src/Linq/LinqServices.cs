@@ -88,7 +88,8 @@ namespace Zentarix.Linq
             if (typeof(TResult).IsAssignableFrom(typeof(TSource)))
                 return source as Query<TResult>;
             else
-            return new Query<TResult>(source.provider) {typeName = source.typeName, SourceType=typeof(TSource)};
+            return new Query<TResult>(source.provider) {typeName = source.typeName, SourceType=typeof(TSource), SelectExpression = selector,
+                WhereExpression = source.WhereExpression, OrderByExpression = source.OrderByExpression, DescendingKeys = source.DescendingKeys, SelectTop = source.SelectTop, Skip = source.Skip};
 		}
 
 		public static Query<TResult> SelectX<TSource, TResult> (this Query<TSource> source, Func<TSource, int, TResult> selector)

@@ -85,8 +85,7 @@ namespace Zentarix.Linq
         {
             foreach (Object o in source)
             {
-                // The selector's method is invoked as a static method, with no target instance.
-                yield return selector.Method.Invoke(null, new Object[] { o });
+                yield return selector.DynamicInvoke(o);
             }
         }
 
