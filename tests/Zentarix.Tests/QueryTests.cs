@@ -97,6 +97,24 @@ namespace Zentarix.Tests
             }
         }
 
+        public class Shelf
+        {
+            public string Room;
+            public int Number;
+        }
+
+        [Fact]
+        public void ObjectsOfANestedClassComeBackFromAQuery()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Shelf { Room = "Hall", Number = 1 });
+                t.Db.Store(new Shelf { Room = "Attic", Number = 2 });
+                var shelves = t.Connect().ExecuteQuery("select Zentarix.Tests.QueryTests.Shelf order by Number desc").Cast<Shelf>();
+                Assert.Equal(new[] { "Attic", "Hall" }, shelves.Select(s => s.Room));
+            }
+        }
+
         [Fact]
         public void QueryMistakesComeBackWithTheServersMessages()
         {

@@ -1788,6 +1788,10 @@ namespace Zentarix.Common {
 				if(null != (type = assemblyArray[i].GetType(typeFullName)))
 					break;
 			}
+			// GetFullName names a nested class four.five: on a miss, the last '.' is tried as '+'
+			int dot = typeFullName.LastIndexOf('.');
+			if (type == null && dot > 0)
+				return GetType(typeFullName.Substring(0, dot) + "+" + typeFullName.Substring(dot + 1));
 			return type;
 			//
 			//	
