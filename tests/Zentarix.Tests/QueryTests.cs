@@ -46,6 +46,25 @@ namespace Zentarix.Tests
             }
         }
 
+        public class Rack
+        {
+            public string Name;
+            public int[] Slots;
+        }
+
+        [Fact]
+        public void AnArrayComparedWithoutAnyOrAllIsJudgedOnItsOwnRow()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Rack { Name = "a", Slots = new[] { 1, 2, 3 } });
+                t.Db.Store(new Rack { Name = "b", Slots = new[] { 4, 5 } });
+                t.Db.Store(new Rack { Name = "c", Slots = new[] { 2 } });
+                t.Db.Store(new Rack { Name = "d", Slots = new[] { 7, 2 } });
+                Assert.Equal(new[] { "b" }, t.Db.ExecuteQuery("select Rack where Slots = 4").Cast<Rack>().Select(r => r.Name));
+            }
+        }
+
         [Fact]
         public void OrderByTwoKeysThenSkipAndTop()
         {

@@ -668,7 +668,7 @@ namespace LogicalTableSearch
 			bool haveNull = false;
 			int i;
 			// Equality, in and contains must see whole arrays, so for them array elements are not
-			// reduced to their first element.
+			// reduced to their first element here; equality reduces them against a single value.
 			var toCheck = operation.OperationType != RpnOperationType.Contains &&
 				operation.OperationType != RpnOperationType.NotIn &&
 				operation.OperationType != RpnOperationType.In && 
@@ -981,7 +981,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-								    boolRes = new RpnBoolValue(val1B.EqualsTo(val2));
+								    boolRes = new RpnBoolValue(CheckDefaultArray(arrays, val1B).EqualsTo(CheckDefaultArray(arrays, val2)));
 								    values.Push(boolRes);
 								    return true;
                                 }
@@ -1012,7 +1012,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-								    boolRes = new RpnBoolValue(!val1B.EqualsTo(val2));
+								    boolRes = new RpnBoolValue(!CheckDefaultArray(arrays, val1B).EqualsTo(CheckDefaultArray(arrays, val2)));
 								    values.Push(boolRes);
 								    return true;
                                 }
