@@ -66,6 +66,17 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void ClausesRunOverSeveralLines()
+        {
+            var q = Parse("select p from\r\nT p\r\nwhere Age > 1\r\n  and Name = 'x'\r\norder by Age desc,\r\n  Name");
+            Assert.Equal("Age 1 > Name 'x' = AND", Rpn(q.where));
+            Assert.Equal(new[] { "Age", "Name" }, q.order.Select(Rpn));
+            Assert.Equal(new[] { false, true }, q.ascend.Select(o => o.Ascend));
+            Assert.Equal("p", q.pq.retTypes[0].alias);
+            Assert.Equal("T", ((SingleTable)q.pq.Root).typeName);
+        }
+
+        [Fact]
         public void SkipAndTopTakeNumbersOrParameters()
         {
             var pq = Parse("select skip @s top 10 only MyApp.Person").pq;

@@ -36,21 +36,21 @@ namespace SQLParser {
         }
 
         static Regex fromPattern =
-            new Regex(@"\s+from\s+(?<from>.+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+            new Regex(@"\s+from\s+(?<from>.+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
         private static Regex selectPattern = new Regex(@"select\s+(?<selectedTypes>.+)",
                                                        RegexOptions.RightToLeft | RegexOptions.IgnoreCase |
-                                                       RegexOptions.Compiled);
+                                                       RegexOptions.Compiled | RegexOptions.Singleline);
 
         private static Regex TrimPattern = new Regex(@"\s+", RegexOptions.Compiled);
 
         private static Regex OrderByPattern = new Regex( @"\s+order\s+by\s+(?<statement>.+)$",
                                                         RegexOptions.Compiled | RegexOptions.IgnoreCase |
-                                                        RegexOptions.RightToLeft);
+                                                        RegexOptions.RightToLeft | RegexOptions.Singleline);
 
         private static Regex WherePattern = new Regex(@"\s+where\s+(?<statement>.+)$",
                                                       RegexOptions.Compiled | RegexOptions.IgnoreCase |
-                                                      RegexOptions.RightToLeft);
+                                                      RegexOptions.RightToLeft | RegexOptions.Singleline);
 
         private static Regex JoinPattern =
             new Regex(
