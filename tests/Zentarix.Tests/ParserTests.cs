@@ -111,6 +111,14 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void TheSelectKeywordMayHaveAnyWhitespaceAroundIt()
+        {
+            Assert.Equal("T", Parse(" select T").pq.retTypes[0].alias);
+            Assert.Equal("Age 1 >", Rpn(Parse("select\tT where Age > 1").where));
+            Assert.Equal("T", Parse("\r\nSELECT\r\nT").pq.retTypes[0].alias);
+        }
+
+        [Fact]
         public void MalformedQueriesGiveQueryErrors()
         {
             Assert.Equal(QueryExceptionCode.QueryIsNotSelectWhere, Assert.Throws<QueryException>(() => QueryParser.PreParsing("selectT")).Code);

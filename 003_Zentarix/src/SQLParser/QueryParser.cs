@@ -313,8 +313,8 @@ namespace SQLParser {
                 int stringValuesCount = 0;
                 int functionValuesCount = 0;
 
-                // The leading word must be exactly "select" followed by a space.
-                if (!query.Split(' ')[0].Equals("select", StringComparison.InvariantCultureIgnoreCase)) {
+                // The first word, after any leading whitespace, must be exactly "select".
+                if (!query.TrimStart().Split((char[])null)[0].Equals("select", StringComparison.InvariantCultureIgnoreCase)) {
                     throw new QueryException(QueryExceptionCode.QueryIsNotSelectWhere, Zentarix.LogicalTable.Text.SELECTWHERESyntaxIsCorrupted);   
                 }
 
