@@ -60,9 +60,9 @@ namespace Zentarix.Tests
         [Fact]
         public void OrderByGivesOneConditionAndDirectionPerKey()
         {
-            var q = Parse("select T order by Age desc, Description");
-            Assert.Equal(new[] { "Age", "Description" }, q.order.Select(Rpn));
-            Assert.Equal(new[] { false, true }, q.ascend.Select(o => o.Ascend));
+            var q = Parse("select T order by Age desc, Description, Cascade ASC, Ascent DESC");
+            Assert.Equal(new[] { "Age", "Description", "Cascade", "Ascent" }, q.order.Select(Rpn));
+            Assert.Equal(new[] { false, true, true, false }, q.ascend.Select(o => o.Ascend));
         }
 
         [Fact]
