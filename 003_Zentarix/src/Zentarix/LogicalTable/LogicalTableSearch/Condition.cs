@@ -104,6 +104,7 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
             set
             {
                 this.namedParams = new Dictionary<string, List<int>>();
+                this.parametersCount = 0;
 
                 int i = 0;
                 foreach (RpnItem ri in value)
@@ -163,8 +164,8 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                     i++;
                 }
                 this.rpnValues = value;
-                // unresolvedParameters starts equal to parametersCount. parametersCount is not
-                // reset, so assigning RpnValues again adds to the previous total.
+                // unresolvedParameters starts equal to parametersCount, which is counted afresh
+                // for each assignment, so a clone counts its parameters once.
                 this.unresolvedParameters = parametersCount;
             }
         }
