@@ -100,14 +100,14 @@ namespace SQLParser
         }
 
         /// <summary>
-        /// Cast is safe only because tokens of type Operation are built as OperationToken. The
-        /// check also throws if Operation is null.
+        /// Cast is safe only because tokens of type Operation are built as OperationToken. A token
+        /// without an Operation matches no type.
         /// </summary>
         internal static bool EqualsOperation(SqlToken token, RpnOperationType type)
         {
             if (token.TokenType != QueryTokenType.Operation)
                 return false;
-            return ((OperationToken)token).Operation.OperationType == type;
+            return ((OperationToken)token).Operation != null && ((OperationToken)token).Operation.OperationType == type;
         }
     }
 
