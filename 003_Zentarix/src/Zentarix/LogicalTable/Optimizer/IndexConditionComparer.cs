@@ -39,8 +39,8 @@ namespace Zentarix.LogicalTable.Optimizer
         }
 
         /// <summary>
-        /// The sign is inverted: a lower array index compares as greater. Equals against NotLike
-        /// gives diff 0-9 = -9, so the result is 1.
+        /// A lower array index compares as less, so it sorts first. Equals against NotLike gives
+        /// diff 0-9 = -9, so the result is -1.
         /// </summary>
         private int operationRule(Condition x, Condition y)
         {
@@ -48,9 +48,9 @@ namespace Zentarix.LogicalTable.Optimizer
             int y_priority = Array.IndexOf(operationPriority, y.mainOperation);
             int diff = x_priority - y_priority;
             if (diff > 0)
-                return -1;
-            if (diff < 0)
                 return 1;
+            if (diff < 0)
+                return -1;
             return 0;
         }
 
