@@ -379,8 +379,11 @@ namespace Zentarix.LogicalTable.Optimizer
                                 case RpnOperationType.Add:
                                 case RpnOperationType.Subtract:
                                     {
-                                        RpnItem[] finalChain = new RpnItem[] { chain[1], chain[3], chain[0], 
-                                ReverseRpnOperation(chain[2]), chain[4] };
+                                        // 2 + f < 5 becomes f < 5 - 2, and 2 - f < 5 becomes
+                                        // f > 2 - 5.
+                                        RpnItem[] finalChain = internalOp == RpnOperationType.Add ? new RpnItem[] { chain[1], chain[3], chain[0], 
+                                ReverseRpnOperation(chain[2]), chain[4] } : new RpnItem[] { chain[1], chain[0], chain[3], 
+                                chain[2], ReverseRpnOperation(chain[4]) };
                                         indexCondition = new Condition(RpnOptimizer.ArithmeticsOptimization(finalChain));
                                         indexCondition.mainOperation = ((RpnOperation)finalChain[4]).OperationType;
                                         return true;
@@ -463,13 +466,13 @@ namespace Zentarix.LogicalTable.Optimizer
                         RpnOperationType internalOp = ((RpnOperation)chain[3]).OperationType;
                         switch (internalOp)
                         {
-                            // For Subtract the chain is value (value - f), so this reversal keeps the
-                            // shape of the Add rule rather than solving for f exactly.
+                            // 5 < 2 + f becomes f > 5 - 2, and 5 < 2 - f becomes f < 2 - 5.
                             case RpnOperationType.Add:
                             case RpnOperationType.Subtract:
                                 {
-                                    RpnItem[] finalChain = new RpnItem[] { chain[2], chain[0], chain[1], 
-                                ReverseRpnOperation(chain[3]), ReverseRpnOperation(chain[4])};
+                                    RpnItem[] finalChain = internalOp == RpnOperationType.Add ? new RpnItem[] { chain[2], chain[0], chain[1], 
+                                ReverseRpnOperation(chain[3]), ReverseRpnOperation(chain[4])} : new RpnItem[] { chain[2], chain[1], chain[0], 
+                                chain[3], chain[4] };
                                     indexCondition = new Condition(RpnOptimizer.ArithmeticsOptimization(finalChain));
                                     indexCondition.mainOperation = ((RpnOperation)finalChain[4]).OperationType;
                                     return true;
