@@ -129,12 +129,14 @@ namespace Zentarix.LogicalTable.Optimizer
                     int rightCount = ((SingleKeyTree<long>)Indexes[((SingleTable)item.rightItem).type.Fields[0]]).Count;
                     // The table with fewer index entries is put on the left, so the larger one is
                     // the side searched through its index. For example, counts 500 and 20 swap the
-                    // items and the 20-entry table moves left.
+                    // items and the 20-entry table moves left. A left join becomes a right join and
+                    // back, so the same table keeps its unmatched rows.
                     if (leftCount > rightCount)
                     {
                         JoinItem interchangeArea = item.leftItem;
                         item.leftItem = item.rightItem;
                         item.rightItem = interchangeArea;
+                        item.joinType = item.joinType == JoinType.Left ? JoinType.Right : item.joinType == JoinType.Right ? JoinType.Left : item.joinType;
                     }
                     if (item.opType == RpnOperationType.And)
                     {
@@ -207,12 +209,14 @@ namespace Zentarix.LogicalTable.Optimizer
                     }
                 }
                 // Nothing matched the index side, so the sides are swapped and tested once more.
-                // If the second pass also finds nothing, the swap is kept.
+                // If the second pass also finds nothing, the swap is kept. A left join becomes a
+                // right join and back, so the same table keeps its unmatched rows.
                 if (indexConds.Count == 0 && physicalConds.Count > 0)
                 {
                     JoinItem interchangeArea = root.leftItem;
                     root.leftItem = root.rightItem;
                     root.rightItem = interchangeArea;
+                    root.joinType = root.joinType == JoinType.Left ? JoinType.Right : root.joinType == JoinType.Right ? JoinType.Left : root.joinType;
                 }
                 else
                 {
