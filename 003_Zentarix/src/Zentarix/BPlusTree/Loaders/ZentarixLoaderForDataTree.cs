@@ -704,6 +704,7 @@ namespace Zentarix.BPlusTree.Loaders
             // Page 0 is the storage header, so a reset tree starts allocating after it.
             PageToSave = 1;
             CurDelPagesPage = -1;
+            ExDelPagesPage = -1;
             DataNodeCache.Clear();
         }
 

@@ -803,6 +803,7 @@ namespace Zentarix.BPlusTree.Loaders
             StopCleaning();
             PageToSave = 1;
             CurDelPagesPage = -1;
+            ExDelPagesPage = -1;
             IndexTreeCache.Header.DiffKeys = 0;
             IndexTreeCache.Header.Root = -1;
             NodeCache.Clear();
