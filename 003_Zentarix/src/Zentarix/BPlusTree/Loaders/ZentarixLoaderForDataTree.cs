@@ -113,6 +113,7 @@ namespace Zentarix.BPlusTree.Loaders
             {
                 PageToSave = 0;
                 CurDelPagesPage = -1;
+                ExDelPagesPage = -1;
             }
 
             // The cleaner is left enabled after construction; each operation below disables it
