@@ -50,6 +50,22 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void SingleKeyTreeWithoutDataKeysOpensBesideMultipleKeyTree()
+        {
+            MultipleKeyTree<long> multiple = CreateMultiple("mul");
+            SingleKeyTree<long> single = CreateSingle("sgl", 0);
+            for (long k = 0; k < 1000; k++)
+            {
+                multiple.Insert(k % 10, k);
+                single.Insert(k, k);
+            }
+            Assert.Equal(Enumerable.Range(0, 100).Select(v => v * 10L + 3).ToArray(), multiple.Get(3));
+            Assert.Equal(Enumerable.Range(0, 1000).Select(v => (long)v).ToArray(), All(single));
+            single.Close();
+            multiple.Close();
+        }
+
+        [Fact]
         public void ClearedIndexReusesFreedPagesWithoutOverwritingLiveNodes()
         {
             SingleKeyTree<long> tree = CreateSingle("clr", 1);

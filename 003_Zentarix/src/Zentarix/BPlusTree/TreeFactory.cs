@@ -58,21 +58,23 @@ namespace Zentarix.BPlusTree {
             }
 
             // The budget is split evenly across all loaders opened so far, and every loader is
-            // resized. For example, 4096 KB over 4 loaders gives each 1,048,576 bytes.
+            // resized by its own node size. For example, 4096 KB over 4 loaders gives each
+            // 1,048,576 bytes.
             int capacity = (TreeFactory<T>.CacheSize * 1024) / treeLoaders.Count;
 
             foreach (Loader tree in treeLoaders) {
                 if (tree is ZentarixLoaderForDataTree) {
                     // Data nodes hold 8 bytes per entry. With MaxDataKeyCount 128 a node is 1024
                     // bytes, so the example share caches 1024 nodes.
-                    int datanodeSize = header.MaxDataKeyCount * 8;
+                    int datanodeSize = ((ZentarixLoaderForDataTree)tree).MaxKeyCount * 8;
                     int nodeCount = capacity / datanodeSize;
                     tree.CacheSize = nodeCount;
                 }
                 else {
                     // Index node size is key count times key size. With 64 keys of 16 bytes a node
-                    // is 1024 bytes. A zero product here would throw divide-by-zero.
-                    int nodeSize = header.MaxKeyCount * header.KeySize;
+                    // is 1024 bytes.
+                    ZentarixLoaderForIndexTree<T> indexLoader = (ZentarixLoaderForIndexTree<T>)tree;
+                    int nodeSize = indexLoader.MaxKeyCount * indexLoader.KeySize;
                     int nodeCount = capacity / nodeSize;
                     tree.CacheSize = nodeCount;
                 }

@@ -27,7 +27,7 @@ namespace Zentarix.BPlusTree.Loaders
         readonly Stream inputStream;
 
         long PageToSave;
-        int MaxKeyCount;
+        internal int MaxKeyCount;
         int KeySize;
 
         readonly int CacheSizeToClean;

@@ -43,8 +43,8 @@ namespace Zentarix.BPlusTree.Loaders
         /// <summary>
         /// Implies maximum number of Indexes in an Index Node
         /// </summary>
-        private int MaxKeyCount;
-        private int KeySize;
+        internal int MaxKeyCount;
+        internal int KeySize;
         private readonly int CacheSizeToClean;
         /// <summary>
         /// The size of the memory Page used in Index File.
