@@ -21,8 +21,8 @@ namespace Zentarix.BPlusTree {
         /// </summary>
         public static int CacheSize = Common.ConfigManager<ServerConfig>.Config.CacheConfig.IndexCacheSize;
         /// <summary>
-        /// Loaders persist across calls and are never removed, so every tree opened later shrinks
-        /// the share each loader gets.
+        /// Loaders of the trees opened so far; those of closed trees are dropped at the next open,
+        /// so only open trees share the budget.
         /// </summary>
         private static readonly List<Loader> treeLoaders = new List<Loader>();
 
@@ -48,6 +48,7 @@ namespace Zentarix.BPlusTree {
             TreeHeader header = ZentarixLoaderForIndexTree<T>.LoadTreeHeader(IndexStream);
 
             ZentarixLoaderForIndexTree<T> indextree = new ZentarixLoaderForIndexTree<T>(IndexStream, header.KeySize, header.MaxKeyCount, 1, false, Comparer);
+            treeLoaders.RemoveAll(loader => loader.Closed);
             treeLoaders.Add(indextree);
 
             ZentarixLoaderForDataTree datatree = null;
@@ -57,7 +58,7 @@ namespace Zentarix.BPlusTree {
                 treeLoaders.Add(datatree);
             }
 
-            // The budget is split evenly across all loaders opened so far, and every loader is
+            // The budget is split evenly across the loaders of the open trees, and every loader is
             // resized by its own node size. For example, 4096 KB over 4 loaders gives each
             // 1,048,576 bytes.
             int capacity = (TreeFactory<T>.CacheSize * 1024) / treeLoaders.Count;

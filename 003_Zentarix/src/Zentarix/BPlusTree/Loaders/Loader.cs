@@ -12,5 +12,7 @@ namespace Zentarix.BPlusTree.Loaders
             get;
             set;
         }
+
+        internal bool Closed;
     }
 }

@@ -151,6 +151,7 @@ namespace Zentarix.BPlusTree.Loaders
         internal override void Close()
         {
             CacheManager.GetInstance().Close(Cache);
+            Closed = true;
         }
 
         void StopCleaning()

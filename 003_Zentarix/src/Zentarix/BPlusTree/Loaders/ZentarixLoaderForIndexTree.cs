@@ -252,6 +252,7 @@ namespace Zentarix.BPlusTree.Loaders
             SetActive(true);
             StopCleaning();
             CacheManager.GetInstance().Close(Cache);
+            Closed = true;
         }
 
         /// <summary>
