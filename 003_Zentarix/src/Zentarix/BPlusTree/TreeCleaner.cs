@@ -8,13 +8,14 @@ namespace Zentarix.BPlusTree {
     /// </summary>
     internal static class TreeCleaner {
         private static readonly List<ITree> TreePool = new List<ITree>();
+        private static bool WorkerRunning;
 
         public static void Init() {
             lock (TreePool) {
-                // A worker is queued only while the pool is empty. Because Init runs before
-                // AddTree, an empty pool means either no worker has started yet or the last one
-                // has exited.
-                if (TreePool.Count == 0) {
+                // A worker is queued only while none runs; the running one exits only under this
+                // lock, so it is never queued twice.
+                if (!WorkerRunning) {
+                    WorkerRunning = true;
                     ThreadPool.QueueUserWorkItem(new WaitCallback(Clean));
                 }
             }
@@ -47,10 +48,12 @@ namespace Zentarix.BPlusTree {
                         if (tree.isClosed())
                             TreePool.Remove(tree);
                     }
+                    // With no trees left the worker exits, and the next Init starts a new one.
+                    if (trees.Length == 0) {
+                        WorkerRunning = false;
+                        return;
+                    }
                 }
-                // With no trees left the worker exits, and the next Init starts a new one.
-                if (trees.Length == 0)
-                    return;
                 // The position resets when the snapshot has shrunk below it. Each pass then cleans
                 // every remaining tree with one batch size.
                 if (treeTobeCleaned >= trees.Length)
