@@ -116,8 +116,10 @@ namespace Zentarix.BPlusTree.Loaders
                 ExDelPagesPage = -1;
             }
 
-            // The cleaner is left enabled after construction; each operation below disables it
-            // while touching the node cache and re-enables it where shown.
+            // The cleaner is left enabled after construction, with no pass in progress; each
+            // operation below disables it while touching the node cache and re-enables it where
+            // shown.
+            LoaderInUse = LoaderNotUsed;
             StartCleaning();
         }
 
@@ -157,9 +159,12 @@ namespace Zentarix.BPlusTree.Loaders
         void StopCleaning()
         {
             // Spins until the flag is set to the target value; the flags are swapped only between
-            // these two states.
+            // these two states. Then waits while a cleaner pass is in progress, which checks the
+            // flag between nodes and stops.
             do { }
             while (Interlocked.CompareExchange(ref InterruptCleaner, Interrupt, Clean) == Clean);
+            while (Thread.VolatileRead(ref LoaderInUse) == LoaderUsed)
+                Thread.Yield();
         }
 
         void StartCleaning()
@@ -592,8 +597,14 @@ namespace Zentarix.BPlusTree.Loaders
                 if (IsDirty == Clear)
                     return 0;
 
+                // The pass marks the loader in use before it reads the flag again, so a foreground
+                // call either stops it here or waits in StopCleaning until it ends.
+                Interlocked.Exchange(ref LoaderInUse, LoaderUsed);
                 if (InterruptCleaner == Interrupt)
+                {
+                    LoaderInUse = LoaderNotUsed;
                     return 0;
+                }
             }
 
             int nCount = 0;
@@ -642,6 +653,7 @@ namespace Zentarix.BPlusTree.Loaders
                 if (InterruptCleaner == Interrupt)
                 {
                     SetDirty(true);
+                    LoaderInUse = LoaderNotUsed;
                     return nCount;
                 }
 
@@ -675,9 +687,11 @@ namespace Zentarix.BPlusTree.Loaders
                 if (nCount >= nodesToClean)
                 {
                     SetDirty(true);
+                    LoaderInUse = LoaderNotUsed;
                     return nCount;
                 }
             }
+            LoaderInUse = LoaderNotUsed;
             return nCount;
         }
 

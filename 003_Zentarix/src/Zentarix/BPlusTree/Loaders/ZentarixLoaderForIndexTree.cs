@@ -198,12 +198,14 @@ namespace Zentarix.BPlusTree.Loaders
         }
 
         /// <summary>
-        /// Spins until the flag reads Interrupt. A cleaner pass in progress checks this flag
-        /// between nodes and stops.
+        /// Spins until the flag reads Interrupt, then waits while a cleaner pass is in progress.
+        /// Such a pass checks this flag between nodes and stops.
         /// </summary>
         private void StopCleaning()
         {
             while (Interlocked.CompareExchange(ref InterruptCleaner, Interrupt, Clean) == Clean) ;
+            while (Thread.VolatileRead(ref LoaderInUse) == LoaderUsed)
+                Thread.Yield();
         }
 
         private void StartCleaning()
@@ -658,8 +660,14 @@ namespace Zentarix.BPlusTree.Loaders
                 {
                     return -1;
                 }
+                // The pass marks the loader in use before it reads the flag again, so a foreground
+                // call either stops it here or waits in StopCleaning until it ends.
+                Interlocked.Exchange(ref LoaderInUse, LoaderUsed);
                 if (InterruptCleaner == Interrupt)
+                {
+                    LoaderInUse = LoaderNotUsed;
                     return -1;
+                }
             }
             int j = 0;
             bool prevDirty = false;
@@ -709,6 +717,7 @@ namespace Zentarix.BPlusTree.Loaders
                     if (InterruptCleaner == Interrupt)
                     {
                         SetDirty(true);
+                        LoaderInUse = LoaderNotUsed;
                         return retVal;
                     }
                     if (item.Value.isUsed == 0)
@@ -721,6 +730,7 @@ namespace Zentarix.BPlusTree.Loaders
                             if (retVal >= nodesToClean)
                             {
                                 SetDirty(true);
+                                LoaderInUse = LoaderNotUsed;
                                 return retVal;
                             }
                         }
@@ -743,6 +753,7 @@ namespace Zentarix.BPlusTree.Loaders
                         SetDirty(true);
                     }
                 }
+                LoaderInUse = LoaderNotUsed;
 
                 // Storage info is saved only when the whole cache was written without
                 // interruption.
