@@ -29,9 +29,9 @@ namespace Zentarix.BPlusTree.Comparers
         {
             if (culture == null)
             {
-                // Without a culture the comparison is ordinal and case-sensitive, and ignoreCase
-                // has no effect.
-                return string.CompareOrdinal(x, y);
+                // Without a culture the comparison is ordinal, and ignores case when ignoreCase is
+                // set.
+                return ignoreCase ? string.Compare(x, y, StringComparison.OrdinalIgnoreCase) : string.CompareOrdinal(x, y);
             }
             return (String.Compare(x, y, ignoreCase, culture));
         }
