@@ -373,7 +373,7 @@ namespace Zentarix.BPlusTree
                     {
                         if (LeftLeaf.KeyCount == 1 || LeftLeaf.KeyCount < FillFactor)
                         {
-                            if (LeftLeaf.KeyCount + this.KeyCount <= MaxKeyCount)
+                            if (LeftLeaf.KeyCount + this.KeyCount <= MaxKeyCount && LeftLeaf.Parent == this.Parent)
                             {
                                 leaf = this.CombineWith(LeftLeaf);
                                 goto leftleaf;

@@ -483,7 +483,7 @@ namespace Zentarix.BPlusTree
                     }
                     else
                     {
-                        if ((leftLeaf.keyCount == 1 || leftLeaf.keyCount < FillFactor) && ((leftLeaf.KeyCount + KeyCount) <= MaxKeyCount))
+                        if ((leftLeaf.keyCount == 1 || leftLeaf.keyCount < FillFactor) && ((leftLeaf.KeyCount + KeyCount) <= MaxKeyCount) && ((leftLeaf.parent == parent)))
                         {//Объединить с левым
                             nextLeaf = CombineWith(leftLeaf);
                         }
