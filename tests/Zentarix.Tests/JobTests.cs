@@ -49,6 +49,24 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void DatabaseThatFailedToOpenOpensOnceItsFileIsSound()
+        {
+            string name = "f" + Guid.NewGuid().ToString("N");
+            var db = new DB("server=(local)");
+            // A storage file without the database's tables.
+            string file = Path.Combine(db.GetProperty(Property.DatabasePath)[0], name + ".eq");
+            FileSystem.SystemStorage.Storage.CreateStorage(file, 4096, true);
+            Assert.Throws<ZentarixException>(() => new DB("server=(local);database=" + name));
+
+            File.Delete(file);
+            db.CreateDatabase(name);
+            var opened = new DB("server=(local);database=" + name);
+            opened.Store(new City { Name = "Oslo" });
+            Assert.Equal("Oslo", opened.Get<City>().Single().Name);
+            db.DeleteDatabase(name, true);
+        }
+
+        [Fact]
         public void InMemoryDatabaseReachesDiskOnlyWithPersist()
         {
             string name = "m" + Guid.NewGuid().ToString("N");

@@ -53,7 +53,18 @@ namespace Zentarix.LogicalTable
                 dbNameList.Add(dbName, dbCode = dbList.Count - 1);
                 db.DbCode = dbCode;
 
-                db.InitializeDbData(client);
+                try
+                {
+                    db.InitializeDbData(client);
+                }
+                catch
+                {
+                    // A database that fails to open keeps no code, so the next open tries again.
+                    db.Close();
+                    dbList.RemoveAt(dbCode);
+                    dbNameList.Remove(dbName);
+                    throw;
+                }
             }
 
             return dbCode;
@@ -99,13 +110,16 @@ namespace Zentarix.LogicalTable
 
         public static void CloseDb(int dbCode)
         {
-            Database db = GetDb(dbCode);
-            if (db != null)
+            lock (lockMe)
             {
-                db.Close();
-                // The slot is emptied, not removed, so the codes of the other open databases stay.
-                dbList[dbCode] = null;
-                dbNameList.Remove(db.Name.ToLowerInvariant());
+                Database db = GetDb(dbCode);
+                if (db != null)
+                {
+                    db.Close();
+                    // The slot is emptied, not removed, so the codes of the other open databases stay.
+                    dbList[dbCode] = null;
+                    dbNameList.Remove(db.Name.ToLowerInvariant());
+                }
             }
         }
     }
