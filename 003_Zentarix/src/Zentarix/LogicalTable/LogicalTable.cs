@@ -106,10 +106,11 @@ namespace Zentarix.LogicalTable
                 FieldMetatable fm = meta.Fields[i];
                 if (fm.IndexKind > 0)
                 {
-                    // Secondary index entries are renamed by table name alone, once for each
-                    // indexed field found.
-                    db.Storage.RenameEntry(Database.IndexEntryName(oldName), Database.IndexEntryName(newName));
-                    db.Storage.RenameEntry(Database.IndexDataEntryName(oldName), Database.IndexDataEntryName(newName));
+                    // Each secondary index has its own entries, named by table, field and order.
+                    Database.GetIndexEntriesNames(oldName, fm.FieldName, fm.FieldOrder, out uidFile, out uidData, out info);
+                    Database.GetIndexEntriesNames(newName, fm.FieldName, fm.FieldOrder, out uidFileNew, out uidDataNew, out infoNew);
+                    db.Storage.RenameEntry(uidData, uidDataNew);
+                    db.Storage.RenameEntry(info, infoNew);
                 }
             }
         }
