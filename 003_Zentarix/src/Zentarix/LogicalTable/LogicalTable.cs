@@ -49,7 +49,7 @@ namespace Zentarix.LogicalTable
             {
                 if ( tableInfo != null)
                     UidMask = tableInfo.Mask;
-                int fieldCount = tableInfo.Fields.Length;
+                int fieldCount = tableInfo == null ? 0 : tableInfo.Fields.Length;
                 int indexKind;
                 List<IndexedField> ifs = new List<IndexedField>(fieldCount);
                 // The loop starts at 1, so field 0 never opens a secondary index here.
