@@ -373,8 +373,8 @@ namespace Zentarix.LogicalTable
                 tables[newTypeName] = tables[oldTypeName];
                 tables.Remove(oldTypeName);
 
-                shortNames[type.ShortName] = shortNames[oldShortName];
                 shortNames.Remove(oldShortName);
+                shortNames[type.ShortName] = type;
             }
 
         }
