@@ -1605,7 +1605,7 @@ namespace Zentarix.LogicalTable
             foreach (long uid in uids)
             {
                 LogicalTable lt;
-                if (LTbyMask.TryGetValue(uid, out lt))
+                if (LTbyMask.TryGetValue(uid & -1099511627776L, out lt))
                 {
                     long sector;
                     if ((sector = lt.GetSector(uid)) >= 0)
@@ -1641,7 +1641,7 @@ namespace Zentarix.LogicalTable
                 {
                     LogicalTable lt;
                     long sec;
-                    if (LTbyMask.TryGetValue(uids[i], out lt))
+                    if (LTbyMask.TryGetValue(uids[i] & 9223370937343148032L, out lt))
                     {
                         if ((sec = lt.GetSector(uids[i])) >= 0)
                         {
