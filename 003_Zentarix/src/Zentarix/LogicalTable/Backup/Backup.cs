@@ -106,7 +106,7 @@ namespace Zentarix.LogicalTable.Backup
                 }
                 meta.Children = childMetas.ToArray();
                 // The schema named Object is the root from which tables are created. If no such
-                // schema was restored, Metaobject stays null.
+                // schema was restored, Metaobject stays null and no table is created.
                 if (meta.ShortName.Equals("Object"))
                 {
                     Metaobject = meta;
@@ -114,7 +114,8 @@ namespace Zentarix.LogicalTable.Backup
             }
 
             //Добавляем новые логические таблицы
-            InsertLTable(databaseOut, client, Metaobject, new List<TypeMetatable>());
+            if (Metaobject != null)
+                InsertLTable(databaseOut, client, Metaobject, new List<TypeMetatable>());
             //загружаем новые метатаблицы -- Она уже создана - нужно обновить.
             //Таблицы в database будут добавлены при Query -> typeOf -> exp ("select ")
             databaseOut.LoadMeta(client);
