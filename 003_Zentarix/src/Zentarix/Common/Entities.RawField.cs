@@ -136,9 +136,7 @@ namespace Zentarix.Common {
                     case DBTypes.Long:
                         return Math.Sign(lngValue);
                     case DBTypes.Ulong:
-                        // Returns 1 even when the ulong value is 0, so a zero ulong reports as
-                        // positive.
-                        return 1;
+                        return ulngValue == 0 ? 0 : 1;
                         default:
                             return 0;
                 }
