@@ -48,6 +48,23 @@ namespace Zentarix.Tests
             File.Delete(path);
         }
 
+        [Fact]
+        public void VariableFieldKeepsItsWholeParentUid()
+        {
+            string path = Path.GetTempFileName();
+            Storage.CreateStorage(path, 4096, false);
+            var storage = new Storage(path);
+            TableFactory.CreateTable(storage, "T", new[] { 8, 4 }, 1, 32);
+            LinkedFile file = LinkedFile.SetupFromExistingStream(storage.GetStream(TableFactory.GetVariableTableName("T")), BufferFile.DEFAULT_C);
+            // A row's uid carries its table's mask above the low 40 bits.
+            long uid = (3L << 40) | 7;
+            long head = file.StoreVariableField(Bytes(5, 1), 0, 5, uid);
+            Assert.Equal(Bytes(5, 1), file.GetVariableField(head, out long parent));
+            Assert.Equal(uid, parent);
+            storage.Close();
+            File.Delete(path);
+        }
+
         static byte[] Row(long uid, int value)
         {
             var row = new byte[12];

@@ -357,8 +357,7 @@ namespace Zentarix.FileSystem {
 				byte[] b = GetDirtyPage(HeadPageNumber, out gt, out NextPageNumber);
 				// The stored length counts the 8-byte ParentUUID, which is taken off here.
 				int Len = Utils.CastToInt(b, BUFFEROVERHEAD) - 8;
-				// Only the low 40 bits of the stored value are kept.
-				ParentUUID = Utils.CastToLong(b, BUFFEROVERHEAD + 4) & 0xFFFFFFFFFFL;
+				ParentUUID = Utils.CastToLong(b, BUFFEROVERHEAD + 4);
 
 				if (Len < 0) {
 					return null;
