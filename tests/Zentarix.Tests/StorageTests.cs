@@ -4,6 +4,7 @@ using System.Text;
 using Xunit;
 using Zentarix.FileSystem;
 using Zentarix.FileSystem.SystemStorage;
+using Zentarix.LogicalTable.FileSystem.SystemStorage;
 
 namespace Zentarix.Tests
 {
@@ -46,6 +47,20 @@ namespace Zentarix.Tests
             }
             storage.Close();
             File.Delete(path);
+        }
+
+        [Fact]
+        public void InMemorySectorsReadFromAnyPosition()
+        {
+            var fs = new InMemoryFileSystem(16);
+            // pos 20 lands 4 bytes into sector 1, for Read as for Write.
+            fs.Write(0, 20, Bytes(8, 3), 0, 8);
+            var read = new byte[8];
+            Assert.Equal(8, fs.Read(0, 20, read, 0, 8));
+            Assert.Equal(Bytes(8, 3), read);
+            // A sector never written gives no bytes, from its start or from within.
+            Assert.Equal(0, fs.Read(5, 0, read, 0, 8));
+            Assert.Equal(0, fs.Read(5, 4, read, 0, 8));
         }
 
         [Fact]

@@ -66,8 +66,7 @@ namespace Zentarix.LogicalTable.FileSystem.SystemStorage
         }
         /// <summary>
         /// With pos 0 the stored array itself is returned (null if never written). Otherwise a copy
-        /// of the bytes from pos to the sector end is returned, so a non-zero pos needs a written
-        /// sector.
+        /// of the bytes from pos to the sector end is returned, or null if never written.
         /// </summary>
         private byte[] Read(long sector, int pos)
         {
@@ -77,6 +76,10 @@ namespace Zentarix.LogicalTable.FileSystem.SystemStorage
                 return sat.SectorPointer[sector - (sat.Number * SATCapacity)];
             }
             byte[] array = sat.SectorPointer[sector - (sat.Number * SATCapacity)];
+            if (array == null)
+            {
+                return null;
+            }
             byte[] result = new byte[SectorSize - pos];
             Utils.BlockCopy(array, pos, result, 0L, result.Length);
             return result;
@@ -183,6 +186,12 @@ namespace Zentarix.LogicalTable.FileSystem.SystemStorage
         /// </summary>
         public int Read(long sector, int pos, byte[] data, int offset, int count)
         {
+            // A pos beyond the sector advances the sector, as in Write.
+            if (pos >= SectorSize)
+            {
+                sector += (pos / SectorSize);
+                pos = pos % SectorSize;
+            }
             int restCount = count;
             int sectorIndex = 0;
 
