@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using Xunit;
 using Zentarix.FileSystem;
+using Zentarix.FileSystem.Cache;
 using Zentarix.FileSystem.SystemStorage;
 using Zentarix.LogicalTable.FileSystem.SystemStorage;
 
@@ -61,6 +62,42 @@ namespace Zentarix.Tests
             // A sector never written gives no bytes, from its start or from within.
             Assert.Equal(0, fs.Read(5, 0, read, 0, 8));
             Assert.Equal(0, fs.Read(5, 4, read, 0, 8));
+        }
+
+        [Fact]
+        public void CachedPagesStayWithinALoweredLimitAndWriteThroughWinsOverTheSaveBuffer()
+        {
+            bool inMemory = ZentarixCache.InMemory;
+            ZentarixCache.InMemory = false;
+            try
+            {
+                var stream = new MemoryStream();
+                var cache = new ZentarixCache(stream, 8, 16);
+                for (int i = 0; i < 8; i++)
+                    cache.Set(i, Bytes(16, i));
+                cache.UpdateLimit(4);
+                for (int i = 8; i < 12; i++)
+                    cache.Set(i, Bytes(16, i));
+                Assert.Equal(4, cache.L2.Length);
+
+                // Deferred writes: pages evicted from a cache of two go through a save buffer of four pages.
+                cache = new ZentarixCache(stream, 2, 16);
+                cache.UpdateSequnceBufferLen(64);
+                ZentarixCache.WriteThru = false;
+                for (int i = 1; i <= 4; i++)
+                    cache.Set(i, Bytes(16, 40 + i));
+                cache.Set(2, Bytes(16, 50), true);
+                cache.Flush();
+                var page = new byte[16];
+                stream.Position = 2 * 16;
+                stream.Read(page, 0, 16);
+                Assert.Equal(Bytes(16, 50), page);
+            }
+            finally
+            {
+                ZentarixCache.WriteThru = true;
+                ZentarixCache.InMemory = inMemory;
+            }
         }
 
         [Fact]

@@ -132,6 +132,13 @@ namespace Zentarix.FileSystem.Cache
             // Dirty pages are written only when the limit went down; raising it needs no flush.
             if (PagesLimit < OldLimit)
                 Flush();
+            // Pages above the limit leave, least recently used first; the flush above left them clean.
+            while (L2.Length > PagesLimit)
+            {
+                long ln;
+                byte[] fn;
+                L2.DeleteLRU(out ln, out fn);
+            }
 
             OldLimit = PagesLimit;
         }
@@ -587,6 +594,9 @@ namespace Zentarix.FileSystem.Cache
         {
             rbLenPages = 0;
             ReadBuffer = null;
+            // Pending buffered pages are written first, so an older copy of this page among them
+            // cannot overwrite it later.
+            FlushSaveBuffer();
 
             byte[] test = AlignPage(Page);
             stream.Seek(PageNumber * PageSize, SeekOrigin.Begin);
