@@ -21,24 +21,31 @@ namespace Zentarix.Tests
             return port;
         }
 
-        [Fact]
-        public async Task ServerProcessServesTwoClientsOverTcpAndStopsOnEnter()
+        /// <summary>
+        /// The server reads ServerConfig.xml beside its exe, so it runs from a copy with settings of its own.
+        /// </summary>
+        static Process StartServer(int port, out string folder)
         {
-            // The server reads ServerConfig.xml beside its exe, so it runs from a copy with settings of its own.
             string bin = Path.GetDirectoryName(new Uri(typeof(DB).Assembly.CodeBase).LocalPath);
-            string folder = Path.Combine(Path.GetTempPath(), "zx" + Guid.NewGuid().ToString("N"));
+            folder = Path.Combine(Path.GetTempPath(), "zx" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             foreach (string file in Directory.GetFiles(bin, "Zentarix.Server.exe*").Concat(Directory.GetFiles(bin, "*.so")))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             File.Copy(Path.Combine(bin, "Zentarix.Client.dll"), Path.Combine(folder, "Zentarix.Client.dll"));
-            int port = FreePort();
             File.WriteAllText(Path.Combine(folder, "ServerConfig.xml"), File.ReadAllText(Path.Combine(bin, "ServerConfig.xml"))
                 .Replace("<ServerPort>43962</ServerPort>", "<ServerPort>" + port + "</ServerPort>")
                 .Replace("<IpAddress></IpAddress>", "<IpAddress>127.0.0.1</IpAddress>"));
-            var server = Process.Start(new ProcessStartInfo("mono", "Zentarix.Server.exe")
+            return Process.Start(new ProcessStartInfo("mono", "Zentarix.Server.exe")
             {
                 WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
             });
+        }
+
+        [Fact]
+        public async Task ServerProcessServesTwoClientsOverTcpAndStopsOnEnter()
+        {
+            int port = FreePort();
+            var server = StartServer(port, out string folder);
             try
             {
                 var line = server.StandardOutput.ReadLineAsync();
@@ -62,6 +69,28 @@ namespace Zentarix.Tests
             }
             finally
             {
+                if (!server.HasExited)
+                    server.Kill();
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void ServerProcessOnAPortInUseSaysWhyItStopped()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var server = StartServer(((IPEndPoint)listener.LocalEndpoint).Port, out string folder);
+            try
+            {
+                Assert.True(server.WaitForExit(30000));
+                string[] lines = server.StandardOutput.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal("Server stopped", lines.Last());
+                Assert.Contains(new SocketException((int)SocketError.AddressAlreadyInUse).Message, lines);
+            }
+            finally
+            {
+                listener.Stop();
                 if (!server.HasExited)
                     server.Kill();
                 Directory.Delete(folder, true);

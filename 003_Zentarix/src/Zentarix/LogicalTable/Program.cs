@@ -116,8 +116,9 @@ namespace Zentarix.LogicalTable
                 Thread.Sleep(100);
                 waitForEndSignal.WaitOne();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
             finally
             {
