@@ -27,6 +27,11 @@ namespace Zentarix.Tests
         public Colour Colour;
     }
 
+    public class Shelf
+    {
+        public City[,] Boxes;
+    }
+
     public class TypeMappingTests
     {
         /// <summary>
@@ -53,6 +58,17 @@ namespace Zentarix.Tests
                 Assert.Same(typeof(AllTypes), db.ExecuteScalar("select AllTypes where L = -9000000000 and S = -300").GetType());
                 Assert.NotNull(db.ExecuteScalar("select AllTypes where Text = 'hello' and I = -5"));
                 Assert.Null(db.ExecuteScalar("select AllTypes where D > 3"));
+            }
+        }
+
+        [Fact]
+        public void ATwoDimensionalArrayOfObjectsCountsEveryElement()
+        {
+            var c = new City { Name = "Oslo" };
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Shelf { Boxes = new[,] { { c, c, c, c }, { c, c, c, c }, { c, c, c, c } } });
+                Assert.NotNull(t.Db.ExecuteScalar("select Shelf where LEN(Boxes) = 12"));
             }
         }
     }

@@ -492,7 +492,7 @@ namespace Zentarix.Common
 			if (rankLengths.Length == 0)
 				return 0;
 			int length = 1;
-			return rankLengths.Aggregate((notInUse, currentRank) => length *= currentRank);
+			return rankLengths.Aggregate(length, (notInUse, currentRank) => length *= currentRank);
 		}
 
 		#region Extracting
