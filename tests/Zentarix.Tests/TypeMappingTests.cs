@@ -62,6 +62,21 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void LikeMatchesTheWholeTextAndAnUnderscoreIsOneCharacter()
+        {
+            using (var t = new TestDatabase())
+            {
+                foreach (var name in new[] { "Ann", "Anna", "Dan" })
+                    t.Db.Store(new Person { Name = name });
+                Func<string, string> like = p => string.Join(" ", t.Db.ExecuteQuery("select Person where Name like '" + p + "'").Cast<Person>().Select(x => x.Name));
+                Assert.Equal("Ann", like("Ann"));
+                Assert.Equal("Ann Dan", like("%n"));
+                Assert.Equal("Anna", like("Ann_"));
+                Assert.Equal("Ann Anna", like("A%"));
+            }
+        }
+
+        [Fact]
         public void ATwoDimensionalArrayOfObjectsCountsEveryElement()
         {
             var c = new City { Name = "Oslo" };

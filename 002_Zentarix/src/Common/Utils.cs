@@ -1642,7 +1642,7 @@ namespace Zentarix.Common {
 
 			int index = 0;
 			StringBuilder retPattern = new StringBuilder();
-			if(posFirst > 0)
+			if(posFirst != 0)
 				retPattern.Append("^(");		// ^()$ => patternLike()%, ^pattern():$ => %patternLike():%();
 												
 			foreach(char c in patternLike.ToCharArray()) {
@@ -1654,19 +1654,19 @@ namespace Zentarix.Common {
 						retPattern.Append(".*");
 						break;
 					case '_':
-						retPattern.Append(".?");
+						retPattern.Append(".");
 						break;
 					default:
 						retPattern.Append(string.Format("\\u{0:X4}", (int) c ));
 						break;
 				}
-				if (index > 0 && index == posLast) {
+				if (index == posLast) {
 					retPattern.Append("(");
 				}
 				// Moved the pointer.
 				index ++;
 			}
-			if (posLast > 0) {
+			if (posLast >= 0 || posFirst < 0) {
 				retPattern.Append(")$");
 			}
 			return retPattern.ToString();
