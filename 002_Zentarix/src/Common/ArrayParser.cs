@@ -711,7 +711,7 @@ namespace Zentarix.Common
 				if (!enumB.MoveNext())
 					return false;
 
-				if (!objA.Equals(enumB.Current))
+				if (!Equals(objA, enumB.Current))
 					return false;
 			}
 			return true;

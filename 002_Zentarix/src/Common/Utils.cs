@@ -1464,7 +1464,7 @@ namespace Zentarix.Common {
 			foreach(object itema in a) {
 				if(!enumb.MoveNext())
 						return false;
-					if(!itema.Equals(enumb.Current))
+					if(!Equals(itema, enumb.Current))
 						return false;
 				}
 			return true;
