@@ -701,7 +701,7 @@ namespace Zentarix.Common {
 		} 
 
 		public static unsafe void CastToLongArray(this byte[] data, long[] LongArray, int offset, int len) {
-			if(null == data || null == LongArray || data.Length < (offset + len))
+			if(null == data || null == LongArray || data.Length < (offset + (len << 3)) || LongArray.Length < len)
 				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			len <<=3;
 			fixed (byte * pByte = &data[offset]) {
@@ -847,7 +847,7 @@ namespace Zentarix.Common {
 		}
 
 		public static unsafe void MemCopy(long[] src, int offset, long[] dest, int len) {
-			if (null == src || null == dest || dest.Length << 3 < (len << 3) || src.Length << 3 < offset || offset < 0)
+			if (null == src || null == dest || dest.Length << 3 < (len << 3) || src.Length < offset + len || offset < 0)
 				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			fixed (long* s = src, d = dest)
 				MemCopy((byte*)(s + offset), (byte*)d, len << 3);
@@ -861,7 +861,7 @@ namespace Zentarix.Common {
 		}
 
 		public static unsafe void MemCopy(byte[] src, int srcOffset, byte[] dest, int dstOffset, int len) {
-			if (null == src || null == dest || dest.Length < len + dstOffset)
+			if (null == src || null == dest || dest.Length < len + dstOffset || src.Length < len + srcOffset)
 				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			fixed (byte* s = src, d = dest) 
 				MemCopy( s + srcOffset, d + dstOffset, len);
