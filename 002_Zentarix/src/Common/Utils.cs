@@ -1589,15 +1589,15 @@ namespace Zentarix.Common {
 
 		public static bool InternalParse(string str, int offset, int len, out int result) {
 			unsafe {
-				fixed(char* pdigit = &str.ToCharArray()[offset])
-					return InternalParse(pdigit, len, out result);
+				fixed(char* pdigit = str)
+					return InternalParse(pdigit + offset, len, out result);
 			}
 		} 
 
 		public static bool InternalParse(string str, int offset, out int result) {
 			unsafe {
-				fixed(char* pdigit = &str.ToCharArray()[offset])
-					return InternalParse(pdigit, out result);
+				fixed(char* pdigit = str)
+					return InternalParse(pdigit + offset, out result);
 			}
 		} 
 
