@@ -221,7 +221,7 @@ namespace Zentarix.Common
                     rtOperand = _module.ResolveString(iOperand);
                     return ILOperandType.ilotObjectType;
                 case OperandType.InlineBrTarget:
-                    Label label = CreateLabel(iOperand);
+                    Label label = CreateLabel(_pos + iOperand + 4);
                     rtOperand = label;
                     return ILOperandType.ilotObjectType;
                 case OperandType.InlineI:
