@@ -1397,7 +1397,7 @@ namespace Zentarix.Common {
 				int len = bytes/8;
 				return len;
 			}
-			return (array.Length - 8)/typeSize;
+			return (array.Length - 8 - 8 * (int)typeCode)/typeSize;
 		}
 		
 		private static ValueType GetValue(byte[] array, int counter, DBTypes type) {
