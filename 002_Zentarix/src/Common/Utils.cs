@@ -735,13 +735,13 @@ namespace Zentarix.Common {
 					unchecked {
 						uint cmp;
 						if ((cmp = (*(uint*)src) - *((uint*)dest)) != 0)
-							return (int)cmp;
+							return CompareBytes(src, dest);
 						if ((cmp = *(uint*)(src+4) - *((uint*)(dest+4))) != 0)
-							return (int)cmp;
+							return CompareBytes(src+4, dest+4);
 						if ((cmp = *(uint*)(src+8) - *((uint*)(dest+8))) != 0)
-							return (int)cmp;
+							return CompareBytes(src+8, dest+8);
 						if ((cmp = *(uint*)(src+12) - *((uint*)(dest+12))) != 0)
-							return (int)cmp;
+							return CompareBytes(src+12, dest+12);
 					}
 					dest += 16;
 					src += 16;
@@ -754,9 +754,9 @@ namespace Zentarix.Common {
 					unchecked {
 						uint cmp;
 						if ((cmp = (*(uint*)src) - *((uint*)dest)) != 0)
-							return (int)cmp;
+							return CompareBytes(src, dest);
 						if ((cmp = *(uint*)(src+4) - *((uint*)(dest+4))) != 0)
-							return (int)cmp;
+							return CompareBytes(src+4, dest+4);
 					}
 					dest += 8;
 					src += 8;
@@ -766,7 +766,7 @@ namespace Zentarix.Common {
 					unchecked {
 						uint cmp;
 						if ((cmp = (*(uint*)src) - *((uint*)dest)) != 0) {
-							return (int)cmp;
+							return CompareBytes(src, dest);
 						}
 					}
 					dest += 4;
@@ -775,7 +775,7 @@ namespace Zentarix.Common {
 				if ((len & 2) != 0) {
 					int cmp;
 					if ((cmp = (*(ushort*)src) - *((ushort*)dest)) != 0) {
-						return cmp;
+						return CompareBytes(src, dest);
 					}
 					dest += 2;
 					src += 2;
@@ -789,6 +789,15 @@ namespace Zentarix.Common {
 				}
 			}
 			return 0;
+		}
+
+		// Called where a word is known to differ: its first differing byte gives the order, as MemCmp's last byte does.
+		private static unsafe int CompareBytes(byte* src, byte *dest)  {
+			while (*src == *dest) {
+				src++;
+				dest++;
+			}
+			return *src - *dest;
 		}
 
 		public static unsafe bool AreEqual(byte* src, byte *dest, int len)  {
