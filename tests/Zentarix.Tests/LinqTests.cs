@@ -10,6 +10,7 @@ namespace Ns
         public int Age;
         public string Name;
         public int[] Scores;
+        public DateTime Born;
     }
 }
 
@@ -37,6 +38,23 @@ namespace Zentarix.Tests
         {
             string name = "Bob", none = null;
             Assert.Equal("SELECT Ns.Person WHERE Name = 'Bob' OR Name = NULL", Sent(q => q.Where(p => p.Name == name || p.Name == none)));
+        }
+
+        [Fact]
+        public void QuotesAndDatesInFiltersReachTheServerAsWritten()
+        {
+            using (var t = new TestDatabase())
+            {
+                var born = new DateTime(1990, 5, 6, 13, 14, 15, 500);
+                t.Db.RegisterType(typeof(Ns.Person));
+                t.Db.Store(new Ns.Person { Name = "O'Neil", Born = born });
+                t.Db.Store(new Ns.Person { Name = "Al", Born = born.AddDays(1) });
+                string name = "O'Neil";
+
+                Assert.Equal("O'Neil", t.Db.Query<Ns.Person>().Where(p => p.Name == "O'Neil").Single().Name);
+                Assert.Equal("O'Neil", t.Db.Query<Ns.Person>().Where(p => p.Name == name).Single().Name);
+                Assert.Equal("O'Neil", t.Db.Query<Ns.Person>().Where(p => p.Born == born).Single().Name);
+            }
         }
 
         [Fact]

@@ -494,7 +494,7 @@ namespace Zentarix.Linq
                         break;
                     case TypeCode.String:
                         sb.Append("'");
-                        sb.Append(c.Value);
+                        sb.Append(((string)c.Value).Replace("'", "''"));
                         sb.Append("'");
                         break;
                     case TypeCode.Object:
@@ -672,12 +672,14 @@ namespace Zentarix.Linq
         }
 
         /// <summary>
-        /// Appends a value read from a captured variable the way a literal of that value is written.
+        /// Appends a value read from a captured variable the way a literal of that value is written:
+        /// a string quoted with its quotes doubled, a date as a quoted string the server parses.
         /// </summary>
         private void AppendValue(object value)
         {
             if (value == null) sb.Append("NULL");
-            else if (value is string) sb.Append("'").Append(value).Append("'");
+            else if (value is string) sb.Append("'").Append(((string)value).Replace("'", "''")).Append("'");
+            else if (value is DateTime) sb.Append("'").Append(((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture)).Append("'");
             else sb.Append(value);
         }
     }
