@@ -34,6 +34,13 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void ChainedFiltersAreAllApplied()
+        {
+            Assert.Equal("SELECT Ns.Person WHERE (Age > 28 OR Age < 3) AND Name <> 'Bob' AND Age <> 40",
+                Sent(q => q.Where(p => p.Age > 28 || p.Age < 3).Where(p => p.Name != "Bob").Where(p => p.Age != 40)));
+        }
+
+        [Fact]
         public void CapturedVariablesAreWrittenAsLiterals()
         {
             string name = "Bob", none = null;

@@ -65,17 +65,17 @@ namespace Zentarix.Linq
 		}
 
 		/// <summary>
-		/// Each call replaces any earlier filter rather than combining with it.
+		/// Each call joins its filter to any earlier one with AND.
 		/// </summary>
 		public static Query<TSource> Where<TSource> (this Query<TSource> source, Expression<Func<TSource, bool>> expression)
 		{
-			source.WhereExpression = expression;
+			source.WhereExpression = source.WhereExpression == null ? expression : Expression.Lambda(Expression.AndAlso(((LambdaExpression)source.WhereExpression).Body, expression.Body), expression.Parameters);
 			return source;
 		}
 
 		public static Query<TSource> Where<TSource> (this Query<TSource> source, Expression<Func<TSource, int, bool>> expression)
 		{
-			source.WhereExpression = expression;
+			source.WhereExpression = source.WhereExpression == null ? expression : Expression.Lambda(Expression.AndAlso(((LambdaExpression)source.WhereExpression).Body, expression.Body), expression.Parameters);
 			return source;
 		}
 
