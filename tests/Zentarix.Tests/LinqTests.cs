@@ -41,6 +41,17 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void ProjectionsQueryTheStoredType()
+        {
+            var server = new FakeServer();
+            server.Client().Store(new Ns.Person { Name = "Ann", Age = 31 });
+
+            Assert.Equal("Ann", ((Ns.Person)server.Client().Query<Ns.Person>().SelectX<Ns.Person, object>(p => p).Single()).Name);
+            Assert.Equal("Ann", server.Client().Query<Ns.Person>().Where(p => p.Age > 1).SelectX(p => new { p.Name }).Single().Name);
+            Assert.Equal("SELECT Ns.Person WHERE Age > 1", server.Query);
+        }
+
+        [Fact]
         public void CapturedVariablesAreWrittenAsLiterals()
         {
             string name = "Bob", none = null;

@@ -85,7 +85,7 @@ namespace Zentarix.Linq
             // projecting.
             source.typeName = ObjectAccessor.GetFullName(typeof(TSource));
             source.SelectExpression = selector;
-            if (typeof(TResult).IsAssignableFrom(typeof(TSource)))
+            if (typeof(TResult) == typeof(TSource))
                 return source as Query<TResult>;
             else
             return new Query<TResult>(source.provider) {typeName = source.typeName, SourceType=typeof(TSource), SelectExpression = selector,

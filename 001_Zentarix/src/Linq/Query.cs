@@ -100,9 +100,9 @@ namespace Zentarix.Linq
             {
                 queryText += "TOP " + SelectTop + " ";
             }
-            // A generic T is named by itself. Otherwise typeName, set by SelectX to the source
-            // type, takes priority.
-            if(typeof(T).IsGenericType)
+            // typeName, set by SelectX to the source type, takes priority, also over a generic T
+            // such as an anonymous type; otherwise T is named by itself.
+            if(typeof(T).IsGenericType && typeName == null)
             {
                 queryText += ObjectAccessor.GetFullName(typeof(T));
             }
