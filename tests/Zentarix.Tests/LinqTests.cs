@@ -76,6 +76,13 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void MembersOfACapturedObjectAreWrittenAsTheirValues()
+        {
+            var bob = new Ns.Person { Name = "Bob", Age = 30 };
+            Assert.Equal("SELECT Ns.Person WHERE Name = 'Bob' AND Age > 30", Sent(q => q.Where(p => p.Name == bob.Name && p.Age > bob.Age)));
+        }
+
+        [Fact]
         public void GroupingParenthesesAreKept()
         {
             Assert.Equal("SELECT Ns.Person WHERE (Age + 1) * 2 >  -(Age - 30) AND (Name = 'Bob' OR Name = 'Al')",

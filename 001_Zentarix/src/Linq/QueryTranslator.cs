@@ -537,6 +537,15 @@ namespace Zentarix.Linq
                             return m;
                         }
 
+                        // A member of a captured object is read here and written as its value.
+                        Expression root = m.Expression;
+                        while (root is MemberExpression) root = ((MemberExpression)root).Expression;
+                        if (root is ConstantExpression)
+                        {
+                            AppendValue(Expression.Lambda(m).Compile().DynamicInvoke());
+                            return m;
+                        }
+
                         int start = sb.Length;
                         var result = this.Visit(m.Expression);
                         if (m.Member.Name == "Length" && m.Member.DeclaringType == typeof(string))
