@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Xunit;
+using Zentarix.Client;
 using Zentarix.Linq;
 
 namespace Ns
@@ -80,6 +81,12 @@ namespace Zentarix.Tests
         {
             var bob = new Ns.Person { Name = "Bob", Age = 30 };
             Assert.Equal("SELECT Ns.Person WHERE Name = 'Bob' AND Age > 30", Sent(q => q.Where(p => p.Name == bob.Name && p.Age > bob.Age)));
+        }
+
+        [Fact]
+        public void ArrayElementByPositionIsRefused()
+        {
+            Assert.Throws<ZentarixException>(() => Sent(q => q.Where(p => p.Scores[1] > 2)));
         }
 
         [Fact]

@@ -464,7 +464,6 @@ namespace Zentarix.Linq
                     sb.Append(" << ");
                     break;
                 case ExpressionType.ArrayIndex:
-                    return b;
                 default:
                     throw new ZentarixException(string.Format("The binary operator '{0}' is not supported", b.NodeType)); 
             }
