@@ -90,6 +90,19 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void LogarithmKeepsItsBase()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.RegisterType(typeof(Ns.Person));
+                t.Db.Store(new Ns.Person { Name = "Al", Age = 16 });
+                t.Db.Store(new Ns.Person { Name = "Bo", Age = 64 });
+
+                Assert.Equal("Bo", t.Db.Query<Ns.Person>().Where(p => Math.Log(p.Age, 2) > 5).Single().Name);
+            }
+        }
+
+        [Fact]
         public void GroupingParenthesesAreKept()
         {
             Assert.Equal("SELECT Ns.Person WHERE (Age + 1) * 2 >  -(Age - 30) AND (Name = 'Bob' OR Name = 'Al')",

@@ -108,9 +108,16 @@ namespace Zentarix.Linq
 
                         return m;
                     case "Log":
-                        sb.Append("Ln(");
+                        // Log(a, b) is written as Ln(a) / Ln(b).
+                        sb.Append(m.Arguments.Count > 1 ? "(Ln(" : "Ln(");
                         this.Visit(m.Arguments[0]);
                         sb.Append(") ");
+                        if (m.Arguments.Count > 1)
+                        {
+                            sb.Append("/ Ln(");
+                            this.Visit(m.Arguments[1]);
+                            sb.Append(")) ");
+                        }
 
                         return m;
                     case "Pow":
