@@ -35,6 +35,16 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void QueryMadeFromAnExpressionCanBeOrdered()
+        {
+            var server = new FakeServer();
+            var provider = new DbQueryProvider();
+            provider.SetDB(server.Client());
+            new Query<Ns.Person>(provider, System.Linq.Expressions.Expression.Constant(new Ns.Person[0].AsQueryable())).OrderBy(p => p.Age).ToList();
+            Assert.Equal("SELECT Ns.Person ORDER BY Age", server.Query);
+        }
+
+        [Fact]
         public void ChainedFiltersAreAllApplied()
         {
             Assert.Equal("SELECT Ns.Person WHERE (Age > 28 OR Age < 3) AND Name <> 'Bob' AND Age <> 40",

@@ -62,6 +62,7 @@ namespace Zentarix.Linq
             }
             this.provider = provider;
             this.expression = expression;
+            this.OrderByExpression = new Stack<Expression>();
         }
 
         public IEnumerator<T> GetEnumerator()
