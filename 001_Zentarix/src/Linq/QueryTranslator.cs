@@ -22,6 +22,11 @@ namespace Zentarix.Linq
         {
             sb = new StringBuilder();
             this.Visit(expression);
+            // The ORDER BY parts come after the source and its filters, each written once.
+            while (parts.Count > 0)
+            {
+                sb.Append(parts.Pop());
+            }
             return this.sb.ToString();
         }
 
@@ -46,11 +51,6 @@ namespace Zentarix.Linq
                         LambdaExpression lambda = (LambdaExpression)StripQuotes(m.Arguments[1]);
                         this.Visit(lambda.Body);
 
-                        foreach (var part in parts)
-                        {
-                            sb.Append(part);
-                        }
-
                         return m;
                     case "OrderBy":
                         sb.Append(" ORDER BY ");
@@ -58,7 +58,7 @@ namespace Zentarix.Linq
                         this.Visit(orderBy.Body);
                         parts.Push(sb.ToString());
                         sb.Remove(0, sb.Length);
-                        return this.VisitMethodCall(m.Arguments[0] as MethodCallExpression);
+                        return this.Visit(m.Arguments[0]);
                     case "OrderByDescending":
                         sb.Append(" ORDER BY ");
                         LambdaExpression orderByDesc = (LambdaExpression)StripQuotes(m.Arguments[1]);
@@ -66,14 +66,14 @@ namespace Zentarix.Linq
                         parts.Push(" DESC");
                         parts.Push(sb.ToString());
                         sb.Remove(0, sb.Length);
-                        return this.VisitMethodCall(m.Arguments[0] as MethodCallExpression);
+                        return this.Visit(m.Arguments[0]);
                     case "ThenBy":
                         LambdaExpression thenBy = (LambdaExpression)StripQuotes(m.Arguments[1]);
                         this.Visit(thenBy.Body);
                         parts.Push(sb.ToString());
                         parts.Push(", ");
                         sb.Remove(0, sb.Length);
-                        return this.VisitMethodCall(m.Arguments[0] as MethodCallExpression);
+                        return this.Visit(m.Arguments[0]);
                     case "ThenByDescending":
                         LambdaExpression thenByDesc = (LambdaExpression)StripQuotes(m.Arguments[1]);
                         this.Visit(thenByDesc.Body);
@@ -81,7 +81,7 @@ namespace Zentarix.Linq
                         parts.Push(sb.ToString());
                         parts.Push(", ");
                         sb.Remove(0, sb.Length);
-                        return this.VisitMethodCall(m.Arguments[0] as MethodCallExpression);
+                        return this.Visit(m.Arguments[0]);
                 }
             }
             
