@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using Zentarix.Client;
 using Zentarix.Linq;
@@ -12,6 +14,7 @@ namespace Ns
         public string Name;
         public int[] Scores;
         public DateTime Born;
+        public double Score;
     }
 }
 
@@ -83,6 +86,22 @@ namespace Zentarix.Tests
                 Assert.Equal("O'Neil", t.Db.Query<Ns.Person>().Where(p => p.Name == "O'Neil").Single().Name);
                 Assert.Equal("O'Neil", t.Db.Query<Ns.Person>().Where(p => p.Name == name).Single().Name);
                 Assert.Equal("O'Neil", t.Db.Query<Ns.Person>().Where(p => p.Born == born).Single().Name);
+            }
+        }
+
+        [Fact]
+        public void DecimalNumbersAreWrittenWithAPointInAnyCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                double limit = 3.5;
+                Assert.Equal("SELECT Ns.Person WHERE Score > 2.5 AND Score < 3.5", Sent(q => q.Where(p => p.Score > 2.5 && p.Score < limit)));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
 

@@ -520,7 +520,7 @@ namespace Zentarix.Linq
                         sb.Append(c.Value);
                         break;
                     default:
-                        sb.Append(c.Value);
+                        sb.Append(Convert.ToString(c.Value, System.Globalization.CultureInfo.InvariantCulture));
                         break;
                 }
             }
@@ -688,14 +688,15 @@ namespace Zentarix.Linq
 
         /// <summary>
         /// Appends a value read from a captured variable the way a literal of that value is written:
-        /// a string quoted with its quotes doubled, a date as a quoted string the server parses.
+        /// a string quoted with its quotes doubled, a date as a quoted string the server parses, a
+        /// number with a decimal point whatever the culture.
         /// </summary>
         private void AppendValue(object value)
         {
             if (value == null) sb.Append("NULL");
             else if (value is string) sb.Append("'").Append(((string)value).Replace("'", "''")).Append("'");
             else if (value is DateTime) sb.Append("'").Append(((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture)).Append("'");
-            else sb.Append(value);
+            else sb.Append(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }
