@@ -75,6 +75,8 @@ namespace Zentarix.Common
         /// </summary>
         public DataTransferMap()
         {
+            rulesByFieldPosition = new Dictionary<int, DataTransferRule>();
+            rulesByFieldName = new Dictionary<string, DataTransferRule>();
         }
 
         /// <summary>
