@@ -756,13 +756,10 @@ namespace Zentarix.Common.LogicalTable
 
                     ObjectAccessor acc;
 
-                    if (!this.TryGetValue(type, out acc))
+                    lock (locker)
                     {
-                        lock (locker)
-                        {
-                            if (!TryGetValue(type, out acc))
-                                Add(type, acc = GetTypeAccessor(type, this));
-                        }
+                        if (!TryGetValue(type, out acc))
+                            Add(type, acc = GetTypeAccessor(type, this));
                     }
 
                     return acc;
