@@ -272,9 +272,9 @@ namespace Zentarix.LogicalTable
         
         #region Internal Variables
         /// <summary>
-        /// Mask is static, so the most recently constructed storage sets it for all instances.
+        /// Each storage keeps the mask of its own bucket count.
         /// </summary>
-        static int Mask = 0xFFFF;
+        int Mask = 0xFFFF;
         static int NODE_SIZE = 4;
         #endregion
         
