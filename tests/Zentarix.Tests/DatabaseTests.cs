@@ -60,6 +60,17 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void CloseOnAServerSideInstanceLeavesTheServersDatabaseOpen()
+        {
+            using (var t = new TestDatabase())
+            {
+                new DB(t.Db.serverConn, t.Db.connectionID, t.Db.currentDb).Close();
+                t.Db.RegisterType(typeof(City));
+                Assert.True(t.Connect().IsTypeRegistered(typeof(City)));
+            }
+        }
+
+        [Fact]
         public void StoredObjectsLoadBackFieldByField()
         {
             using (var t = new TestDatabase())

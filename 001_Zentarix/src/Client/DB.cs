@@ -290,9 +290,11 @@ namespace Zentarix.Client
         /// </summary>
         public void Close()
         {
-            // Nothing is sent unless a database is open and the server is local; the && chain
-            // stops before server.IsLocal is read when serverConn is null.
-            if (currentDb >= 0 && serverConn != null&& server.IsLocal)            
+            // Nothing is sent unless a database is open and the server is one this instance loaded
+            // in process: a remote server's databases, and those of a server-side instance (server
+            // null), are shared with its other clients. The && chain stops before server.IsLocal is
+            // read when server is null.
+            if (currentDb >= 0 && serverConn != null && server != null && server.IsLocal)            
             {
                 serverConn.CloseDb(connectionID, currentDb);
                 server.Close();
