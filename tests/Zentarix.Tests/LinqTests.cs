@@ -90,6 +90,18 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void CapturedEnumIsWrittenAsItsNumber()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.RegisterType(typeof(Ns.Customer));
+                t.Db.Store(new Ns.Customer { Name = "Ann", Day = DayOfWeek.Friday });
+                var day = DayOfWeek.Friday;
+                Assert.Equal("Ann", t.Db.Query<Ns.Customer>().Where(c => c.Day == day).Single().Name);
+            }
+        }
+
+        [Fact]
         public void DecimalNumbersAreWrittenWithAPointInAnyCulture()
         {
             var culture = Thread.CurrentThread.CurrentCulture;

@@ -688,14 +688,15 @@ namespace Zentarix.Linq
 
         /// <summary>
         /// Appends a value read from a captured variable the way a literal of that value is written:
-        /// a string quoted with its quotes doubled, a date as a quoted string the server parses, a
-        /// number with a decimal point whatever the culture.
+        /// a string quoted with its quotes doubled, a date as a quoted string the server parses, an
+        /// enum as its number, a number with a decimal point whatever the culture.
         /// </summary>
         private void AppendValue(object value)
         {
             if (value == null) sb.Append("NULL");
             else if (value is string) sb.Append("'").Append(((string)value).Replace("'", "''")).Append("'");
             else if (value is DateTime) sb.Append("'").Append(((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", System.Globalization.CultureInfo.InvariantCulture)).Append("'");
+            else if (value is Enum) sb.Append(((Enum)value).ToString("D"));
             else sb.Append(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
         }
     }
