@@ -63,6 +63,12 @@ namespace Zentarix.Tests
             Assert.Equal("Ann", ((Ns.Person)server.Client().Query<Ns.Person>().SelectX<Ns.Person, object>(p => p).Single()).Name);
             Assert.Equal("Ann", server.Client().Query<Ns.Person>().Where(p => p.Age > 1).SelectX(p => new { p.Name }).Single().Name);
             Assert.Equal("SELECT Ns.Person WHERE Age > 1", server.Query);
+
+            // Enumerated without its element type, as data binding does, it still gives the projection.
+            var names = new System.Collections.ArrayList();
+            foreach (object name in (System.Collections.IEnumerable)server.Client().Query<Ns.Person>().SelectX(p => p.Name))
+                names.Add(name);
+            Assert.Equal(new object[] { "Ann" }, names.ToArray());
         }
 
         [Fact]

@@ -139,7 +139,7 @@ namespace Zentarix.Linq
             string s = CreateQueryText();
 
             IEnumerable enumerable = (IEnumerable)this.provider.Execute(Expression.Constant(s));            
-            return enumerable.GetEnumerator();
+            return (SelectExpression == null ? enumerable : Cast(enumerable, SelectExpression)).GetEnumerator();
         }
 
         public IOrderedEnumerable<T> CreateOrderedEnumerable<TKey>(Func<T, TKey> selector, IComparer<TKey> comparer, bool descending)
