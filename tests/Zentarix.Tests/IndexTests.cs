@@ -160,6 +160,16 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void UnsortedSetOperationsReadBothArrays()
+        {
+            long[] a = { 7, 3, 9 }, b = { 3, 5 };
+            Assert.Equal(new long[] { 7, 9, 3, 5 }, BTreeUtils.UnionUnsorted(a, b));
+            Assert.Equal(new long[] { 7, 9 }, BTreeUtils.MinusUnsorted(a, b));
+            // A value in both arrays, twice in each, comes once for each time it is in the first.
+            Assert.Equal(new long[] { 3, 3 }, BTreeUtils.IntersectionUnsorted(new long[] { 7, 3, 3 }, new long[] { 3, 5, 3 }));
+        }
+
+        [Fact]
         public void CaseInsensitiveStringIndexFindsKeyInOtherCase()
         {
             IComparer<string> comparer = new Zentarix.Common.StringComparer(true, CultureInfo.InvariantCulture);

@@ -118,8 +118,8 @@ namespace Zentarix.BPlusTree
         }
 
         /// <summary>
-        /// Nested loops: O(lA*lB). Each matching pair adds one element, so a value repeated in both
-        /// inputs appears several times.
+        /// Nested loops: O(lA*lB). Each element of a that is found in b is added once, so the result
+        /// is never longer than a.
         /// </summary>
         public static unsafe long[] IntersectionUnsorted(long[] a, long[] b)
         {
@@ -145,6 +145,7 @@ namespace Zentarix.BPlusTree
                         {
                             pC[cLen] = pA[hashItCorrect];
                             cLen++;
+                            break;
                         }
                     }
                 }
@@ -318,19 +319,22 @@ namespace Zentarix.BPlusTree
             {
                 for (i = 0; i < lA; i++)
                 {
-                    // Each element is searched for in a itself, so every element of a is kept and
-                    // b is never read.
-                    if (SearchInUnsorted(pA, lA, pA[i]) >= 0)
+                    // The elements of a that are not in b, then all of b.
+                    if (SearchInUnsorted(pB, lB, pA[i]) < 0)
                     {
                         pC[cLen] = pA[i];
                         cLen++;
                     }
                 }
+                for (i = 0; i < lB; i++)
+                {
+                    pC[cLen] = pB[i];
+                    cLen++;
+                }
             }
 
             long[] ret = new long[cLen];
-            // Copies the first cLen items of a, not the collected c2.
-            ArrayCopy(a, ret, cLen);
+            ArrayCopy(c2, ret, cLen);
             return ret;
         }
 
@@ -346,9 +350,7 @@ namespace Zentarix.BPlusTree
             {
                 for (i = 0; i < lA; i++)
                 {
-                    // Same search in a itself: the test is never true and the result is always
-                    // empty.
-                    if (SearchInUnsorted(pA, lA, pA[i]) < 0)
+                    if (SearchInUnsorted(pB, lB, pA[i]) < 0)
                     {
                         pC[cLen] = pA[i];
                         cLen++;
@@ -357,7 +359,7 @@ namespace Zentarix.BPlusTree
             }
 
             long[] ret = new long[cLen];
-            ArrayCopy(a, ret, cLen);
+            ArrayCopy(c2, ret, cLen);
             return ret;
         }
 
