@@ -160,6 +160,21 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void UnionOfRangesKeepsEveryPageAndMergesRepeatedIds()
+        {
+            Create<long>("set", false, 0);
+            ITree<long> tree = Open<long>("set", false, null);
+            for (long k = 0; k < 1000; k++)
+                tree.Insert(k, k);
+            // The one key's page lies among the wide range's pages, not at their start.
+            LeafSet wide = tree.Between(100, 900), one = tree.GetLS(500);
+            long[] expected = Enumerable.Range(100, 801).Select(k => (long)k).ToArray();
+            Assert.Equal(expected, tree.LeafSetToLong(tree.Union(one, wide)));
+            Assert.Equal(expected, tree.LeafSetToLong(tree.Union(wide, one)));
+            tree.Close();
+        }
+
+        [Fact]
         public void UnsortedSetOperationsReadBothArrays()
         {
             long[] a = { 7, 3, 9 }, b = { 3, 5 };

@@ -1167,12 +1167,11 @@ namespace Zentarix.BPlusTree
                     r.LastLeafKeyIndex = Math.Max(a.LastLeafKeyIndex, b.LastLeafKeyIndex);
                 else
                     r.LastLeafKeyIndex = b.LastLeafKeyIndex;
-                // Page lists are joined by taking all of one list and then the other without its
-                // leading shared pages. This assumes the shared pages sit at the front of the
-                // second list.
+                // Page lists are joined by taking all of the list that holds the other's pages (b
+                // here) and then the rest of the other past the shared pages, which is empty.
                 long[] arr = new long[lena + lenb - chain.intersectedPages.Length];
-                BTreeUtils.ArrayCopy(arraya, 0, arr, 0, lena,8);
-                BTreeUtils.ArrayCopy(arrayb, chain.intersectedPages.Length, arr, lena, lenb - chain.intersectedPages.Length,8);
+                BTreeUtils.ArrayCopy(arrayb, 0, arr, 0, lenb,8);
+                BTreeUtils.ArrayCopy(arraya, chain.intersectedPages.Length, arr, lenb, lena - chain.intersectedPages.Length,8);
                 r.Leaves = arr;
                 return new LeafSet[] { r };
             }
@@ -1188,8 +1187,8 @@ namespace Zentarix.BPlusTree
                 else
                     r.LastLeafKeyIndex = a.LastLeafKeyIndex;
                 long[] arr = new long[lenb + lena - chain.intersectedPages.Length];
-                BTreeUtils.ArrayCopy(arrayb, 0, arr, 0, lenb, 8);
-                BTreeUtils.ArrayCopy(arraya, chain.intersectedPages.Length, arr, lenb, lena - chain.intersectedPages.Length, 8);
+                BTreeUtils.ArrayCopy(arraya, 0, arr, 0, lena, 8);
+                BTreeUtils.ArrayCopy(arrayb, chain.intersectedPages.Length, arr, lena, lenb - chain.intersectedPages.Length, 8);
                 r.Leaves = arr;
                 return new LeafSet[] { r };
             }
