@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using Zentarix.BPlusTree;
 using Zentarix.FileSystem.SystemStorage;
@@ -171,6 +172,10 @@ namespace Zentarix.Tests
             long[] expected = Enumerable.Range(100, 801).Select(k => (long)k).ToArray();
             Assert.Equal(expected, tree.LeafSetToLong(tree.Union(one, wide)));
             Assert.Equal(expected, tree.LeafSetToLong(tree.Union(wide, one)));
+            // An id given three times in one list and larger ids in the other come out once each.
+            Task<long[]> merged = Task.Run(() => tree.Union(new long[][] { new long[] { 1, 1, 1, 4 }, new long[] { 2, 3, 5 } }));
+            Assert.True(merged.Wait(10000));
+            Assert.Equal(new long[] { 1, 2, 3, 4, 5 }, merged.Result);
             tree.Close();
         }
 

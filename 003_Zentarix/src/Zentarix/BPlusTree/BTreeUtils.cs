@@ -233,9 +233,9 @@ namespace Zentarix.BPlusTree
                     {
                         is_id = array[i][index_array[i]];
                         // A head equal to the last output value is a duplicate and the cursor
-                        // moves past it; at the end of an input, MaxValue keeps it from being
-                        // picked.
-                        if (first == false && is_id == last_id)
+                        // moves past every copy of it; at the end of an input, MaxValue keeps it
+                        // from being picked.
+                        while (first == false && is_id == last_id)
                         {
                             if (++index_array[i] >= array[i].Length)
                             {
@@ -247,7 +247,7 @@ namespace Zentarix.BPlusTree
                                 is_id = array[i][index_array[i]];
                             }
                         }
-                        else
+                        if (is_id != long.MaxValue)
                         {
                             another_round = false;
                         }
