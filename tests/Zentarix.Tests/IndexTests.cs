@@ -125,6 +125,16 @@ namespace Zentarix.Tests
             long[] probes = { -3, -2, -1, 0, 499, 500, 9998, 10000, 20001, 29999, 30000, 33334, 39998, 40000 };
             AssertAnswers(tree, model, probes);
             Assert.Equal(model[-2].ToArray(), tree.Get(-2));
+            // Scans in key order give each key's ids in turn, on every pass over the sequence.
+            MultipleKeyTree<long> m = (MultipleKeyTree<long>)tree;
+            foreach (long p in probes)
+            {
+                IEnumerable<long> right = m.GetRightNaturalEnum(p, false);
+                long[] expected = model.Where(e => e.Key >= p).SelectMany(e => e.Value).ToArray();
+                Assert.Equal(expected, right.ToArray());
+                Assert.Equal(expected, right.ToArray());
+                Assert.Equal(model.Where(e => e.Key <= p).SelectMany(e => e.Value).ToArray(), m.GetLeftNaturalEnum(p, false).ToArray());
+            }
             tree = Reopen(tree, "num", false, null);
             AssertAnswers(tree, model, probes);
             tree.Close();

@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using Zentarix.BPlusTree.Loaders;
@@ -6,14 +7,14 @@ namespace Zentarix.BPlusTree
 {
     internal class EnumerableForGet<T> : IEnumerable<long>
     {
-        private readonly EnumeratorForGet<T> Enumerator;
+        private readonly Func<EnumeratorForGet<T>> NewEnumerator;
 
         internal EnumerableForGet(LeafKey<T> FromLeafKey, LeafKey<T> ToLeafKey, bool Direction, AbstractIndexTreeLoader<T> Loader, DataTree DTree)
         {
-            Enumerator = new EnumeratorForGet<T>(FromLeafKey, ToLeafKey, Direction, Loader, DTree);
+            NewEnumerator = () => new EnumeratorForGet<T>(FromLeafKey, ToLeafKey, Direction, Loader, DTree);
         }
 
-        public IEnumerator<long> GetEnumerator() { return Enumerator; }
-        IEnumerator IEnumerable.GetEnumerator() { return Enumerator; }
+        public IEnumerator<long> GetEnumerator() { return NewEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return NewEnumerator(); }
     }
 }

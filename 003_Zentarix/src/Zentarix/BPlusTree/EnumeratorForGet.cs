@@ -72,12 +72,12 @@ namespace Zentarix.BPlusTree
             if (!Direction && !FromLeafKey.Present)
                 CurKeyIndex--;
 
-            if (CurKeyIndex < 0 || CurKeyIndex > CurLeaf.KeyCount)
+            if (CurKeyIndex < 0 || CurKeyIndex >= CurLeaf.KeyCount)
                 if (!NextLeaf())
                 {
                     CurDataValuesIndex = -1;
                     DataTreeValues = new long[0];
-                    CurKeyIndex = 0;
+                    CurKeyIndex = Direction ? CurLeaf.KeyCount : -1;
                     LeafValues = new long[0];
                     return;
                 }
@@ -85,11 +85,11 @@ namespace Zentarix.BPlusTree
             if (ToLeafKey.Leaf != null && CurLeaf.Page == ToLeafKey.Leaf.Page)
             {
                 LastLeaf = true;
-                if ((Direction && CurKeyIndex > ToLeafKey.Index) || (!Direction && CurKeyIndex < ToLeafKey.Index))
+                if ((Direction && (CurKeyIndex > ToLeafKey.Index || (CurKeyIndex == ToLeafKey.Index && !ToLeafKey.Present))) || (!Direction && CurKeyIndex < ToLeafKey.Index))
                 {
                     CurDataValuesIndex = -1;
                     DataTreeValues = new long[0];
-                    CurKeyIndex = 0;
+                    CurKeyIndex = Direction ? CurLeaf.KeyCount : -1;
                     LeafValues = new long[0];
                     return;
                 }
