@@ -77,6 +77,7 @@ namespace Zentarix.Tests
             {
                 T p = probes[i];
                 Assert.Equal(Ids(model, k => c.Compare(k, p) == 0), tree.LeafSetToLong(tree.GetLS(p), false));
+                Assert.Equal(Ids(model, k => c.Compare(k, p) == 0), tree.LeafSetToLong(tree.Between(p, p), false));
                 Assert.Equal(Ids(model, k => c.Compare(k, p) < 0), Sorted(tree.GetLeft(p, false, 0)));
                 Assert.Equal(Ids(model, k => c.Compare(k, p) >= 0), Sorted(tree.GetRight(p, true, 0)));
                 if (i > 0)

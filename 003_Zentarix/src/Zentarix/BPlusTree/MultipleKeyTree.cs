@@ -441,15 +441,15 @@ namespace Zentarix.BPlusTree
             LeafKey<T> first, second;
             LeafSet ls;
             int compare = Comparer.Compare(keyA, keyB);
-            // With equal keys only a single leaf position is returned. It is returned even when
-            // the key is absent, so callers must check Present-independent indexes themselves.
+            // With equal keys only a single leaf position is returned. An absent key gives an
+            // empty range there, as in GetLS.
             if (compare == 0){
                 LeafKey<T> lk = GetLeaf(keyA);
                 if (lk.Leaf != null)
                 {
                     ls.Leaves = new long[] { lk.Leaf.Page };
                     ls.FirstLeafKeyIndex = lk.Index;
-                    ls.LastLeafKeyIndex = lk.Index; 
+                    ls.LastLeafKeyIndex = lk.Present ? lk.Index : lk.Index - 1; 
                     return ls;
                 }
                 else
