@@ -201,6 +201,26 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void PrefixSearchKeepsItsLimitAndRepeats()
+        {
+            Create<string>("pre", false, 64);
+            MultipleKeyTree<string> tree = (MultipleKeyTree<string>)Open<string>("pre", false, null);
+            Assert.Empty(tree.GetStartingWith("ab", -1));
+            string[] keys = { "aa", "ab1", "ab2", "ab3", "ac" };
+            for (int i = 0; i < keys.Length; i++)
+            {
+                tree.Insert(keys[i], 10 + i);
+                tree.Insert(keys[i], 20 + i);
+            }
+            Assert.Equal(new long[] { 11, 12, 21, 22 }, tree.GetStartingWith("ab", 2));
+            IEnumerable<long> found = new GetStartingWithIEnum("ab", tree);
+            long[] all = { 11, 21, 12, 22, 13, 23 };
+            Assert.Equal(all, found.ToArray());
+            Assert.Equal(all, found.ToArray());
+            tree.Close();
+        }
+
+        [Fact]
         public void CaseInsensitiveStringIndexFindsKeyInOtherCase()
         {
             IComparer<string> comparer = new Zentarix.Common.StringComparer(true, CultureInfo.InvariantCulture);

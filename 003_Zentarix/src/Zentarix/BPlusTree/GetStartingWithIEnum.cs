@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -5,15 +6,15 @@ namespace Zentarix.BPlusTree
 {
     internal class GetStartingWithIEnum : IEnumerable<long>
     {
-        private readonly IEnumerator<long> Enumerator;
+        private readonly Func<IEnumerator<long>> NewEnumerator;
 
         internal GetStartingWithIEnum(string key, MultipleKeyTree<string> Tree)
         {
-            Enumerator = new GetStartingWithIEnumerator(key, Tree);
+            NewEnumerator = () => new GetStartingWithIEnumerator(key, Tree);
         }
 
-        public IEnumerator<long> GetEnumerator() { return Enumerator; }
+        public IEnumerator<long> GetEnumerator() { return NewEnumerator(); }
 
-        IEnumerator IEnumerable.GetEnumerator() { return Enumerator; }
+        IEnumerator IEnumerable.GetEnumerator() { return NewEnumerator(); }
     }
 }

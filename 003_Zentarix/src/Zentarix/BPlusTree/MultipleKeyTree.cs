@@ -1634,7 +1634,9 @@ namespace Zentarix.BPlusTree
         public bool HasNext()
         {
             // Reports more elements while the leaf has keys past the offset or has a right
-            // neighbour page above 0.
+            // neighbour page above 0. An empty tree has none.
+            if (Root == null)
+                return false;
             if (CurLeafOffset < CurLeafTraverse.KeyCount - 1)
                 return true;
             else if (CurLeafTraverse.RightNode > 0)
@@ -1759,13 +1761,13 @@ namespace Zentarix.BPlusTree
                 {
                     l = NextKey();
                     // The loop stops at the first key without the prefix. The final value fetched
-                    // is kept only if its key still carries the prefix.
+                    // is kept only if its key still carries the prefix and the limit has room.
                     while (HasNext()&& cut++<limit && (CurrentKey as string).StartsWith(skey))
                     {
                         ret.Add(l);
                         l = NextKey();
                     }
-                    if ((CurrentKey as string).StartsWith(skey))
+                    if (ret.Count < limit && (CurrentKey as string).StartsWith(skey))
                         ret.Add(l);
                 }
                 else
