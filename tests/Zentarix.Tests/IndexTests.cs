@@ -221,6 +221,23 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void SingleKeyTreeStepsBackOverItsRecordIds()
+        {
+            Create<long>("uid", true, 0);
+            MultipleKeyTree<long> tree = TreeFactory<long>.OpenTree(storage.GetStream("uid.idx"), null, null);
+            ITree<long> single = new SingleKeyTree<long>(tree);
+            for (long k = 0; k < 300; k++)
+                single.Insert(k, k * 10);
+            // Set just past the last key, the cursor stands on key 299.
+            tree.Reset(300L);
+            var back = new List<long>();
+            while (tree.HasPrevios())
+                back.AddRange(tree.PreviosKey());
+            Assert.Equal(Enumerable.Range(0, 299).Reverse().Select(k => k * 10L), back);
+            single.Close();
+        }
+
+        [Fact]
         public void CaseInsensitiveStringIndexFindsKeyInOtherCase()
         {
             IComparer<string> comparer = new Zentarix.Common.StringComparer(true, CultureInfo.InvariantCulture);

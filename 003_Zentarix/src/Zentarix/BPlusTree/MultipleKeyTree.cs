@@ -1699,7 +1699,10 @@ namespace Zentarix.BPlusTree
                     CurLeafOffset = CurLeafTraverse.KeyCount - 1;
                 }
                 currentKey = CurLeafTraverse.Keys[CurLeafOffset];
-                return DTree.GetAllValues(CurLeafTraverse.Values[CurLeafOffset]);
+                if (SingleTree)
+                    return new long[] { CurLeafTraverse.Values[CurLeafOffset] };
+                else
+                    return DTree.GetAllValues(CurLeafTraverse.Values[CurLeafOffset]);
         }
 
         /// <summary>
