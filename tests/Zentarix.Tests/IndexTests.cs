@@ -238,6 +238,20 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void LongSequenceGivesItsIdsOnEachPass()
+        {
+            IEnumerable<long> ids = new LongToEnumerable(new long[] { 1, 2, 3 }, true);
+            for (int pass = 0; pass < 2; pass++)
+            {
+                var got = new List<long>();
+                IEnumerator<long> e = ids.GetEnumerator();
+                while (e.MoveNext())
+                    got.Add(e.Current);
+                Assert.Equal(new long[] { 3, 2, 1 }, got);
+            }
+        }
+
+        [Fact]
         public void CaseInsensitiveStringIndexFindsKeyInOtherCase()
         {
             IComparer<string> comparer = new Zentarix.Common.StringComparer(true, CultureInfo.InvariantCulture);

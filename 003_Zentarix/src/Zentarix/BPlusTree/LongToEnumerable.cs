@@ -20,7 +20,7 @@ namespace Zentarix.BPlusTree
             EnumeratorLong = new LongEnumerator(Enumerator);
         }
 
-        public IEnumerator<long> GetEnumerator() { return EnumeratorLong; }
-        IEnumerator IEnumerable.GetEnumerator() { return Enumerator; }
+        public IEnumerator<long> GetEnumerator() { Enumerator.Reset(); return EnumeratorLong; }
+        IEnumerator IEnumerable.GetEnumerator() { Enumerator.Reset(); return Enumerator; }
     }
 }
