@@ -431,6 +431,7 @@ namespace Zentarix.BPlusTree {
             return wasFound;
         }
         public long this[T key] {
+            [MethodImplAttribute (MethodImplOptions.Synchronized)]
             get {
                 long value = Get (key, out wasFound);
                 if (!wasFound) {
@@ -438,6 +439,7 @@ namespace Zentarix.BPlusTree {
                 }
                 return value;
             }
+            [MethodImplAttribute (MethodImplOptions.Synchronized)]
             set {
                 Tree.Insert (key, value);
             }
