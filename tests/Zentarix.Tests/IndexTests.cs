@@ -166,6 +166,8 @@ namespace Zentarix.Tests
 
             string[] probes = { "a", "k000007", "k001999", "k002000", "k005", "k009000", "k012345", "k0123456", "l" };
             AssertAnswers(tree, model, probes);
+            LeafSet[] ranges = { tree.GetRightLS("k001000", true, 0), tree.GetLeftLS("k010000", true, 0) };
+            Assert.Equal(Ids(model, k => string.CompareOrdinal(k, "k001000") >= 0 && string.CompareOrdinal(k, "k010000") <= 0), tree.Intersection(ranges));
             tree = Reopen(tree, "str", true, null);
             AssertAnswers(tree, model, probes);
             tree.Close();
