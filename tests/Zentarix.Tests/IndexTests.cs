@@ -228,6 +228,8 @@ namespace Zentarix.Tests
             Create<long>("uid", true, 0);
             MultipleKeyTree<long> tree = TreeFactory<long>.OpenTree(storage.GetStream("uid.idx"), null, null);
             ITree<long> single = new SingleKeyTree<long>(tree);
+            tree.Reset(0L);
+            Assert.False(tree.HasPrevios());
             for (long k = 0; k < 300; k++)
                 single.Insert(k, k * 10);
             // Set just past the last key, the cursor stands on key 299.

@@ -1675,6 +1675,8 @@ namespace Zentarix.BPlusTree
         [MethodImpl(MethodImplOptions.Synchronized)]
         public bool HasPrevios()
         {
+            if (Root == null)
+                return false;
             if (CurLeafOffset > 0)
                 return true;
             else if (CurLeafTraverse.LeftNode > 0)
