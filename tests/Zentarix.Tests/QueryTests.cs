@@ -65,6 +65,24 @@ namespace Zentarix.Tests
             }
         }
 
+        public class Sheet
+        {
+            public string Name;
+            public int[][] Rows;
+        }
+
+        [Fact]
+        public void AnEmptyInnerArrayLeavesTheInnerArraysAfterItInTheSearch()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Sheet { Name = "a", Rows = new[] { new int[0], new[] { 5, 6 } } });
+                t.Db.Store(new Sheet { Name = "b", Rows = new[] { new[] { 5 }, new int[0], new[] { 8 } } });
+                Assert.Equal(new[] { "b" }, t.Db.ExecuteQuery("select Sheet where Rows contains 8").Cast<Sheet>().Select(s => s.Name));
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Sheet where sum(Rows) = 11").Cast<Sheet>().Select(s => s.Name));
+            }
+        }
+
         [Fact]
         public void OrderByTwoKeysThenSkipAndTop()
         {

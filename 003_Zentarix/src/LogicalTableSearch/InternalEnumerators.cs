@@ -141,8 +141,8 @@ namespace LogicalTableSearch
         }
 
         /// <summary>
-        /// Moves first within the current leaf. When that leaf runs out it pulls the next leaf. An
-        /// empty leaf ends the iteration here without trying the leaves after it.
+        /// Moves first within the current leaf. When that leaf runs out it pulls the next leaf; an
+        /// empty leaf is passed over for the leaves after it.
         /// </summary>
         public override bool MoveNext()
         {
@@ -173,7 +173,7 @@ namespace LogicalTableSearch
                         return true;
                     }
                     else
-                        return false;
+                        return MoveNext();
                 }
                 else
                 {
@@ -320,9 +320,8 @@ namespace LogicalTableSearch
                     currentArrayContent = arraysIenumerator.Current;
                     currentArrayEnumerator =
                     Utils.ArrayElementsEnumeration(currentArrayContent).GetEnumerator();
-                    // An empty leaf reports false and ends the iteration, even if more leaves
-                    // follow.
-                    return currentArrayEnumerator.MoveNext();
+                    // An empty leaf is passed over, so the leaves after it are still read.
+                    return currentArrayEnumerator.MoveNext() || MoveNext();
                 }
                 else
                 {
