@@ -215,9 +215,9 @@ namespace LogicalTableSearch
         public override void Reset()
         {
             noMoreValues = false;
-            // For a flat array only the single leaf is replayed. This needs currentArrayContent,
-            // which is set only after at least one MoveNext.
-            if (arrayDepth == 1)
+            // For a flat array only the single leaf is replayed once a MoveNext has read it into
+            // currentArrayContent; before that the walk is built again, as for nested arrays.
+            if (arrayDepth == 1 && currentArrayContent != null)
                 currentArrayEnumerator =
                             Utils.ArrayElementsEnumeration(currentArrayContent).GetEnumerator();
             else
