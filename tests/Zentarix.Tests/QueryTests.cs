@@ -83,6 +83,24 @@ namespace Zentarix.Tests
             }
         }
 
+        public class Label
+        {
+            public string Name;
+            public string[] Tags;
+        }
+
+        [Fact]
+        public void MaxAndMinOfAStringArrayGiveItsLastAndFirstTextInOrder()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Label { Name = "a", Tags = new[] { "pear", "apple", "plum" } });
+                t.Db.Store(new Label { Name = "b", Tags = new[] { "fig" } });
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Label where max(Tags) = 'plum'").Cast<Label>().Select(l => l.Name));
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Label where min(Tags) = 'apple'").Cast<Label>().Select(l => l.Name));
+            }
+        }
+
         [Fact]
         public void OrderByTwoKeysThenSkipAndTop()
         {

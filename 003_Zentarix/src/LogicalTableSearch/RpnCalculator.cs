@@ -1302,9 +1302,7 @@ namespace LogicalTableSearch
 							{
 								if (param.Current.CompareTo(max) > 0) max = (RpnValueItem)param.Current.Clone();
 							}
-							// This cast assumes a numeric element; a string array would throw here
-							// and be reported as an operation error.
-							max = (RpnNumericValue)max.Clone();
+							max = (RpnValueItem)max.Clone();
 							max.IsArray = false;
 							values.Push(max);
 							return true;
