@@ -46,6 +46,16 @@ namespace Zentarix.Tests
             }
         }
 
+        [Fact]
+        public void NotContainsAnyOnAPlainTextKeepsItsNot()
+        {
+            using (var t = Seed())
+            {
+                Assert.Equal("Ann Dan", Names(t.Db.ExecuteQuery("select Person where Name contains any ('n')")));
+                Assert.Equal("Bob Cy", Names(t.Db.ExecuteQuery("select Person where Name not contains any ('n')")));
+            }
+        }
+
         public class Rack
         {
             public string Name;

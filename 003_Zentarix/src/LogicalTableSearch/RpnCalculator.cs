@@ -1257,7 +1257,7 @@ namespace LogicalTableSearch
 								{
 									if (arrval.Length == 1)
 									{
-										values.Push(new RpnBoolValue(Contains(Converter.ToString(arr[0]), Converter.ToString(arrval[0]))));
+										values.Push(new RpnBoolValue(notContains ^ Contains(Converter.ToString(arr[0]), Converter.ToString(arrval[0]))));
 										return true;
 									}
 									else
