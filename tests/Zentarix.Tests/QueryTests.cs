@@ -75,6 +75,26 @@ namespace Zentarix.Tests
             }
         }
 
+        public class Pair
+        {
+            public string Name;
+            public int[] Left;
+            public int[] Right;
+        }
+
+        [Fact]
+        public void TwoArraysAreEqualOnlyWhenEachHoldsTheOthersMembers()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Pair { Name = "fewer", Left = new[] { 1, 2 }, Right = new[] { 1, 2, 3 } });
+                t.Db.Store(new Pair { Name = "more", Left = new[] { 1, 2, 3 }, Right = new[] { 1, 2 } });
+                t.Db.Store(new Pair { Name = "same", Left = new[] { 2, 1 }, Right = new[] { 1, 2 } });
+                Assert.Equal(new[] { "same" }, t.Db.ExecuteQuery("select Pair where Left = Right").Cast<Pair>().Select(p => p.Name));
+                Assert.Equal(new[] { "fewer", "more" }, t.Db.ExecuteQuery("select Pair where Left <> Right").Cast<Pair>().Select(p => p.Name));
+            }
+        }
+
         public class Sheet
         {
             public string Name;

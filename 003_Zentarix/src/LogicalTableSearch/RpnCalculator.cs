@@ -966,7 +966,7 @@ namespace LogicalTableSearch
 									{
 										paramLeft.alreadyCalculated = true;
 										paramRight.alreadyCalculated = true;
-										values.Push(new RpnBoolValue(ArrayEquals(paramLeft, paramRight)));
+										values.Push(new RpnBoolValue(ArrayEquals(paramLeft, paramRight) && ArrayEquals(paramRight, paramLeft)));
 										return true;
 									}
 
@@ -995,7 +995,7 @@ namespace LogicalTableSearch
 									{
 										paramLeft.alreadyCalculated = true;
 										paramRight.alreadyCalculated = true;
-										values.Push(new RpnBoolValue(!ArrayEquals(paramLeft, paramRight)));
+										values.Push(new RpnBoolValue(!(ArrayEquals(paramLeft, paramRight) && ArrayEquals(paramRight, paramLeft))));
 										return true;
 									}
 
@@ -1157,8 +1157,8 @@ namespace LogicalTableSearch
 
 		/// <summary>
 		/// Checks that each element of param1 is found in param2. The inner enumerator is reset
-		/// only after a hit; after a miss param2 stays at its end. It does not check the reverse
-		/// direction or the counts.
+		/// only after a hit; after a miss param2 stays at its end. When all are found param1 is
+		/// reset too, so the reverse direction can be checked next; the counts are not checked.
 		/// </summary>
 		private static bool ArrayEquals(EnumerableParameter param1, EnumerableParameter param2)
 		{
@@ -1177,6 +1177,7 @@ namespace LogicalTableSearch
 				if (!found)
 					return false;
 			}
+			param1.Reset();
 			return true;
 		}
 
