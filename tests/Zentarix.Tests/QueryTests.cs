@@ -34,6 +34,36 @@ namespace Zentarix.Tests
             }
         }
 
+        public class Land
+        {
+            public string Name;
+        }
+
+        public class Town
+        {
+            public string Name;
+            public Land Land;
+        }
+
+        public class Resident
+        {
+            public string Name;
+            public Town Home;
+        }
+
+        [Fact]
+        public void AFieldBehindANullReferenceEarlyInTheChainReadsAsNull()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Resident { Name = "a", Home = new Town { Name = "Oslo", Land = new Land { Name = "Norway" } } });
+                t.Db.Store(new Resident { Name = "b" });
+                t.Db.Store(new Resident { Name = "c", Home = new Town { Name = "Nowhere" } });
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Resident where Home.Land.Name = 'Norway'").Cast<Resident>().Select(r => r.Name));
+                Assert.Equal(new[] { "b", "c" }, t.Db.ExecuteQuery("select Resident where Home.Land.Name <> 'Norway'").Cast<Resident>().Select(r => r.Name));
+            }
+        }
+
         [Fact]
         public void LikeBetweenInAndContainsOnAnArray()
         {

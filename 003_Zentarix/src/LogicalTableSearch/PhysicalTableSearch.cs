@@ -301,7 +301,10 @@ namespace LogicalTableSearch
                                     // A zero reference ends the chain: the target field is cached
                                     // as an empty value.
                                     if (tableId == 0)
+                                    {
                                         FieldCache[param.FieldInfo] = new RawField(null, -1, -1);
+                                        break;
+                                    }
                                     else
                                     {
                                         if (!curDb.GetLTbyUid(tableId, out table))
