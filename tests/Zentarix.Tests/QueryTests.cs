@@ -64,6 +64,38 @@ namespace Zentarix.Tests
             }
         }
 
+        public class Member
+        {
+            public string Name;
+            public Town Home;
+        }
+
+        public class Crew
+        {
+            public Member[] Members;
+        }
+
+        public class Club
+        {
+            public string Name;
+            public Crew Crew;
+        }
+
+        [Fact]
+        public void AMissingMemberOfAnArrayDoesNotMakeTheMembersAfterItReadAsNull()
+        {
+            using (var t = new TestDatabase())
+            {
+                var oslo = new Town { Name = "Oslo" };
+                t.Db.Store(new Club { Name = "a", Crew = new Crew { Members = new[] { new Member { Name = "m1", Home = oslo } } } });
+                t.Db.Store(new Club { Name = "b", Crew = new Crew { Members = new[] { null, new Member { Name = "m2", Home = oslo } } } });
+                var ps = t.Db.CreateParameters();
+                ps["home"] = oslo;
+                Assert.Equal(new[] { "a", "b" }, t.Db.ExecuteQuery("select Club where any(Crew.Members.Home) = @home", ps).Cast<Club>().Select(c => c.Name));
+                Assert.Empty(t.Db.ExecuteQuery("select Club where all(Crew.Members.Home) = null").Cast<Club>());
+            }
+        }
+
         [Fact]
         public void LikeBetweenInAndContainsOnAnArray()
         {

@@ -346,7 +346,8 @@ namespace LogicalTableSearch
             {
                 FieldMetatable FieldMd = i < chainLastIdx ? infoChain[i] : FieldInfo;
                 // A null reference partway along the path. For field types above Object this
-                // reports a null value; otherwise it backtracks to an outer array.
+                // reports a null value, which the next value read clears; otherwise it backtracks
+                // to an outer array.
                 if (nextUid == 0)
                 {
                     if (this.FieldInfo.FieldType > (long)DBTypes.Object)
@@ -411,6 +412,7 @@ namespace LogicalTableSearch
                             noMoreElements = true;
                             return false;
                         }
+                        this.CurrentIsNull = false;
                         current = Obj2Value(arrays[arrays.Count-1].Current, this.FieldInfo.FieldType);
                         return true;
                     }
@@ -418,6 +420,7 @@ namespace LogicalTableSearch
                     {
                         // A scalar final field behind an array path is flagged as an array value,
                         // so comparisons apply array semantics. A null result is left unflagged.
+                        this.CurrentIsNull = false;
                         current = RpnCalculator.Binary2Rpn(column,this);
                         if (current.ItemSubType != RpnItemTypes.NullValue)
                         {
