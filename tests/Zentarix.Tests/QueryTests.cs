@@ -97,6 +97,17 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void AMissingMemberOfAnArrayBehindAReferenceIsPassedOverForTheMembersAfterIt()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Club { Name = "a", Crew = new Crew { Members = new[] { null, new Member { Name = "m1" }, new Member { Name = "m2" } } } });
+                t.Db.Store(new Club { Name = "b", Crew = new Crew { Members = new[] { new Member { Name = "m3" } } } });
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Club where Crew.Members.Name contains 'm2'").Cast<Club>().Select(c => c.Name));
+            }
+        }
+
+        [Fact]
         public void LikeBetweenInAndContainsOnAnArray()
         {
             using (var t = Seed())

@@ -346,8 +346,8 @@ namespace LogicalTableSearch
             {
                 FieldMetatable FieldMd = i < chainLastIdx ? infoChain[i] : FieldInfo;
                 // A null reference partway along the path. For field types above Object this
-                // reports a null value, which the next value read clears; otherwise it backtracks
-                // to an outer array.
+                // reports a null value, which the next value read clears; otherwise the walk moves
+                // on in the innermost array before the null.
                 if (nextUid == 0)
                 {
                     if (this.FieldInfo.FieldType > (long)DBTypes.Object)
@@ -355,8 +355,8 @@ namespace LogicalTableSearch
                         this.CurrentIsNull = true;
                         return true;
                     }
-                    int chIndex = infoChainIndexes.IndexOf(startIdx);
-                    if (chIndex <= 0)
+                    int chIndex = infoChainIndexes.FindLastIndex(x => x < i);
+                    if (chIndex < 0)
                     {
                         noMoreElements = true;
                         return false;
@@ -364,7 +364,7 @@ namespace LogicalTableSearch
 
                     int nexRes;
 
-                    nexRes = NextElement(chIndex - 1, chainLastIdx, ref nextUid, ref startIdx);
+                    nexRes = NextElement(chIndex, chainLastIdx, ref nextUid, ref startIdx);
                     if (nextUid == 0)
                     {
                         this.IsNullPath = true;
