@@ -205,6 +205,18 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void MaxOfAMissingTextAndATextIsNullAsMinIs()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Label { Name = "k" });
+                t.Db.Store(new Label { Tags = new[] { "unnamed" } });
+                Assert.Equal(new[] { "k" }, t.Db.ExecuteQuery("select Label where max(Name, 'm') = 'm'").Cast<Label>().Select(l => l.Name));
+                Assert.Equal(new[] { "k" }, t.Db.ExecuteQuery("select Label where min(Name, 'm') = 'k'").Cast<Label>().Select(l => l.Name));
+            }
+        }
+
+        [Fact]
         public void OrderByTwoKeysThenSkipAndTop()
         {
             using (var t = Seed())

@@ -438,8 +438,9 @@ namespace LogicalTableSearch
 						return true;
 					}
 				case RpnOperationType.Max :
-					// Max has no null guard of its own; it relies on the null checks above.
-					if (left.CompareTo(res) >= 0) values.Push(left);
+					// A null left operand, which the checks above let through beside a string or
+					// date, gives null as in Min.
+					if (left.EqualsTo(RpnObjectValue.nullVal) || left.CompareTo(res) >= 0) values.Push(left);
 					else values.Push(res);
 					return true;
 				default:
