@@ -205,6 +205,17 @@ namespace Zentarix.Tests
         }
 
         [Fact]
+        public void MaxAndMinOfAStringArrayPassOverItsMissingTexts()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Label { Name = "a", Tags = new[] { "pear", null, "apple" } });
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Label where max(Tags) = 'pear'").Cast<Label>().Select(l => l.Name));
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Label where min(Tags) = 'apple'").Cast<Label>().Select(l => l.Name));
+            }
+        }
+
+        [Fact]
         public void MaxOfAMissingTextAndATextIsNullAsMinIs()
         {
             using (var t = new TestDatabase())

@@ -1302,7 +1302,7 @@ namespace LogicalTableSearch
 							var max = (RpnValueItem)param.Current.Clone();
 							while (param.MoveNext())
 							{
-								if (param.Current.CompareTo(max) > 0) max = (RpnValueItem)param.Current.Clone();
+								if (param.Current.ItemSubType != RpnItemTypes.NullValue && (max.ItemSubType == RpnItemTypes.NullValue || param.Current.CompareTo(max) > 0)) max = (RpnValueItem)param.Current.Clone();
 							}
 							max = (RpnValueItem)max.Clone();
 							max.IsArray = false;
@@ -1343,7 +1343,7 @@ namespace LogicalTableSearch
 							var min = (RpnValueItem)param.Current.Clone();
 							while (param.MoveNext())
 							{
-								if (min.ItemSubType == RpnItemTypes.NullValue || param.Current.CompareTo(min) < 0) min = (RpnValueItem)param.Current.Clone();
+								if (param.Current.ItemSubType != RpnItemTypes.NullValue && (min.ItemSubType == RpnItemTypes.NullValue || param.Current.CompareTo(min) < 0)) min = (RpnValueItem)param.Current.Clone();
 							}
 							min.IsArray = false;
 							values.Push(min);
