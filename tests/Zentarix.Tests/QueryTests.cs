@@ -68,6 +68,7 @@ namespace Zentarix.Tests
         {
             public string Name;
             public Town Home;
+            public int[] Scores;
         }
 
         public class Crew
@@ -104,6 +105,31 @@ namespace Zentarix.Tests
                 t.Db.Store(new Club { Name = "a", Crew = new Crew { Members = new[] { null, new Member { Name = "m1" }, new Member { Name = "m2" } } } });
                 t.Db.Store(new Club { Name = "b", Crew = new Crew { Members = new[] { new Member { Name = "m3" } } } });
                 Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Club where Crew.Members.Name contains 'm2'").Cast<Club>().Select(c => c.Name));
+            }
+        }
+
+        [Fact]
+        public void AMemberWithAnEmptyOrMissingFieldLeavesTheMembersAfterItInTheSearch()
+        {
+            using (var t = new TestDatabase())
+            {
+                var oslo = new Town { Name = "Oslo" };
+                t.Db.Store(new Crew { Members = new[] { new Member { Name = "m1" }, new Member { Name = "m2", Scores = new int[0] }, new Member { Name = "m3", Scores = new[] { 9 }, Home = oslo } } });
+                Assert.Single(t.Db.ExecuteQuery("select Crew where Members.Scores contains 9").Cast<Crew>());
+                Assert.Single(t.Db.ExecuteQuery("select Crew where sum(Members.Scores) = 9").Cast<Crew>());
+                Assert.Single(t.Db.ExecuteQuery("select Crew where Members.Home.Name = 'Oslo'").Cast<Crew>());
+            }
+        }
+
+        [Fact]
+        public void MissingMembersOnlyGiveNoValuesOfAnEarlierRow()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Club { Name = "a", Crew = new Crew { Members = new[] { new Member { Name = "m1", Scores = new[] { 6 } } } } });
+                t.Db.Store(new Club { Name = "b", Crew = new Crew { Members = new Member[] { null, null } } });
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Club where Crew.Members.Scores contains 6").Cast<Club>().Select(c => c.Name));
+                Assert.Equal(new[] { "a" }, t.Db.ExecuteQuery("select Club where len(Crew.Members.Scores) = 1").Cast<Club>().Select(c => c.Name));
             }
         }
 

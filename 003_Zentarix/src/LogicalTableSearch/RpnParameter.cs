@@ -365,10 +365,16 @@ namespace LogicalTableSearch
                     int nexRes;
 
                     nexRes = NextElement(chIndex, chainLastIdx, ref nextUid, ref startIdx);
+                    if (nexRes < 0)
+                    {
+                        noMoreElements = true;
+                        return false;
+                    }
                     if (nextUid == 0)
                     {
-                        this.IsNullPath = true;
-                        return true;
+                        // A following null is passed over the same way, at the top of the loop.
+                        i = startIdx - 1;
+                        continue;
                     }
                     if (nexRes <= 0)
                     {
@@ -409,8 +415,15 @@ namespace LogicalTableSearch
                         nextUid = Utils.CastToLong(column.Content, column.Offset);
                         if (NextRow(chainLastIdx, nextUid, i, FieldMd) < 0)
                         {
-                            noMoreElements = true;
-                            return false;
+                            // An empty or missing array is passed over for the next element of the
+                            // arrays before it.
+                            if (NextElement(arrays.Count - 1, chainLastIdx, ref nextUid, ref startIdx) < 0)
+                            {
+                                noMoreElements = true;
+                                return false;
+                            }
+                            i = startIdx - 1;
+                            continue;
                         }
                         this.CurrentIsNull = false;
                         current = Obj2Value(arrays[arrays.Count-1].Current, this.FieldInfo.FieldType);
@@ -435,10 +448,10 @@ namespace LogicalTableSearch
                     nextUid = Utils.CastToLong(column.Content, column.Offset);
                 }
                 nextUid = NextRow(chainLastIdx, nextUid, i, FieldMd);
+                // A null reference or an empty array here is taken as a null at the next link.
                 if (nextUid < 0)
                 {
-                    noMoreElements = true;
-                    return false;
+                    nextUid = 0;
                 }
             }// for(int i=0;i<=chainLastIdx;i++)
 
