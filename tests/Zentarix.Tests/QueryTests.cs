@@ -7,6 +7,12 @@ using Text = Zentarix.LogicalTable.Text;
 
 namespace Zentarix.Tests
 {
+    public class Reading
+    {
+        public string Name;
+        public double Value;
+    }
+
     public class QueryTests
     {
         /// <summary>Ann 30, Bob 40, Cy 25 and Dan 40, stored in this order; Ann and Cy live in Oslo.</summary>
@@ -279,6 +285,23 @@ namespace Zentarix.Tests
                 var ann = (Person)t.Connect().ExecuteScalar("select Person where Age between @min and @max", 0, ps);
                 Assert.Null(ann.Home);
                 Assert.Equal("Oslo", ((Person)t.Connect().ExecuteScalar("select Person where Name = 'Ann'")).Home.Name);
+            }
+        }
+
+        [Fact]
+        public void NamedParametersOfSmallNumericTypesCompareByTheirValue()
+        {
+            using (var t = new TestDatabase())
+            {
+                t.Db.Store(new Reading { Name = "low", Value = 1.25 });
+                t.Db.Store(new Reading { Name = "mid", Value = 150 });
+                t.Db.Store(new Reading { Name = "high", Value = 400 });
+                var ps = t.Db.CreateParameters();
+                ps["f"] = 1.5f;
+                ps["b"] = (byte)100;
+                ps["u"] = 300u;
+                Assert.Equal(new[] { "low" }, t.Db.ExecuteQuery("select Reading where Value < @f", ps).Cast<Reading>().Select(r => r.Name));
+                Assert.Equal(new[] { "mid" }, t.Db.ExecuteQuery("select Reading where Value between @b and @u", ps).Cast<Reading>().Select(r => r.Name));
             }
         }
 
