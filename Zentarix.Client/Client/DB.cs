@@ -252,7 +252,7 @@ namespace Zentarix.Client
                 // this runs; the constructor calls this before the caller can set
                 // ConnectionTimeout.
                 server = new Server(serverName, serverPort, userName, userPassword, ConnectionTimeout, serverAssemblyPath);
-                serverConn = (IClientInterface)server.EntryPoint;
+                serverConn = server.EntryPoint;
                 // The server answers with Guid.Empty when the credentials are rejected.
                 connectionID = serverConn.OpenConnection(userName, userPassword);
                 if (connectionID == Guid.Empty)
@@ -440,7 +440,7 @@ namespace Zentarix.Client
             fixedRec = null;
             varRec = null;
             // Defaults so simple and null values return with no references to follow.
-            objRef = (object[])Utils.EmptyObjectArray;
+            objRef = Utils.EmptyObjectArray;
 
             // serialize simple type
             if (ProcessSimpleType(obj, type, ref fixedRec, ref varRec, ref objRef))
@@ -478,7 +478,7 @@ namespace Zentarix.Client
                         varRec[0] = ArrayParser.ParseSimpleArray((Array)obj);
                         // Simple-element arrays carry all values in varRec[0] and reference
                         // nothing.
-                        objRef = (object[])Utils.EmptyObjectArray;
+                        objRef = Utils.EmptyObjectArray;
 
                         return true;
                     }
@@ -883,9 +883,7 @@ namespace Zentarix.Client
         /// <returns>Returns the the string array list of databases.</returns>
         public string[] GetDbList()
         {
-            // The server returns properties as string arrays; the cast is a no-op kept from the
-            // generic GetProperty signature.
-            return (string[])GetProperty(Property.DatabasesList);
+            return GetProperty(Property.DatabasesList);
         }
 
         /// <summary>
@@ -973,7 +971,7 @@ namespace Zentarix.Client
                 if (Utils.IsTypeType(tyyp) || Utils.IsDelegateType(tyyp) || typeArray[i].IsPointer)
                 {
                     retypeArray[i] = (int)DataType.IgnoredType;
-                    jindex = (int)i;
+                    jindex = i;
                 }
                 else if (tyyp.IsArray)
                 {

@@ -362,7 +362,7 @@ namespace Client
                         break;
 
                     case LooseTypes.StringArray:
-                        param.SetValue((Array)SerializationUtils.UnpackStrings(serializedData[i + 2]));
+                        param.SetValue(SerializationUtils.UnpackStrings(serializedData[i + 2]));
                         param.Type = LooseTypes.StringArray;
                         break;
 

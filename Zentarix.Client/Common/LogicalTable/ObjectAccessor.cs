@@ -332,7 +332,7 @@ namespace Zentarix.Common.LogicalTable
                     }
                 }
             }
-            FixedSize = (int)typeInfo.FixedDataSize;
+            FixedSize = typeInfo.FixedDataSize;
 
             //variable sized data
             MemberInfoExt[] varData = typeInfo.StringData;
@@ -942,7 +942,7 @@ namespace Zentarix.Common.LogicalTable
             //Init to no data version
             fixedData = new byte[20];
             varData = Utils.EmptyByteArrayInArray;
-            objList = (object[])Utils.EmptyObjectArray;
+            objList = Utils.EmptyObjectArray;
 
             if (IsSimpleType(type))
             {
