@@ -419,8 +419,7 @@ namespace Zentarix.Client
             // The helper collects the whole reachable graph in one ordered list; index 0 is the
             // root object.
             SerializeHelper h = SerializeInternal(obj);
-            Type[] returnTypes = h.GetSerializeResults(out fixedRec, out varRec, out objectList, out objectMap);
-            return returnTypes;
+            return h.GetSerializeResults(out fixedRec, out varRec, out objectList, out objectMap);
         }
 
         /// <summary>
@@ -1510,8 +1509,7 @@ namespace Zentarix.Client
 
                 ObjectAccessor oa = objectAccessor.Accessors[type];
 
-                DeserializeDelegate dd = oa.Deserializer;
-                objDict[uid] = RegisterOrCheckWithObjectStore(uid, objects[uid], dd, null);                
+                objDict[uid] = RegisterOrCheckWithObjectStore(uid, objects[uid], oa.Deserializer, null);                
             }
 
             // handle references

@@ -56,8 +56,7 @@ namespace Zentarix.Linq
 
         private string Translate(Expression expression)
         {
-            QueryTranslator pTranslator = new QueryTranslator();
-            return pTranslator.Translate(expression);
+            return new QueryTranslator().Translate(expression);
         }
     }
 }

@@ -68,9 +68,7 @@ namespace Zentarix.Linq
         public IEnumerator<T> GetEnumerator()
         {
             // The text is rebuilt and executed on every enumeration.
-            string s = CreateQueryText();
-
-            IEnumerable enumerable = (IEnumerable)this.provider.Execute(Expression.Constant(s));
+            IEnumerable enumerable = (IEnumerable)this.provider.Execute(Expression.Constant(CreateQueryText()));
 
             if (SelectExpression == null)
             {
@@ -136,9 +134,7 @@ namespace Zentarix.Linq
 
         System.Collections.IEnumerator IEnumerable.GetEnumerator()
         {
-            string s = CreateQueryText();
-
-            IEnumerable enumerable = (IEnumerable)this.provider.Execute(Expression.Constant(s));            
+            IEnumerable enumerable = (IEnumerable)this.provider.Execute(Expression.Constant(CreateQueryText()));            
             return (SelectExpression == null ? enumerable : Cast(enumerable, SelectExpression)).GetEnumerator();
         }
 
