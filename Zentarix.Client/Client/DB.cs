@@ -470,7 +470,7 @@ namespace Zentarix.Client
                 {
                     // Arrays always get a fixed record of 20 bytes; the element data goes into a
                     // single variable part.
-                    fixedRec = new byte[20];
+                    fixedRec = new byte[Utils.LdtFixedRecordSize];
                     if (ObjectAccessor.IsSimpleType(arrayType))
                     {
                         varRec = new byte[1][];

@@ -940,7 +940,7 @@ namespace Zentarix.Common.LogicalTable
             out byte[][] varData, out object[] objList)
         {
             //Init to no data version
-            fixedData = new byte[20];
+            fixedData = new byte[Utils.LdtFixedRecordSize];
             varData = Utils.EmptyByteArrayInArray;
             objList = Utils.EmptyObjectArray;
 
@@ -989,7 +989,7 @@ namespace Zentarix.Common.LogicalTable
 
         public static object GetFromLdtForm(byte[] fixedData, byte[][] varData, TypeByUidResolver typeResolver)
         {
-            if (fixedData.Length != 20 ||
+            if (fixedData.Length != Utils.LdtFixedRecordSize ||
                 varData.Length != 1)
                 return null;
 
