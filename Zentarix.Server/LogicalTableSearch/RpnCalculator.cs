@@ -209,7 +209,7 @@ namespace LogicalTableSearch
 							tmp = new CultureInfo(par.FieldInfo.Culture);
 						// Array parameters push their current element and register their
 						// enumerator, so later operations can expand the array.
-						if ((int)par.ArraySearcherMethod != 0 ||
+						if (par.ArraySearcherMethod != ArraySearcher.NoneArray ||
 							par.ParamType == ParamTypeEnum.ConstantArray)
 						{
 							EnumerableParameter param = (EnumerableParameter) par;
@@ -342,7 +342,7 @@ namespace LogicalTableSearch
 			// argument, and operators other than functions.
 			if (SQLParser.FunctionToken.FunctionArgNums(operation.OperationType) > 1 ||
 				SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Functions &&
-				(int)SQLParser.OperationToken.IsOperation(operation.OperationType) != 0)
+				SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
 			{
 				left = values.Pop();
 				left = CheckDefaultArray(arrays, left);
@@ -660,7 +660,7 @@ namespace LogicalTableSearch
 			if (argnum == Int32.MaxValue) argnum = 1;
 			else if (argnum < 0)
 			{
-				if((int)SQLParser.OperationToken.IsOperation(operation.OperationType) != 0)
+				if(SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
 					argnum = 2;
 				else
 					argnum = 1;
@@ -770,7 +770,7 @@ namespace LogicalTableSearch
 								// one. For example, 3 then 5 gives 3*1024+5=3077.
 								vd = (Utils.CastToLong(paramValues[RpnParameter.AlmostOrder.FieldInfo].Content, 0) << 10) + vd;
 							}
-							paramValues[RpnParameter.AlmostOrder.FieldInfo] = new RawField(Utils.CastToBytes(vd), 0, 8);
+							paramValues[RpnParameter.AlmostOrder.FieldInfo] = new RawField(Utils.CastToBytes(vd), 0, Constants.llSizeInBytes);
 							return true;
 						}
 						else
@@ -788,7 +788,7 @@ namespace LogicalTableSearch
 							{
 								vd = (Utils.CastToLong(paramValues[RpnParameter.AlmostOrder.FieldInfo].Content, 0) << 10) + vd;
 							}
-							paramValues[RpnParameter.AlmostOrder.FieldInfo] = new RawField(Utils.CastToBytes(vd), 0, 8);
+							paramValues[RpnParameter.AlmostOrder.FieldInfo] = new RawField(Utils.CastToBytes(vd), 0, Constants.llSizeInBytes);
 
 							values.Push(new RpnBoolValue(Almost.isMatch(n1, n2, lnv)));
 							return true;
@@ -1244,7 +1244,7 @@ namespace LogicalTableSearch
 							{
 								EnumerableParameter pvals = null;
 								arrays.TryGetValue(arrval[0], out pvals);
-								if (pvals != null && (int)pvals.ArraySearcherMethod != 0 && pvals.ArraySearcherMethod != ArraySearcher.Default)
+								if (pvals != null && pvals.ArraySearcherMethod != ArraySearcher.NoneArray && pvals.ArraySearcherMethod != ArraySearcher.Default)
 									sp = pvals.ArraySearcherMethod;
 							}
 							var notContains = (int)operation.Params[1] == 1;
@@ -1526,7 +1526,7 @@ namespace LogicalTableSearch
 			int argnum = SQLParser.FunctionToken.FunctionArgNums(operation.OperationType);
 			if (argnum < 0)
 			{
-				if ((int)SQLParser.OperationToken.IsOperation(operation.OperationType) != 0)
+				if (SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
 					argnum = 2;
 				else
 					argnum = 1;
@@ -1608,7 +1608,7 @@ namespace LogicalTableSearch
 			int argnum = SQLParser.FunctionToken.FunctionArgNums(operation.OperationType);
 			if (argnum < 0)
 			{
-				if ((int)SQLParser.OperationToken.IsOperation(operation.OperationType) != 0)
+				if (SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
 					argnum = 2;
 				else
 					argnum = 1;

@@ -123,8 +123,8 @@ namespace LogicalTableSearch
         internal EnumerableParameter(RpnParameter param)
         {
             this.infoChain = param.infoChain;
-            // An unset searcher method, with numeric value 0, falls back to ArraySearcher.Default.
-            this.ArraySearcherMethod = ((int)param.ArraySearcherMethod == 0) ? ArraySearcher.Default : param.ArraySearcherMethod;
+            // An unset searcher method (NoneArray) falls back to ArraySearcher.Default.
+            this.ArraySearcherMethod = (param.ArraySearcherMethod == ArraySearcher.NoneArray) ? ArraySearcher.Default : param.ArraySearcherMethod;
             this.baseTable = param.baseTable;
             this.FieldInfo = param.FieldInfo;
             this.firstFieldByType = param.firstFieldByType;

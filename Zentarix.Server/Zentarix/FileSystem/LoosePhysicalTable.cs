@@ -230,8 +230,8 @@ namespace Zentarix.FileSystem
             // other tag the 8 inline value bytes are copied from the fixed record.
             if (Type == LooseTypes.VariableType) return chunks[0];
 
-            byte[] tmp = new byte[8];
-            Utils.BlockCopy(FixedBuffer, 8, tmp, 0, 8);
+            byte[] tmp = new byte[Constants.llSizeInBytes];
+            Utils.BlockCopy(FixedBuffer, Constants.llSizeInBytes, tmp, 0, Constants.llSizeInBytes);
             return tmp;
         }
 
