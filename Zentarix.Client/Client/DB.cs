@@ -418,8 +418,8 @@ namespace Zentarix.Client
         {
             // The helper collects the whole reachable graph in one ordered list; index 0 is the
             // root object.
-            SerializeHelper h = SerializeInternal(obj);
-            return h.GetSerializeResults(out fixedRec, out varRec, out objectList, out objectMap);
+            SerializeHelper helper = SerializeInternal(obj);
+            return helper.GetSerializeResults(out fixedRec, out varRec, out objectList, out objectMap);
         }
 
         /// <summary>
@@ -548,21 +548,21 @@ namespace Zentarix.Client
 
         private SerializeHelper SerializeInternal(object obj)
         {
-            SerializeHelper h = new SerializeHelper();
+            SerializeHelper helper = new SerializeHelper();
             // -1 from the store means the object has no uid yet, so it is new.
             long uid = objectStore[obj];
 
-            SerializeInternal(obj, uid, h, null);
+            SerializeInternal(obj, uid, helper, null);
 
             // special case for objects that do not go to static formats, they result in uid 0.
             // in order to resolve the uid we have to return the object if it exists
             if (uid == -1 && obj != null && GoesToLdt(obj.GetType()))
             {
-                h.RemoveFirstObject();
+                helper.RemoveFirstObject();
             }
 
             
-            return h;
+            return helper;
         }
 
         private bool GoesToLdt(Type type)
@@ -631,11 +631,11 @@ namespace Zentarix.Client
                     // if type delegate of type is being serialized, there is not need to serialize them further
                     if (reference != null)
                     {
-                        Type tyyp = reference.GetType();
+                        Type referenceType = reference.GetType();
 
                         // Delegates, Type objects and pointers are skipped entirely: no record and
                         // no mapping for their slot.
-                        if (Utils.IsDelegateType(tyyp) || Utils.IsTypeType(tyyp) || tyyp.IsPointer)
+                        if (Utils.IsDelegateType(referenceType) || Utils.IsTypeType(referenceType) || referenceType.IsPointer)
                         {
                             continue;
                         }
@@ -963,19 +963,19 @@ namespace Zentarix.Client
                     continue;
                 }
 
-                Type tyyp = typeArray[i];
+                Type objectType = typeArray[i];
                 int jindex = (int)DataType.Null;
 
                 // Delegates, Type objects and pointers are sent as function definitions.
-                if (Utils.IsTypeType(tyyp) || Utils.IsDelegateType(tyyp) || typeArray[i].IsPointer)
+                if (Utils.IsTypeType(objectType) || Utils.IsDelegateType(objectType) || typeArray[i].IsPointer)
                 {
                     retypeArray[i] = (int)DataType.IgnoredType;
                     jindex = i;
                 }
-                else if (tyyp.IsArray)
+                else if (objectType.IsArray)
                 {
                     // simple array maps to DataType type
-                    if (ObjectAccessor.IsSimpleType(tyyp.GetElementType()))
+                    if (ObjectAccessor.IsSimpleType(objectType.GetElementType()))
                     {
                         retypeArray[i] = (int)DataType.SimpleArray;
                     }
@@ -1006,20 +1006,20 @@ namespace Zentarix.Client
                         }
                     }
                 }
-                else if (ObjectAccessor.IsSimpleType(tyyp) || (tyyp == typeof(string)))
+                else if (ObjectAccessor.IsSimpleType(objectType) || (objectType == typeof(string)))
                 {
                     retypeArray[i] = (int)DataType.SimpleType;
                 }
-                else if (tmpdict.ContainsKey(tyyp))
+                else if (tmpdict.ContainsKey(objectType))
                 {
-                    retypeArray[i] = tmpdict[tyyp];
+                    retypeArray[i] = tmpdict[objectType];
                 }
                 else
                 {
                     // A type not met in the first pass gets the next free index here so every
                     // object has one.
                     retypeArray[i] = tmpIndex;
-                    tmpdict.Add(tyyp, tmpIndex);
+                    tmpdict.Add(objectType, tmpIndex);
                     tmpIndex++;
                 }
             }
@@ -1123,39 +1123,39 @@ namespace Zentarix.Client
 
             for (int i = 0; i < fields.Length; i++)
             {
-                Type tyyp;
+                Type fieldType;
                 if (fields[i].IsArray)
                 {
-                    tyyp = ArrayParser.GetElementType(fields[i].Type);
+                    fieldType = ArrayParser.GetElementType(fields[i].Type);
                     // skip adding type for simple arrays and primitive types - they are saved as DataType things
-                    if ((tyyp.IsValueType && !tyyp.IsEnum && tyyp.IsPrimitive) || tyyp == typeof(string) || Utils.IsTypeType(tyyp) || Utils.IsDelegateType(tyyp))
+                    if ((fieldType.IsValueType && !fieldType.IsEnum && fieldType.IsPrimitive) || fieldType == typeof(string) || Utils.IsTypeType(fieldType) || Utils.IsDelegateType(fieldType))
                     {
                         continue;
                     }
 
-                    if (tyyp.IsPointer)
+                    if (fieldType.IsPointer)
                     {
                         continue;
                     }
                 }
                 else
                 {
-                    tyyp = fields[i].Type;
+                    fieldType = fields[i].Type;
                 }
 
-                if (Utils.IsTypeType(tyyp) || Utils.IsDelegateType(tyyp) || tyyp.IsPointer)
+                if (Utils.IsTypeType(fieldType) || Utils.IsDelegateType(fieldType) || fieldType.IsPointer)
                 {
                     // Type objects, delegates and pointers are described as object.
-                    tyyp = typeof(object);
+                    fieldType = typeof(object);
                 }
 
-                if (!typeDict.ContainsKey(tyyp))
+                if (!typeDict.ContainsKey(fieldType))
                 {
-                    ObjectAccessor oa = this.objectAccessor.Accessors[tyyp];
+                    ObjectAccessor oa = this.objectAccessor.Accessors[fieldType];
                     refTypes.Add(oa.ClientTypeInfo);
                     // The placeholder -1 marks the type as collected so recursion through cyclic
                     // fields stops.
-                    typeDict.Add(tyyp, -1);  // we will set this later
+                    typeDict.Add(fieldType, -1);  // we will set this later
                     CollectRefTypeInfo(oa, typeDict, refTypes);
                 }
             }
@@ -1539,8 +1539,8 @@ namespace Zentarix.Client
                         // Field references are read from the fixed record and matched against this
                         // set; missing ones pass as null.
                         uids = GetAllRefUids(oa, objects[pair.Key].FixedData);
-                        object[] refUids = UidsToObjects(objDict, uids);
-                        oa.PostDeserializer.Invoke(pair.Value, refUids);
+                        object[] refObjects = UidsToObjects(objDict, uids);
+                        oa.PostDeserializer.Invoke(pair.Value, refObjects);
                     }
                 }
             }
@@ -1654,15 +1654,15 @@ namespace Zentarix.Client
 
             serverConn.GetRecords(connectionID, currentDb, uids, depth, out fixedData, out varData);
 
-            SerializedObjectDataSet prdg = new SerializedObjectDataSet();
+            SerializedObjectDataSet records = new SerializedObjectDataSet();
 
             // Records come back in server order and are keyed by the uid inside each record.
             for (int i = 0; i < fixedData.Length; i++)
             {
-                prdg.AddObjectData(fixedData[i], varData[i]);
+                records.AddObjectData(fixedData[i], varData[i]);
             }
 
-            return prdg;
+            return records;
         }
 
         /// <summary>
@@ -1775,25 +1775,25 @@ namespace Zentarix.Client
             internal void Update(DB db)
             {
                 byte[] fixedData;
-                byte[][] varDAta;
+                byte[][] varData;
                 object[] objects;
                 ObjectMap om = new ObjectMap();
 
-                db.SerializeShallow(Value, out fixedData, out varDAta, out objects, Value.GetType(), ref om);
+                db.SerializeShallow(Value, out fixedData, out varData, out objects, Value.GetType(), ref om);
 
                 // The uid goes into the first 8 bytes so the server updates the existing record.
                 Utils.CastToBytes(Uid, fixedData, 0);
-                db.serverConn.Update(db.connectionID, db.currentDb, Uid, fixedData, varDAta);
+                db.serverConn.Update(db.connectionID, db.currentDb, Uid, fixedData, varData);
             }
 
             internal static Envelope<T> GetEnvelope(DB db, long uid)
             {
-                SerializedObjectDataSet soad = db.GetRecords((new long[] { uid }), 0);
+                SerializedObjectDataSet records = db.GetRecords((new long[] { uid }), 0);
                 // Any result count other than one gives an envelope with uid -1 and a default
                 // value.
-                if (soad.Count == 1)
+                if (records.Count == 1)
                 {
-                    foreach (var v in soad.Values)
+                    foreach (var v in records.Values)
                     {
                         return new Envelope<T>
                         {
@@ -1868,7 +1868,7 @@ namespace Zentarix.Client
         /// </summary>
         private class SerializeHelper
         {
-            private Dictionary<object, int> helper;
+            private Dictionary<object, int> objectPositions;
             private List<byte[]> pFixedData;
             private List<byte[][]> pVarData;
             private List<object> pObjRef;
@@ -1885,7 +1885,7 @@ namespace Zentarix.Client
                 pVarData = new List<byte[][]>();
                 pObjRef = new List<object>();
                 pType = new List<Type>();
-                helper = new Dictionary<object, int>();
+                objectPositions = new Dictionary<object, int>();
                 pObjectMap = new ObjectMap();
                 this.isSerializeAll = isSerializeAll;
             }
@@ -1896,14 +1896,14 @@ namespace Zentarix.Client
             {
                 // Keys use the objects' own equality, so two distinct but equal objects are stored
                 // once.
-                if (obj == null || helper.ContainsKey(obj))
+                if (obj == null || objectPositions.ContainsKey(obj))
                 {
                     return -1;
                 }
 
                 // The object's position is its index in every parallel list; all lists grow
                 // together.
-                helper.Add(obj, pFixedData.Count);
+                objectPositions.Add(obj, pFixedData.Count);
 
                 pFixedData.Add(fixedData);
                 pVarData.Add(varData);
@@ -1923,9 +1923,9 @@ namespace Zentarix.Client
                 {
                     // A new child is mapped by position so the server can write its uid once
                     // assigned; the -1 marks a fixed-record slot.
-                    if (childObj != null && helper.ContainsKey(childObj))
+                    if (childObj != null && objectPositions.ContainsKey(childObj))
                     {
-                        int position = helper[childObj];
+                        int position = objectPositions[childObj];
                         pObjectMap.AddItem(parentPosition, -1, fieldOffset, position);
                     }
                 }
@@ -1953,20 +1953,20 @@ namespace Zentarix.Client
                 }
                 else
                 {
-                    if (childObj != null && helper.ContainsKey(childObj))
+                    if (childObj != null && objectPositions.ContainsKey(childObj))
                     {
-                        int position = helper[childObj];
+                        int position = objectPositions[childObj];
                         pObjectMap.AddItem(parentPosition, varPosition, fieldOffset, position);
                     }
                 }
             }
 
-            public Type[] GetSerializeResults(out byte[][] fixedRec, out byte[][][] varRec, out object[] serializedGuys, out ObjectMap objectMap)
+            public Type[] GetSerializeResults(out byte[][] fixedRec, out byte[][][] varRec, out object[] serializedObjects, out ObjectMap objectMap)
             {
                 fixedRec = pFixedData.ToArray();
                 varRec = pVarData.ToArray();
                 objectMap = pObjectMap;
-                serializedGuys = pObjRef.ToArray();
+                serializedObjects = pObjRef.ToArray();
                 return pType.ToArray();
             }
 
