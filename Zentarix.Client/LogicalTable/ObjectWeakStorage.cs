@@ -62,7 +62,7 @@ namespace Zentarix.LogicalTable
 
         }
 
-        ObjList[] dict;
+        ObjList[] buckets;
         ReverseWeakStorage uidMapping;
 
         #region Constructor
@@ -84,7 +84,7 @@ namespace Zentarix.LogicalTable
             // Bucket count is Mask + 1, so the desktop strategy uses 65536 buckets and any other
             // strategy 8192; hashing by masking requires Mask + 1 to be a power of two.
             Mask = MemoryStrategy.DesktopOrientedStrategy == strategy ? 65535 : 8191;
-            dict = new ObjList[Mask + 1];
+            buckets = new ObjList[Mask + 1];
             uidMapping = new ReverseWeakStorage();
         }
         #endregion
@@ -127,15 +127,15 @@ namespace Zentarix.LogicalTable
             ObjList pCurList;
             int hash = 0;
             // Example: with Mask 8191, a hash of 8200 selects bucket 8.
-            if (dict[(hash = (GetObjectHashCode(obj)) & Mask)] == null)
+            if (buckets[(hash = (GetObjectHashCode(obj)) & Mask)] == null)
             {
-                dict[hash] = pCurList = new ObjList();
+                buckets[hash] = pCurList = new ObjList();
                 pCurList.Add(new ObjPacket(obj, id));
                 uidMapping[id] = new WeakReference(obj);
             }
             else
             {
-                pCurList = dict[hash];
+                pCurList = buckets[hash];
                 if (!Contains(pCurList, obj))
                 {
                     pCurList.Add(new ObjPacket(obj, id));
@@ -157,9 +157,9 @@ namespace Zentarix.LogicalTable
         public void Remove(object obj)
         {
             int hash = 0;
-            if (dict[(hash = GetObjectHashCode(obj) & Mask)] != null)
+            if (buckets[(hash = GetObjectHashCode(obj) & Mask)] != null)
             {
-                dict[hash].RemoveAt(FindItem(dict[hash], obj));
+                buckets[hash].RemoveAt(FindItem(buckets[hash], obj));
             }
         }
         #endregion
@@ -193,7 +193,7 @@ namespace Zentarix.LogicalTable
         {
             ObjPacket pair;
             int nCount = objList.Count;
-            object temp = null;
+            object target = null;
             for (int i = 0; i < nCount; i++)
             {
                 pair = objList[i];
@@ -201,9 +201,9 @@ namespace Zentarix.LogicalTable
                 {
                     // Matching is by reference identity, not Equals, so two equal but distinct
                     // objects get separate entries.
-                    if ((temp = pair.reference.Target) != null)
+                    if ((target = pair.reference.Target) != null)
                     {
-                        if (temp == obj)
+                        if (target == obj)
                             return i;
                     }
                     else
@@ -228,7 +228,7 @@ namespace Zentarix.LogicalTable
                 {
                     ObjList objList = null;
                     int pos = -1;
-                    if ((objList = dict[(pos = (GetObjectHashCode(obj)) & Mask)]) != null)
+                    if ((objList = buckets[(pos = (GetObjectHashCode(obj)) & Mask)]) != null)
                     {
                         if ((pos = FindItem(objList, obj)) > -1)
                         {
