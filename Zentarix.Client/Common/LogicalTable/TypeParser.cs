@@ -352,7 +352,7 @@ namespace Zentarix.Common.LogicalTable
         /// <param name="accessorList">The accessor list.</param>
         private void GetStateData(ObjectAccessor.ObjectAccessorList accessorList)
         {
-            List<MemberInfoExt> fixedData = new List<MemberInfoExt>();
+            List<MemberInfoExt> stateData = new List<MemberInfoExt>();
             List<TypeParser> parents = new List<TypeParser>();
 
             if (Type.BaseType != null)
@@ -363,7 +363,7 @@ namespace Zentarix.Common.LogicalTable
 
                 foreach (MemberInfoExt fi in baseData.StateData)
                 {
-                    fixedData.Add(fi.Clone());
+                    stateData.Add(fi.Clone());
                 }
                 parents.AddRange(baseData.Parents);
                 parents.Add(baseData);
@@ -395,7 +395,7 @@ namespace Zentarix.Common.LogicalTable
                             continue;
                         }
                     }
-                    fixedData.Add(new MemberInfoExt(fi));
+                    stateData.Add(new MemberInfoExt(fi));
                 }
             }
 
@@ -422,12 +422,12 @@ namespace Zentarix.Common.LogicalTable
                             continue;
                         }
                     }
-                    fixedData.Add(new MemberInfoExt(pi));                
+                    stateData.Add(new MemberInfoExt(pi));                
                 }
             }
 
             Parents = parents.ToArray();
-            StateData = fixedData.ToArray();
+            StateData = stateData.ToArray();
             // Sorts with this class's comparer, so members of types later in TypesPrecedence come
             // first.
             Array.Sort(StateData, this);
