@@ -46,9 +46,9 @@ namespace Zentarix.Linq
         public override object Execute(Expression expression)
         {
             // The constant's value must be a string; any other type fails the cast.
-            ConstantExpression ccexpr = (expression as ConstantExpression);
-            if (ccexpr != null)
-                return db.ExecuteQuery((string)ccexpr.Value);
+            ConstantExpression constant = (expression as ConstantExpression);
+            if (constant != null)
+                return db.ExecuteQuery((string)constant.Value);
 
             return null;
         }
