@@ -24,7 +24,7 @@ namespace Zentarix.BPlusTree.Tree
         /// comparer anyway.
         /// </summary>
         internal DateTimeTree(TreeHeader Head, AbstractIndexTreeLoader<DateTime> Loader, AbstractDataTreeLoader DataLoader)
-            : base(Head, Loader, DataLoader, (IComparer<DateTime>)new ComparerNumber())
+            : base(Head, Loader, DataLoader, new ComparerNumber())
         {
         }
 

@@ -46,13 +46,13 @@ namespace Zentarix.BPlusTree.Tree
 
         public override decimal TypeToT(long value)
         {
-            return (decimal)value;
+            return value;
         }
 
         public override decimal TypeToT(double value)
         {
             // Casting a double outside the decimal range, or NaN, throws OverflowException.
-            return (decimal)(double)value;
+            return (decimal)value;
         }
 
         public override decimal TypeToT(string value)
@@ -75,14 +75,11 @@ namespace Zentarix.BPlusTree.Tree
         {
             if (item.ParamName == "$max")
             {
-                // Unboxing throws when the tree returns null, for example when it is empty.
-                decimal MaxValue = (decimal)getLastKey();
-                return MaxValue;
+                return getLastKey();
             }
             else if (item.ParamName == "$min")
             {
-                decimal MinValue = (decimal)getFirstKey();
-                return MinValue;
+                return getFirstKey();
             }
             else
                 return Converter.ToDecimal(item);

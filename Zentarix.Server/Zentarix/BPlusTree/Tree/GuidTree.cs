@@ -81,8 +81,7 @@ namespace Zentarix.BPlusTree.Tree
             {
                 // Any string the Guid constructor rejects, null included, is reported as a failed
                 // conversion instead of the format exception.
-                Guid guid = new Guid(value);
-                return guid;
+                return new Guid(value);
             }
             catch (Exception)
             {
@@ -99,14 +98,11 @@ namespace Zentarix.BPlusTree.Tree
         {
             if (item.ParamName == "$max")
             {
-                // Unboxing throws when the tree returns null, for example when it is empty.
-                Guid MaxValue = (Guid)getLastKey();
-                return MaxValue;
+                return getLastKey();
             }
             else if (item.ParamName == "$min")
             {
-                Guid MinValue = (Guid)getFirstKey();
-                return MinValue;
+                return getFirstKey();
             }
             else
                 return Converter.ToGuid(item);

@@ -58,8 +58,7 @@ namespace Zentarix.BPlusTree.Tree
             {
                 return null;
             }
-            string ret = Utils.CastToString(value, offset + 4, len - 4);
-            return ret;
+            return Utils.CastToString(value, offset + 4, len - 4);
         }
 
         internal override string Truncate(string Value)
@@ -101,17 +100,14 @@ namespace Zentarix.BPlusTree.Tree
         /// <returns></returns>
         public override string RpnValueToT(RpnValueItem item)
         {
-            // "$max" and "$min" resolve to the largest and smallest keys now in the tree; the cast
-            // yields null when the tree returns no string.
+            // "$max" and "$min" resolve to the largest and smallest keys now in the tree.
             if (item.ParamName == "$max")
             {
-                string MaxValue = getLastKey() as string;
-                return MaxValue;
+                return getLastKey();
             }
             else if (item.ParamName == "$min")
             {
-                string MinValue = getFirstKey() as string;
-                return MinValue;
+                return getFirstKey();
             }
             else
                 return Converter.ToString(item);

@@ -51,7 +51,7 @@ namespace Zentarix.BPlusTree.Tree
 		}
 
 		protected override ulong MinValue() {
-			return (ulong)0;
+			return 0;
 		}
 
 		/// <summary>
@@ -64,9 +64,9 @@ namespace Zentarix.BPlusTree.Tree
 			}
             
 			Buffer.BlockCopy(
-				(Array)a,
+				a,
 				(pos + 1) * size,
-				(Array)a,
+				a,
 				(pos) * size,
 				((newLen) - pos) * size);
 		}
@@ -83,11 +83,11 @@ namespace Zentarix.BPlusTree.Tree
 		}
 
 		internal override void TToBytes(ulong value, byte[] buffer, int offset) {
-			Utils.CastToBytes((ulong)value, buffer, offset);
+			Utils.CastToBytes(value, buffer, offset);
 		}
 
 		internal override ulong BytesToT(byte[] value, int offset) {
-			return (ulong)Utils.CastToUlong(value, offset);
+			return Utils.CastToUlong(value, offset);
 		}
 
 		/// <summary>
