@@ -133,17 +133,17 @@ namespace Zentarix.BPlusTree
 
             long[] c2 = new long[Math.Max(lA, lB)];
 
-            int hashItCorrect, i;
+            int iA, i;
             int cLen = 0;
             fixed (long* pA = a, pB = b, pC = c2)
             {
-                for (hashItCorrect = 0; hashItCorrect < lA; hashItCorrect++)
+                for (iA = 0; iA < lA; iA++)
                 {
                     for (i = 0; i < lB; i++)
                     {
-                        if (pA[hashItCorrect] == pB[i])
+                        if (pA[iA] == pB[i])
                         {
-                            pC[cLen] = pA[hashItCorrect];
+                            pC[cLen] = pA[iA];
                             cLen++;
                             break;
                         }
@@ -211,7 +211,7 @@ namespace Zentarix.BPlusTree
             //At the worst cases this is longer
             long[] cleaned_ids = new long[totalLength];
 
-            int C_I = 0;
+            int cleaned_count = 0;
             // The "first" flag guards the first round, so this starting 0 is never compared
             // against.
             long last_id = 0; //item that cannot have a value.
@@ -255,7 +255,7 @@ namespace Zentarix.BPlusTree
                         if (is_id < current_id)
                         {
                             //U2: we are already in the unique list
-                            if (first || is_id > cleaned_ids[C_I - 1])
+                            if (first || is_id > cleaned_ids[cleaned_count - 1])
                             {
                                 current_id = is_id;
                                 current_pos_on_segment = i;
@@ -270,16 +270,16 @@ namespace Zentarix.BPlusTree
                 // every cursor has passed its input's end.
                 if (current_pos_on_segment != -1)
                 {
-                    cleaned_ids[C_I++] = current_id;
+                    cleaned_ids[cleaned_count++] = current_id;
                     index_array[current_pos_on_segment]++;
 
                     last_id = current_id;
                 }
             }
 
-            long[] array_del_cojo = new long[C_I];
-            ArrayCopy(cleaned_ids, array_del_cojo, C_I);
-            return array_del_cojo;
+            long[] ret = new long[cleaned_count];
+            ArrayCopy(cleaned_ids, ret, cleaned_count);
+            return ret;
         }
 
         public static long[] Union(long[][] array)
@@ -402,7 +402,7 @@ namespace Zentarix.BPlusTree
             {
                 // Offsets are counted in longs and count is shifted by 3 to give bytes; the size
                 // argument is not used. Ranges are not checked against the array lengths.
-                Utils.MemCopy((byte*)((long*)(srcOfs) + ((long)srcOffset)), (byte*)((long*)destOfs + destOffset), count << 3);
+                Utils.MemCopy((byte*)((long*)(srcOfs) + srcOffset), (byte*)((long*)destOfs + destOffset), count << 3);
             }
         }
 
@@ -410,7 +410,7 @@ namespace Zentarix.BPlusTree
         {
             fixed (void* destOfs = dest, srcOfs = src)
             {
-                Utils.MemCopy((byte*)((long*)(srcOfs) + ((long)srcOffset)), (byte*)((long*)destOfs + destOffset), count << 3);
+                Utils.MemCopy((byte*)((long*)(srcOfs) + srcOffset), (byte*)((long*)destOfs + destOffset), count << 3);
             }
         }
 
@@ -476,9 +476,9 @@ namespace Zentarix.BPlusTree
                 // Swap
                 if (i <= j)
                 {
-                    long cmp = a[i];
+                    long tmp = a[i];
                     a[i] = a[j];
-                    a[j] = cmp;
+                    a[j] = tmp;
                     i++;
                     j--;
                 }
