@@ -114,7 +114,6 @@ namespace Zentarix.BPlusTree {
         /// that is already present throws, because the tree would then be inconsistent.
         /// </summary>
         internal long Insert(long key, long value) {
-            var len = keys.Length;
             long RetVal = -1;
             Dirty = true;
 
@@ -139,15 +138,15 @@ namespace Zentarix.BPlusTree {
                 // Split this node
                 var nnode = Clone();
                 var max = MaxKeyCount;
-                var long1 = value;
+                var newChild = value;
                 // The incoming child is swapped into its slot here, and the child it displaces is
                 // carried on in value. This way the arrays only need to shift keys.
                 if (pos == KeyCount) {
                     value = downNode;
-                    downNode = long1;
+                    downNode = newChild;
                 } else {
                     value = LowNodes[pos];
-                    LowNodes[pos] = long1;
+                    LowNodes[pos] = newChild;
                 }
                 KeyCount = KeyCount + 1;
                 // Splitting KeyCount + 1 keys: the new right page gets half, rounded down, and
@@ -157,7 +156,7 @@ namespace Zentarix.BPlusTree {
                 nnode.KeyCount = KeyCount >> 1;
                 KeyCount = (KeyCount & 1) + nnode.KeyCount;
 
-                var values = keys;
+                var oldKeys = keys;
                 var nodes = LowNodes;
                 nnode.keys = new long[max];
                 nnode.LowNodes = new long[max];
@@ -165,7 +164,7 @@ namespace Zentarix.BPlusTree {
                 // page. pos is measured against the left page's size after the split.
                 if (pos < KeyCount) {
                     nnode.downNode = downNode;
-                    BTreeUtils.ArrayCopy(values, KeyCount - 1, nnode.keys, 0, nnode.KeyCount);
+                    BTreeUtils.ArrayCopy(oldKeys, KeyCount - 1, nnode.keys, 0, nnode.KeyCount);
                     BTreeUtils.ArrayCopy(nodes, KeyCount - 1, nnode.LowNodes, 0, nnode.KeyCount);
                     KeyCount = KeyCount - 1;
                     if (pos == KeyCount) {
@@ -173,22 +172,22 @@ namespace Zentarix.BPlusTree {
                     } else {
                         BTreeUtils.InsertIntoSortedArray(keys, key, pos, KeyCount + 1);
                         BTreeUtils.InsertIntoSortedArray(LowNodes, value, pos, KeyCount + 1);
-                        key = values[KeyCount];
+                        key = oldKeys[KeyCount];
                         downNode = nodes[KeyCount];
                     }
                 } else {
                     // pos is rebased so that it indexes into the new right page.
                     pos = pos - KeyCount;
                     if (pos == nnode.KeyCount) {
-                        BTreeUtils.ArrayCopy(values, KeyCount, nnode.keys, 0, nnode.KeyCount - 1);
+                        BTreeUtils.ArrayCopy(oldKeys, KeyCount, nnode.keys, 0, nnode.KeyCount - 1);
                         BTreeUtils.ArrayCopy(nodes, KeyCount, nnode.LowNodes, 0, nnode.KeyCount - 1);
                         nnode.keys[nnode.KeyCount - 1] = key;
                         nnode.LowNodes[nnode.KeyCount - 1] = value;
                     } else {
                         nnode.downNode = downNode;
-                        BTreeUtils.ArrayCopy(values, KeyCount, nnode.keys, 0, pos);
+                        BTreeUtils.ArrayCopy(oldKeys, KeyCount, nnode.keys, 0, pos);
                         nnode.keys[pos] = key;
-                        BTreeUtils.ArrayCopy(values, KeyCount + pos, nnode.keys, pos + 1, nnode.KeyCount - pos - 1);
+                        BTreeUtils.ArrayCopy(oldKeys, KeyCount + pos, nnode.keys, pos + 1, nnode.KeyCount - pos - 1);
                         BTreeUtils.ArrayCopy(nodes, KeyCount, nnode.LowNodes, 0, pos);
                         nnode.LowNodes[pos] = value;
                         BTreeUtils.ArrayCopy(nodes, KeyCount + pos, nnode.LowNodes, pos + 1, nnode.KeyCount - pos - 1);
@@ -196,7 +195,7 @@ namespace Zentarix.BPlusTree {
                     KeyCount = KeyCount - 1;
                     // The last key remaining in the left half becomes the separator sent to the
                     // parent, and its child becomes this page's downNode.
-                    key = values[KeyCount];
+                    key = oldKeys[KeyCount];
                     downNode = nodes[KeyCount];
                 }
 

@@ -179,18 +179,18 @@ namespace Zentarix.BPlusTree
             {//split
                 IndexNode<T> nnode = Clone();
                 int max = MaxKeyCount;
-                long long1 = value;
+                long newChild = value;
                 // The incoming child is swapped into its slot, and the child it displaces is
                 // carried on in value, so the arrays only need to shift keys.
                 if (pos == keyCount)
                 {
                     value = downNode;
-                    downNode = long1;
+                    downNode = newChild;
                 }
                 else
                 {
                     value = LowNodes[pos];
-                    LowNodes[pos] = long1;
+                    LowNodes[pos] = newChild;
                 }
                 keyCount++;
                 // The new right page gets half of the keys, rounded down, and this page keeps the
@@ -198,14 +198,14 @@ namespace Zentarix.BPlusTree
                 nnode.keyCount = keyCount >> 1;
                 keyCount = (keyCount & 1) + nnode.keyCount;
 
-                T[] values = Keys;
+                T[] oldKeys = Keys;
                 long[] nodes = LowNodes;
                 nnode.Keys = new T[max];
                 nnode.LowNodes = new long[max];
                 if (pos < keyCount)
                 {
                     nnode.downNode = downNode;
-                    this.Tree.ArrayCopy(nnode.Keys, values, 0, keyCount - 1, nnode.keyCount, KeySize);
+                    this.Tree.ArrayCopy(nnode.Keys, oldKeys, 0, keyCount - 1, nnode.keyCount, KeySize);
                     BTreeUtils.ArrayCopy(nodes, keyCount - 1, nnode.LowNodes, 0, nnode.keyCount);
                     keyCount--;
                     if (pos == keyCount)
@@ -216,7 +216,7 @@ namespace Zentarix.BPlusTree
                     {
                         this.Tree.InsertIntoSortedArray(Keys, key, pos, keyCount + 1);
                         BTreeUtils.InsertIntoSortedArray(LowNodes, value, pos, keyCount + 1);
-                        key = values[keyCount];
+                        key = oldKeys[keyCount];
                         downNode = nodes[keyCount];
                     }
                 }
@@ -225,16 +225,16 @@ namespace Zentarix.BPlusTree
                     // pos is rebased so that it indexes into the new right page.
                     pos -= keyCount;
                     nnode.downNode = downNode;
-                    this.Tree.ArrayCopy(nnode.Keys, values, 0, keyCount, pos, KeySize);
+                    this.Tree.ArrayCopy(nnode.Keys, oldKeys, 0, keyCount, pos, KeySize);
                     nnode.Keys[pos] = key;
-                    this.Tree.ArrayCopy(nnode.Keys, values, pos + 1, keyCount + pos, nnode.keyCount - pos - 1, KeySize);
+                    this.Tree.ArrayCopy(nnode.Keys, oldKeys, pos + 1, keyCount + pos, nnode.keyCount - pos - 1, KeySize);
                     BTreeUtils.ArrayCopy(nodes, keyCount, nnode.LowNodes, 0, pos);
                     nnode.LowNodes[pos] = value;
                     BTreeUtils.ArrayCopy(nodes, keyCount + pos, nnode.LowNodes, pos + 1, nnode.keyCount - pos - 1);
                     keyCount--;
                     // The last key remaining in the left half becomes the separator sent to the
                     // parent, and its child becomes this page's DownNode.
-                    key = values[keyCount];
+                    key = oldKeys[keyCount];
                     downNode = nodes[keyCount];
                 }
 
