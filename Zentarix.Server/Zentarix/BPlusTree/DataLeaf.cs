@@ -131,17 +131,17 @@ namespace Zentarix.BPlusTree
                 NewLeaf.RightNode = RightNode;
                 NewLeaf.LeftNode = Page;
 
-                long v2 = Loader.SaveDataLeaf(NewLeaf);
+                long newLeafPage = Loader.SaveDataLeaf(NewLeaf);
                 // The old right neighbour's back link has to move to the new leaf, or walking
                 // leftward would skip it.
                 if (RightNode >= 0)
                 {
-                    DataLeaf RightLeaf = Loader.LoadDataLeaf((long)RightNode);
-                    RightLeaf.LeftNode = v2;
+                    DataLeaf RightLeaf = Loader.LoadDataLeaf(RightNode);
+                    RightLeaf.LeftNode = newLeafPage;
                     RightLeaf.Dirty = true;
                 }
 
-                RightNode = v2;
+                RightNode = newLeafPage;
 
                 // Only a new root is reported up; otherwise the parent's own insert result is
                 // passed back.
@@ -149,11 +149,11 @@ namespace Zentarix.BPlusTree
                 {
                     // The parent entry is keyed by this leaf's largest key and points to the new
                     // right leaf.
-                    ret = b.Insert(this.keys[KeyCount - 1], v2);
+                    ret = b.Insert(this.keys[KeyCount - 1], newLeafPage);
                 }
                 else
                 {
-                    b.Insert(this.keys[KeyCount - 1], v2);
+                    b.Insert(this.keys[KeyCount - 1], newLeafPage);
                 }
 
                 b.Dirty = true;
@@ -410,21 +410,21 @@ namespace Zentarix.BPlusTree
                 // node loses its parent link.
                 if (pt.KeyCount < FillFactor)
                 {
-                    long newLeafPageNumber = pt.ReorganizeAfterRemove();
-                    if (newLeafPageNumber == leaf.Page)
+                    long newRootPage = pt.ReorganizeAfterRemove();
+                    if (newRootPage == leaf.Page)
                     {
                         leaf.Parent = -1;
                         leaf.Dirty = true;
                     }
-                    else if (newLeafPageNumber != -1)
+                    else if (newRootPage != -1)
                     {
-                        DataNode b = Loader.LoadNode(newLeafPageNumber);
+                        DataNode b = Loader.LoadNode(newRootPage);
                         b.Dirty = true;
                         b.Parent = -1;
                     }
 
                     this.isUsed--;
-                    return newLeafPageNumber;
+                    return newRootPage;
                 }
                 else
                 {

@@ -158,8 +158,6 @@ namespace Zentarix.BPlusTree
         /// <returns>Если вставлено новое значение + (позиция вставки), если заменено существующее - (позиция замены)</returns>
         internal long Insert(T key, long value)
         {
-            int maxkeys = Keys.Length;
-
             Dirty = true;
             int position;
             // Searching an empty leaf is not allowed by the tree's BinarySearch, so an empty leaf
@@ -339,7 +337,6 @@ namespace Zentarix.BPlusTree
         /// <returns>true - Ключ был найден и удален; false - ключ не был найден</returns>
         public bool RemoveKey(T key, bool DelTree)
         {
-            int maxkeys = Keys.Length;
             int position = this.Tree.BinarySearch(this.Keys, key, 0, keyCount, this.Comparer);
 
             if (position < 0)
@@ -527,18 +524,18 @@ namespace Zentarix.BPlusTree
                 if (inde.KeyCount < FillFactor)
                 {//- инетересная вещь - тут нельзя обращатся непосредственно к nextLeaf, т.к. он может отсутсвовать
                     //в дереве (объеденен к примеру )
-                    long tta = inde.ReorganizeAfterRemove();
-                    if (tta == nextLeaf.Page)
+                    long newRootPage = inde.ReorganizeAfterRemove();
+                    if (newRootPage == nextLeaf.Page)
                     {//вырожденный случай
                         nextLeaf.Parent = -1;//стал корнем
                         nextLeaf.Dirty = true;
                     }
-                    if (tta != -1)
+                    if (newRootPage != -1)
                     {
-                        Node<T> setdirty = Loader.LoadNode(tta);
-                        setdirty.Dirty = true;
-                        setdirty.Parent = -1;
-                        this.Tree.Header.Root = tta;
+                        Node<T> newRoot = Loader.LoadNode(newRootPage);
+                        newRoot.Dirty = true;
+                        newRoot.Parent = -1;
+                        this.Tree.Header.Root = newRootPage;
                     }
                 }
             }
@@ -578,8 +575,6 @@ namespace Zentarix.BPlusTree
         internal bool Remove(T key, long value, out bool lastValue)
         {
             lastValue = false;
-
-            int maxkeys = Keys.Length;
 
             int position;
 
