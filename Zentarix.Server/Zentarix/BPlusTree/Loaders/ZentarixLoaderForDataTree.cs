@@ -213,7 +213,7 @@ namespace Zentarix.BPlusTree.Loaders
 
             SetActive(true);
 
-            bool SkipSave = false;
+            bool prevDirty = false;
 
             int i = 0;
             DataNode node;
@@ -228,13 +228,13 @@ namespace Zentarix.BPlusTree.Loaders
 
                 // A clean page directly after a written dirty one is also rewritten when the next
                 // page is dirty, keeping writes contiguous.
-                if (node.Dirty || (SkipSave && i < pageNumbers.Length - 1 && DataNodeCache[pageNumbers[i + 1]].Dirty))
+                if (node.Dirty || (prevDirty && i < pageNumbers.Length - 1 && DataNodeCache[pageNumbers[i + 1]].Dirty))
                 {
-                    SkipSave = true;
+                    prevDirty = true;
                     Cache.Set(pageNumbers[i], node.Serialize());
                 }
                 else
-                    SkipSave = false;
+                    prevDirty = false;
             }
             Cache.Flush();
         }
@@ -609,7 +609,7 @@ namespace Zentarix.BPlusTree.Loaders
 
             int nCount = 0;
 
-            bool SkipSave = false;
+            bool prevDirty = false;
             DataNode node;
 
             if (nodesToClean < 0)
@@ -629,13 +629,13 @@ namespace Zentarix.BPlusTree.Loaders
                                 // evicted.
                                 if (node.isUsed == 0)
                                 {
-                                    if (node.Dirty || (SkipSave && i < keysToDel.Length - 1 && DataNodeCache[keysToDel[i + 1]].Dirty))
+                                    if (node.Dirty || (prevDirty && i < keysToDel.Length - 1 && DataNodeCache[keysToDel[i + 1]].Dirty))
                                     {
-                                        SkipSave = true;
+                                        prevDirty = true;
                                         Cache.Set(keysToDel[i], node.Serialize());
                                     }
                                     else
-                                        SkipSave = false;
+                                        prevDirty = false;
 
                                     DataNodeCache.Remove(keysToDel[i]);
                                 }

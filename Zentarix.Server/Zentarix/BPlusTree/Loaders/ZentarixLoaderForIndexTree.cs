@@ -266,7 +266,6 @@ namespace Zentarix.BPlusTree.Loaders
             SetActive(true);
             SetDirty(true);
             StopCleaning();
-            LoaderInUse = LoaderInUse;
             NodeCache.Remove(Page);
             NodesUsingOrder.Remove(Page);
             if (CurDelPagesPage == -1)     // No pages were freed from deleting.
@@ -417,7 +416,7 @@ namespace Zentarix.BPlusTree.Loaders
             {
                 Node = NodeCache[Page];
                 if (Node.Type == ObjectType.Leaf)
-                    return (Leaf<T>)(object)Node;
+                    return (Leaf<T>)Node;
                 return null;
             }
             byte[] Data = Cache.Get(Page);
@@ -458,7 +457,7 @@ namespace Zentarix.BPlusTree.Loaders
             {
                 Node = NodeCache[Page];
                 if (Node.Type == ObjectType.IndexNode)
-                    return (IndexNode<T>)(object)Node;
+                    return (IndexNode<T>)Node;
                 return null;
             }
             byte[] Data = Cache.Get(Page);
@@ -472,7 +471,7 @@ namespace Zentarix.BPlusTree.Loaders
                 ClearCollection(-1);
                 Node.Page = Page;
                 NodeCache.Add(Page, Node);
-                return (IndexNode<T>)(object)Node;
+                return (IndexNode<T>)Node;
             }
             else if (Data[0] == (byte)ObjectType.Leaf)
             {
