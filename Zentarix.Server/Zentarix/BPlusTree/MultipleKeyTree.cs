@@ -827,10 +827,9 @@ namespace Zentarix.BPlusTree
                 }
             }
 
-            long[][] resource = result.ToArray();
             long[] ret = new long[resultLen];
             int im = 0;
-            foreach(long[] lr in resource)
+            foreach(long[] lr in result)
             {
                 BTreeUtils.ArrayCopy(lr, 0, ret, im, lr.Length);
                 im += lr.Length;

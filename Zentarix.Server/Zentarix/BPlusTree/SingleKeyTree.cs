@@ -206,7 +206,7 @@ namespace Zentarix.BPlusTree {
                 return BTreeUtils.Minus (LeafSetToLong (a, false), LeafSetToLong (b, false));
             }
 
-            if (chainType.pageChain == 0) {
+            if (chainType.pageChain == leafSetsPages.ArrayAIsEqualsArrayB) {
                 return BTreeUtils.Minus (LeafSetToLong (a, false), LeafSetToLong (b, false));
             }
 
