@@ -63,21 +63,21 @@ namespace Zentarix.BPlusTree {
             // 1,048,576 bytes.
             int capacity = (TreeFactory<T>.CacheSize * 1024) / treeLoaders.Count;
 
-            foreach (Loader tree in treeLoaders) {
-                if (tree is ZentarixLoaderForDataTree) {
+            foreach (Loader loader in treeLoaders) {
+                if (loader is ZentarixLoaderForDataTree) {
                     // Data nodes hold 8 bytes per entry. With MaxDataKeyCount 128 a node is 1024
                     // bytes, so the example share caches 1024 nodes.
-                    int datanodeSize = ((ZentarixLoaderForDataTree)tree).MaxKeyCount * 8;
+                    int datanodeSize = ((ZentarixLoaderForDataTree)loader).MaxKeyCount * 8;
                     int nodeCount = capacity / datanodeSize;
-                    tree.CacheSize = nodeCount;
+                    loader.CacheSize = nodeCount;
                 }
                 else {
                     // Index node size is key count times key size. With 64 keys of 16 bytes a node
                     // is 1024 bytes.
-                    ZentarixLoaderForIndexTree<T> indexLoader = (ZentarixLoaderForIndexTree<T>)tree;
+                    ZentarixLoaderForIndexTree<T> indexLoader = (ZentarixLoaderForIndexTree<T>)loader;
                     int nodeSize = indexLoader.MaxKeyCount * indexLoader.KeySize;
                     int nodeCount = capacity / nodeSize;
-                    tree.CacheSize = nodeCount;
+                    loader.CacheSize = nodeCount;
                 }
             }
             // IsAssignableFrom also accepts T as object or an interface the key type implements,
