@@ -251,7 +251,7 @@ namespace LogicalTableSearch
 							Thread.CurrentThread.CurrentCulture = tmp;
 						// The field culture covers only the first operation after it is seen.
 						tmp = null;
-						if (!PerformOperation(calc, (RpnOperation)item, paramValues, arrays, throwOnArithmeticsExceptions))
+						if (!PerformOperation(calc, operation, paramValues, arrays, throwOnArithmeticsExceptions))
 						{
 							Thread.CurrentThread.CurrentCulture = tmp2;
 							if(throwOnArithmeticsExceptions)
@@ -710,7 +710,7 @@ namespace LogicalTableSearch
                         RpnValueItem valueRight = parameter[1];
                         RpnValueItem valueLeft = parameter[0];
                         // Params[0] equal to 1 inverts the result of contains (the not form).
-                        bool checkAny = (int)operation.Params[0] == 1;
+                        bool checkAny = operation.Params[0] == 1;
                         if (valueRight.IsArray)
                         {
                             var arParamRight = arrays[valueRight];
@@ -1212,7 +1212,7 @@ namespace LogicalTableSearch
 				{
 					throw new ZentarixException(String.Format(Text.MustGetAnArrayAsParameter, operation));
 				}
-				param = (EnumerableParameter) arrays[res];
+				param = arrays[res];
 				param.alreadyCalculated = true;
 			}
 			try
@@ -1247,7 +1247,7 @@ namespace LogicalTableSearch
 								if (pvals != null && pvals.ArraySearcherMethod != ArraySearcher.NoneArray && pvals.ArraySearcherMethod != ArraySearcher.Default)
 									sp = pvals.ArraySearcherMethod;
 							}
-							var notContains = (int)operation.Params[1] == 1;
+							var notContains = operation.Params[1] == 1;
 							if (arr.Length == 1 && arrval.Length == 1)
 							{
 								if (arr[0].EqualsTo(RpnObjectValue.nullVal))
@@ -1380,7 +1380,7 @@ namespace LogicalTableSearch
 						var len = (count >> 8) & 255;
 						var packed = (count & 255);
 						var expressions = packed - len;
-						var notContains = (int)operation.Params[1] == 1;
+						var notContains = operation.Params[1] == 1;
 						if (len == 1 && expressions == 1)
 						{
 							var val1 = values.Pop();
@@ -1457,7 +1457,7 @@ namespace LogicalTableSearch
 
 				if (currItem.IsArray)
 				{
-					cur = (EnumerableParameter)arrays[currItem];
+					cur = arrays[currItem];
 					cur.Reset();
 					next = cur.MoveNext();
 				}
@@ -1491,7 +1491,7 @@ namespace LogicalTableSearch
 			{
 				if (item.IsArray)
 				{
-					var oper = (EnumerableParameter)arrays[item];
+					var oper = arrays[item];
 					if (oper.ArraySearcherMethod == ArraySearcher.Default)
 					{
 						oper.alreadyCalculated = true;
@@ -1550,8 +1550,8 @@ namespace LogicalTableSearch
 				{
 
 					case RpnOperationType.ConcatStrings :
-						string val1 = (string) ((RpnStringValue) parameter[0]).Value;
-						string val2 = (string) ((RpnStringValue) parameter[1]).Value;
+						string val1 = ((RpnStringValue) parameter[0]).Value;
+						string val2 = ((RpnStringValue) parameter[1]).Value;
 
 						// The operand popped second comes first in the joined text.
 						values.Push(new RpnStringValue(val2+val1));

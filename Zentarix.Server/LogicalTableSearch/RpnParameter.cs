@@ -396,7 +396,7 @@ namespace LogicalTableSearch
                 {
                     FieldMd = st.tableInfo[FieldMd.FieldName];
                 }
-                rowId = (long)st.pk[nextUid];
+                rowId = st.pk[nextUid];
                 if (i < chainLastIdx)
                 {
                     column = st.pTable.GetColumn(FieldMd.FieldOrder, rowId);

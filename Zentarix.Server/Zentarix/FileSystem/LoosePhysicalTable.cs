@@ -99,7 +99,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(int value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.IntType);
+            return InsertLong(value, UUID, LooseTypes.IntType);
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(uint value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.UIntType);
+            return InsertLong(value, UUID, LooseTypes.UIntType);
         }
 
         /// <summary>
@@ -121,7 +121,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(long value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.LongType);
+            return InsertLong(value, UUID, LooseTypes.LongType);
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(Int16 value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.ShortType);
+            return InsertLong(value, UUID, LooseTypes.ShortType);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(UInt16 value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.UShortType);
+            return InsertLong(value, UUID, LooseTypes.UShortType);
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(byte value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.ByteType);
+            return InsertLong(value, UUID, LooseTypes.ByteType);
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace Zentarix.FileSystem
         /// <returns></returns>
         public long Insert(SByte value, long UUID)
         {
-            return InsertLong((long)value, UUID, LooseTypes.SByteType);
+            return InsertLong(value, UUID, LooseTypes.SByteType);
         }
 
         /// <summary>
