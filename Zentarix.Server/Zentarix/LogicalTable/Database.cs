@@ -582,7 +582,7 @@ namespace Zentarix.LogicalTable
                 for (int i = 0; i < typesInfo.Length; i++)
                 {
                     if (i >= storedLength || typeMasks[i] == -1L
-                        || !LTbyMask.TryGetValue(typeMasks[i] & 9223370937343148032L, out result[i]))
+                        || !LTbyMask.TryGetValue(typeMasks[i] & MetaTables.ExtractMask, out result[i]))
                     {
                         string name = typesInfo[i].TypeName;
                         if (i < storedLength && (typeMasks[i] == -1L
@@ -639,7 +639,7 @@ namespace Zentarix.LogicalTable
                             }
                             else if (fd.TypeName == typeof(Type).FullName) // type for non database type (System.Type)
                             {
-                                fd.Type = 2199023255552L;
+                                fd.Type = Zentarix.LogicalTable.Client.LdtPlaceholder.SystemTypeMask;
                             }
                             else if (createdNames.ContainsKey(fd.TypeName))
                             {
@@ -1641,7 +1641,7 @@ namespace Zentarix.LogicalTable
                 {
                     LogicalTable lt;
                     long sec;
-                    if (LTbyMask.TryGetValue(uids[i] & 9223370937343148032L, out lt))
+                    if (LTbyMask.TryGetValue(uids[i] & MetaTables.ExtractMask, out lt))
                     {
                         if ((sec = lt.GetSector(uids[i])) >= 0)
                         {
@@ -1661,7 +1661,7 @@ namespace Zentarix.LogicalTable
                 for (int i = 0; i < count; i++)
                 {
                     long sec;
-                    if ((sec = this.LTbyMask[uids[i] & 9223370937343148032L].GetSector(uids[i])) >= 0)
+                    if ((sec = this.LTbyMask[uids[i] & MetaTables.ExtractMask].GetSector(uids[i])) >= 0)
                     {
                         result.Add(sec);
                     }
@@ -1726,12 +1726,12 @@ namespace Zentarix.LogicalTable
         internal bool GetLTbyUid(long uid, out LogicalTable logicalTable)
         {
             // LDT types has a special mask
-            if ((uid & 9223370937343148032L) == 1099511627776L)
+            if ((uid & MetaTables.ExtractMask) == MetaTables.LdtMask)
             {
                 logicalTable = ldt;
                 return true;
             }
-            return LTbyMask.TryGetValue(uid & 9223370937343148032L, out logicalTable);
+            return LTbyMask.TryGetValue(uid & MetaTables.ExtractMask, out logicalTable);
         }
 
         /// <summary>
@@ -1790,7 +1790,7 @@ namespace Zentarix.LogicalTable
         /// </summary>
         public void Delete(long objectUid)
         {
-            long mask = objectUid & 9223370937343148032L;
+            long mask = objectUid & MetaTables.ExtractMask;
             LogicalTable lt;
             if (LTbyMask.TryGetValue(mask, out lt))
             {
@@ -1800,7 +1800,7 @@ namespace Zentarix.LogicalTable
 
         internal void Update(long objectUid, byte[] fixedData, byte[][] varData)
         {
-            long mask = objectUid & 9223370937343148032L;
+            long mask = objectUid & MetaTables.ExtractMask;
             LogicalTable lt;
             if (LTbyMask.TryGetValue(mask, out lt))
             {
@@ -1811,7 +1811,7 @@ namespace Zentarix.LogicalTable
         public string ResolveUidType(long uid)
         {
             LogicalTable lt;
-            if (!LTbyMask.TryGetValue(uid & 9223370937343148032L, out lt))
+            if (!LTbyMask.TryGetValue(uid & MetaTables.ExtractMask, out lt))
             {
                 return null;
             }
@@ -1822,7 +1822,7 @@ namespace Zentarix.LogicalTable
         {
             switch (name)
             {
-                case "$LDT": return 1099511627776L;
+                case "$LDT": return MetaTables.LdtMask;
             }
             return 0;
         }
