@@ -183,7 +183,7 @@ namespace Zentarix.LogicalTable
                     if (fmt.FieldType == (int)DBTypes.String && fmt.IsArray == 0)
                         strings++;
                     else
-                        fixedFields.Add(fmt.IsArray > 0 ? 8 : Utils.GetSize((DBTypes)fmt.FieldType));
+                        fixedFields.Add(fmt.IsArray > 0 ? Constants.llSizeInBytes : Utils.GetSize((DBTypes)fmt.FieldType));
                 }
                 TableFactory.CreateTable(db.Storage, meta.TypeName, fixedFields.ToArray(), strings, db.VarFieldChunkSize);
             }

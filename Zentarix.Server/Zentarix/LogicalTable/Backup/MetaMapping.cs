@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using Zentarix.Client;
+using Zentarix.Common;
 
 namespace Zentarix.LogicalTable.Backup
 {
@@ -59,10 +60,10 @@ namespace Zentarix.LogicalTable.Backup
             metaType = new byte[typeMembers.Length + 1][];
             WriteRow(meta, typeMembers, metaType);
             TypeMetatable[] children = meta.Children ?? new TypeMetatable[0];
-            byte[] masks = new byte[children.Length * 8];
+            byte[] masks = new byte[children.Length * Constants.llSizeInBytes];
             for (int i = 0; i < children.Length; i++)
             {
-                Array.Copy(BitConverter.GetBytes(children[i].Mask), 0, masks, i * 8, 8);
+                Array.Copy(BitConverter.GetBytes(children[i].Mask), 0, masks, i * Constants.llSizeInBytes, Constants.llSizeInBytes);
             }
             metaType[typeMembers.Length] = masks;
 
@@ -88,10 +89,10 @@ namespace Zentarix.LogicalTable.Backup
             TypeMetatable meta = new TypeMetatable();
             ReadRow(meta, oldMap.typeMembers, oldMap.typeMemberTypes, metaType);
             byte[] masks = metaType[oldMap.typeMembers.Length];
-            references = new long[masks == null ? 0 : masks.Length / 8];
+            references = new long[masks == null ? 0 : masks.Length / Constants.llSizeInBytes];
             for (int i = 0; i < references.Length; i++)
             {
-                references[i] = BitConverter.ToInt64(masks, i * 8);
+                references[i] = BitConverter.ToInt64(masks, i * Constants.llSizeInBytes);
             }
 
             meta.Fields = new FieldMetatable[metaFields == null ? 0 : metaFields.Length];
