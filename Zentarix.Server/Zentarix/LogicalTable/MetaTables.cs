@@ -269,8 +269,8 @@ namespace Zentarix.LogicalTable
                                         Parent = tableMeta,
                                         DecorateName = fieldDupList.Contains(fieldData.Name) && !String.IsNullOrEmpty(fieldData.DeclaringTypeFullName)
                                     };
-                // Culture and case sensitivity are kept only for indexed fields of type 14.
-                if (fieldMeta.IndexKind != 0 && fieldMeta.FieldType == 14)
+                // Culture and case sensitivity are kept only for indexed string fields.
+                if (fieldMeta.IndexKind != 0 && fieldMeta.FieldType == (long)DBTypes.String)
                 {
                     fieldMeta.Culture = typeInfo.FieldData[i].IndexCulture;
                     fieldMeta.IsCaseSensitive = typeInfo.FieldData[i].IsIndexCaseSensitive ? 1 : 0; 

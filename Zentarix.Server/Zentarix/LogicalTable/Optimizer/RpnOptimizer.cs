@@ -263,7 +263,7 @@ namespace Zentarix.LogicalTable.Optimizer
                 return false;
             }
             RpnParameter param = (RpnParameter)items[0];
-            if (param.ParamType != ParamTypeEnum.Field || (int)param.ArraySearcherMethod != 0
+            if (param.ParamType != ParamTypeEnum.Field || param.ArraySearcherMethod != ArraySearcher.NoneArray
                 || param.infoChain != null || param.FieldInfo == null
                 || param.FieldInfo.IndexKind <= 0 || param.FieldInfo.IsArray > 0
                 || (param.baseTable != null && param.baseTable != table))
@@ -557,7 +557,7 @@ namespace Zentarix.LogicalTable.Optimizer
             {
                 return false;
             }
-            if ((int)param.ArraySearcherMethod != 0 || param.ParamType != ParamTypeEnum.Field
+            if (param.ArraySearcherMethod != ArraySearcher.NoneArray || param.ParamType != ParamTypeEnum.Field
                 || (param.FieldInfo != null && param.FieldInfo.IsArray > 0))
             {
                 return true;
