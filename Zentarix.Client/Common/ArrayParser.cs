@@ -412,7 +412,7 @@ namespace Zentarix.Common
 					case DBTypes.Byte:
 						fixed (byte* x = (byte[])array)
 						{
-							Utils.MemCopy((byte*)x, pRet + retCounter, length);
+							Utils.MemCopy(x, pRet + retCounter, length);
 						}
 						break;
 					case DBTypes.Sbyte:
@@ -819,7 +819,7 @@ namespace Zentarix.Common
 					case DBTypes.Byte:
 						fixed (byte* x = (byte[])array)
 						{
-							Utils.MemCopy(pInArray + counter, (byte*)x, length);
+							Utils.MemCopy(pInArray + counter, x, length);
 						}
 						break;
 					case DBTypes.Sbyte:

@@ -16,7 +16,7 @@ namespace Zentarix.Common
         /// </summary>
         private const long MASK_APPLY = 0x7fffff0000000000; // apply mask
         // Higher - order bits that indicate that this UID, when combined with a type UID, represents a List<T> item
-        private const long LdtMask = (long)0x0000010000000000;
+        private const long LdtMask = 0x0000010000000000;
         [NonSerializedAttribute]
         private Dictionary<int, Type> typeMap = null;
         private ResolveTypeNameViaUid resolver = null;

@@ -129,7 +129,7 @@ namespace Zentarix.Common {
 				throw new ZentarixInternalException(Text.IndexOutOfRange);
 			unsafe {
 				fixed ( byte * p = rawdata )
-					return (ulong)(*((ulong*) (p + offset)));
+					return *((ulong*) (p + offset));
 			} 
 		}
 
@@ -432,7 +432,7 @@ namespace Zentarix.Common {
 			}
 			fixed (byte* pbarr = barr) 
 				fixed (char* pstr = str)
-					MemCopy((byte*)pstr, (byte*)(pbarr + offset), len);
+					MemCopy((byte*)pstr, pbarr + offset, len);
 			return barr;
 		}
 
@@ -448,7 +448,7 @@ namespace Zentarix.Common {
 				byte[] barr = new byte[len = (len << 1)];
 				fixed (byte* pbarr = barr) 
 					fixed (char* pstr = str)
-						MemCopy((byte*)pstr, (byte*)pbarr, len);
+						MemCopy((byte*)pstr, pbarr, len);
 				return barr;
 			}
 		} 
@@ -915,7 +915,7 @@ namespace Zentarix.Common {
 				}
  
 				if ((len & 1) != 0) {
- 					*((byte*)dest) = *(byte*)src;
+ 					*dest = *src;
 				}
 			}
 		}
@@ -950,7 +950,7 @@ namespace Zentarix.Common {
 				}
  
 				if ((len & 1) != 0) {
- 					*((byte*)dest) = (byte)value;
+ 					*dest = (byte)value;
 				}
 			}
 		}
