@@ -173,9 +173,9 @@ namespace LogicalTableSearch
                 foreach (Condition cond in Order)
                 {
                     SetInsideFieldValues(fieldValues, cond);
-                    bool wasError;
+                    bool isTrue;
                     RpnCalculator.Calculate(Order[i].RpnValues, fieldValues, 
-                        calcCache, typeMask, out wasError, out row[i++],exceptionOnOrderError);
+                        calcCache, typeMask, out isTrue, out row[i++],exceptionOnOrderError);
                 }
 
                 return new OrderedRecord{value = row };
@@ -183,17 +183,17 @@ namespace LogicalTableSearch
         }
 
         /// <summary>
-        /// The result is the wasError flag returned by the calculator, not the computed item; the
+        /// The result is the isTrue flag returned by the calculator, not the computed item; the
         /// calculator's out value is what this method treats as the truth of the condition.
         /// </summary>
         private bool CheckCondition(Condition cond, Dictionary<FieldMetatable, RawField> FieldCache, List<RpnValueItem> calcCache)
         {
             SetInsideFieldValues(FieldCache, cond);
 
-            bool wasError;
+            bool isTrue;
             RpnValueItem item;
 
-            DBTypes vtype = RpnCalculator.Calculate(cond.RpnValues, FieldCache, calcCache, typeMask, out wasError, out item,exceptionOnWhereError);
+            DBTypes vtype = RpnCalculator.Calculate(cond.RpnValues, FieldCache, calcCache, typeMask, out isTrue, out item,exceptionOnWhereError);
 
             // A where condition must yield a Boolean; the reported condition number is one-based.
             if (vtype != DBTypes.Bool)
@@ -208,26 +208,26 @@ namespace LogicalTableSearch
                 while (holds)
                 {
                     bool doAndCondHold = true;
-                    while (doAndCondHold && wasError != false)
+                    while (doAndCondHold && isTrue != false)
                     {
                         doAndCondHold = cond.NextAndArrayCond();
                         if (doAndCondHold)
-                            RpnCalculator.Calculate(cond.RpnValues, FieldCache, calcCache, typeMask, out wasError, out item, exceptionOnWhereError);
+                            RpnCalculator.Calculate(cond.RpnValues, FieldCache, calcCache, typeMask, out isTrue, out item, exceptionOnWhereError);
                     }
-                    if (wasError)
+                    if (isTrue)
                         return true;
                     // And state is rewound before moving to the next Or alternative so it starts
                     // from its first element.
                     cond.ResetAndConditions();
                     holds = cond.NextOrArrayCondition();
                     if (holds)
-                        vtype = RpnCalculator.Calculate(cond.RpnValues, FieldCache, calcCache, typeMask, out wasError, out item, exceptionOnWhereError);
+                        vtype = RpnCalculator.Calculate(cond.RpnValues, FieldCache, calcCache, typeMask, out isTrue, out item, exceptionOnWhereError);
                 }
 
-                return wasError;
+                return isTrue;
             }
             else
-                return wasError;
+                return isTrue;
         }
 
         /// <summary>

@@ -183,7 +183,7 @@ namespace LogicalTableSearch
 			boolRes = false;
 			// Culture taken from the most recent text field parameter; it applies only to the next
 			// operation and is then cleared.
-			CultureInfo tmp = null;
+			CultureInfo fieldCulture = null;
 
 			foreach(RpnItem item in expr)
 			{
@@ -206,7 +206,7 @@ namespace LogicalTableSearch
 							continue;
 						}
 						else if (par.FieldInfo.Culture != null && par.FieldInfo.Culture != String.Empty)
-							tmp = new CultureInfo(par.FieldInfo.Culture);
+							fieldCulture = new CultureInfo(par.FieldInfo.Culture);
 						// Array parameters push their current element and register their
 						// enumerator, so later operations can expand the array.
 						if (par.ArraySearcherMethod != ArraySearcher.NoneArray ||
@@ -244,16 +244,16 @@ namespace LogicalTableSearch
 						// Save the thread culture so it can be restored on both the success and
 						// failure paths; an operation's own culture takes priority over a field's
 						// culture.
-						CultureInfo tmp2 = Thread.CurrentThread.CurrentCulture;
+						CultureInfo threadCulture = Thread.CurrentThread.CurrentCulture;
 						if(operation.Culture!=null)
 							Thread.CurrentThread.CurrentCulture = operation.Culture;
-						else if(tmp!=null)
-							Thread.CurrentThread.CurrentCulture = tmp;
+						else if(fieldCulture!=null)
+							Thread.CurrentThread.CurrentCulture = fieldCulture;
 						// The field culture covers only the first operation after it is seen.
-						tmp = null;
+						fieldCulture = null;
 						if (!PerformOperation(calc, operation, paramValues, arrays, throwOnArithmeticsExceptions))
 						{
-							Thread.CurrentThread.CurrentCulture = tmp2;
+							Thread.CurrentThread.CurrentCulture = threadCulture;
 							if(throwOnArithmeticsExceptions)
 								throw new ZentarixException(String.Format("Arithmetic exception occurs during calculation of '{0}' operation", item));
 							else
@@ -264,7 +264,7 @@ namespace LogicalTableSearch
 						}
 						// Restore the thread culture, since the thread runs other work after this
 						// expression.
-						Thread.CurrentThread.CurrentCulture = tmp2;
+						Thread.CurrentThread.CurrentCulture = threadCulture;
 						continue;
 				}
 			}
@@ -701,10 +701,10 @@ namespace LogicalTableSearch
 						return true;
                     case RpnOperationType.DynamicRegex:
 						RpnDynamicRegexOperation regexD = (RpnDynamicRegexOperation)operation;
-						string value = ((RpnStringValue)parameter[0]).Value;
-                        string pattern = Converter.ToString(parameter[1]);
+						string pattern = ((RpnStringValue)parameter[0]).Value;
+                        string value = Converter.ToString(parameter[1]);
                         if (value == null || pattern == null) return false;
-						values.Push(new RpnBoolValue(regexD.isMatch(value, pattern)));
+						values.Push(new RpnBoolValue(regexD.isMatch(pattern, value)));
 						return true;
                     case RpnOperationType.Contains:
                         RpnValueItem valueRight = parameter[1];

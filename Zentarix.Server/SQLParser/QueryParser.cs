@@ -189,18 +189,18 @@ namespace SQLParser {
                 orderByStatement = ascPattern.Replace(orderByStatement, " ");
                 
                 var normOrder = new List<string>();
-                LogicalTableSearch.OrderParameter temp = new LogicalTableSearch.OrderParameter();
+                LogicalTableSearch.OrderParameter keyOrder = new LogicalTableSearch.OrderParameter();
 
-                int c;
+                int keyStart;
                 Match mm = orderCult.Match(orderByStatement);
                 if (mm.Success) {
-                    temp.culture = cultureValues[int.Parse(mm.Groups["culture"].Value)];
-                    c = orderByStatement.IndexOf(']') + 1;
+                    keyOrder.culture = cultureValues[int.Parse(mm.Groups["culture"].Value)];
+                    keyStart = orderByStatement.IndexOf(']') + 1;
                 } else {
-                    temp.culture = Thread.CurrentThread.CurrentCulture;
-                    c = 0;
+                    keyOrder.culture = Thread.CurrentThread.CurrentCulture;
+                    keyStart = 0;
                 }
-                int c1 = 0;
+                int depth = 0;
                 char[] chars = orderByStatement.ToCharArray();
                 // Commas split sort keys only at bracket depth 0, so the arguments of a function
                 // call stay together. Each key can begin with a "[cN]" culture token, and without
@@ -208,15 +208,15 @@ namespace SQLParser {
                 for (int i = 0; i < chars.Length; i++) {
                     switch (chars[i]) {
                         case '(':
-                            c1++;
+                            depth++;
                             continue;
                         case ')':
-                            c1--;
+                            depth--;
                             continue;
                         case ',':
-                            if (c1 != 0)
+                            if (depth != 0)
                                 continue;
-                            var rpr2 = ExpressionParser.Parse(orderByStatement.Substring(c, i - c), out cult
+                            var rpr2 = ExpressionParser.Parse(orderByStatement.Substring(keyStart, i - keyStart), out cult
                                                 , stringValues, out normalized).ToArray();
 
                             conds.Add(new Zentarix.LogicalTable.LogicalTableSearch.Condition(rpr2));
@@ -226,24 +226,24 @@ namespace SQLParser {
                             // and both commas are skipped. The earlier ", " suffix keeps i + 1 in
                             // range for a normal ending.
                             if (chars[i] == ',' && chars[i + 1] == ',') {
-                                temp.Ascend = false;
+                                keyOrder.Ascend = false;
                                 i += 2;
-                                c = i;
+                                keyStart = i;
                             }
                             else {
-                                temp.Ascend = true;
+                                keyOrder.Ascend = true;
                                 if (orderByStatement[i] == ',')
-                                    c = ++i;
+                                    keyStart = ++i;
                             }
 
-                            orderParams.Add(temp);
-                            temp = new LogicalTableSearch.OrderParameter();
+                            orderParams.Add(keyOrder);
+                            keyOrder = new LogicalTableSearch.OrderParameter();
                             var oinner = orderCult.Match(orderByStatement.Substring(i));
                             if (oinner.Success) {
-                                temp.culture = cultureValues[int.Parse(oinner.Groups["culture"].Value)];
-                                c = orderByStatement.IndexOf(']', i)+1;
+                                keyOrder.culture = cultureValues[int.Parse(oinner.Groups["culture"].Value)];
+                                keyStart = orderByStatement.IndexOf(']', i)+1;
                             } else {
-                                temp.culture = Thread.CurrentThread.CurrentCulture;
+                                keyOrder.culture = Thread.CurrentThread.CurrentCulture;
                             }
                             continue;
                     }
@@ -251,9 +251,9 @@ namespace SQLParser {
                     // A last key with no closing comma is taken as ascending. It is parsed without
                     // stringValues, so its " [sN " tokens have no table to resolve against.
                     if (i == chars.Length - 1) {
-                        temp.Ascend = true;
-                        orderParams.Add(temp);
-                        var rpr2 = ExpressionParser.Parse(orderByStatement.Substring(c, chars.Length - c), out cult,
+                        keyOrder.Ascend = true;
+                        orderParams.Add(keyOrder);
+                        var rpr2 = ExpressionParser.Parse(orderByStatement.Substring(keyStart, chars.Length - keyStart), out cult,
                                                           null, out normalized).ToArray();
 
                            conds.Add(new Zentarix.LogicalTable.LogicalTableSearch.Condition(rpr2));
