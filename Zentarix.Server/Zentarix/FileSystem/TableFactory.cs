@@ -100,10 +100,10 @@ namespace Zentarix.FileSystem
             buf = Utils.CastToBytes(AbsoluteColumnOffset);
             head.AbsoluteColumnOffsetRef = LF.StoreNewSysChunk(buf, 0, buf.Length);
             buf = Utils.CastToBytes(head);
-            long z = LF.ReplaceSysChunk(PhysicalTable.HeaderLayoutPageNo, buf, 0, buf.Length);
+            long headerPage = LF.ReplaceSysChunk(PhysicalTable.HeaderLayoutPageNo, buf, 0, buf.Length);
             // A different page would leave the header where readers do not look for it, so
             // creation fails.
-            if (z != PhysicalTable.HeaderLayoutPageNo)
+            if (headerPage != PhysicalTable.HeaderLayoutPageNo)
             {
                 throw new ZentarixException(Zentarix.LogicalTable.Text.CannotUpdateHeader);
             }

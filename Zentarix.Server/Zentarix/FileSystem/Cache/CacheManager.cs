@@ -125,7 +125,7 @@ namespace Zentarix.FileSystem.Cache
             Thread.CurrentThread.Priority = ThreadPriority.Lowest;
             var manager = (CacheManager)stateInfo;
             // The batch size is read once, while the period is re-read each pass.
-            int ClearnerBatchSize = ConfigManager<ServerConfig>.Config.CacheConfig.CleanerBatchSize;
+            int CleanerBatchSize = ConfigManager<ServerConfig>.Config.CacheConfig.CleanerBatchSize;
             while (true)
             {
                 ZentarixCache[] caches;
@@ -133,11 +133,11 @@ namespace Zentarix.FileSystem.Cache
                 // or removed meanwhile are only seen on the next pass.
                 lock (manager.CachePool)
                     caches = manager.CachePool.ToArray();
-                foreach (var t in caches)
+                foreach (var cache in caches)
                 {
                     // A closed cache can still be in the snapshot, hence this check.
-                    if (t.IsValid)
-                        t.Flush(ClearnerBatchSize);
+                    if (cache.IsValid)
+                        cache.Flush(CleanerBatchSize);
                 }
                 Thread.Sleep(ConfigManager<ServerConfig>.Config.CacheConfig.CleanerPeriod);
             }

@@ -135,9 +135,9 @@ namespace Zentarix.FileSystem.Cache
             // Pages above the limit leave, least recently used first; the flush above left them clean.
             while (L2.Length > PagesLimit)
             {
-                long ln;
-                byte[] fn;
-                L2.DeleteLRU(out ln, out fn);
+                long evictedPageNumber;
+                byte[] evictedPage;
+                L2.DeleteLRU(out evictedPageNumber, out evictedPage);
             }
 
             OldLimit = PagesLimit;
@@ -151,18 +151,18 @@ namespace Zentarix.FileSystem.Cache
             // PagesLimit if it only ever grows by one.
             if (L2.Length == PagesLimit)
             {
-                long ln;
-                byte[] fn;
-                L2.DeleteLRU(out ln, out fn);
+                long evictedPageNumber;
+                byte[] evictedPage;
+                L2.DeleteLRU(out evictedPageNumber, out evictedPage);
 
                 // An evicted page that is still dirty is written before it leaves the cache,
                 // otherwise its last content would exist only in DirtyPages.
-                if (DirtyPages.ContainsKey(ln))
+                if (DirtyPages.ContainsKey(evictedPageNumber))
                 {
-                    // Commit may flush all of DirtyPages; removing ln afterwards is harmless if it
+                    // Commit may flush all of DirtyPages; removing the page afterwards is harmless if it
                     // is already gone.
-                    Commit(ln, fn);
-                    DirtyPages.Remove(ln);
+                    Commit(evictedPageNumber, evictedPage);
+                    DirtyPages.Remove(evictedPageNumber);
                 }
             }
             L2.InsertMRU(PageNumber, Page);
@@ -181,14 +181,14 @@ namespace Zentarix.FileSystem.Cache
                 if (L2.Length == PagesLimit)
                 {
                     //flush
-                    long dc;
-                    byte[] df;
-                    L2.DeleteLRU(out dc, out df);
+                    long evictedPageNumber;
+                    byte[] evictedPage;
+                    L2.DeleteLRU(out evictedPageNumber, out evictedPage);
 
-                    if (DirtyPages.ContainsKey(dc))
+                    if (DirtyPages.ContainsKey(evictedPageNumber))
                     {
-                        Commit(dc, df);
-                        DirtyPages.Remove(dc);
+                        Commit(evictedPageNumber, evictedPage);
+                        DirtyPages.Remove(evictedPageNumber);
                     }
                     L2.InsertMRU(PageNumber, Page);
                 }
@@ -598,9 +598,9 @@ namespace Zentarix.FileSystem.Cache
             // cannot overwrite it later.
             FlushSaveBuffer();
 
-            byte[] test = AlignPage(Page);
+            byte[] aligned = AlignPage(Page);
             stream.Seek(PageNumber * PageSize, SeekOrigin.Begin);
-            stream.Write(test, 0, PageSize);
+            stream.Write(aligned, 0, PageSize);
             // Write-through calls Flush on the stream after each page.
             stream.Flush();
         }
