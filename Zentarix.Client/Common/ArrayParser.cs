@@ -251,8 +251,7 @@ namespace Zentarix.Common
 			int[] rankLengths = Utils.CastToIntArray(arrData, dataPosition, rank * 4);
 			dataPosition += rank * 4;
 
-			Array array = RestoreFromComplexityInfo(type, complexityInfo, lowerBounds, rankLengths);
-			return array;
+			return RestoreFromComplexityInfo(type, complexityInfo, lowerBounds, rankLengths);
 		}
 
 		/// <summary>
@@ -587,8 +586,7 @@ namespace Zentarix.Common
 				return null;
 
 			int dataPos;
-			Array retArray = ArrayParser.RestoreComplexArrayFromHeader(serializedArray, type, out dataPos);
-			return retArray;
+			return ArrayParser.RestoreComplexArrayFromHeader(serializedArray, type, out dataPos);
 		}
 
 		internal static void SetElementValuesInComplexArray(Array array, object[] objValues)
@@ -865,8 +863,7 @@ namespace Zentarix.Common
 		/// <returns></returns>
 		internal static LooseTypes GetLDTType(byte[] fixedData)
 		{
-			int structDesc = Utils.CastToInt(fixedData, 16);
-			return (LooseTypes)structDesc;
+			return (LooseTypes)Utils.CastToInt(fixedData, 16);
 		}
 
 		internal static bool IsComplexArray(byte[] ptFixed)

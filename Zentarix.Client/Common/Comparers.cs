@@ -18,8 +18,7 @@ namespace Zentarix.Common
         public int Compare(byte[] x, byte[] y)
         {
             // Only the first min(x.Length, y.Length) bytes are passed as the count to compare.
-            int result = Utils.CompareByteArrays(x, y, Math.Min(x.Length, y.Length));
-            return result;
+            return Utils.CompareByteArrays(x, y, Math.Min(x.Length, y.Length));
         }
     }
     /// <summary>
@@ -37,8 +36,7 @@ namespace Zentarix.Common
         }
         public int Compare(string x, string y)
         {
-            int result = Utils.CompareStrings(x, y, CaseInsensitive, Culture);
-            return result;
+            return Utils.CompareStrings(x, y, CaseInsensitive, Culture);
         }
     }
 }

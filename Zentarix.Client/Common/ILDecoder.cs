@@ -20,8 +20,7 @@ namespace Zentarix.Common
         private int _pos;
         public static ILOperation[] DecodeIL(MethodBase method)
         {
-            ILDecoder decoder = new ILDecoder(method);
-            return decoder.DecodeIL();
+            return new ILDecoder(method).DecodeIL();
         }
         static ILDecoder()
         {
@@ -221,8 +220,7 @@ namespace Zentarix.Common
                     rtOperand = _module.ResolveString(iOperand);
                     return ILOperandType.ilotObjectType;
                 case OperandType.InlineBrTarget:
-                    Label label = CreateLabel(_pos + iOperand + 4);
-                    rtOperand = label;
+                    rtOperand = CreateLabel(_pos + iOperand + 4);
                     return ILOperandType.ilotObjectType;
                 case OperandType.InlineI:
                     vtOperand = iOperand;

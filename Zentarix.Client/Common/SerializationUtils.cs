@@ -131,8 +131,7 @@ namespace Zentarix.Common
                     {
                         throw new ZentarixInternalException(Text.InvalidLength);
                     }
-                    String obj = Utils.CastToString(packedArray, counter, length);
-                    stringArray.Add(obj);
+                    stringArray.Add(Utils.CastToString(packedArray, counter, length));
                     counter += length;
                 }
             }

@@ -1340,7 +1340,6 @@ namespace Zentarix.Common {
 				long typeCode = CastToLong(array, 0);
 				DBTypes arrayType = (DBTypes)((int)(typeCode >> 32));
 				if (typeInfo.ContainsKey(arrayType)) {
-					int elementSize = typeInfo[arrayType].Size;
 					Array simpleArray = ArrayParser.RestoreSimpleArray(array);
 					foreach (object item in simpleArray) {
 						yield return item;
@@ -1348,8 +1347,7 @@ namespace Zentarix.Common {
 				} else {
 					long[] uids = ArrayParser.ExtractUidsFromComplexArray(array);
 					for (int i = 0; i < uids.Length; i++) {
-						long uid = uids[i];
-						yield return uid;
+						yield return uids[i];
 					}
 				}
 			}
@@ -1402,9 +1400,7 @@ namespace Zentarix.Common {
 				typeSize = typeInfo[arrayType].Size;
 			} else {
 				int dataStart = ArrayParser.GetDataPositionInComplexArray(array);
-				int bytes = (array.Length - dataStart);
-				int len = bytes/8;
-				return len;
+				return (array.Length - dataStart)/8;
 			}
 			return (array.Length - 8 - 8 * (int)typeCode)/typeSize;
 		}
@@ -1824,8 +1820,7 @@ namespace Zentarix.Common {
 			if (value >= (long) DBTypes.Object || value < 0) {
 				return DBTypes.Object;
 			}
-			int newValue = (int) value;
-			return (DBTypes) newValue;
+			return (DBTypes)(int) value;
 		} 
 
 		internal static readonly byte[] SystemPK = 
@@ -1988,8 +1983,6 @@ namespace Zentarix.Common {
 			else
 				for (int i = 0; i < genParts.Length; i++)
 				{
-					var index = genParts[i].IndexOf('`');
-
 					if (i == 0)
 						ret = GetGenericTypeName(genParts[i]);
 					else
