@@ -48,8 +48,8 @@ namespace Zentarix.Common
                     Type t;
                     // The type part is the UID shifted right by 40 bits; (5L << 40) | 123 gives
                     // key 5, so all objects of one type share a cache entry.
-                    int r = (int)(uid >> MASK_SHIFT);
-                    if (this.typeMap.TryGetValue(r, out t))
+                    int typeKey = (int)(uid >> MASK_SHIFT);
+                    if (this.typeMap.TryGetValue(typeKey, out t))
                     {
                         return t;
                     }
@@ -59,7 +59,7 @@ namespace Zentarix.Common
                         // null, so later lookups for that key return null without asking again.
                         string typeName = this.resolver(uid);
                         t = String.IsNullOrEmpty(typeName) ? null : Utils.GetType(typeName);
-                        this.typeMap.Add(r, t);
+                        this.typeMap.Add(typeKey, t);
                         return t;
                     }
                 }

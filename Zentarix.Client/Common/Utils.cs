@@ -1756,7 +1756,7 @@ namespace Zentarix.Common {
 		} 
 
 		public static int TranslateGenericName(string input, ref int pos, ref string output) {
-			int aqa = 1;
+			int argumentCount = 1;
 			for (int i = pos; i < input.Length; i++) {
 				if ('<' == input[i]) {
 					int index = output.Length + 1;
@@ -1767,9 +1767,9 @@ namespace Zentarix.Common {
 				} else if ('>' == input[i]) {
 					output = string.Format("{0}>", output);
 					pos = i;
-					return aqa;
+					return argumentCount;
 				} else if (',' == input[i]) {
-					aqa ++;
+					argumentCount ++;
 					output = string.Format("{0},",output);
 				} else {
 					output = string.Format("{0}{1}",output,input[i]);
