@@ -1739,7 +1739,7 @@ namespace Zentarix.LogicalTable
         /// </summary>
         internal void InitializeLTbyMask()
         {
-            ((Dictionary<long, LogicalTable>)LTbyMask).Clear();
+            LTbyMask.Clear();
             foreach (TypeMetatable type in Meta.tables.Values)
             {
                 LTbyMask[type.Mask] = this[type.TypeName];
@@ -1775,7 +1775,7 @@ namespace Zentarix.LogicalTable
             for (int i = 0; i < lt.tableInfo.Fields.Length; i++)
             {
                 result.FieldNames[i] = lt.tableInfo.Fields[i].FieldName;
-                result.FieldTypes[i] = Utils.GetTypeName((DBTypes)(int)lt.tableInfo.Fields[i].FieldType);
+                result.FieldTypes[i] = Utils.GetTypeName((DBTypes)lt.tableInfo.Fields[i].FieldType);
             }
             return result;
         }
@@ -1831,7 +1831,7 @@ namespace Zentarix.LogicalTable
         {
             SerializedObjectSet objectSet = new SerializedObjectSet();
             GetContentByUid(objectUid, objectSet);
-            foreach (long uid in ((Dictionary<long, int>)objectSet).Keys)
+            foreach (long uid in objectSet.Keys)
             {
                 Delete(uid);
             }

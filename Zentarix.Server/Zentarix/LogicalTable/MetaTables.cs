@@ -60,9 +60,9 @@ namespace Zentarix.LogicalTable
         {
             Zentarix.Client.DB DB = new Zentarix.Client.DB(client, DbPool.currentDbPoolId, dbCode);
 
-            ((Dictionary<string, TypeMetatable>)tables).Clear();
-            ((Dictionary<long, TypeMetatable>)uids).Clear();
-            ((Dictionary<string, TypeMetatable>)shortNames).Clear();
+            tables.Clear();
+            uids.Clear();
+            shortNames.Clear();
 
             // Local type validation is switched off while the catalogue tables are read, and the
             // old setting is put back once all fields are loaded.

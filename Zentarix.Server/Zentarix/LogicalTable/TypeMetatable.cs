@@ -50,7 +50,7 @@ namespace Zentarix.LogicalTable
                 if (fieldsCacheShort.TryGetValue(fieldName, out res)
                     || fieldsCacheMedium.TryGetValue(fieldName, out res)
                     || fieldsCache.TryGetValue(fieldName, out res))
-                    return (FieldMetatable)res;
+                    return res;
                 throw new ZentarixException(String.Format(Text.Field0DoesNotExist, fieldName));
             }
         }

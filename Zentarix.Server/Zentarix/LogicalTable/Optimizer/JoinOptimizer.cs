@@ -356,7 +356,7 @@ namespace Zentarix.LogicalTable.Optimizer
                                     else if (sign < 0)
                                     {
                                         finalChain = new RpnItem[] { chain[0], chain[3], chain[1], 
-                                ReverseRpnOperation(chain[2]), ReverseRpnOperation((RpnOperation)chain[4]) };
+                                ReverseRpnOperation(chain[2]), ReverseRpnOperation(chain[4]) };
                                     }
                                     else
                                     {
@@ -406,7 +406,7 @@ namespace Zentarix.LogicalTable.Optimizer
                                         else if (sign < 0)
                                         {
                                             finalChain = new RpnItem[] { chain[1], chain[3], chain[0], 
-                                ReverseRpnOperation(chain[2]), ReverseRpnOperation((RpnOperation)chain[4]) };
+                                ReverseRpnOperation(chain[2]), ReverseRpnOperation(chain[4]) };
                                         }
                                         else
                                         {
