@@ -1111,8 +1111,7 @@ namespace Zentarix.LogicalTable
             {
                 return Utils.EmptyLongArray;
             }
-            long[] result = qh.ExecuteJoinedQuery();
-            return result;
+            return qh.ExecuteJoinedQuery();
         }
 
         private long[] Skip(long[] input, int skip)
@@ -1275,7 +1274,7 @@ namespace Zentarix.LogicalTable
                 if (conditions == null)
                 {
                     // Returns all objects on just the specified type / or specified with subtypes
-                    long[] uids = null, uidsTemp;
+                    long[] uids = null;
                     List<TypeMetatable> types = GetTypesForQuery(table, onlyThisType);
                     foreach (TypeMetatable type in types)
                     {
@@ -1292,8 +1291,7 @@ namespace Zentarix.LogicalTable
                             }
                             lUids.Add(_uid);
                         }
-                        uidsTemp = lUids.ToArray();
-                        uids = Utils.ArrayConcat(uids, uidsTemp);
+                        uids = Utils.ArrayConcat(uids, lUids.ToArray());
                         if (top == 0)
                         {
                             return Skip(uids, pq.skip);
@@ -1339,10 +1337,9 @@ namespace Zentarix.LogicalTable
                                     mainCondition.mainOperation = Zentarix.Common.RpnOperationType.LessEquals;
                                 }
 
-                                long[] uids = global::LogicalTableSearch.IndexedTableSearch.Find(this, new Condition[] { mainCondition }, null,
+                                long[] uidsResult = global::LogicalTableSearch.IndexedTableSearch.Find(this, new Condition[] { mainCondition }, null,
                                     additionalNextOrOperation, top, true);
 
-                                long[] uidsResult = uids;
                                 if (!orderPart[0].Ascend)
                                 {
                                     Array.Reverse(uidsResult);
@@ -1421,8 +1418,7 @@ namespace Zentarix.LogicalTable
                         }
                         if (whereClause == null || whereClause.Length == 0)
                         {
-                            long[] uids = resultByType;
-                            result = Utils.ArrayConcat(result, uids);
+                            result = Utils.ArrayConcat(result, resultByType);
                             if (top > 0)
                             {
                                 if (result.Length > top)

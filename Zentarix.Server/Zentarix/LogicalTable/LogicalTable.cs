@@ -441,8 +441,7 @@ namespace Zentarix.LogicalTable
             Common.Utils.CastToBytes(objectUid, fixedData, 0);
             // pTable.Update may place the record elsewhere, so the primary index is re-pointed to
             // the returned position.
-            long newNrec = pTable.Update(nRec, fixedData, varData);
-            pk[objectUid] = newNrec;
+            pk[objectUid] = pTable.Update(nRec, fixedData, varData);
             // Each index removes the key built from the old data and adds the key built from the
             // new data. Both use the same uid.
             if (indexedFields != null)

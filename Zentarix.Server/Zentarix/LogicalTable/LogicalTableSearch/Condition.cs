@@ -422,8 +422,7 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                                 }
                                 else
                                 {
-                                    RpnObjectValue onev = new RpnObjectValue(par.Uid);
-                                    this.rpnValues[i] = onev;
+                                    this.rpnValues[i] = new RpnObjectValue(par.Uid);
                                 }
                                 break;
                             case LooseTypes.StringArray:
