@@ -114,8 +114,7 @@ namespace LogicalTableSearch
                 using (IEnumerator<byte[]> recIenum = GetArrayElements(depth - 1, curUid).GetEnumerator())
                     while (recIenum.MoveNext())
                     {
-                        byte[] p = recIenum.Current;
-                        yield return p;
+                        yield return recIenum.Current;
                     }
 
             }
@@ -291,8 +290,7 @@ namespace LogicalTableSearch
                 using (IEnumerator<byte[]> recIenum = GetArrayElements(depth - 1, curUid).GetEnumerator())
                     while (recIenum.MoveNext())
                     {
-                        byte[] p = recIenum.Current;
-                        yield return p;
+                        yield return recIenum.Current;
                     }
 
             }

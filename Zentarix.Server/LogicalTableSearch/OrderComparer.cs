@@ -270,18 +270,13 @@ namespace LogicalTableSearch
 
             if (parameter.Ascend)
             {
-                DateTime xDT = ((RpnDateTimeValue)x).Value;
                 // Both sides are converted to UTC before comparing, so values of local kind are
                 // shifted by the server's offset while UTC values are unchanged.
-                DateTime xU = xDT.ToUniversalTime();
-                DateTime yDT = ((RpnDateTimeValue)y).Value;
-                return xU.CompareTo(yDT.ToUniversalTime());
+                return ((RpnDateTimeValue)x).Value.ToUniversalTime().CompareTo(((RpnDateTimeValue)y).Value.ToUniversalTime());
             }
             else
             {
-                DateTime xDT = ((RpnDateTimeValue)x).Value;
-                DateTime xU = xDT.ToUniversalTime();
-                return -xU.CompareTo(((RpnDateTimeValue)y).Value.ToUniversalTime());
+                return -((RpnDateTimeValue)x).Value.ToUniversalTime().CompareTo(((RpnDateTimeValue)y).Value.ToUniversalTime());
             }
         }
     }
@@ -316,8 +311,7 @@ namespace LogicalTableSearch
 
             if (parameter.Ascend)
             {
-                bool xB = ((RpnBoolValue)x).Value;
-                return xB.CompareTo(((RpnBoolValue)y).Value);
+                return ((RpnBoolValue)x).Value.CompareTo(((RpnBoolValue)y).Value);
             }
             else
             {

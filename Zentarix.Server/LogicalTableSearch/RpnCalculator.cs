@@ -129,8 +129,7 @@ namespace LogicalTableSearch
 			switch (type)
 			{
 				case DBTypes.Bool :
-					bool boolValue = Converter.BoolConvertor(rawField);
-					return new RpnBoolValue(boolValue);
+					return new RpnBoolValue(Converter.BoolConvertor(rawField));
 				case DBTypes.String :
                     string stringValue = Converter.StringConvertor(rawField);
                     // A null string from the converter is reported as the shared null value, so
@@ -139,14 +138,11 @@ namespace LogicalTableSearch
 					return new RpnStringValue(stringValue);
                 case DBTypes.Guid:
                     // Guids are compared and matched as their text form.
-                    string guidString = Utils.CastToGuid(rawField.Content, rawField.Offset).ToString();
-                    return new RpnStringValue(guidString);
+                    return new RpnStringValue(Utils.CastToGuid(rawField.Content, rawField.Offset).ToString());
 				case DBTypes.DateTime :
-					DateTime dateTimeValue = Converter.DateTimeConverter(rawField);
-					return new RpnDateTimeValue(dateTimeValue);
+					return new RpnDateTimeValue(Converter.DateTimeConverter(rawField));
 				case DBTypes.Object :
-					RpnObjectValue objectValue = new RpnObjectValue(Utils.CastToLong(rawField.Content, rawField.Offset));
-					return objectValue;
+					return new RpnObjectValue(Utils.CastToLong(rawField.Content, rawField.Offset));
 				default :
 					RpnNumericValue numericValue = CastToValueType(type, rawField.Content, rawField.Offset);
 					// Numeric zero is read as null only when the field type carries flags in bits
@@ -193,8 +189,7 @@ namespace LogicalTableSearch
 					case RpnItemTypes.FunctionCall :
 						continue;
 					case RpnItemTypes.Value :
-						RpnValueItem res = (RpnValueItem)item;
-						calc.Push(res);
+						calc.Push((RpnValueItem)item);
 						continue;
 					case RpnItemTypes.Parameter:
 						RpnParameter par = (RpnParameter)item;
@@ -695,9 +690,7 @@ namespace LogicalTableSearch
 				{
 					case RpnOperationType.StaticRegex :
 						RpnStaticRegexOperation regexS = (RpnStaticRegexOperation) operation;
-						RpnValueItem valueS = parameter[0];
-						string resultS = Converter.ToString(valueS);
-						values.Push(new RpnBoolValue(regexS.isMatch(resultS)));
+						values.Push(new RpnBoolValue(regexS.isMatch(Converter.ToString(parameter[0]))));
 						return true;
                     case RpnOperationType.DynamicRegex:
 						RpnDynamicRegexOperation regexD = (RpnDynamicRegexOperation)operation;
@@ -795,7 +788,6 @@ namespace LogicalTableSearch
 						}
 					default:
 						RpnValueItem val2 = parameter[0];
-						RpnBoolValue boolRes;
 
 						switch(operation.OperationType)
 						{
@@ -896,8 +888,6 @@ namespace LogicalTableSearch
 
 									if (isNotDefaultArray || test.IsArray)
 									{
-										var left1 = arr;
-										var rigth2 = new RpnValueItem[]{test};
 										var sp = (ArraySearcher) operation.Params[1];
 										if (sp == ArraySearcher.Default && test.IsArray)
 										{
@@ -914,7 +904,7 @@ namespace LogicalTableSearch
 											}
 										
 										} 
-										values.Push(new RpnBoolValue(Contains(arrays, left1, rigth2, notContains, sp)));
+										values.Push(new RpnBoolValue(Contains(arrays, arr, new RpnValueItem[]{test}, notContains, sp)));
 										return true;
 									}
 									else
@@ -938,8 +928,7 @@ namespace LogicalTableSearch
 						switch(operation.OperationType)
 						{
 							case RpnOperationType.Not:
-								boolRes = new RpnBoolValue(!((RpnBoolValue)val2).Value);
-								values.Push(boolRes);
+								values.Push(new RpnBoolValue(!((RpnBoolValue)val2).Value));
 								return true;
 							
 							case RpnOperationType.Exists:
@@ -982,8 +971,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-								    boolRes = new RpnBoolValue(CheckDefaultArray(arrays, val1B).EqualsTo(CheckDefaultArray(arrays, val2)));
-								    values.Push(boolRes);
+								    values.Push(new RpnBoolValue(CheckDefaultArray(arrays, val1B).EqualsTo(CheckDefaultArray(arrays, val2))));
 								    return true;
                                 }
 							case RpnOperationType.NotEquals:
@@ -1013,8 +1001,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-								    boolRes = new RpnBoolValue(!CheckDefaultArray(arrays, val1B).EqualsTo(CheckDefaultArray(arrays, val2)));
-								    values.Push(boolRes);
+								    values.Push(new RpnBoolValue(!CheckDefaultArray(arrays, val1B).EqualsTo(CheckDefaultArray(arrays, val2))));
 								    return true;
                                 }
 							case RpnOperationType.Greater:
@@ -1024,8 +1011,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-								    boolRes = new RpnBoolValue((val1B.CompareTo(val2) > 0));
-   								    values.Push(boolRes);
+								    values.Push(new RpnBoolValue((val1B.CompareTo(val2) > 0)));
 								    return true;
                                 }
 							case RpnOperationType.GreaterEquals:
@@ -1051,8 +1037,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-								    boolRes = new RpnBoolValue((val1B.CompareTo(val2) >= 0));
-								    values.Push(boolRes);
+								    values.Push(new RpnBoolValue((val1B.CompareTo(val2) >= 0)));
 								    return true;
                                 }
 							case RpnOperationType.Less:
@@ -1062,8 +1047,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-    								boolRes = new RpnBoolValue((val1B.CompareTo(val2) < 0));
-	    							values.Push(boolRes);
+    								values.Push(new RpnBoolValue((val1B.CompareTo(val2) < 0)));
 		    						return true;
                                 }
 							case RpnOperationType.LessEquals:
@@ -1088,8 +1072,7 @@ namespace LogicalTableSearch
                                 }
                                 else
                                 {
-    								boolRes = new RpnBoolValue((val1B.CompareTo(val2) <= 0));
-	    							values.Push(boolRes);
+    								values.Push(new RpnBoolValue((val1B.CompareTo(val2) <= 0)));
 		    						return true;
                                 }
 						}
@@ -1291,8 +1274,7 @@ namespace LogicalTableSearch
 					}
 					case RpnOperationType.ArrayLen:
 					{
-						int len = param.GetLength();
-						values.Push(new RpnNumericValue(len));
+						values.Push(new RpnNumericValue(param.GetLength()));
 						return true;
 					}
 					case RpnOperationType.ArrayMax:

@@ -289,7 +289,6 @@ namespace LogicalTableSearch
         /// </summary>
         public static RpnOperationType reverseBoolOperation(RpnOperationType type)
         {
-            RpnOperationType ret = type;
             switch (type)
             {
                 case RpnOperationType.Less: return RpnOperationType.Greater;
@@ -298,7 +297,7 @@ namespace LogicalTableSearch
                 case RpnOperationType.Greater: return RpnOperationType.Less;
                 case RpnOperationType.GreaterEquals: return RpnOperationType.LessEquals;
             }
-            return ret;
+            return type;
         }
 
         /// <summary>

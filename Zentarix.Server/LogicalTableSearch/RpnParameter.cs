@@ -672,8 +672,7 @@ namespace LogicalTableSearch
 
         public override RpnItem Clone()
         {
-            EnumerableParameter ret = new EnumerableParameter(base.Clone() as RpnParameter);
-            return ret;
+            return new EnumerableParameter(base.Clone() as RpnParameter);
         }
 
         #endregion
@@ -718,7 +717,7 @@ namespace LogicalTableSearch
         /// </summary>
         public override RpnItem Clone()
         {
-            ConstantExternalArray ret = new ConstantExternalArray(this.Name)
+            return new ConstantExternalArray(this.Name)
             {
                 inited = this.inited,
                 isConstant = this.isConstant,
@@ -729,8 +728,6 @@ namespace LogicalTableSearch
                 constAr = (Array)this.constAr.Clone(),
                 ienum = this.constAr.GetEnumerator()
             };
-            
-            return ret;
         }
 
         #endregion

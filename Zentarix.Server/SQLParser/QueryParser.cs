@@ -134,7 +134,7 @@ namespace SQLParser {
                         order[c++] = cs.Clone();
                     }
                 }
-                orderParameters = opart.orderParameters == null ? null : opart.orderParameters;
+                orderParameters = opart.orderParameters;
 
                 return true;
             }

@@ -29,11 +29,10 @@ namespace SQLParser
             }
             else cultureCode = -1;
             RpnOperationType type;
-            var l = token.Length;
 
             // One-character tokens are symbols; any other single character, such as a one-letter
             // name, becomes a field reference.
-            if (l == 1)
+            if (token.Length == 1)
                 switch (token[0])
                 {
                     case '+': type = RpnOperationType.Add;
@@ -73,9 +72,7 @@ namespace SQLParser
             {
                 // Keywords match case-insensitively, but the unmodified token is kept for field
                 // names in the default branch.
-                var s = token.ToUpper();
-
-                switch (s)
+                switch (token.ToUpper())
                 {
                     case "~~":
                         type = RpnOperationType.BitwiseXor;
@@ -280,9 +277,8 @@ namespace SQLParser
                         if (!token.StartsWith(@"@"))
                             token = token.Replace('@', '>');
                         token = token.Replace('#', '<');
-                        var ft = new FieldToken(token);
 
-                        return ft;
+                        return new FieldToken(token);
                 }
             }
 

@@ -740,12 +740,11 @@ namespace Zentarix.Common {
                 return this;
             // The object initializer sets ParamName before IsConstant, so the copied IsConstant
             // wins.
-            var resObj = new RpnObjectValue(uid) {
+            return new RpnObjectValue(uid) {
                 ParamName = ParamName, 
                 IsConstant = IsConstant, 
                 IsArray = IsArray
             };
-            return resObj;
         }
     }
 
@@ -814,12 +813,11 @@ namespace Zentarix.Common {
 
         public override RpnItem Clone()
         {
-            var resObj = new RpnStringValue(value) {
+            return new RpnStringValue(value) {
                 ParamName = ParamName, 
                 IsConstant = IsConstant, 
                 IsArray = IsArray
             };
-            return resObj;
         }
     }
 

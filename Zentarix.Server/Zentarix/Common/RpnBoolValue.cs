@@ -98,16 +98,15 @@ namespace Zentarix.Common
         /// </returns>
         public override bool EqualsTo(RpnValueItem obj)
         {
-            RpnValueItem o = obj;
             // Unlike CompareTo, equality never throws: numeric and date values and unparsable
             // strings simply count as not equal.
-            switch (o.ItemSubType)
+            switch (obj.ItemSubType)
             {
                 case RpnItemTypes.BoolValue:
-                    return CompareTo(o) == 0;
+                    return CompareTo(obj) == 0;
                 case RpnItemTypes.StringValue:
                     bool cond;
-                    if (Boolean.TryParse(((RpnStringValue)o).Value, out cond))
+                    if (Boolean.TryParse(((RpnStringValue)obj).Value, out cond))
                         return value == cond;
                     else
                         return false;

@@ -104,20 +104,19 @@ namespace Zentarix.Common
         /// </returns>
         public override bool EqualsTo(RpnValueItem obj)
         {
-            RpnValueItem o = obj;
             DateTime val;
             // Only date values and strings that parse as dates can be equal; every other subtype
             // returns false without throwing.
-            switch (o.ItemSubType)
+            switch (obj.ItemSubType)
             {
                 case RpnItemTypes.BoolValue:
                     return false;
                 case RpnItemTypes.DateTimeValue:
-                    return CompareTo(o) == 0;
+                    return CompareTo(obj) == 0;
                 case RpnItemTypes.NumericValue:
                     return false;
                 case RpnItemTypes.StringValue:
-                    if (DateTime.TryParse(((RpnStringValue)o).Value, out val))
+                    if (DateTime.TryParse(((RpnStringValue)obj).Value, out val))
                         return value == val;
                     else
                         return false;
