@@ -543,9 +543,6 @@ namespace Zentarix.Common.LogicalTable
             System.Reflection.Emit.ILGenerator ilGen =
                 mthd.GetILGenerator(typeInfo.StateData.Length * 64);
 
-            FieldInfo startModeHackInfo = typeof(ObjectAccessor).GetField("pType",
-            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-
             MethodInfo mthdInfo = typeof(System.Runtime.Serialization.FormatterServices).GetMethod(
                 "GetUninitializedObject", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic |
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
@@ -787,7 +784,6 @@ namespace Zentarix.Common.LogicalTable
         private static ClientTypeInfo GetClientTypeInfo(
             ObjectAccessorList accessors, TypeParser typeInfo)
         {
-            List<FieldInfo> fieldTypes = new List<FieldInfo>();
             int[] fieldSize = new int[typeInfo.FixedData.Length + 1];
             fieldSize[0] = 8; //OID
             Array.Copy(typeInfo.FixedSizes, 0, fieldSize, 1, typeInfo.FixedSizes.Length);
