@@ -40,8 +40,7 @@ namespace Zentarix.FileSystem
 
         public static BufferFile InitializeBufferFileInStream(Stream stream, int PageSize, int c)
         {
-            BufferFile bf = new BufferFile(stream, PageSize,c);
-            return bf;
+            return new BufferFile(stream, PageSize,c);
         }
 
         public void Close()

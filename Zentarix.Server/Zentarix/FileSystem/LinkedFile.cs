@@ -109,8 +109,7 @@ namespace Zentarix.FileSystem {
 		}
 		
 		private void SetHeader() {
-			byte[] by = MakeHeader();
-			this.Cache.Set(0, by);
+			this.Cache.Set(0, MakeHeader());
 		}
 
 		private byte[] MakeHeader() {
@@ -227,8 +226,7 @@ namespace Zentarix.FileSystem {
 				SetHeader();
 				return CurrentPageNumber;
 			}
-			long newCurrentPageNumber = Storage.NextPageNumber();
-			return newCurrentPageNumber;
+			return Storage.NextPageNumber();
 		}
 
 		/// <summary>
@@ -615,22 +613,19 @@ namespace Zentarix.FileSystem {
 
 		public long AllocatedRecord() {
 			lock (LockObject) {
-				long i = AllocatePage();
-				return i;
+				return AllocatePage();
 			}
 		}
 
 		/* Use the same PageNumber as the head of reallocated storage */
 		public long ReplaceFixedRecord(long CurrentPageNumber, byte[] Chunk, int Offset, int Len) {
 			lock (LockObject) {
-				long head = ReplaceChunk(CurrentPageNumber, Chunk, Offset, Len, HEAD);
-				return head;
+				return ReplaceChunk(CurrentPageNumber, Chunk, Offset, Len, HEAD);
 			}
 		}
 		public long ReplaceSysChunk(long CurrentPageNumber, byte[] Chunk, int Offset, int Len) {
 			lock (LockObject) {
-				long head = ReplaceChunk(CurrentPageNumber, Chunk, Offset, Len, SYS);
-				return head;
+				return ReplaceChunk(CurrentPageNumber, Chunk, Offset, Len, SYS);
 			}
 		}
 

@@ -45,8 +45,7 @@ namespace Zentarix.FileSystem.Cache
         internal byte[] UpdateHit(long PageNumber)
         {
             PageDescription description = Data[PageNumber];
-            var node = description.Node;
-            EvictionQueue.Remove(node);
+            EvictionQueue.Remove(description.Node);
             EvictionQueue.AddFirst(PageNumber);
             description.Node = EvictionQueue.First;
             Data[PageNumber] = description;
@@ -59,8 +58,7 @@ namespace Zentarix.FileSystem.Cache
         internal byte[] UpdateHit(long PageNumber, byte[] Page)
         {
             PageDescription description = Data[PageNumber];
-            var node = description.Node;
-            EvictionQueue.Remove(node);
+            EvictionQueue.Remove(description.Node);
             EvictionQueue.AddFirst(PageNumber);
             description.Node = EvictionQueue.First;
             description.Page = Page;
@@ -71,8 +69,7 @@ namespace Zentarix.FileSystem.Cache
         internal byte[] Delete(long PageNumber)
         {
             PageDescription description = Data[PageNumber];
-            var node = description.Node;
-            EvictionQueue.Remove(node);
+            EvictionQueue.Remove(description.Node);
             Data.Remove(PageNumber);
             return description.Page;
         }
@@ -83,13 +80,11 @@ namespace Zentarix.FileSystem.Cache
         internal void InsertMRU(long PageNumber, byte[] Page)
         {
             EvictionQueue.AddFirst(PageNumber);
-            PageDescription description;
-            description = new PageDescription
+            Data[PageNumber] = new PageDescription
             {
                 Node = EvictionQueue.First,
                 Page = Page
             };
-            Data[PageNumber] = description;
         }
 
         /// <summary>

@@ -535,8 +535,7 @@ namespace Zentarix.FileSystem.Cache
             {
                 foreach (long n in DirtyPages.Keys)
                 {
-                    byte[] po = DirtyPages[n];
-                    CommitPage(n, po);
+                    CommitPage(n, DirtyPages[n]);
                 }
                 DirtyPages.Clear();
                 SinglePageFlushCounter = 0;
@@ -625,8 +624,7 @@ namespace Zentarix.FileSystem.Cache
             // Ascending key order lets runs of consecutive dirty pages go through the save buffer.
             foreach (long n in DirtyPages.Keys)
             {
-                byte[] po = DirtyPages[n];
-                CommitPage(n, po);
+                CommitPage(n, DirtyPages[n]);
             }
             DirtyPages.Clear();
             FlushSaveBuffer();
@@ -637,8 +635,7 @@ namespace Zentarix.FileSystem.Cache
         {
             foreach (long n in DirtyPages.Keys)
             {
-                byte[] po = DirtyPages[n];
-                CommitPage(n, po);
+                CommitPage(n, DirtyPages[n]);
                 DirtyPages.Remove(n);
                 if (NumDirtyPages-- < 0)
                     break;

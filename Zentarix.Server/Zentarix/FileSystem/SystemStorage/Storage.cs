@@ -559,9 +559,8 @@ namespace Zentarix.FileSystem.SystemStorage
                     {
                         if (entry.EntryName == entryName)
                         {
-                            EntryStream entryStream = new EntryStream(entryName, StorageStream, 
+                            return new EntryStream(entryName, StorageStream, 
                                 entry, seekEntryTableStart, index, SHeader);
-                            return entryStream;
                         }
                         index++;
                     }
