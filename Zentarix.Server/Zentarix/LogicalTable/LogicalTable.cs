@@ -89,15 +89,15 @@ namespace Zentarix.LogicalTable
 
             db.Storage.RenameEntry(TableFactory.GetFixedTableName(oldName), TableFactory.GetFixedTableName(newName));
             db.Storage.RenameEntry(TableFactory.GetVariableTableName(oldName), TableFactory.GetVariableTableName(newName));
-            string uidFile;
-            string uidData;
-            string info;
-            Database.GetIndexEntriesNames(oldName, UidFieldName, 0, out uidFile, out uidData, out info);
-            string uidFileNew;
-            string uidDataNew;
-            string infoNew;
-            Database.GetIndexEntriesNames(newName, UidFieldName, 0, out uidFileNew, out uidDataNew, out infoNew);
-            db.Storage.RenameEntry(uidData, uidDataNew);
+            string entryName;
+            string idxEntryName;
+            string datEntryName;
+            Database.GetIndexEntriesNames(oldName, UidFieldName, 0, out entryName, out idxEntryName, out datEntryName);
+            string newEntryName;
+            string newIdxEntryName;
+            string newDatEntryName;
+            Database.GetIndexEntriesNames(newName, UidFieldName, 0, out newEntryName, out newIdxEntryName, out newDatEntryName);
+            db.Storage.RenameEntry(idxEntryName, newIdxEntryName);
 
             int fCount = meta.Fields.Length;
             List<IndexedField> ifs = new List<IndexedField>(fCount);
@@ -107,10 +107,10 @@ namespace Zentarix.LogicalTable
                 if (fm.IndexKind > 0)
                 {
                     // Each secondary index has its own entries, named by table, field and order.
-                    Database.GetIndexEntriesNames(oldName, fm.FieldName, fm.FieldOrder, out uidFile, out uidData, out info);
-                    Database.GetIndexEntriesNames(newName, fm.FieldName, fm.FieldOrder, out uidFileNew, out uidDataNew, out infoNew);
-                    db.Storage.RenameEntry(uidData, uidDataNew);
-                    db.Storage.RenameEntry(info, infoNew);
+                    Database.GetIndexEntriesNames(oldName, fm.FieldName, fm.FieldOrder, out entryName, out idxEntryName, out datEntryName);
+                    Database.GetIndexEntriesNames(newName, fm.FieldName, fm.FieldOrder, out newEntryName, out newIdxEntryName, out newDatEntryName);
+                    db.Storage.RenameEntry(idxEntryName, newIdxEntryName);
+                    db.Storage.RenameEntry(datEntryName, newDatEntryName);
                 }
             }
         }
@@ -122,13 +122,12 @@ namespace Zentarix.LogicalTable
 
             db.Storage.RemoveEntry(TableFactory.GetFixedTableName(typeName));
             db.Storage.RemoveEntry(TableFactory.GetVariableTableName(typeName));
-            string uidFile;
-            string uidData;
-            string info;
-            // The out arguments here come in a different order than in RenameTable. The entry
-            // removed is whichever name lands in uidFile.
-            Database.GetIndexEntriesNames(typeName, UidFieldName, 0, out info, out uidFile, out uidData);
-            db.Storage.RemoveEntry(uidFile);
+            string idxEntryName;
+            string datEntryName;
+            string entryName;
+            // The uid index is unique, so it has an index entry but no data entry to remove.
+            Database.GetIndexEntriesNames(typeName, UidFieldName, 0, out entryName, out idxEntryName, out datEntryName);
+            db.Storage.RemoveEntry(idxEntryName);
 
             int fCount = meta.Fields.Length;
             List<IndexedField> ifs = new List<IndexedField>(fCount);
@@ -139,9 +138,9 @@ namespace Zentarix.LogicalTable
                 FieldMetatable fm = meta.Fields[i];
                 if (fm.IndexKind > 0)
                 {
-                    Database.GetIndexEntriesNames(typeName, fm.FieldName, fm.FieldOrder, out info, out uidFile, out uidData);
-                    db.Storage.RemoveEntry(uidFile);
-                    db.Storage.RemoveEntry(uidData);
+                    Database.GetIndexEntriesNames(typeName, fm.FieldName, fm.FieldOrder, out entryName, out idxEntryName, out datEntryName);
+                    db.Storage.RemoveEntry(idxEntryName);
+                    db.Storage.RemoveEntry(datEntryName);
                 }
             }
         }
