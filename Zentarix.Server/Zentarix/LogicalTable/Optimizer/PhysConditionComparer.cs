@@ -11,34 +11,34 @@ namespace Zentarix.LogicalTable.Optimizer
     /// </summary>
     class PhysConditionComparer : IComparer<Condition>
     {
-        private int fieldTypesRule(Condition x, Condition y)
+        private int fieldOrderRule(Condition x, Condition y)
         {
             // A condition with no parameters keeps -1, so it compares as lower than any condition
             // that has one.
-            int x_maxOffset = -1;
-            int y_maxOffset = -1;
-            int fieldOffset;
+            int x_maxOrder = -1;
+            int y_maxOrder = -1;
+            int fieldOrder;
 
             foreach (RpnItem item in x.RpnValues)
                 if (item.ItemType == RpnItemTypes.Parameter)
                 {
-                    fieldOffset = ((RpnParameter)item).FieldInfo.FieldOrder;
-                    if (fieldOffset > x_maxOffset)
-                        x_maxOffset = fieldOffset;
+                    fieldOrder = ((RpnParameter)item).FieldInfo.FieldOrder;
+                    if (fieldOrder > x_maxOrder)
+                        x_maxOrder = fieldOrder;
                 }
 
             foreach (RpnItem item in y.RpnValues)
                 if (item.ItemType == RpnItemTypes.Parameter)
                 {
-                    fieldOffset = ((RpnParameter) item).FieldInfo.FieldOrder;
-                    if (fieldOffset > y_maxOffset)
-                        y_maxOffset = fieldOffset;
+                    fieldOrder = ((RpnParameter) item).FieldInfo.FieldOrder;
+                    if (fieldOrder > y_maxOrder)
+                        y_maxOrder = fieldOrder;
                 }
 
             // A higher maximum FieldOrder compares as -1. Maxima 7 and 2 give -1.
-            if (x_maxOffset > y_maxOffset)
+            if (x_maxOrder > y_maxOrder)
                 return -1;
-            if (x_maxOffset == y_maxOffset)
+            if (x_maxOrder == y_maxOrder)
                 return 0;
             return 1;
         }
@@ -72,7 +72,7 @@ namespace Zentarix.LogicalTable.Optimizer
                         y_ParamCount++;
                 }
 
-            // Unlike fieldTypesRule, the larger count compares as 1 here.
+            // Unlike fieldOrderRule, the larger count compares as 1 here.
             if (x_ParamCount == y_ParamCount)
                 return 0;
             if (x_ParamCount > y_ParamCount)
@@ -82,7 +82,7 @@ namespace Zentarix.LogicalTable.Optimizer
 
         public int Compare(Condition x, Condition y)
         {
-            int res = fieldTypesRule(x, y);
+            int res = fieldOrderRule(x, y);
             if (res == 0)
                 res = parametersCountRule(x, y);
             return res;
