@@ -21,7 +21,7 @@ namespace Zentarix.LogicalTable.SQLJoin
         public String cond;
         public List<Condition> conditions;
         public List<Dictionary<SingleTable,long[]>> recordsCache;
-        public bool FullyCahced = false;
+        public bool FullyCached = false;
         public List<RpnItem> rpnCond;
         public JoinedTable()
         {
@@ -36,7 +36,7 @@ namespace Zentarix.LogicalTable.SQLJoin
             this.cond = cond;
             this.joinType = joinType;
             recordsCache = new List<Dictionary<SingleTable, long[]>>();
-            FullyCahced = false;
+            FullyCached = false;
             conditions = new List<Condition>();
         }
 
@@ -69,17 +69,17 @@ namespace Zentarix.LogicalTable.SQLJoin
                 conditions.Add(cond);
                 return 0;
             }
-            int tmp = leftItem.AddCondition(cond, ltByMask);
-            int tmp2 = rightItem.AddCondition(cond, ltByMask);
-            if (tmp + tmp2 > cond.parametersCount)
+            int leftFound = leftItem.AddCondition(cond, ltByMask);
+            int rightFound = rightItem.AddCondition(cond, ltByMask);
+            if (leftFound + rightFound > cond.parametersCount)
                 throw new ZentarixException(Text.AliasMatchForMoreThan1Table);
-            if (tmp == cond.parametersCount)
-                return tmp;
-            if (tmp2 == cond.parametersCount)
-                return tmp2;
-            if (tmp + tmp2 == cond.parametersCount)
+            if (leftFound == cond.parametersCount)
+                return leftFound;
+            if (rightFound == cond.parametersCount)
+                return rightFound;
+            if (leftFound + rightFound == cond.parametersCount)
                 conditions.Add(cond);
-            return tmp + tmp2;
+            return leftFound + rightFound;
         }
     }
 }
