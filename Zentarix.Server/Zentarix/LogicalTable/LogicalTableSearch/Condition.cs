@@ -250,12 +250,12 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
         /// </summary>
         internal EnumerableParameter MakeArray(RpnParameter param, int index, bool constant)
         {
-            EnumerableParameter oldParam;
+            EnumerableParameter arrayParam;
             if (param.ParamType == ParamTypeEnum.Field)
             {
-                oldParam = constant ? new ConstantArray(param) : new EnumerableParameter(param);
-                this.RpnValues[index] = oldParam;
-                switch (oldParam.ArraySearcherMethod)
+                arrayParam = constant ? new ConstantArray(param) : new EnumerableParameter(param);
+                this.RpnValues[index] = arrayParam;
+                switch (arrayParam.ArraySearcherMethod)
                 {
                     case ArraySearcher.All:
                         if (ArrayAllParameters == null)
@@ -263,7 +263,7 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                             this.ContainsArrays = true;
                             ArrayAllParameters = new List<EnumerableParameter>();
                         }
-                        ArrayAllParameters.Add(oldParam);
+                        ArrayAllParameters.Add(arrayParam);
                         break;
 
                     case ArraySearcher.Any:
@@ -273,10 +273,10 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                             this.ContainsArrays = true;
                             ArrayAnyParameters = new List<EnumerableParameter>();
                         }
-                        ArrayAnyParameters.Add(oldParam);
+                        ArrayAnyParameters.Add(arrayParam);
                         break;
                 }
-                return oldParam;
+                return arrayParam;
             }
             return (EnumerableParameter)param;
 
