@@ -376,9 +376,9 @@ namespace Zentarix.LogicalTable
         {
             if (DbCode >= 0)
             {
-                foreach (LogicalTable healthy in LTbyMask.Values)
+                foreach (LogicalTable table in LTbyMask.Values)
                 {
-                    healthy.Close();
+                    table.Close();
                 }
                 foreach (ITree index in Indexes.Values)
                 {
