@@ -27,7 +27,7 @@ namespace Zentarix.LogicalTable.Backup
             dbOut.Store(mM);
 
             BackupLogTable backupLogTable;
-            BackUpData BUD;
+            BackUpData backupData;
             foreach (LogicalTable logTable in databaseIn.LTables.Values)
             {
                 backupLogTable = new BackupLogTable();
@@ -38,13 +38,13 @@ namespace Zentarix.LogicalTable.Backup
                     dbOut.Store(backupLogTable);
                     foreach (long index in logTable.pTable.GetAll())
                     {
-                        BUD = new BackUpData();
+                        backupData = new BackUpData();
                         // Each record is tagged with its table's mask. The restore uses this mask
                         // to route the record back to its table.
-                        BUD.parent = logTable.tableInfo.Mask;
-                        logTable.pTable.Get(index, out BUD.fixedRecord, out BUD.varRecord);
+                        backupData.parent = logTable.tableInfo.Mask;
+                        logTable.pTable.Get(index, out backupData.fixedRecord, out backupData.varRecord);
 
-                        dbOut.Store(BUD);
+                        dbOut.Store(backupData);
                     }
                 }
             }
@@ -52,10 +52,10 @@ namespace Zentarix.LogicalTable.Backup
             // refer to, so its records are tagged with its own mask.
             foreach (long index in databaseIn.ldt.pTable.GetAll())
             {
-                BUD = new BackUpData();
-                BUD.parent = databaseIn.ldt.UidMask;
-                databaseIn.ldt.pTable.Get(index, out BUD.fixedRecord, out BUD.varRecord);
-                dbOut.Store(BUD);
+                backupData = new BackUpData();
+                backupData.parent = databaseIn.ldt.UidMask;
+                databaseIn.ldt.pTable.Get(index, out backupData.fixedRecord, out backupData.varRecord);
+                dbOut.Store(backupData);
             }
         }
 
@@ -123,16 +123,16 @@ namespace Zentarix.LogicalTable.Backup
             foreach (TypeMetatable meta in restoredMetaTables.Values)
             {
                 LogicalTable table = databaseOut[meta.TypeName];
-                foreach (BackUpData Aobj in dbIn.ExecuteQuery(string.Concat("select BackUpData where parent = ", meta.Mask)))
+                foreach (BackUpData backupData in dbIn.ExecuteQuery(string.Concat("select BackUpData where parent = ", meta.Mask)))
                 {
-                    table.Insert(Aobj.fixedRecord, Aobj.varRecord);
+                    table.Insert(backupData.fixedRecord, backupData.varRecord);
                 }
             }
             Parameters ldtParameters = dbIn.CreateParameters();
             ldtParameters["parent"] = databaseOut.ldt.UidMask;
-            foreach (BackUpData Aobj in dbIn.ExecuteQuery("select BackUpData where parent = @parent", ldtParameters))
+            foreach (BackUpData backupData in dbIn.ExecuteQuery("select BackUpData where parent = @parent", ldtParameters))
             {
-                databaseOut.ldt.Insert(Aobj.fixedRecord, Aobj.varRecord);
+                databaseOut.ldt.Insert(backupData.fixedRecord, backupData.varRecord);
             }
 
 
