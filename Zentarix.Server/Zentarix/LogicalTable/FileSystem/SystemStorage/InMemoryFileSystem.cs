@@ -140,13 +140,13 @@ namespace Zentarix.LogicalTable.FileSystem.SystemStorage
             var blocks = new byte[ins_len / SectorSize + ((rem > 0) ? 1 : 0)][];
             int start = 0;
             int end = blocks.Length;
-            int copyLen2 = offset;
+            int dataPos = offset;
             if (headBlock != null)
             {
                 blocks[0] = headBlock;
                 start = 1;
                 // Skips the data that already went into the head block.
-                copyLen2 = offset + SectorSize - pos;
+                dataPos = offset + SectorSize - pos;
             }
             if (tailBlock != null)
             {
@@ -156,8 +156,8 @@ namespace Zentarix.LogicalTable.FileSystem.SystemStorage
             for (int i = start; i < end; i++)
             {
                 blocks[i] = new byte[SectorSize];
-                Utils.BlockCopy(data, copyLen2, blocks[i], 0L, count - copyLen2 + offset > SectorSize ? SectorSize : count - copyLen2 + offset);
-                copyLen2 += SectorSize;
+                Utils.BlockCopy(data, dataPos, blocks[i], 0L, count - dataPos + offset > SectorSize ? SectorSize : count - dataPos + offset);
+                dataPos += SectorSize;
             }
             return blocks;
         }
