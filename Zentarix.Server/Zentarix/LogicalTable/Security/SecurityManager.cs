@@ -34,7 +34,7 @@ namespace Zentarix.LogicalTable.Security
             throw new NotImplementedException();
         }
 
-        internal static void DeleteUser(string p)
+        internal static void DeleteUser(string userName)
         {
             throw new NotImplementedException();
         }
