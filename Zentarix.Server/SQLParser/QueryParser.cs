@@ -300,7 +300,7 @@ namespace SQLParser {
                 str = FunctionFixPattern.Replace(str, matcher => {
                     string s = cache[int.Parse(matcher.Groups["num"].Value)];
                     return string.Format(" {0} ", s);
-                });;
+                });
             }
             return str;
         }

@@ -482,7 +482,7 @@ namespace Zentarix.Common
                 firstRpn = new RpnStringValue(Converter.ToString(firstRpn));
                 secondRpn = new RpnStringValue(Converter.ToString(secondRpn));
                 type = RpnItemTypes.StringValue;
-                return true; ;
+                return true;
             }
 
             //Convert according string and dateTime values to dateTime
@@ -506,7 +506,7 @@ namespace Zentarix.Common
                 firstRpn = new RpnStringValue(Converter.ToString(firstRpn));
                 secondRpn = new RpnStringValue(Converter.ToString(secondRpn));
                 type = RpnItemTypes.StringValue;
-                return true; ;
+                return true;
             }
             // Remaining pairings, such as bool with numeric or date with numeric, are not
             // convertible.
