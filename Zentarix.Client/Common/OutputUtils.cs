@@ -13,8 +13,8 @@ namespace Zentarix.Common
         public static string PrintByteArray(byte[] arr, int columnCount)
         {
             StringBuilder output = new StringBuilder();
-            StringBuilder va1 = new StringBuilder();
-            StringBuilder va2 = new StringBuilder();
+            StringBuilder hexText = new StringBuilder();
+            StringBuilder charText = new StringBuilder();
             int i = 0;
             bool finished = false;
             int pos = 0;
@@ -30,21 +30,21 @@ namespace Zentarix.Common
                     {
                         // The last row is padded so its text column lines up with full rows; an
                         // empty array yields one row of spaces.
-                        va2.Append(string.Empty.PadLeft(columnCount - i, ' '));
-                        va1.Append(string.Empty.PadLeft(3 * (columnCount - i), ' '));
+                        charText.Append(string.Empty.PadLeft(columnCount - i, ' '));
+                        hexText.Append(string.Empty.PadLeft(3 * (columnCount - i), ' '));
                     }
-                    output.AppendLine(va1.ToString() + va2.ToString());
-                    va1.Length = 0;
-                    va2.Length = 0;
+                    output.AppendLine(hexText.ToString() + charText.ToString());
+                    hexText.Length = 0;
+                    charText.Length = 0;
                     i = 0;
                     if (finished)
                     {
                         break;
                     }
                 }
-                va1.Append(string.Format("{0:x2} ", arr[pos]));
+                hexText.Append(string.Format("{0:x2} ", arr[pos]));
                 // Bytes up to 0x1f print as a dot; other bytes are cast straight to a char.
-                va2.Append(arr[pos] <= 0x1f ? '.' : (char)arr[pos]);
+                charText.Append(arr[pos] <= 0x1f ? '.' : (char)arr[pos]);
                 i++;
                 pos++;
             }
