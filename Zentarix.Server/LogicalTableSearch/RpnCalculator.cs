@@ -811,24 +811,24 @@ namespace LogicalTableSearch
 								values.Push(new RpnBoolValue(leftB ^ rightB));
 								return true;
 							case RpnOperationType.Between:
-								RpnValueItem val1 = val2;
-								RpnValueItem val3 = parameter[1];
-								RpnValueItem val4 = parameter[2];
+								RpnValueItem high = val2;
+								RpnValueItem low = parameter[1];
+								RpnValueItem tested = parameter[2];
 								// A null bound or value fails the whole expression instead of
 								// giving false.
-								if(val1.EqualsTo(RpnObjectValue.nullVal) || val3.EqualsTo(RpnObjectValue.nullVal) || val4.EqualsTo(RpnObjectValue.nullVal))
+								if(high.EqualsTo(RpnObjectValue.nullVal) || low.EqualsTo(RpnObjectValue.nullVal) || tested.EqualsTo(RpnObjectValue.nullVal))
 									return false;
 								// The stack order here is value, low bound, high bound, so
 								// parameter[2] is the tested value.
-								values.Push(new RpnBoolValue(val4.CompareTo(val3) >= 0 && val4.CompareTo(val1) <= 0));
+								values.Push(new RpnBoolValue(tested.CompareTo(low) >= 0 && tested.CompareTo(high) <= 0));
 								return true;
 							case RpnOperationType.NotBetween:
-								val1 = val2;
-								val3 = parameter[1];
-								val4 = parameter[2];
-								if(val1.EqualsTo(RpnObjectValue.nullVal) || val3.EqualsTo(RpnObjectValue.nullVal) || val4.EqualsTo(RpnObjectValue.nullVal))
+								high = val2;
+								low = parameter[1];
+								tested = parameter[2];
+								if(high.EqualsTo(RpnObjectValue.nullVal) || low.EqualsTo(RpnObjectValue.nullVal) || tested.EqualsTo(RpnObjectValue.nullVal))
 									return false;
-								values.Push(new RpnBoolValue(val4.CompareTo(val3) < 0 || val4.CompareTo(val1) > 0));
+								values.Push(new RpnBoolValue(tested.CompareTo(low) < 0 || tested.CompareTo(high) > 0));
 								return true;
 							case RpnOperationType.NotIn:
 							case RpnOperationType.In:

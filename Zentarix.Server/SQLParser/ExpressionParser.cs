@@ -96,7 +96,7 @@ namespace SQLParser
         /// Writes the C# name of a generic argument type, such as int, as the CLR type name
         /// (Int32) under which the type is registered; other names are returned unchanged.
         /// </summary>
-        internal static string GenericTypeConvertion(string typeName)
+        internal static string GenericTypeConversion(string typeName)
         {
             switch (typeName)
             {

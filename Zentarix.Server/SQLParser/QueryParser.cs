@@ -366,7 +366,7 @@ namespace SQLParser {
                     more = false;
                     query = genericPattern.Replace(query, delegate(Match match) {
                         more = true;
-                        return string.Format("#{0}?", ExpressionParser.GenericTypeConvertion(match.Groups["type"].Value));
+                        return string.Format("#{0}?", ExpressionParser.GenericTypeConversion(match.Groups["type"].Value));
                     });
                 }
                 query = dotGenericPattern.Replace(query, "?${dot}");
