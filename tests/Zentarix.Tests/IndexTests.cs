@@ -229,14 +229,14 @@ namespace Zentarix.Tests
             MultipleKeyTree<long> tree = TreeFactory<long>.OpenTree(storage.GetStream("uid.idx"), null, null);
             ITree<long> single = new SingleKeyTree<long>(tree);
             tree.Reset(0L);
-            Assert.False(tree.HasPrevios());
+            Assert.False(tree.HasPrevious());
             for (long k = 0; k < 300; k++)
                 single.Insert(k, k * 10);
             // Set just past the last key, the cursor stands on key 299.
             tree.Reset(300L);
             var back = new List<long>();
-            while (tree.HasPrevios())
-                back.AddRange(tree.PreviosKey());
+            while (tree.HasPrevious())
+                back.AddRange(tree.PreviousKey());
             Assert.Equal(Enumerable.Range(0, 299).Reverse().Select(k => k * 10L), back);
             single.Close();
         }

@@ -1669,10 +1669,10 @@ namespace Zentarix.BPlusTree
         }
 
         /// <summary>
-        /// Determines whether the iterator has a previos element
+        /// Determines whether the iterator has a previous element
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public bool HasPrevios()
+        public bool HasPrevious()
         {
             if (Root == null)
                 return false;
@@ -1687,7 +1687,7 @@ namespace Zentarix.BPlusTree
         /// Returns the previous key value
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public long[] PreviosKey()
+        public long[] PreviousKey()
         {
                 // Moving before index 0 loads the left neighbour and continues from its last key.
                 // At the first leaf an empty array is returned.
