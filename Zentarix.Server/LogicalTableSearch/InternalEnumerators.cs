@@ -54,7 +54,7 @@ namespace LogicalTableSearch
             FieldInfo = new FieldMetatable();
         }
 
-        internal override void SetDatabse(Database curDb)
+        internal override void SetDatabase(Database curDb)
         {
             this.curDb = curDb;
             ldt = curDb.ldt;

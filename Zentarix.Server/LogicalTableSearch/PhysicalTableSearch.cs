@@ -245,7 +245,7 @@ namespace LogicalTableSearch
                     if (param.ArraySearcherMethod != ArraySearcher.NoneArray)
                     {
                         EnumerableParameter arrayCont = cond.MakeArray(param, i, false);
-                        arrayCont.SetDatabse(curDb);
+                        arrayCont.SetDatabase(curDb);
                         // Constant arrays need no row data; for All and Any the iterator is moved
                         // to its first element before evaluation.
                         if (arrayCont.isConstant)

@@ -138,7 +138,7 @@ namespace LogicalTableSearch
         /// Runs only once per instance; later calls keep the first database. It builds one
         /// ArrayEnumerator for each array level in the chain, in chain order.
         /// </summary>
-        internal virtual void SetDatabse(Database curDb)
+        internal virtual void SetDatabase(Database curDb)
         {
             if (!inited)
             {
@@ -849,7 +849,7 @@ namespace LogicalTableSearch
         /// <summary>
         /// No database access is needed; the array just rewinds.
         /// </summary>
-        internal override void SetDatabse(Database curDb)
+        internal override void SetDatabase(Database curDb)
         {
             this.Reset();           
         }

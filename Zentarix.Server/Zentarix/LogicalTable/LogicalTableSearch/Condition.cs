@@ -413,7 +413,7 @@ namespace Zentarix.LogicalTable.LogicalTableSearch
                                 if ((par.Uid & unchecked((long)0xFFFFFF0000000000)) == db.ldt.UidMask)
                                 {
                                     EnumerableParameter constArr = MakeArray((RpnParameter)rpnValues[i], i, true);
-                                    constArr.SetDatabse(db);
+                                    constArr.SetDatabase(db);
                                     constArr.StartIteration(par.Uid);
                                 }
                                 else if( par.Uid == 0)
