@@ -82,7 +82,7 @@ namespace Zentarix.Tests
 
                 // Deferred writes: pages evicted from a cache of two go through a save buffer of four pages.
                 cache = new ZentarixCache(stream, 2, 16);
-                cache.UpdateSequnceBufferLen(64);
+                cache.UpdateSequenceBufferLen(64);
                 ZentarixCache.WriteThru = false;
                 for (int i = 1; i <= 4; i++)
                     cache.Set(i, Bytes(16, 40 + i));

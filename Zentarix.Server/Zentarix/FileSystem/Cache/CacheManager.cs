@@ -112,7 +112,7 @@ namespace Zentarix.FileSystem.Cache
                         cnt = 10;
                     Cache.UpdateLimit(cnt);
                     var SequenceBufLen = ZentarixCache.CommitSequenceMaxLength * 1024 / CachePool.Count;
-                    Cache.UpdateSequnceBufferLen(SequenceBufLen);
+                    Cache.UpdateSequenceBufferLen(SequenceBufLen);
                 }
             }
         }

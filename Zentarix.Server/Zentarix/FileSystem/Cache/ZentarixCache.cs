@@ -78,7 +78,7 @@ namespace Zentarix.FileSystem.Cache
         /// </summary>
         /// <param name="B"></param>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public void UpdateSequnceBufferLen(int B)
+        public void UpdateSequenceBufferLen(int B)
         {
             try
             {
