@@ -336,8 +336,8 @@ namespace LogicalTableSearch
 			// Decides whether a left operand must also be popped: functions with more than one
 			// argument, and operators other than functions.
 			if (SQLParser.FunctionToken.FunctionArgNums(operation.OperationType) > 1 ||
-				SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Functions &&
-				SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
+				SQLParser.OperationToken.GetOperatorType(operation.OperationType) != SQLParser.OperatorType.Functions &&
+				SQLParser.OperationToken.GetOperatorType(operation.OperationType) != SQLParser.OperatorType.Unary)
 			{
 				left = values.Pop();
 				left = CheckDefaultArray(arrays, left);
@@ -655,7 +655,7 @@ namespace LogicalTableSearch
 			if (argnum == Int32.MaxValue) argnum = 1;
 			else if (argnum < 0)
 			{
-				if(SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
+				if(SQLParser.OperationToken.GetOperatorType(operation.OperationType) != SQLParser.OperatorType.Unary)
 					argnum = 2;
 				else
 					argnum = 1;
@@ -1508,7 +1508,7 @@ namespace LogicalTableSearch
 			int argnum = SQLParser.FunctionToken.FunctionArgNums(operation.OperationType);
 			if (argnum < 0)
 			{
-				if (SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
+				if (SQLParser.OperationToken.GetOperatorType(operation.OperationType) != SQLParser.OperatorType.Unary)
 					argnum = 2;
 				else
 					argnum = 1;
@@ -1590,7 +1590,7 @@ namespace LogicalTableSearch
 			int argnum = SQLParser.FunctionToken.FunctionArgNums(operation.OperationType);
 			if (argnum < 0)
 			{
-				if (SQLParser.OperationToken.IsOperation(operation.OperationType) != SQLParser.OperatorType.Unary)
+				if (SQLParser.OperationToken.GetOperatorType(operation.OperationType) != SQLParser.OperatorType.Unary)
 					argnum = 2;
 				else
 					argnum = 1;

@@ -33,7 +33,7 @@ namespace SQLParser
         {
             TokenType = QueryTokenType.Operation;
             CultureNo = culture;
-            Type = IsOperation(operationType);
+            Type = GetOperatorType(operationType);
             if (Type != OperatorType.Functions)
                 Operation = new LogicalTableSearch.RpnOperation(operationType);
             else
@@ -43,7 +43,7 @@ namespace SQLParser
         /// <summary>
         /// Maps an operation type to its precedence class. Any type not listed falls to Functions.
         /// </summary>
-        public static OperatorType IsOperation(RpnOperationType operation)
+        public static OperatorType GetOperatorType(RpnOperationType operation)
         {
 
             switch (operation)

@@ -284,7 +284,7 @@ namespace SQLParser
 
             // Functions and operators share one type enum, so the operator kind decides which
             // token class wraps it.
-            if (OperationToken.IsOperation(type) == OperatorType.Functions)
+            if (OperationToken.GetOperatorType(type) == OperatorType.Functions)
                 return new FunctionToken(type, cultureCode);
             return new OperationToken(type, cultureCode);
         }

@@ -400,7 +400,7 @@ namespace Zentarix.LogicalTable.Optimizer
         {
             RpnOperationType type = ((RpnOperation)chain[index]).OperationType;
             int args = global::SQLParser.FunctionToken.FunctionArgNums(type);
-            global::SQLParser.OperatorType kind = global::SQLParser.OperationToken.IsOperation(type);
+            global::SQLParser.OperatorType kind = global::SQLParser.OperationToken.GetOperatorType(type);
             if (args == Int32.MaxValue)
             {
                 if (index == 0 || chain[index - 1].ItemType != RpnItemTypes.Value
