@@ -26,7 +26,7 @@ namespace Zentarix.FileSystem
         /// </summary>
         private byte[] MakeBuffer()
         {
-            return new byte[20];
+            return new byte[Utils.LdtFixedRecordSize];
         }
 
         internal byte[] CreateFixedRec(long uid, LooseTypes dataType)
