@@ -5,7 +5,7 @@ namespace Zentarix.Common
     /// <summary>
     /// Dictionary shared by the client sessions: the members below take a lock. Keys and Values
     /// are copies taken under the lock, so they can be enumerated while the dictionary changes.
-    /// A caller that casts it to Dictionary&lt;K, V&gt; (e.g. for Clear) goes without the lock.
+    /// Clear, and a caller that casts it to Dictionary&lt;K, V&gt;, go without the lock.
     /// </summary>
     internal class SyncLockDictionary<K, V> : Dictionary<K, V>
     {
