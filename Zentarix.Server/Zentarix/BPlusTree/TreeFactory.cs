@@ -47,15 +47,15 @@ namespace Zentarix.BPlusTree {
             // counts come from it.
             TreeHeader header = ZentarixLoaderForIndexTree<T>.LoadTreeHeader(IndexStream);
 
-            ZentarixLoaderForIndexTree<T> indextree = new ZentarixLoaderForIndexTree<T>(IndexStream, header.KeySize, header.MaxKeyCount, 1, false, Comparer);
+            ZentarixLoaderForIndexTree<T> indexTreeLoader = new ZentarixLoaderForIndexTree<T>(IndexStream, header.KeySize, header.MaxKeyCount, 1, false, Comparer);
             treeLoaders.RemoveAll(loader => loader.Closed);
-            treeLoaders.Add(indextree);
+            treeLoaders.Add(indexTreeLoader);
 
-            ZentarixLoaderForDataTree datatree = null;
+            ZentarixLoaderForDataTree dataTreeLoader = null;
 
             if (DataStream != null) {
-                datatree = new ZentarixLoaderForDataTree(DataStream, header.MaxDataKeyCount, 1, false);
-                treeLoaders.Add(datatree);
+                dataTreeLoader = new ZentarixLoaderForDataTree(DataStream, header.MaxDataKeyCount, 1, false);
+                treeLoaders.Add(dataTreeLoader);
             }
 
             // The budget is split evenly across the loaders of the open trees, and every loader is
@@ -83,27 +83,27 @@ namespace Zentarix.BPlusTree {
             // IsAssignableFrom also accepts T as object or an interface the key type implements,
             // so the order of these checks decides which tree such a T gets.
             if (typeof(T).IsAssignableFrom(typeof(UInt64))) {
-                ULongTree tree = new ULongTree(header, indextree as ZentarixLoaderForIndexTree<UInt64>, datatree);
+                ULongTree tree = new ULongTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<UInt64>, dataTreeLoader);
                 // The data loader must be linked to the tree's data tree before the tree is used
                 // through it.
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(Int64))) {
-                LongTree tree = new LongTree(header, indextree as ZentarixLoaderForIndexTree<Int64>, datatree);
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                LongTree tree = new LongTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Int64>, dataTreeLoader);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(Int32))) {
-                IntTree tree = new IntTree(header, indextree as ZentarixLoaderForIndexTree<Int32>, datatree);
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                IntTree tree = new IntTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Int32>, dataTreeLoader);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
@@ -112,42 +112,42 @@ namespace Zentarix.BPlusTree {
                 // String keys default to ComparerString(false) when the caller gives no comparer.
                 if (Comparer == null)
                     Comparer = new ComparerString(false) as IComparer<T>;
-                StringTree tree = new StringTree(header, indextree as ZentarixLoaderForIndexTree<String>, datatree, Comparer as IComparer<String>);
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                StringTree tree = new StringTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<String>, dataTreeLoader, Comparer as IComparer<String>);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(DateTime))) {
-                DateTimeTree tree = new DateTimeTree(header, indextree as ZentarixLoaderForIndexTree<DateTime>, datatree);
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                DateTimeTree tree = new DateTimeTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<DateTime>, dataTreeLoader);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(Decimal))) {
-                DecimalTree tree = new DecimalTree(header, indextree as ZentarixLoaderForIndexTree<decimal>, datatree);
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                DecimalTree tree = new DecimalTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<decimal>, dataTreeLoader);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(Double))) {
-                DoubleTree tree = new DoubleTree(header, indextree as ZentarixLoaderForIndexTree<Double>, datatree);
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                DoubleTree tree = new DoubleTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Double>, dataTreeLoader);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
 
             // Guid is matched by exact type only, unlike the checks above.
             if (typeof(T) == typeof(Guid)) {
-                GuidTree tree = new GuidTree(header, indextree as ZentarixLoaderForIndexTree<Guid>, datatree);
-                if (datatree != null)
-                    datatree.SetDataTree(tree.DTree);
+                GuidTree tree = new GuidTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Guid>, dataTreeLoader);
+                if (dataTreeLoader != null)
+                    dataTreeLoader.SetDataTree(tree.DTree);
                 TreeCleaner.AddTree(tree);
                 return tree as MultipleKeyTree<T>;
             }
@@ -170,45 +170,45 @@ namespace Zentarix.BPlusTree {
             int keySize = (header.KeySize <= 0) ? TreeFactory<T>.GetKeySize() : header.KeySize;
             // The create loaders use a cache of 1024 and the true flag, where the open loaders use
             // 1 and false.
-            ZentarixLoaderForIndexTree<T> indextree = new ZentarixLoaderForIndexTree<T>(IndexStream, keySize, header.MaxKeyCount, 1024, true, null);
-            ZentarixLoaderForDataTree datatree = null;
+            ZentarixLoaderForIndexTree<T> indexTreeLoader = new ZentarixLoaderForIndexTree<T>(IndexStream, keySize, header.MaxKeyCount, 1024, true, null);
+            ZentarixLoaderForDataTree dataTreeLoader = null;
 
             if (DataStream != null) {
-                datatree = new ZentarixLoaderForDataTree(DataStream, header.MaxDataKeyCount, 1024, true);
+                dataTreeLoader = new ZentarixLoaderForDataTree(DataStream, header.MaxDataKeyCount, 1024, true);
             }
 
             if (typeof(T).IsAssignableFrom(typeof(UInt64))) {
                 // The fixed key size is written into the header before the tree is built,
                 // overriding any caller value. Strings keep the header's size.
                 header.KeySize = 8;
-                ULongTree tree = new ULongTree(header, indextree as ZentarixLoaderForIndexTree<UInt64>, datatree);
+                ULongTree tree = new ULongTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<UInt64>, dataTreeLoader);
                 tree.Close();
                 return;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(Int64))) {
                 header.KeySize = 8;
-                LongTree tree = new LongTree(header, indextree as ZentarixLoaderForIndexTree<Int64>, datatree);
+                LongTree tree = new LongTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Int64>, dataTreeLoader);
                 tree.Close();
                 return;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(Int32))) {
                 header.KeySize = 4;
-                IntTree tree = new IntTree(header, indextree as ZentarixLoaderForIndexTree<Int32>, datatree);
+                IntTree tree = new IntTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Int32>, dataTreeLoader);
                 tree.Close();
                 return;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(String))) {
-                StringTree tree = new StringTree(header, indextree as ZentarixLoaderForIndexTree<String>, datatree, null);
+                StringTree tree = new StringTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<String>, dataTreeLoader, null);
                 tree.Close();
                 return;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(DateTime))) {
                 header.KeySize = 8;
-                DateTimeTree tree = new DateTimeTree(header, indextree as ZentarixLoaderForIndexTree<DateTime>, datatree);
+                DateTimeTree tree = new DateTimeTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<DateTime>, dataTreeLoader);
                 tree.Close();
                 return;
             }
@@ -216,21 +216,21 @@ namespace Zentarix.BPlusTree {
             if (typeof(T).IsAssignableFrom(typeof(Decimal))) {
                 // Decimal and Guid keys take 16 bytes.
                 header.KeySize = 8 + 8;
-                DecimalTree tree = new DecimalTree(header, indextree as ZentarixLoaderForIndexTree<decimal>, datatree);
+                DecimalTree tree = new DecimalTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<decimal>, dataTreeLoader);
                 tree.Close();
                 return;
             }
 
             if (typeof(T).IsAssignableFrom(typeof(Double))) {
                 header.KeySize = 8;
-                DoubleTree tree = new DoubleTree(header, indextree as ZentarixLoaderForIndexTree<Double>, datatree);
+                DoubleTree tree = new DoubleTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Double>, dataTreeLoader);
                 tree.Close();
                 return;
             }
 
             if (typeof(T) == typeof(Guid)) {
                 header.KeySize = 8 + 8;
-                GuidTree tree = new GuidTree(header, indextree as ZentarixLoaderForIndexTree<Guid>, datatree);
+                GuidTree tree = new GuidTree(header, indexTreeLoader as ZentarixLoaderForIndexTree<Guid>, dataTreeLoader);
                 tree.Close();
                 return;
             }
