@@ -925,7 +925,7 @@ namespace Zentarix.Client
             object[] objReference;
             ObjectMap om;
             Type[] typeArray = Serialize(obj, out fixedRecNew, out varRecNew, out objReference, out om); // fill structures to send to the server, types is ordered table
-            Dictionary<Type, int> tmpdict = new Dictionary<Type, int>();
+            Dictionary<Type, int> typeIndexes = new Dictionary<Type, int>();
 
             int tmpIndex = 0;
             // Assigns each distinct stored type a dense index in first-seen order; arrays stand in
@@ -936,19 +936,19 @@ namespace Zentarix.Client
                 {
                     Type tp = ArrayParser.GetElementType(typeArray[i]);
                     if ((ObjectAccessor.IsSimpleType(tp) ||
-                        tmpdict.ContainsKey(tp) ||
+                        typeIndexes.ContainsKey(tp) ||
                         Utils.IsDelegateType(tp) ||
                         Utils.IsTypeType(tp) ||
                         tp.IsPointer)) continue;
 
-                    tmpdict.Add(tp, tmpIndex++);
+                    typeIndexes.Add(tp, tmpIndex++);
                     continue;
                 }
 
-                if (tmpdict.ContainsKey(typeArray[i]))
+                if (typeIndexes.ContainsKey(typeArray[i]))
                     continue;
 
-                tmpdict.Add(typeArray[i], tmpIndex++);
+                typeIndexes.Add(typeArray[i], tmpIndex++);
             }
 
             // One entry per serialized object: a type index when non-negative, otherwise a
@@ -995,7 +995,7 @@ namespace Zentarix.Client
                             // test whether pointer to type @type@
                             // this is impossible bu (2009-06-03) but may become possible once runtier mechnisms are understood
                             int fallbackIndex = jindex;
-                            if (Utils.IsDelegateType(elementType) || Utils.IsTypeType(elementType) || elementType.IsPointer || !tmpdict.TryGetValue(elementType, out jindex))
+                            if (Utils.IsDelegateType(elementType) || Utils.IsTypeType(elementType) || elementType.IsPointer || !typeIndexes.TryGetValue(elementType, out jindex))
                             {
                                 jindex = fallbackIndex;
                             }
@@ -1010,23 +1010,23 @@ namespace Zentarix.Client
                 {
                     retypeArray[i] = (int)DataType.SimpleType;
                 }
-                else if (tmpdict.ContainsKey(objectType))
+                else if (typeIndexes.ContainsKey(objectType))
                 {
-                    retypeArray[i] = tmpdict[objectType];
+                    retypeArray[i] = typeIndexes[objectType];
                 }
                 else
                 {
                     // A type not met in the first pass gets the next free index here so every
                     // object has one.
                     retypeArray[i] = tmpIndex;
-                    tmpdict.Add(objectType, tmpIndex);
+                    typeIndexes.Add(objectType, tmpIndex);
                     tmpIndex++;
                 }
             }
 
-            Type[] pureTypes = new Type[tmpdict.Count];
+            Type[] pureTypes = new Type[typeIndexes.Count];
 
-            foreach (KeyValuePair<Type, int> s in tmpdict)
+            foreach (KeyValuePair<Type, int> s in typeIndexes)
             {
                 // Inverts the index map so pureTypes[index] is the type with that index; indexes
                 // are dense from 0.
@@ -1038,7 +1038,7 @@ namespace Zentarix.Client
             long[] pruneTypeMasks;
 
             // fill client type stucts
-            CollectClientTypeInfo(allObjectAccessors, out sendInfo, out pruneTypeMasks, tmpdict);
+            CollectClientTypeInfo(allObjectAccessors, out sendInfo, out pruneTypeMasks, typeIndexes);
 
             // The server returns one uid per serialized object, in the same order as objReference.
             uids = serverConn.Insert(connectionID, currentDb, pruneTypeMasks, fixedRecNew, varRecNew, retypeArray, om.Map.ToArray(), sendInfo);
@@ -1616,9 +1616,9 @@ namespace Zentarix.Client
                 {
                     // Each fetch covers blockSize rows times colsCount uids, starting at the
                     // current row.
-                    long[] uidsTh = la.GetRange(endrow * colsCount, (endrow + blockSize) * colsCount);
+                    long[] blockUids = la.GetRange(endrow * colsCount, (endrow + blockSize) * colsCount);
 
-                    SerializedObjectDataSet objects = GetRecords(uidsTh, depth);
+                    SerializedObjectDataSet objects = GetRecords(blockUids, depth);
                     
                     Dictionary<long, object> objList = DeserializeSet(objects);
 
